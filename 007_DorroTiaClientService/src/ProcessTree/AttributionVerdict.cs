@@ -1,0 +1,9 @@
+namespace DorroTia.Client.Service.ProcessTree;
+
+public enum AttributionVerdict
+{
+    NotMatched,
+    Matched,
+    Excluded,
+    Unavailable
+}

@@ -1,0 +1,8 @@
+namespace DorroTia.Client.Service.ProcessTree;
+
+internal enum ProcessLifetimeState
+{
+    Alive,
+    Exited,
+    Unknown
+}

@@ -1,0 +1,9 @@
+namespace DorroTia.Client.Service.ProcessTree;
+
+public enum EtwProcessEventType
+{
+    Start,
+    Stop,
+    RundownBegin,
+    RundownEnd
+}
