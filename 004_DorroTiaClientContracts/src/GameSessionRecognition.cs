@@ -47,7 +47,9 @@ public sealed record GameSessionQuery(string RecognitionId, IReadOnlyList<string
     public string? SpecifiedApplicationPath { get; init; }
 }
 
-public sealed record GameSessionProcess(uint ProcessId, long? CreationTimeUtcTicks, string ImagePath, string State);
+/// <summary>Confidence is the recognizer's match for this process, such as "FullMatch"; null when none was made.</summary>
+public sealed record GameSessionProcess(uint ProcessId, long? CreationTimeUtcTicks, string ImagePath, string State,
+    string? Confidence = null);
 
 public sealed record GameSessionStateReport(
     Guid SessionId,

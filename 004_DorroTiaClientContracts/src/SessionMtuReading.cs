@@ -6,4 +6,9 @@ public sealed record SessionMtuReading(
     int? ControlUplink,
     int? ControlDownlink,
     int? LocalUplink,
-    int? LocalDownlink);
+    int? LocalDownlink)
+{
+    /// <summary>A reading without control figures; a negative local MTU means none is known.</summary>
+    public static SessionMtuReading Degraded(int localMtu) =>
+        new("DEGRADED", null, null, localMtu < 0 ? null : localMtu, localMtu < 0 ? null : localMtu);
+}

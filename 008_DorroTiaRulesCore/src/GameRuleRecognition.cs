@@ -2,20 +2,6 @@ using System.Text.Json;
 
 namespace DorroTia.Rules.Core;
 
-public sealed record GameRuleStoreIdentity
-{
-	public string Store { get; init; } = default!;
-	public string[] Ids { get; init; } = default!;
-	public JsonElement? Ownership { get; init; }
-}
-
-public sealed record GameRuleProcess
-{
-	public string Name { get; init; } = default!;
-	public string? Role { get; init; }
-	public double? FullscreenProbability { get; init; }
-}
-
 public sealed record GameRuleInstallHint(
 	string Expression,
 	GameRuleCondition[] Conditions);

@@ -254,6 +254,27 @@ public sealed class GameRuleStore : IGameRuleStore, IDisposable
         catch (DirectoryNotFoundException) { return null; }
     }
 
+    public bool IsCurrent(string gameId, string updatedAt) =>
+        RulesTimestamp.Equal(ReadCurrentTimestamp(gameId), updatedAt);
+
+    /// <summary>
+    /// The bodies of every game in the current index; a body that is missing or fails to read is
+    /// left out, and the failure stays in ReadFailures.
+    /// </summary>
+    public IReadOnlyList<GameRuleDocument> Documents
+    {
+        get
+        {
+            GameRuleIndexEntry[] games;
+            lock (gate) games = CurrentSnapshot.Index.Games;
+            var documents = new List<GameRuleDocument>();
+            foreach (var game in games)
+                try { if (ReadDocument(game.GameId) is { } document) documents.Add(document); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException) { }
+            return documents;
+        }
+    }
+
     private string? ReadCurrentTimestamp(string gameId)
     {
         lock (gate)
