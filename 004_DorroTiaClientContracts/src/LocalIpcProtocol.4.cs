@@ -101,7 +101,12 @@ public enum LocalIpcErrorCode
     ManagedTunnelStartFailed,
     FrameTooLarge,
     MalformedFrame,
-    InternalError
+    InternalError,
+    StaleIdempotencyKey,
+    ShortLivedCredentialRequired,
+    MutationInProgress,
+    LocalidentityConflict,
+    UserSessionAlreadyExists
 }
 
 public sealed record UserSessionCredentials(
@@ -213,5 +218,6 @@ public sealed record UserSessionStatus
 public enum ProcessCandidateBasis
 {
     LegacyRule = 1,
-    IndependentRule = 2
+    IndependentRule = 2,
+    CompleteImage = 4
 }

@@ -33,7 +33,21 @@ public sealed class DiscoveryBudget
  /// Any note marks the run partial. Failures are deduplicated but not capped, while diagnostics
  /// keep at most 24 distinct codes.
  /// </summary>
- public void Note(string code, string? source = null, string? sourceId = null, string? storeNamespace = null) { Partial = true; failures.Add(new(code,source,sourceId,storeNamespace)); if (diagnostics.Count < 24) diagnostics.Add(code); }
+ public void Note(string code, string? channel = null, string? identity = null, string? storeNamespace = null) { Partial = true; failures.Add(new(code,channel,identity,storeNamespace)); if (diagnostics.Count < 24) diagnostics.Add(code); }
+}
+/// <summary>One noted failure: its code and the source, id and namespace it concerns. Equal values are one failure.</summary>
+public sealed record DiscoveryFailure(string Code, string? Source, string? SourceId, string? StoreNamespace);
+/// <summary>
+/// One installation found by discovery: display name, install root, the source that found it and
+/// its id there. Store records add their namespace, package name and launch entry.
+/// </summary>
+public sealed record InstalledGameHint(string Name, string Root, string Source, string SourceId)
+{
+ public string? StoreNamespace { get; init; }
+ public string? LaunchExecutable { get; init; }
+ public string? LaunchArguments { get; init; }
+ public string? PackageFullName { get; init; }
+ public string DisplayLabel => Name + "（" + Source + "）";
 }
 public sealed record UninstallRecord(string Name, string Root, string Identity);
 public sealed record GogInstallRecord(string ProductId, string Name, string Root);

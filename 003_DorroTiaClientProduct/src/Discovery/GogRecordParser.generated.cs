@@ -14,6 +14,9 @@ namespace DorroTia.Client.Product.Discovery
     Tool = 3,
     Document = 4,
     Other = 5,
+    Updater = 6,
+    Setup = 7,
+    Auxiliary = 8,
   }
   public enum GogInstalledTaskKind
   {

@@ -86,8 +86,8 @@ public sealed class DisplayPreviewWatchdog
             // still treated as not confirmed.
             if (choice != AssistantPreviewDecision.Confirmed || timer.GetElapsedTime(began) >= ConfirmationTimeout)
             {
-                var stopped = await Restore(choice == AssistantPreviewDecision.ParentExited ? "客户端退出或连接关闭"
-                    : choice == AssistantPreviewDecision.Timeout ? "确认超时" : "用户取消").ConfigureAwait(false);
+                var stopped = await Restore(choice == AssistantPreviewDecision.Abandoned ? "客户端退出或连接关闭"
+                    : choice == AssistantPreviewDecision.Expired ? "确认超时" : "用户取消").ConfigureAwait(false);
                 await PublishFinishedAsync(stopped).ConfigureAwait(false);
                 return stopped;
             }

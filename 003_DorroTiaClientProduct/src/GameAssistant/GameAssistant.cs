@@ -11,13 +11,14 @@ public enum AssistantActionKind
 public enum AssistantFindingStatus
 { ActionAvailable, Healthy, Unknown, SelectionRequired, Blocked }
 /// <summary>
-/// Timeout and ParentExited sit beside Confirm and Revert, so a preview can end without an explicit
-/// choice.
+/// Expired and Abandoned sit beside Confirmed and Cancelled, so a preview can end without an
+/// explicit choice.
 /// </summary>
-public enum AssistantPreviewDecision { Confirm, Revert, Timeout, ParentExited }
+public enum AssistantPreviewDecision { Confirmed, Cancelled, Expired, Abandoned }
 public enum AssistantOutcomeStatus
 { Applied, Restored, AlreadyRestored, PreviewStarted, Confirmed,
-  SettingsRequired, Rejected, Conflict, Failed, ConfigurationSaved }
+  SettingsRequired, Rejected, Conflict, Failed, ConfigurationSaved,
+  ConflictRetained, Blocked }
 public enum AssistantPowerSupply
 { Unknown, NotPresent, Adequate, DischargingOnSupply }
 public enum AssistantSettingKind
@@ -103,13 +104,13 @@ public interface IAssistantSystem
     Task<AssistantMachineState> InspectAsync(string selectedExecutablePath,
         CancellationToken token);
     Task<AssistantValue> ReadAsync(AssistantSetting setting,
-        CancellationToken token);
+        CancellationToken token = default);
     /// <summary>
     /// The expected current value is passed alongside the new one. The OEM power, GPU preference
     /// and replay writers take the same pair.
     /// </summary>
     Task WriteAsync(AssistantSetting setting, AssistantValue expected,
-        AssistantValue value, CancellationToken token);
+        AssistantValue value, CancellationToken token = default);
 }
 
 internal interface IGameGpuPreference
@@ -122,7 +123,7 @@ internal interface IGameGpuPreference
 
 internal interface IGameGpuPreferenceStore
 {
-    (bool, string) Read(string executablePath);
+    (bool Exists, string? Text) Read(string executablePath);
     void Write(string executablePath, bool exists, string text);
 }
 

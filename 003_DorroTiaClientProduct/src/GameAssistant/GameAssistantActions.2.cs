@@ -240,15 +240,15 @@ public sealed class GameAssistantActions
             var replay = machine.Replay;
             // Counts distinct providers whose saved replay is readable, enabled and free of
             // conflicting capture settings.
-            var backgroundReplayOn = replay?.Providers.Where(p => p.ReadStatus == ReplayProviderReadStatus.Available && p.ConfigurationEnabled == true
+            var backgroundReplayOn = replay?.Providers.Where(p => p.ReadStatus == ReplayReadStatus.Read && p.ConfigurationEnabled == true
                 && !p.HasConflictingCaptureConfiguration)
                 .Select(p => p.Provider).Distinct(StringComparer.Ordinal).ToArray() ?? Array.Empty<string>();
-            var summary = replay is null || replay.Providers.Count == 0 ? "暂时读不到回放状态。" : string.Join("\n", replay.Providers.Select(p => p.Provider + " 即时回放配置：" + (p.ReadStatus == ReplayProviderReadStatus.Available ? p.ConfigurationEnabled == true ? "开启" : p.ConfigurationEnabled == false ? "关闭" : "未知" : "未知") + (p.EvidenceKind == ReplayConfigurationEvidenceKind.StoredPreference ? "（已保存偏好，生效状态未知）" : "") + "。" + p.Detail));
+            var summary = replay is null || replay.Providers.Count == 0 ? "暂时读不到回放状态。" : string.Join("\n", replay.Providers.Select(p => p.Provider + " 即时回放配置：" + (p.ReadStatus == ReplayReadStatus.Read ? p.ConfigurationEnabled == true ? "开启" : p.ConfigurationEnabled == false ? "关闭" : "未知" : "未知") + (p.EvidenceKind == ReplayConfigurationEvidenceKind.StoredPreference ? "（已保存偏好，生效状态未知）" : "") + "。" + p.Detail));
             // Two or more such providers may record the same footage twice.
             summary += backgroundReplayOn.Length >= 2 ? "\n至少两套后台回放已开启（" + string.Join("、", backgroundReplayOn) + "），可能重复录制。" : "";
             var nvidia = replay?.Providers.SingleOrDefault(p => p.Provider == "NVIDIA");
             var nvidiaSetting = new AssistantSetting(AssistantSettingKind.NvidiaInstantReplay, "NVIDIA/current-user/InstantReplay");
-            if (nvidia is { ReadStatus: ReplayProviderReadStatus.Available, ConfigurationEnabled: true, CanSetInstantReplay: true })
+            if (nvidia is { ReadStatus: ReplayReadStatus.Read, ConfigurationEnabled: true, CanSetInstantReplay: true })
             {
                 var old = new AssistantValue("true", "开启");
                 var next = new AssistantValue("false", "关闭");
@@ -261,7 +261,7 @@ public sealed class GameAssistantActions
             foreach (var provider in (string[])["Xbox", "AMD"])
             {
                 var evidence = replay?.Providers.SingleOrDefault(p => p.Provider == provider);
-                if (evidence is { ReadStatus: ReplayProviderReadStatus.Available, ConfigurationEnabled: true, CanDisableSavedConfiguration: true })
+                if (evidence is { ReadStatus: ReplayReadStatus.Read, ConfigurationEnabled: true, CanDisableSavedConfiguration: true })
                 {
                     var setting = provider == "Xbox"
                         ? new AssistantSetting(AssistantSettingKind.XboxHistoricalCapture, "Xbox/current-user/HistoricalCapture")

@@ -66,7 +66,7 @@ public sealed class AutomaticGamePower(GameAssistantActions actions)
             return result;
         }
         AssistantSessionBinding[] sessions = snapshots
-            .SelectMany(s => s.Sessions.Where(x => GameSessionEvidencePolicy.HasCurrentRunningEvidence(s, x))
+            .SelectMany(s => s.Sessions.Where(x => s.HasCurrentRunningEvidence(x))
                 .Select(x => new AssistantSessionBinding(s.RecognitionId, x.SessionId)))
             .ToArray();
         if (sessions.Length == 0)
@@ -120,6 +120,55 @@ public sealed class DisplayPreviewHost : IAssistantDisplayPreviewHost
     {
         executable = Path.GetFullPath(helperPath ?? Path.Combine(AppContext.BaseDirectory, "DorroTia.DisplayPreview.exe"));
         recovery = Path.GetFullPath(recoveryPath);
+    }
+
+    /// <summary>
+    /// Starts the helper with "--display-preview" and the journal path, sends the request as one
+    /// JSON line with this process as the parent, and returns the helper's first "preview" reply,
+    /// or its final result when it ends before one.
+    /// </summary>
+    public async Task<AssistantActionResult> BeginAsync(AssistantDisplayRequest request, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        if (completion is { IsCompleted: false })
+            return Failure("已有显示预览正在进行。", request.ActionId, hasRecovery: true);
+        if (!File.Exists(executable))
+            return Failure("没有可用的独立显示恢复程序，未修改显示器。", request.ActionId, hasRecovery: false);
+        var parent = PowerRecoveryHost.CurrentParent();
+        request = request with { ParentProcessId = parent.ParentProcessId, ParentStartTimeUtcTicks = parent.ParentStartTimeUtcTicks };
+        var startInfo = new ProcessStartInfo(executable)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            WindowStyle = ProcessWindowStyle.Hidden,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        startInfo.ArgumentList.Add("--display-preview");
+        startInfo.ArgumentList.Add(recovery);
+        Process process;
+        try { process = Process.Start(startInfo) ?? throw new IOException("无法启动独立显示恢复程序。"); }
+        catch (Exception exception) when (exception is Win32Exception or IOException or InvalidOperationException)
+        {
+            return Failure("无法启动独立显示恢复程序：" + exception.Message, request.ActionId, hasRecovery: false);
+        }
+        var started = new TaskCompletionSource<AssistantActionResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        child = process;
+        activeId = request.PreviewId;
+        completion = ReadRepliesAsync(process, started, request.ActionId);
+        try
+        {
+            await process.StandardInput.WriteLineAsync(JsonSerializer.Serialize(request).AsMemory(), token).ConfigureAwait(false);
+            await process.StandardInput.FlushAsync(token).ConfigureAwait(false);
+            return await started.Task.WaitAsync(token).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is IOException or InvalidOperationException or OperationCanceledException)
+        {
+            // Closing input makes the helper restore whatever it applied and report "finished".
+            CloseInput(process);
+            return await completion.ConfigureAwait(false);
+        }
     }
 
     public Task<AssistantActionResult> ConfirmAsync(string previewId, CancellationToken token)

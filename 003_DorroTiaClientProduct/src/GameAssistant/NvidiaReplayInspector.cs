@@ -56,6 +56,27 @@ public sealed partial class NvidiaReplayInspector : IReplayInspector, IReplaySet
         return snapshot.Evidence.ConfigurationEnabled is { } enabled ? SettingValue(enabled) : throw new InvalidOperationException(snapshot.Evidence.Detail);
     }
 
+    /// <summary>
+    /// Compare-and-write of the switch: the live value is read through the same MCP session and
+    /// must equal expected before the capture tool is called. Nothing is sent when the tool is not
+    /// offered or the value already matches.
+    /// </summary>
+    public async Task WriteSettingAsync(AssistantValue expected, AssistantValue next, CancellationToken token = default)
+    {
+        bool before = ParseSetting(expected), after = ParseSetting(next);
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+        deadline.CancelAfter(TimeSpan.FromSeconds(10));
+        await using var snapshot = await ObserveCoreAsync(deadline.Token).ConfigureAwait(false);
+        if (snapshot.Client is null || snapshot.Evidence.ConfigurationEnabled != before)
+            throw new AssistantWriteNotStartedException("NVIDIA 即时回放开关已变化或无法确认；未写入。");
+        if (!snapshot.Evidence.CanSetInstantReplay)
+            throw new AssistantWriteNotStartedException("当前 NVIDIA 接口未提供设置能力；未写入。");
+        if (before == after) return;
+        var response = await snapshot.Client.RequestAsync("tools/call",
+            new { name = CaptureTool, arguments = new { instantReplay = after } }, deadline.Token).ConfigureAwait(false);
+        ReplayMcpClient.ThrowIfToolFailed(response);
+    }
+
     private async Task<Snapshot> ObserveAsync(CancellationToken token)
     {
         token.ThrowIfCancellationRequested();

@@ -17,6 +17,17 @@ public sealed class PowerRecoveryHost : IAssistantPowerRecoveryHost
     private bool ready;
     private bool inputClosed;
     private bool exitConfirmed;
+    /// <summary>
+    /// Starts DorroTia.DisplayPreview.exe beside this program for the given journal, and names this
+    /// process instance as its parent.
+    /// </summary>
+    public PowerRecoveryHost(string recoveryPath)
+        : this(() => ProcessChild.Start(recoveryPath, null), CurrentParent) { }
+    internal static AssistantPowerRecoveryRequest CurrentParent()
+    {
+        using var self = Process.GetCurrentProcess();
+        return new(Environment.ProcessId, self.StartTime.ToUniversalTime().Ticks);
+    }
     internal PowerRecoveryHost(
         Func<IAssistantPowerRecoveryChild> startChild,
         Func<AssistantPowerRecoveryRequest> parentIdentity,

@@ -143,12 +143,84 @@ public sealed partial class WindowsAssistantSystem : IAssistantSystem, IAssistan
         };
     }
 
+    /// <summary>
+    /// Reads the one setting the kind and target name. Display settings read the live mode, or the
+    /// saved one for DisplayRegistryMode.
+    /// </summary>
+    public async Task<AssistantValue> ReadAsync(AssistantSetting setting, CancellationToken token = default)
+    {
+        token.ThrowIfCancellationRequested();
+        switch (setting.Kind)
+        {
+            case AssistantSettingKind.PowerOverlay:
+                ValidatePowerSetting(setting);
+                return GameAssistantActions.PowerValue(native.ReadAcMode());
+            case AssistantSettingKind.DisplayMode or AssistantSettingKind.DisplayRegistryMode:
+                return DisplayPreviewWatchdog.DisplayValue(native.ReadDisplayMode(DisplayPreviewWatchdog.ParseTarget(setting),
+                    persisted: setting.Kind == AssistantSettingKind.DisplayRegistryMode));
+            case AssistantSettingKind.NvidiaInstantReplay:
+                return await ReplaySettings(setting).ReadSettingAsync(token).ConfigureAwait(false);
+            case AssistantSettingKind.XboxHistoricalCapture or AssistantSettingKind.AmdInstantReplay:
+                return await SavedReplaySettings(setting).ReadSavedConfigurationAsync(SavedReplayProvider(setting), token).ConfigureAwait(false);
+            case AssistantSettingKind.GameGpuPreference:
+                return GpuPreference().Read(setting.Target);
+            case AssistantSettingKind.OemPowerMode:
+                return OemPower().Read(setting.Target);
+            default:
+                throw new NotSupportedException("没有支持此项设置的适配器；未修改。");
+        }
+    }
+
+    /// <summary>
+    /// Writes only when the live value still equals expected; otherwise nothing is started. Saved
+    /// recording configurations can only be switched off.
+    /// </summary>
+    public async Task WriteAsync(AssistantSetting setting, AssistantValue expected, AssistantValue value,
+        CancellationToken token = default)
+    {
+        token.ThrowIfCancellationRequested();
+        switch (setting.Kind)
+        {
+            case AssistantSettingKind.PowerOverlay:
+                ValidatePowerSetting(setting);
+                if (!Guid.TryParseExact(value.RawValue, "D", out var mode))
+                    throw new AssistantWriteNotStartedException("Windows 电源模式值无效；未修改。");
+                if (GameAssistantActions.PowerValue(native.ReadAcMode()).RawValue != expected.RawValue)
+                    throw new AssistantWriteNotStartedException("Windows 电源模式已变化；请重新检查。");
+                native.SetAcMode(mode);
+                return;
+            case AssistantSettingKind.DisplayMode or AssistantSettingKind.DisplayRegistryMode:
+                native.SetDisplayMode(DisplayPreviewWatchdog.ParseTarget(setting), DisplayPreviewWatchdog.ParseMode(expected),
+                    DisplayPreviewWatchdog.ParseMode(value), persistOnly: setting.Kind == AssistantSettingKind.DisplayRegistryMode);
+                return;
+            case AssistantSettingKind.NvidiaInstantReplay:
+                await ReplaySettings(setting).WriteSettingAsync(expected, value, token).ConfigureAwait(false);
+                return;
+            case AssistantSettingKind.XboxHistoricalCapture or AssistantSettingKind.AmdInstantReplay:
+                if (value.RawValue != "false")
+                    throw new AssistantWriteNotStartedException("录制配置只能保存为关闭；未写入。");
+                await SavedReplaySettings(setting).DisableSavedConfigurationAsync(SavedReplayProvider(setting), expected, token).ConfigureAwait(false);
+                return;
+            case AssistantSettingKind.GameGpuPreference:
+                GpuPreference().Write(setting.Target, expected, value);
+                return;
+            case AssistantSettingKind.OemPowerMode:
+                OemPower().Write(setting.Target, expected, value);
+                return;
+            default:
+                throw new NotSupportedException("没有支持此项设置的适配器；未修改。");
+        }
+    }
+
+    private IAssistantOemPower OemPower() => oemPower ??
+        throw new NotSupportedException("厂商电源模式适配器不可用。");
+
     private IGameGpuPreference GpuPreference() => gpuPreference ??
         throw new NotSupportedException("游戏 GPU 偏好适配器不可用。");
 
     private static void ValidatePowerSetting(AssistantSetting setting)
     {
-        if (setting.Kind != AssistantSettingKind.WindowsPower ||
+        if (setting.Kind != AssistantSettingKind.PowerOverlay ||
             setting.Target != "Windows/user/AC")
             throw new NotSupportedException("没有支持此项设置的适配器；未修改。");
     }

@@ -40,7 +40,7 @@ internal sealed class WindowsOemWmi : IOemWmi
         throw new NotSupportedException("WMI 类不可用：" + className);
     }
 
-    private object Endpoint(string cls)
+    private dynamic Endpoint(string cls)
     {
         if (!endpoints.TryGetValue(cls, out var value)) endpoints[cls] = value = First("root\\WMI", cls);
         return value;

@@ -227,7 +227,7 @@ public sealed class DorroTiaRecognitionAdapter
             return result;
         }
         // Completeness is scoped to the selected product's stores before building the index.
-        var build = GameInstallationIndex.Build(selectedDefinitions, InstalledCompleteness(selectedDefinitions, discovery), token: token);
+        var build = GameInstallationIndex.Build(selectedDefinitions, InstalledCompleteness(selectedDefinitions, discovery), cancellationToken: token);
         var associated = build.Index.Installations.Select(i => i.Root).ToHashSet(StringComparer.OrdinalIgnoreCase);
         bool IsAssociatedRoot(string root)
         {
@@ -632,7 +632,7 @@ public sealed class DorroTiaRecognitionAdapter
         {
             return new(complete, false, [Unavailable(legacyId), "LEGACY_CANDIDATES_RETAINED"]);
         }
-        var build = GameInstallationIndex.Build(selectedDefinitions, discovery, token: token);
+        var build = GameInstallationIndex.Build(selectedDefinitions, discovery, cancellationToken: token);
         if (explicitlyChosenRoot is not null)
         {
             var root = DiscoveryPath.Normalize(explicitlyChosenRoot);
@@ -742,7 +742,7 @@ public sealed class DorroTiaRecognitionAdapter
     /// Executables needing a gameplay ancestor are not playable alone.
     /// </summary>
     static bool Playable(GameExecutableRule rule) =>
-        rule.Role == GameExecutableRole.GameplayExecutable && !rule.RequiresGameplayAncestor;
+        rule.Role == GameProcessRole.Gameplay && !rule.RequiresGameplayAncestor;
 
     /// <summary>
     /// Every product gets the same code; the id is not part of it.

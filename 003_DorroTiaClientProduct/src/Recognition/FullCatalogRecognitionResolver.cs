@@ -803,7 +803,7 @@ public static class FullCatalogRecognitionResolver
 
     internal static bool ConditionsApply(
         IReadOnlyList<FullMatchCondition> conditions, IReadOnlyList<StoreGameIdentity> stores,
-        int? windowsBitness, HashSet<string>? missing)
+        int? windowsBitness, HashSet<string>? missing = null)
     {
         // Conditions are alternatives: an empty list accepts, and otherwise the first applicable
         // condition accepts.

@@ -1,9 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Security.Cryptography;
-using DorroTia.Client.Contracts.Identity;
-using DorroTia.Client.Product.Identifiers;
 using DorroTia.Rules.Core;
-using DorroTia.Rules.Fingerprint;
 
 namespace DorroTia.Client.Product.Recognition;
 

@@ -63,7 +63,7 @@ public static class RecognitionCatalogPipeline
             Failures = []
         };
         // Only products related to the candidate are resolved, which keeps this pass narrow.
-        var fullResolution = FullCatalogRecognitionResolver.Resolve(fullCatalog with { Products = relatedProducts }, scopedDiscovery, files, executableInspector: executableInspector, windowsBitness: windowsBitness, cancellationToken: token, indexedOwners: current.IndexedOwners);
+        var fullResolution = FullCatalogRecognitionResolver.Resolve(fullCatalog with { Products = relatedProducts }, scopedDiscovery, files, executableInspector: executableInspector, windowsBitness: windowsBitness, cancellationToken: token, knownStoreOwners: current.IndexedOwners);
         var combined = WithResolvedDefinitions(catalog, fullResolution.Definitions, fullResolution.Diagnostics, token);
         // Matching runs against the unscoped discovery; only rule resolution was scoped.
         var matched = new DorroTiaRecognitionAdapter(combined).MatchInstalled(candidate, discovery, files, token);

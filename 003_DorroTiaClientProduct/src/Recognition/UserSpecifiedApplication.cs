@@ -22,7 +22,7 @@ public sealed record UserSpecifiedApplication(
             throw new InvalidDataException("SPECIFIED_APPLICATION_EXECUTABLE_REQUIRED");
         // Root is everything up to and including the last backslash; a path with no backslash
         // yields an empty root.
-        var root = DiscoveryPath.Normalize(path[..(path.LastIndexOf('\\') + 1)], trailingSeparator: true);
+        var root = DiscoveryPath.Normalize(path[..(path.LastIndexOf('\\') + 1)], allowDriveRoot: true);
         // Hashing the upper-cased path gives paths differing only in letter case the same
         // identity: 64 hex characters.
         var digest = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(path.ToUpperInvariant())));

@@ -54,6 +54,35 @@ public sealed partial class LocalSystemServerIdentityVerifier : IServiceServerId
         return InspectConnection(pipe) == PipeServerTrust.Trusted;
     }
 
+    /// <summary>
+    /// Trusted only when the pipe's server process is the running, own-process SCM service of that
+    /// name and runs as LocalSystem. A failed PID or SCM query is Unavailable, not Untrusted.
+    /// </summary>
+    internal PipeServerTrust InspectConnection(NamedPipeClientStream pipe)
+    {
+        try
+        {
+            if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out uint serverProcessId))
+            {
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
+
+            ServiceIdentitySnapshot service = identitySource.Query(ServiceName);
+            return service.Exists
+                && service.State == ServiceRunning
+                && service.ServiceType == ServiceWin32OwnProcess
+                && service.ProcessId != 0
+                && service.ProcessId == serverProcessId
+                && IsLocalSystemAccount(service.StartAccount)
+                    ? PipeServerTrust.Trusted
+                    : PipeServerTrust.Untrusted;
+        }
+        catch (Win32Exception)
+        {
+            return PipeServerTrust.Unavailable;
+        }
+    }
+
     public static bool IsLocalSystemAccount(string? startAccount)
     {
         // A missing or empty run-as account never counts as the system account.

@@ -96,3 +96,26 @@ public sealed record RouteExitQualitySummary
     [JsonConverter(typeof(ObservationTimeJsonConverter))]
     public DateTimeOffset? ObservedAt { get; init; }
 }
+
+/// <summary>
+/// Reads an observed_at time: null stays null, a string is parsed as a UTC timestamp with extra
+/// fraction digits truncated, and any other token is malformed.
+/// </summary>
+public sealed class ObservationTimeJsonConverter : JsonConverter<DateTimeOffset?>
+{
+    public override bool HandleNull => true;
+
+    public override DateTimeOffset? Read(ref System.Text.Json.Utf8JsonReader reader, Type typeToConvert, System.Text.Json.JsonSerializerOptions options)
+    {
+        if (reader.TokenType == System.Text.Json.JsonTokenType.Null) return null;
+        if (reader.TokenType != System.Text.Json.JsonTokenType.String) throw new System.Text.Json.JsonException();
+        try { return ProductSessionValidation.ParseTimestamp(reader.GetString()!); }
+        catch (FormatException exception) { throw new System.Text.Json.JsonException(null, exception); }
+    }
+
+    public override void Write(System.Text.Json.Utf8JsonWriter writer, DateTimeOffset? value, System.Text.Json.JsonSerializerOptions options)
+    {
+        if (value is { } time) writer.WriteStringValue(time);
+        else writer.WriteNullValue();
+    }
+}

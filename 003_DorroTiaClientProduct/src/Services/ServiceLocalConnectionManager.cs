@@ -45,6 +45,29 @@ public interface IWindowsServiceIdentitySource
 public enum LocalConnectionOperationOutcome
 { Succeeded, Busy, Failed, Cancelled }
 
+/// <summary>What a connect, stop or refresh call ended with, and the state the controller is left in.</summary>
+public sealed record LocalConnectionOperationResult(
+    LocalConnectionOperationOutcome Outcome, LocalConnectionState State, string? ErrorCode = null, string? FailureStage = null);
+
+/// <summary>
+/// The route and application choice for one connect. The controller adds the operation key, the
+/// local identity and the credentials to make the service's UserSessionStartRequest.
+/// </summary>
+public sealed record ConnectIntent
+{
+    public required string RouteId { get; init; }
+    public IReadOnlyList<string> SelectedApplications { get; init; } = [];
+    public string AccessMode { get; init; } = "";
+    public int AccessProtectionVersion { get; init; }
+    public AccessReplicationProfile? ReplicationProfile { get; init; }
+    public string? SelectedScopeId { get; init; }
+    public bool AutomaticRoute { get; init; }
+    public string? ExpectedPathId { get; init; }
+    public ulong ExpectedPathVersion { get; init; }
+    public string? PolicyBindingRef { get; init; }
+    public ClientVersionSnapshot? ClientVersion { get; init; }
+}
+
 /// <summary>
 /// LocalSessionLost and ServerSessionTerminated are separate states, so the two ways a session can
 /// end stay distinguishable.

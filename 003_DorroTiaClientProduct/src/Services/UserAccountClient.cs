@@ -466,7 +466,7 @@ public sealed partial class UserAccountClient : IDisposable
         string path,
         HttpMethod method,
         UserLoginSession login,
-        object body,
+        object? body,
         Action<UserCurrentSessionResponse> validate,
         CancellationToken ct)
     {
@@ -489,6 +489,92 @@ public sealed partial class UserAccountClient : IDisposable
             ReadDuration = Stopwatch.GetElapsedTime(started, completed),
             ReadCompletedTimestamp = completed,
         };
+    }
+
+    /// <summary>
+    /// The one HTTP path for account, route and session calls: path is relative to user/v1/, the
+    /// body is JSON in the wire options, and a login adds its bearer token. Only the expected status
+    /// is read as a reply; it is parsed strictly, checked against the session contract when one is
+    /// named, then validated. Any other status must carry an error body, which becomes a
+    /// UserApiException; UNAUTHENTICATED also marks the login rejected. The request timeout runs on
+    /// the response clock and surfaces as a cancellation, like HttpClient's own timeout.
+    /// </summary>
+    internal async Task<T> SendAsync<T>(
+        string path,
+        HttpMethod method,
+        UserLoginSession? login,
+        object? body,
+        HttpStatusCode expectedStatus,
+        Action<T>? validate = null,
+        CancellationToken cancellationToken = default,
+        string? sessionContract = null)
+    {
+        using var request = new HttpRequestMessage(method, new Uri(origin, "user/v1/" + path))
+        {
+            Version = HttpVersion.Version11,
+            VersionPolicy = HttpVersionPolicy.RequestVersionExact,
+        };
+        if (body is not null)
+        {
+            request.Content = new ByteArrayContent(
+                JsonSerializer.SerializeToUtf8Bytes(body, body.GetType(), UserWire.Options));
+            request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+        }
+
+        if (login is not null)
+        {
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", login.Token);
+        }
+
+        using var limit = timeout is { } value
+            ? new CancellationTokenSource(value, responseClock)
+            : new CancellationTokenSource();
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, limit.Token);
+        HttpStatusCode status;
+        byte[] bytes;
+        try
+        {
+            using var response = await http.SendAsync(request, HttpCompletionOption.ResponseContentRead, linked.Token)
+                .ConfigureAwait(false);
+            status = response.StatusCode;
+            bytes = await response.Content.ReadAsByteArrayAsync(linked.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested && limit.IsCancellationRequested)
+        {
+            throw new TaskCanceledException("Account request timed out.", new TimeoutException(null, exception));
+        }
+
+        if (status == expectedStatus)
+        {
+            var result = UserWire.Deserialize<T>(bytes);
+            if (sessionContract is not null && result is UserCurrentSessionResponse current)
+            {
+                UserWire.Check(current.Contract == sessionContract);
+            }
+
+            validate?.Invoke(result);
+            return result;
+        }
+
+        UserErrorResponse error;
+        try
+        {
+            error = UserWire.Deserialize<UserErrorResponse>(bytes);
+        }
+        catch (JsonException exception)
+        {
+            throw new ProductProtocolException("Account service returned an unreadable error.", exception)
+            {
+                ResponseStatus = status,
+            };
+        }
+
+        if (error.Error == "UNAUTHENTICATED")
+        {
+            login?.RejectAuthentication();
+        }
+
+        throw MapError(status, error, path);
     }
 
     private static UserApiException MapError(

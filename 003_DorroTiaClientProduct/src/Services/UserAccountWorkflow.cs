@@ -111,7 +111,7 @@ public sealed class UserAccountWorkflow(
         catch (ProductSessionException ex) when (ex.Error?.Outcome == "UNKNOWN" || ex.Error == null) { return Result(UserAccountWorkflowOutcome.Pending, cancellationCode); }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return Result(UserAccountWorkflowOutcome.Pending, cancellationCode); }
         catch (Exception ex) when (ex is ArgumentException or UserApiException or InvalidDataException or IOException or TimeoutException)
-        { return Result(UserAccountWorkflowOutcome.Failed, ex is UserApiException { Code: "ACCOUNT_EMAIL_VERIFICATION_REQUIRED" } ? "ACCOUNT_EMAIL_VERIFICATION_REQUIRED" : "ACCOUNT_REQUEST_FAILED"); }
+        { return Result(UserAccountWorkflowOutcome.Failed, ex is UserApiException { Error.Code: "ACCOUNT_EMAIL_VERIFICATION_REQUIRED" } ? "ACCOUNT_EMAIL_VERIFICATION_REQUIRED" : "ACCOUNT_REQUEST_FAILED"); }
         finally
         {
             // Clear only our own source; a newer workflow may already own current.

@@ -5,8 +5,6 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Microsoft.Extensions.Logging;
-using DorroTia.Client.Abstractions;
 using DorroTia.Client.Contracts;
 
 namespace DorroTia.Client.Product.Services;

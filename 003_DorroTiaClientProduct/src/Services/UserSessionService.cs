@@ -676,7 +676,7 @@ public sealed class UserSessionService : IRouteCatalog
             SessionStartupWait.Applied => "?startup_wait=applied",
             _ => ""
         };
-        var current = await api.SendSessionAsync<UserCurrentSessionResponse>(
+        var current = await api.SendSessionAsync(
                 "sessions/" + Uri.EscapeDataString(sessionId) + query,
                 HttpMethod.Get,
                 login,
