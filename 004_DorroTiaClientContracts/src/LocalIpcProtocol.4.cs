@@ -106,7 +106,8 @@ public enum LocalIpcErrorCode
     ShortLivedCredentialRequired,
     MutationInProgress,
     LocalidentityConflict,
-    UserSessionAlreadyExists
+    UserSessionAlreadyExists,
+    GameUnsupported
 }
 
 public sealed record UserSessionCredentials(

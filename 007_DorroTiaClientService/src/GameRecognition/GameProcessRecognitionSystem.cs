@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DorroTia.Client.Product.Games;
 using DorroTia.Client.Product.Recognition;
 using DorroTia.Client.Service.ProcessTree;
 

@@ -249,7 +249,7 @@ internal sealed class GameRecognitionTracker : IDisposable
                             continue;
                         // WinChild images never become candidates, neither sessions nor auxiliary
                         // results.
-                        if (match.Rule.Role == GameProcessRole.WinChild) continue;
+                        if (match.Rule.Role == GameProcessRole.Excluded) continue;
                         candidates.Add(new Tracked(match, watch, identified, path));
                         retained = true;
                     }
@@ -279,7 +279,7 @@ internal sealed class GameRecognitionTracker : IDisposable
                 // Only players that fail ancestry make a game uncertain. Auxiliary processes that
                 // fail are dropped silently.
                 foreach (var invalidGameplay in candidates.Where(c => sameObserver
-                             && c.Match.Rule.Role == GameProcessRole.Player
+                             && c.Match.Rule.Role == GameProcessRole.Gameplay
                              && !validCandidates.Contains(c)))
                 {
                     uncertainGames.Add(invalidGameplay.Match.Installation.GameId);
@@ -307,7 +307,7 @@ internal sealed class GameRecognitionTracker : IDisposable
                         this.sessions.Remove(session.GameId);
                     }
                 }
-                foreach (var player in validCandidates.Where(c => c.Match.Rule.Role == GameProcessRole.Player))
+                foreach (var player in validCandidates.Where(c => c.Match.Rule.Role == GameProcessRole.Gameplay))
                 {
                     if (!this.sessions.TryGetValue(player.Match.Installation.GameId, out var session))
                         this.sessions[player.Match.Installation.GameId] = session = new Session(
@@ -326,7 +326,7 @@ internal sealed class GameRecognitionTracker : IDisposable
                         session.Id,
                         session.GameId,
                         session.Processes.Any(p => p.State == ProcessLifetimeState.Alive)
-                            ? GameSessionState.Active : GameSessionState.Ended,
+                            ? GameSessionState.Running : GameSessionState.Ended,
                         complete,
                         Array.AsReadOnly(session.Processes.Select(p => p.Result()).ToArray()))
                     {
@@ -337,7 +337,7 @@ internal sealed class GameRecognitionTracker : IDisposable
                 // call can confirm a launch.
                 var launchesResult = EvaluateLaunches(snapshot, sameObserver, now);
                 var auxiliary = validCandidates
-                    .Where(c => c.Match.Rule.Role != GameProcessRole.Player)
+                    .Where(c => c.Match.Rule.Role != GameProcessRole.Gameplay)
                     .Select(c => c.Result()).ToArray();
                 // Exited processes are pruned only while something else in the session is still
                 // running. A session that is entirely exited but uncertain keeps them, so it can
@@ -381,7 +381,7 @@ internal sealed class GameRecognitionTracker : IDisposable
         if (!process.Match.Rule.RequiresGameplayAncestor) return true;
         var roots = known.Where(p =>
                 !ReferenceEquals(p, process)
-                && p.Match.Rule.Role == GameProcessRole.Player
+                && p.Match.Rule.Role == GameProcessRole.Gameplay
                 && !p.Match.Rule.RequiresGameplayAncestor
                 && p.Match.Installation.InstallationId == process.Match.Installation.InstallationId)
             .ToArray();

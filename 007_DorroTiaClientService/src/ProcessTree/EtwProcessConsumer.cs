@@ -365,7 +365,7 @@ namespace DorroTia.Client.Service.ProcessTree
                 imagePath,
                 evt.CommandLine,
                 evt.CreateTimeUtc,
-                publicIdentityQualityMatched: qualityMatched
+                hasResolverMetadata: qualityMatched
             );
 
             _pipeline.TryEnqueue(observation);
@@ -434,7 +434,7 @@ namespace DorroTia.Client.Service.ProcessTree
                         orphan.ImagePath,
                         orphan.CommandLine,
                         orphan.ChildCreateTimeUtc,
-                        publicIdentityQualityMatched: orphan.HasResolverMetadata);
+                        hasResolverMetadata: orphan.HasResolverMetadata);
                     _pipeline.TryEnqueue(linkedObservation);
                 }
             }
@@ -508,7 +508,7 @@ namespace DorroTia.Client.Service.ProcessTree
                     evt.ProcessSequenceNumber,
                     hasCreateTime ? evt.CreateTimeUtc : null,
                     exitTimeUtc: evt.ExitTimeUtc,
-                    resolvedKey: lastKnown
+                    causalFallbackKey: lastKnown
                 ));
             }
             else

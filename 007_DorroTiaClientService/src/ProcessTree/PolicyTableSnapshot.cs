@@ -77,7 +77,7 @@ public sealed class PolicyTableSnapshot
                 ? manualPolicy.Evaluate(_treeSnapshot, key, Version)
                 : boundPolicy.Evaluate(
                     _treeSnapshot, key, Version, observedImage,
-                    BoundProcessPolicy, cacheCorroborations: true);
+                    BoundProcessPolicy, prepared: true);
             if (match.Verdict != AttributionVerdict.Unavailable)
                 _cachedDecisions[key] = match;
             return match;

@@ -23,7 +23,7 @@ public sealed class AttributionDecision
     // admission authority and is available only on the explicit EvaluateDestination path.
     public bool HasSelectionAuthority =>
         IsDestination
-            ? TargetKey.ProcessId == 0 && TargetKey.Source == ProcessIdentitySource.Unknown && ProcessId == 0
+            ? TargetKey.ProcessId == 0 && TargetKey.Source == ProcessIdentitySource.None && ProcessId == 0
             : TargetKey.IsValid;
 
     public bool IsDestination { get; init; }

@@ -299,7 +299,7 @@ public sealed class ProcessTreeHostedService : BackgroundService
                     if (observed)
                     {
                         _pipeline.Manager.MarkContinuousSourceUnavailable(
-                            stoppingSource: true);
+                            unavailable: true);
                     }
                     // Forces a fresh initialization and a fresh lifetime token when demand
                     // returns.

@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Runtime.Versioning;
-using DorroTia.Client.Service.ProcessTree.Windows;
 
 namespace DorroTia.Client.Service.ProcessTree;
 
@@ -146,7 +145,7 @@ public sealed class ProcessTreeIngestionPipeline
                 if (!_eventSource.IsRunning
                     || ((_eventSource as WindowsKernelProcessEventSource)?.IsDegraded ?? false))
                 {
-                    _manager.MarkContinuousSourceUnavailable(rebuildRequired: true);
+                    _manager.MarkContinuousSourceUnavailable(unavailable: true);
                 }
             };
         }
@@ -255,7 +254,7 @@ public sealed class ProcessTreeIngestionPipeline
                                     observation.CreateTimeUtc,
                                     observation.HasResolverMetadata,
                                     observation.ParentQuerySucceeded,
-                                    allowSupersedingReuse: !_processingRundown);
+                                    localizeUnrelatedLiveFailure: !_processingRundown);
                             }
 
                             break;
@@ -437,7 +436,7 @@ public sealed class ProcessTreeIngestionPipeline
             if (!_eventSource.IsRunning
                 || ((_eventSource as WindowsKernelProcessEventSource)?.IsDegraded ?? false))
             {
-                _manager.MarkContinuousSourceUnavailable(rebuildRequired: true);
+                _manager.MarkContinuousSourceUnavailable(unavailable: true);
             }
 
             _manager.MarkDegraded();

@@ -43,11 +43,12 @@ namespace DorroTia.Client.Service.ProcessTree
                         targetGeneration,
                         evidence.Key.Value,
                         parentKey: null,
-                        parentPid: evidence.ParentPidHint,
+                        parentPidHint: evidence.ParentPidHint,
                         imageName: evidence.ImageName ?? (proc.ProcessName + ".exe"),
                         imagePath: evidence.ImagePath,
+                        commandLine: null,
                         createTimeUtc: evidence.CreationTimeUtc,
-                        publicIdentityQualityMatched: hasRichMetadata,
+                        hasResolverMetadata: hasRichMetadata,
                         parentQuerySucceeded: evidence.ParentQuerySucceeded
                     ));
                 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using DorroTia.Client.Contracts;
-using DorroTia.Client.Product.Platform;
 using DorroTia.Client.Service.ProcessTree;
 using DorroTia.Client.Service.Traffic;
 using DorroTia.Rules.Core;

@@ -282,7 +282,7 @@ internal sealed class ProcessGameCatalog : BackgroundService
             // This name-only filter runs before the image is read, so non-matching processes never
             // cost an image read.
             bool api=unscoped.Any(s=>string.Equals(s.ExecutableName,entry.ImageName,StringComparison.OrdinalIgnoreCase));
-            bool routing=definitions.SelectMany(d=>d.Executables).Any(r=>r.Role==GameProcessRole.Routing&&
+            bool routing=definitions.SelectMany(d=>d.Executables).Any(r=>r.Role==GameProcessRole.Gameplay&&
                 !r.RequiresGameplayAncestor&& // Ancestry is part of executable
                 string.Equals(DiscoveryPath.Name(r.RelativePath.Replace('/','\\')),entry.ImageName,StringComparison.OrdinalIgnoreCase));
             if(!api&&!routing)continue;
@@ -294,8 +294,8 @@ internal sealed class ProcessGameCatalog : BackgroundService
             // A 17th match only closes the page. The cursor names the 16th instance, so the next
             // page starts right after it.
             if(result.Count==16)return Task.FromResult(page(new ProcessInstancePageCursor(result[^1].Instance).ToString()));
-            result.Add(new(instance,image.Name,image.Path){Basis=(apiMatch?ProcessCandidateBasis.Api:0)
-                |(routingMatch?ProcessCandidateBasis.Routing:0)});
+            result.Add(new(instance,image.Name,image.Path){Basis=(apiMatch?ProcessCandidateBasis.LegacyRule:0)
+                |(routingMatch?ProcessCandidateBasis.IndependentRule:0)});
         }
         return Task.FromResult(page(null));
         ProcessGameInstancesPage page(string? next){ct.ThrowIfCancellationRequested();return new(result,next);}

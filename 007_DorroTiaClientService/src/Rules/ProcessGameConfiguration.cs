@@ -43,9 +43,11 @@ internal static class ProcessGameConfiguration
     }
 
     /// <summary>
-    /// The handler owns the trusted certificate and disposes it after its own base disposal.
+    /// The handler owns the trusted certificate and disposes it after its own base disposal. Its
+    /// inner handler trusts only that certificate as root.
     /// </summary>
-    private sealed class TrustOwner(System.Security.Cryptography.X509Certificates.X509Certificate2 trusted) : DelegatingHandler
+    private sealed class TrustOwner(System.Security.Cryptography.X509Certificates.X509Certificate2 trusted)
+        : DelegatingHandler(DorroTia.Client.Product.Services.ProductHttpTransport.CreateHandler([trusted], DorroTia.Client.Service.Traffic.ServiceControlSockets.Shared.Register))
     {
         protected override void Dispose(bool disposing)
         {
