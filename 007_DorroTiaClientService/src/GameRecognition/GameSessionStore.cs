@@ -285,7 +285,9 @@ internal sealed class GameSessionStore : IDisposable
                     associationComplete && s.ObservationComplete,
                     s.Processes.Select(p => new GameSessionProcess(p.Key.ProcessId,
                         (p.CreationTimeUtc ?? (p.Key.CreateTimeUtc == default
-                            ? null : p.Key.CreateTimeUtc))?.Ticks, p.ImagePath, p.State.ToString())).ToArray())).ToArray();
+                            ? null : p.Key.CreateTimeUtc))?.Ticks, p.ImagePath, p.State.ToString(),
+                        // A process whose image and installation were verified is a full match.
+                        p.Evidence == "VERIFIED_IMAGE_AND_INSTALLATION" ? "FullMatch" : null)).ToArray())).ToArray();
                 var newlyEnded = new List<(string OwnerScope, GameSessionHistoryEntry Entry)>();
                 foreach (var ended in sessions.Where(s => s.State == "Ended"))
                 {
