@@ -16,7 +16,7 @@ public sealed class NativeProcessIdentityResolver : IProcessIdentityResolver
     private const int ErrorAccessDenied = 5;
     private const int ErrorInvalidParameter = 87;
     private const int ProcessBasicInformationClass = 0;
-    private const int ProcessSequenceNumberClass = 82;
+    private const int ProcessSequenceNumberClass = 92;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct ProcessBasicInformation
