@@ -29,8 +29,8 @@ public sealed class GameRecognitionTests : IDisposable
     private GameSessionStore Store(IProcessObservationVerifier? verifier = null) => new(tree,
         new IndependentRecognitionCatalogResult(
             [new GameIdentityDefinition("nova", "1", [], [
-                new GameExecutableRule(@"bin\nova.exe", GameProcessRole.Gameplay),
-                new GameExecutableRule(@"bin\helper.exe", GameProcessRole.Gameplay, RequiresGameplayAncestor: true)])],
+                new GameExecutableRule("bin/nova.exe", GameProcessRole.Gameplay),
+                new GameExecutableRule("bin/helper.exe", GameProcessRole.Gameplay, RequiresGameplayAncestor: true)])],
             new Dictionary<string, string>(), []),
         verifier ?? new TreeImageVerifier(), null, () => Born.AddSeconds(20), history);
 
