@@ -28,8 +28,8 @@ public sealed class SetupCoreTests : IDisposable
     string Deployment(string name, string certificateFile)
     {
         var source = Directory.CreateDirectory(Path.Combine(folder, name, "deployment")).FullName;
-        using var key = RSA.Create(2048);
-        using var ca = new CertificateRequest("CN=DorroTia Test CA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var ca = new CertificateRequest("CN=DorroTia Test CA", key, HashAlgorithmName.SHA256)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
         File.WriteAllText(Path.GetFullPath(Path.Combine(source, certificateFile)), ca.ExportCertificatePem());
         File.WriteAllText(Path.Combine(source, "server.json"),
