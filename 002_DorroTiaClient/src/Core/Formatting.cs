@@ -172,7 +172,7 @@ public sealed class CatalogPresentation
             ? null
             : new(image.FileName, TryEntry(gameId, out var entry) && entry.ImageKind == "icon"
                 ? CatalogArtworkKind.Icon
-                : CatalogArtworkKind.Capsule, image.Directory);
+                : CatalogArtworkKind.Cover, image.Directory);
     }
 
     public void AcceptCurrentIndex(IEnumerable<ProcessGameInfo> games)
@@ -210,7 +210,7 @@ public sealed class CatalogPresentation
         // Unknown candidates show their GameId as the name.
         return new(
             candidate, candidate.GameId, null,
-            CatalogKind.Unverified, IsPublished: false);
+            CatalogKind.Unverified, HasLocalPresentation: false);
     }
 
     public string DisplayName(string? candidateId, string? gameId)

@@ -26,7 +26,7 @@ public sealed class LiveEnvironment : IShellEnvironment, IAsyncDisposable
   string sharedDirectory = interfaceDirectory ?? localDirectory;
   Local = new PipeLocalService(pipe ?? new DorroTia.Client.Product.Services.NamedPipeClientService());
   // The cast depends on Local being built as a PipeLocalService in the line above.
-  Network = new ProbingNetworkObserver(lineMetrics: ((PipeLocalService)Local).LineMetrics);
+  Network = new ProbingNetworkObserver(line: ((PipeLocalService)Local).LineMetrics);
   AccountStateStore = new FileUserAccountStateStore(Path.Combine(localDirectory, "email-account-recovery"));
   ManualApplications = new FileManualApplicationStore(localDirectory);
   Records = new FileLocalRecordStore(sharedDirectory);
@@ -112,6 +112,7 @@ public sealed class LiveEnvironment : IShellEnvironment, IAsyncDisposable
  public Task<string> LookupClientCountryAsync(CancellationToken cancellationToken) => ClientCountryLookup.LookupAsync(cancellationToken);
  public Func<CancellationToken, DiscoveryReport> DiscoveryScan { get; }
  public IDiscoveryFileSystem DiscoveryFiles { get; }
+ public IGameLauncher GameLauncher { get; } = new ProcessGameLauncher();
  public string TransportPassword(string password) => password;
  public IAccountAuthority CreateAuthority(DorroTia.Client.Product.Services.UserLoginSession login, DorroTia.Client.Product.Services.UserAccountView account)
   => new LiveAccountAuthority(accountClient ?? throw new InvalidOperationException("ENDPOINT_NOT_CONFIGURED"), login, account);

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Product.Services;
-using DorroTia.Client.Product.Storage;
 
 namespace DorroTia.Client.Core;
 
@@ -251,17 +250,17 @@ public static class Messages
         // the not-applied status is 409 Conflict, and every other combination returns null.
         return (kind, result.Outcome, result.Code) switch
         {
-            ("login", UserAccountWorkflowOutcome.Unauthenticated,
+            ("login", UserAccountWorkflowOutcome.AuthenticationRequired,
                 "UNAUTHENTICATED")
                 => new(NoticeTone.Attention, "登录未通过", "邮箱或密码不正确。", false),
-            ("login", UserAccountWorkflowOutcome.Rejected, "INVALID_REQUEST")
+            ("login", UserAccountWorkflowOutcome.Failed, "INVALID_REQUEST")
                 => new(NoticeTone.Attention, "登录未通过", "邮箱或密码的格式不对。", false),
-            ("redeem", UserAccountWorkflowOutcome.Rejected,
+            ("redeem", UserAccountWorkflowOutcome.Failed,
                 "INVALID_REQUEST")
                 => new(NoticeTone.Attention, "CDK 无效", "格式不对，请核对后重新输入。", false),
-            ("redeem", UserAccountWorkflowOutcome.Rejected, "NOT_FOUND" or "CONFLICT")
+            ("redeem", UserAccountWorkflowOutcome.Failed, "NOT_FOUND" or "CONFLICT")
                 => new(NoticeTone.Attention, "CDK 无效", "不存在、已使用或已失效，没有发生兑换。", false),
-            ("redeem", UserAccountWorkflowOutcome.Rejected, "UNAVAILABLE")
+            ("redeem", UserAccountWorkflowOutcome.Failed, "UNAVAILABLE")
                 when result.NotAppliedRedemptionStatus == HttpStatusCode.Conflict
                 => new(NoticeTone.Attention, "CDK 未能兑换", "服务器未接受本次兑换，未增加账户权益。", false),
             _ => null

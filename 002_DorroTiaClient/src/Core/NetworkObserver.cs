@@ -66,3 +66,11 @@ public interface INetworkObserver : IDisposable
     internal void Watch(string entryAddress, string routeId, string? sessionId, CompletedProbeWindow window) =>
         Watch(entryAddress, routeId, sessionId);
 }
+public sealed partial record PathReading
+{
+    /// <summary>A single reading: one sample when it has a latency.</summary>
+    public PathReading(double? latencyMs, double? lossPercent) : this(latencyMs, lossPercent, latencyMs is null ? 0 : 1) { }
+
+    /// <summary>At least one answer with a latency has been seen.</summary>
+    public bool Measured => Samples > 0;
+}

@@ -168,7 +168,7 @@ public sealed class ProbingNetworkObserver : INetworkObserver, IDisposable, IAsy
 
 internal sealed class CompletedProbeWindow
 {
-    private readonly Queue<(double? LatencyMs, DateTimeOffset ObservedAt)> results = new();
+    private readonly Queue<(double? LatencyMs, DateTimeOffset ObservedAt, bool Answered)> results = new();
     private string? probeError;
     internal long CompletedAttempts { get; private set; }
     internal void Failed(Exception error)
@@ -183,9 +183,39 @@ internal sealed class CompletedProbeWindow
     internal void Add(double? latency, DateTimeOffset at)
     {
         probeError = null;
-        results.Enqueue((latency, at));
+        results.Enqueue((latency, at, latency is not null));
         CompletedAttempts++;
         while (results.Count > ProbingNetworkObserver.Window) results.Dequeue();
+    }
+
+    /// <summary>A transport probe of the entry: it counts toward loss and answers, not latency.</summary>
+    internal void Record(ClientEntryMeasurementStream.TransportKind transport, bool answered)
+    {
+        probeError = null;
+        results.Enqueue((null, DateTimeOffset.UtcNow, answered));
+        CompletedAttempts++;
+        while (results.Count > ProbingNetworkObserver.Window) results.Dequeue();
+    }
+
+    /// <summary>
+    /// Statistics of the window: average, newest, lowest and highest latency of the answered echoes,
+    /// and the share of completed attempts that got no answer.
+    /// </summary>
+    internal PathReading Read()
+    {
+        var latencies = results.Where(item => item.LatencyMs is not null).Select(item => item.LatencyMs!.Value).ToArray();
+        var answered = results.Where(item => item.Answered).ToArray();
+        return new PathReading(latencies.Length == 0 ? null : latencies.Average(),
+            results.Count == 0 ? null : 100.0 * (results.Count - answered.Length) / results.Count, latencies.Length)
+        {
+            LatestLatencyMs = latencies.Length == 0 ? null : latencies[^1],
+            MinimumLatencyMs = latencies.Length == 0 ? null : latencies.Min(),
+            MaximumLatencyMs = latencies.Length == 0 ? null : latencies.Max(),
+            LastAttemptAnswered = results.Count == 0 ? null : results.Last().Answered,
+            LatestAnsweredAt = answered.Length == 0 ? null : answered[^1].ObservedAt,
+            ObservedAt = results.Count == 0 ? null : results.Last().ObservedAt,
+            ProbeError = probeError,
+        };
     }
 }
 

@@ -4,12 +4,12 @@ public static class SessionPhases
 {
     public static bool IsPreparing(this SessionPhase phase)
     {
-        return phase is SessionPhase.Preflight or SessionPhase.Pairing or SessionPhase.Arming;
+        return phase is SessionPhase.Preparing or SessionPhase.AwaitingSession or SessionPhase.StartingTunnel;
     }
 
     public static bool IsFault(this SessionPhase phase)
     {
-        return phase is SessionPhase.Fault or SessionPhase.RestoreRequired or SessionPhase.RestoreUnknown;
+        return phase is SessionPhase.Failed or SessionPhase.LocalLost or SessionPhase.ServerTerminated;
     }
 
     /// <summary>
@@ -17,6 +17,12 @@ public static class SessionPhases
     /// </summary>
     public static bool HoldsSession(this SessionPhase phase)
     {
-        return IsPreparing(phase) || phase is SessionPhase.Running or SessionPhase.Stopping;
+        return IsPreparing(phase) || phase is SessionPhase.Active or SessionPhase.Stopping;
     }
+
+    /// <summary>
+    /// The environment (and with it the local service connection) may be swapped only while no
+    /// session is held.
+    /// </summary>
+    public static bool CanReplaceEnvironment(this SessionPhase phase) => !HoldsSession(phase);
 }

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Product.Services;
-using Messages = DorroTia.Client.Product.Services.ProductMessages;
 
 namespace DorroTia.Client.Core;
 
@@ -144,7 +143,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 measuredRoutes = await RouteCandidateSelection.MeasureAsync(
                     candidateResponse, entryHistory, cancellation.Token,
                     env.RouteEntryMeasurement, completedEntries,
-                    useCurrentRegion: AutomaticExitRegion is not null);
+                    explicitRegion: AutomaticExitRegion is not null);
             }
             await Resume;
             ObserveRouteNetwork();
@@ -175,7 +174,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 _ = SupplementPickerRecommendationAsync(scopeId, selection, issuer);
             if (candidateResponse.ReadErrors?.Count > 0)
                 Publish("session", "ROUTES_READ_FAILED", Messages.Session(
-                    "ROUTES_READ_FAILED", details: Messages.RouteReadErrors(candidateResponse.ReadErrors)));
+                    "ROUTES_READ_FAILED", detail: Messages.RouteReadErrors(candidateResponse.ReadErrors)));
             RaiseChanged();
         }
         finally
@@ -333,7 +332,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             // Report only if this probe is still current and its candidate is still listed.
             if (!cancellationToken.IsCancellationRequested
                 && routeCandidates.Contains(measured))
-                Explain("session", exception, showAuthFailure: false);
+                Explain("session", exception, showDialog: false);
         }
         finally
         {
@@ -511,7 +510,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         requestedImageIds.IntersectWith(sessionIds);
         searchImageIds.IntersectWith(sessionIds);
         pendingImageIds.IntersectWith(sessionIds);
-        RequestArtwork(sessionIds, prioritize: false);
+        RequestArtwork(sessionIds, search: false);
         // The flag makes a running loop do another pass, so only one loop ever runs.
         visibleRulesPending = true;
         if (visibleRules.IsCompleted) visibleRules = SynchronizeVisibleRulesAsync();
@@ -544,7 +543,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                     await Resume;
                     // continue still clears downloadingVisibleRule in finally.
                     if (!visibleContentIds.Contains(id) || round.IsCancellationRequested) continue;
-                    await EnsureCurrentRuleBodiesAsync(id, forceRefresh: true);
+                    await RefreshRuleBodiesAsync(id);
                 }
                 // 单条 Core IPC 或协议失败只让这条可见规则保持当前态。
                 catch (Exception exception) when (exception is

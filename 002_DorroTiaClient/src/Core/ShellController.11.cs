@@ -9,11 +9,13 @@ namespace DorroTia.Client.Core;
 
 public sealed partial class ShellController : IUserSessionCredentialSource
 {
+#if ABSENT_API
     private static GameGpuCheckResult GpuUnknown(string detail, ref LaunchGameResult result)
     {
         return new GameGpuCheckResult(result.Query.RecognitionId,
             null, result.RequestedAt, DorroTia.Client.Contracts.GameGpuEvidence.Unknown(detail));
     }
+#endif
 
     private RouteChoice Choice(ProductRoute route)
     {

@@ -1,25 +1,9 @@
 using System.Net.NetworkInformation;
 using System.Collections.Concurrent;
 using DorroTia.Client.Contracts;
-using DorroTia.Client.Product.GameSession;
 using DorroTia.Client.Product.GameAssistant;
-using DorroTia.Client.Product.Accounts;
-using DorroTia.Client.Product.Application;
-using DorroTia.Client.Product.Diagnostics;
-using DorroTia.Client.Product.GameScanning;
-using DorroTia.Client.Product.Game;
-using DorroTia.Client.Product.GameLibrary;
-using DorroTia.Client.Product.NetworkAcceleration;
-using DorroTia.Client.Product.Platform;
-using DorroTia.Client.Product.Search;
 using DorroTia.Client.Product.Services;
-using DorroTia.Client.Product.Settings;
-using DorroTia.Client.Product.Subscriptions;
-using DorroTia.Client.Product.Updates;
-using DorroTia.Product.GlobalOptimization;
 using DorroTia.Rules.Core;
-using DorroTia.Client.Core.Devices;
-using Wf = System.Windows.Forms;
 
 namespace DorroTia.Client.Core;
 
@@ -115,7 +99,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         }
     }
 
-    private async Task DismissAssistantFindingAsync(string findingId)
+    public async Task DismissAssistantFindingAsync(string findingId)
     {
         if (closing || closed || assistantBusy)
         {
@@ -164,7 +148,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         }
     }
 
-    private async Task UndismissAssistantFindingAsync(string findingId)
+    public async Task UndismissAssistantFindingAsync(string findingId)
     {
         if (closing || closed || assistantBusy)
         {

@@ -13,8 +13,6 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Threading;
 
 namespace DorroTia.Client.Core
 {
@@ -38,7 +36,7 @@ namespace DorroTia.Client.Core
                 // check does not carry over the session's launch or release settings.
                 query = selectedGame == null
                     ? UserSpecifiedApplication.Create(selectedExecutablePath!).CreateSessionQuery()
-                    : selectedGame.Value with
+                    : selectedGame with
                       {
                           Launch = null,
                           Release = false,
@@ -114,8 +112,7 @@ namespace DorroTia.Client.Core
             {
                 targets.AddRange(MyApplications
                     .Where(entry =>
-                        env.Catalog == null ||
-                        env.Catalog.PresentationApplication(entry) != null)
+                        presentation.KindOf(entry.ScopeId, entry.GameId) == CatalogKind.App)
                     .Select(entry => new SessionTarget(
                         TargetMode.Signed,
                         entry.ScopeId,
@@ -194,12 +191,12 @@ namespace DorroTia.Client.Core
                     // This reads the last recorded status, which may come from an earlier refresh
                     // when this one observed none.
                     interrupted = current.State ==
-                                  LocalConnectionState.StartedByClient &&
+                                  LocalConnectionState.Connected &&
                                   lastTunnelStatus?.RuntimeState != "Active";
                     // activeSince is set once, so the start is recorded only on the first active
                     // refresh.
                     if (current.State is
-                            LocalConnectionState.StartedByClient &&
+                            LocalConnectionState.Connected &&
                         !statusUnconfirmed && activeSince == null)
                     {
                         activeSince = env.Clock();

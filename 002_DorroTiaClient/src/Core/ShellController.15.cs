@@ -6,10 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using DorroTia.Client.Contracts;
-using DorroTia.Client.Product.Catalog;
 using DorroTia.Client.Product.Discovery;
-using DorroTia.Client.Product.Hangar;
-using DorroTia.Client.Product.Install;
 using DorroTia.Client.Product.Recognition;
 using DorroTia.Client.Product.Services;
 
@@ -17,6 +14,7 @@ namespace DorroTia.Client.Core;
 
 public sealed partial class ShellController : IUserSessionCredentialSource
 {
+#if ABSENT_API
     private async Task RefreshInstallRecognitionAsync(DiscoveryReport report, long request)
     {
         // Captured so the check after the awaits can tell whether the adapter was replaced while
@@ -111,4 +109,5 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         // Raised once per refresh, however many products changed.
         if (disposalVisible) InstallChoicesRevision++;
     }
+#endif
 }

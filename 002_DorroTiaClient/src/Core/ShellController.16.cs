@@ -76,10 +76,14 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 ObservationId = sample?.ObservationId ?? Guid.Empty,
                 Launch = current?.Observation,
                 InstallationRoots = current is null ? query.InstallationRoots : [current.Root],
+#if ABSENT_API
                 CatalogInstallations = current is null ? query.CatalogInstallations : query.CatalogInstallations?.Where(
                         evidence => !evidence.LaunchRequestId.HasValue
                             || evidence.LaunchRequestId != current.Observation.RequestId)
                     .ToArray()
+#else
+                CatalogInstallations = query.CatalogInstallations
+#endif
             };
             GameSessionSnapshot snapshot = await env.Local
                 .GetGameSessionsAsync(bounded, timeout.Token)

@@ -1,12 +1,9 @@
 using System.Buffers;
+using System.Collections.Immutable;
 using System.Net;
 using DorroTia.Client.Contracts;
-using DorroTia.Client.Product.Api;
-using DorroTia.Client.Product.Catalog;
 using DorroTia.Client.Product.Discovery;
 using DorroTia.Client.Product.GameAssistant;
-using DorroTia.Client.Product.Network;
-using DorroTia.Client.Product.Packaging;
 using DorroTia.Client.Product.Recognition;
 using DorroTia.Client.Product.Services;
 using DorroTia.Rules.Core;
@@ -16,7 +13,6 @@ namespace DorroTia.Client.Core;
 /// <summary>Interface-thread product controller. Network and file work are asynchronous; public view state is read only on this thread.</summary>
 public sealed partial class ShellController : IUserSessionCredentialSource
 {
-    private sealed record PendingGameLaunch(string ProcessInstanceId, DateTimeOffset StartedAt);
     /// <summary>
     /// Captured at construction, so the controller must be created on the interface thread.
     /// </summary>
@@ -48,7 +44,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     /// Admits one optimization operation at a time.
     /// </summary>
     private readonly SemaphoreSlim optimizationLane = new(1,1);
-    private readonly Dictionary<string,long> optimizationRemovalRevisions = new(StringComparer.Ordinal);
+    private ImmutableDictionary<string,long> optimizationRemovalRevisions = ImmutableDictionary.Create<string,long>(StringComparer.Ordinal);
     private GameOptimizationStatus optimizationStatus = GameOptimizationStatus.Off;
     private readonly Dictionary<string,GameSessionQuery> sessionQueries = new(StringComparer.Ordinal);
     private readonly Dictionary<string,GameSessionSnapshot> gameSessions = new(StringComparer.Ordinal);
@@ -231,12 +227,14 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 }
                 NoteAccountAuthenticationFailure(detail,showDialog);
                 return new(OpStatus.Failed,detail.Code);
+#if ABSENT_API
             // This must stay after the message-specific transport cases. A connection failure,
             // timeout or disconnect is reported as START_FAILED even when its message is
             // SERVICE_STOPPING.
             case LocalIpcRequestFailedException transport when transport.ErrorCode is LocalIpcErrorCode.ConnectionFailed or LocalIpcErrorCode.Timeout or LocalIpcErrorCode.Disconnected:
                 Report("session","START_FAILED",Messages.Session("START_FAILED",null,transport.ErrorCode.ToString()));
                 return new(OpStatus.Failed,transport.ErrorCode.ToString());
+#endif
             case LocalIpcRequestFailedException{Message:"SERVICE_STOPPING"}:
                 Report(scope,"SERVICE_STOPPING",Messages.Session("SERVICE_STOPPING",null,null));
                 return new(OpStatus.Failed,"SERVICE_STOPPING");
@@ -278,7 +276,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     /// </summary>
     private void RequireSuccess(LocalConnectionOperationResult result)
     {
-        if(result.Outcome!=LocalConnectionOperationOutcome.Completed)
+        if(result.Outcome!=LocalConnectionOperationOutcome.Succeeded)
         {
             var kind=result.ErrorCode=="CleanupIncomplete"||result.FailureStage=="CLEANUP"?"CLEANUP_INCOMPLETE":"START_FAILED";
             throw new ShellOperationException(kind,result.FailureStage??"LIFECYCLE",result.ErrorCode??result.State.ToString());

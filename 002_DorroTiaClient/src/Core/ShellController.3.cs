@@ -7,9 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Product;
-using DorroTia.Client.Product.Artwork;
-using DorroTia.Client.Product.Flow;
-using DorroTia.Client.Product.Flow.Messages;
 using DorroTia.Client.Product.Services;
 
 namespace DorroTia.Client.Core
@@ -61,8 +58,8 @@ namespace DorroTia.Client.Core
             lastPublishedPhase = GetSession().Phase;
             // These run without waiting and with publishing off, so startup shows no notices from
             // them.
-            if (records.Preferences.GameOptimizationEnabled) SendOptimizationAsync(publish: false);
-            SendMonitoringAsync(publish: false);
+            if (records.Preferences.GameOptimizationEnabled) SendOptimizationAsync();
+            SendMonitoringAsync();
             // The previous launch may have stopped with a machine-wide power profile applied:
             // its recovery file is checked once, here, at startup.
             startupPowerRecovery = File.Exists(AssistantRecoveryPath);
@@ -81,7 +78,7 @@ namespace DorroTia.Client.Core
             {
                 var status = (await env.Local.GetServiceStatusAsync()).ServiceStatus;
                 service = new ServiceSnapshot(
-                    Reachable: true, StatusKnown: status is not null,
+                    Reachable: true, Checked: status is not null,
                     Version: status?.ServiceVersion,
                     ManagedNetworkingSupported: status?.ManagedNetworkingSupported == true,
                     State: status?.ServiceState);
@@ -91,7 +88,7 @@ namespace DorroTia.Client.Core
             {
                 await Resume;
                 service = new ServiceSnapshot(
-                    Reachable: true, StatusKnown: false, Version: null,
+                    Reachable: true, Checked: false, Version: null,
                     ManagedNetworkingSupported: false,
                     State: ex is LocalIpcRequestFailedException { Message: "SERVICE_STOPPING" } ? "SERVICE_STOPPING" : null);
             }
@@ -118,9 +115,9 @@ namespace DorroTia.Client.Core
             // Expiring and 73 hours left is Paid. After PaidUntil it is Grace until GraceUntil,
             // then Expired.
             if (view is not null)
-                membership = view.PaidUntil == default ? MembershipState.Unpaid
+                membership = view.PaidUntil == default ? MembershipState.None
                     : now < view.PaidUntil
-                        ? view.PaidUntil - now <= TimeSpan.FromHours(72) ? MembershipState.Expiring : MembershipState.Paid
+                        ? view.PaidUntil - now <= TimeSpan.FromHours(72) ? MembershipState.ExpiringSoon : MembershipState.Active
                     : now < view.GraceUntil ? MembershipState.Grace
                     : MembershipState.Expired;
             // Only the end of the window is compared with now. When several balances end later,
@@ -185,12 +182,12 @@ namespace DorroTia.Client.Core
             if (controller is null) return true;
             var result = await controller.StopAsync(cancellation);
             statusUnconfirmed = controller.LocalStatusUnconfirmed;
-            if (result.Outcome != LocalConnectionOperationOutcome.Success)
+            if (result.Outcome != LocalConnectionOperationOutcome.Succeeded)
                 Publish("session", "STOP_FAILED", Messages.Session("STOP_FAILED", result.FailureStage, result.ErrorCode));
             return true;
         }
 
-        private void ActivateAccount(UserLoginSession login, AccountView account, bool sameAuthority)
+        private void ActivateAccount(UserLoginSession login, UserAccountView account, bool sameAuthority)
         {
             // Cancel the account/routes read bound to the superseded authority: applying its
             // response after replacement would resurrect stale presentation under the new
@@ -286,17 +283,17 @@ namespace DorroTia.Client.Core
                 }
                 else
                 {
-                    if (result.Outcome == UserAccountWorkflowOutcome.Success) consecutiveDenials = 0;
+                    if (result.Outcome == UserAccountWorkflowOutcome.Succeeded) consecutiveDenials = 0;
                     // A transparent re-login needs no statement.
                     var backgroundRefresh = kind == "auto-login";
-                    if (!backgroundRefresh || result.Outcome != UserAccountWorkflowOutcome.Success)
+                    if (!backgroundRefresh || result.Outcome != UserAccountWorkflowOutcome.Succeeded)
                         Publish("account", result.Code,
-                            Messages.Account(result.Code, result.Outcome == UserAccountWorkflowOutcome.TimedOut, kind == "login"));
+                            Messages.Account(result.Code, result.Outcome == UserAccountWorkflowOutcome.Pending, kind == "login"));
                 }
 
                 // Routes are loaded only after a success on a usable account, and never while
                 // closing or closed.
-                if (loadRoutes && result.Outcome == UserAccountWorkflowOutcome.Success
+                if (loadRoutes && result.Outcome == UserAccountWorkflowOutcome.Succeeded
                     && activeWorkflow.CanUseAccount && !closing && !closed)
                 {
                     using var cancellation = BeginAccountRead();
@@ -326,7 +323,7 @@ namespace DorroTia.Client.Core
                         if (!cancellation.IsCancellationRequested)
                             await LoadRoutesAsync(cancellation.Token);
                         // The nickname reload is started without being awaited.
-                        if (!cancellation.IsCancellationRequested) ReloadNicknameAsync();
+                        if (!cancellation.IsCancellationRequested) _ = ReadNicknameCoreAsync();
                     }
                     finally
                     {
@@ -338,7 +335,7 @@ namespace DorroTia.Client.Core
                     }
                 }
 
-                return result.Outcome == UserAccountWorkflowOutcome.Success
+                return result.Outcome == UserAccountWorkflowOutcome.Succeeded
                     ? OpResult.Done : new OpResult(OpStatus.Failed, result.Code);
             }, "RunAccountActionAsync"));
         }
@@ -574,7 +571,7 @@ namespace DorroTia.Client.Core
         {
             var result = await pending;
             await Resume;
-            if (result.Outcome != LocalConnectionOperationOutcome.Success)
+            if (result.Outcome != LocalConnectionOperationOutcome.Succeeded)
             {
                 Publish("session", "STOP_FAILED",
                     Messages.Session("STOP_FAILED", result.FailureStage, result.ErrorCode));
@@ -586,7 +583,7 @@ namespace DorroTia.Client.Core
             // all still match. A connect that started after the stop was captured must not lose
             // its target or session facts.
             if (ReferenceEquals(controller, original) && operationKey == original.OperationKey
-                && original.State == LocalConnectionState.Disconnected)
+                && original.State == LocalConnectionState.Idle)
             {
                 target = null;
                 // Local session facts follow the local half, independent of the remote half.
@@ -614,7 +611,7 @@ namespace DorroTia.Client.Core
             return RunAccountActionAsync("logout", async current =>
             {
                 var result = await current.LogoutAsync(default, stopped);
-                if (result.Outcome == UserAccountWorkflowOutcome.Success)
+                if (result.Outcome == UserAccountWorkflowOutcome.Succeeded)
                 {
                     // Without an authority, GetSessionCredentials throws ACCOUNT_NOT_READY until
                     // the next activation.
@@ -681,11 +678,10 @@ namespace DorroTia.Client.Core
 
         public IReadOnlyList<RouteChoice> GetRoutes(TargetMode mode = TargetMode.Signed, string? scopeId = null) =>
             mode == TargetMode.Manual
-                ? routes.Select(route => new RouteChoice(route, route.RouteId == selectedRouteId)).ToArray()
+                ? routes.Select(route => Choice(route)).ToArray()
                 : scopeId is not null && routeCandidateScope != scopeId
                 ? Array.Empty<RouteChoice>()
-                : routeCandidates.Select(candidate => new RouteChoice(
-                    candidate.Route, candidate.RouteId == selectedRouteId, candidate)).ToArray();
+                : routeCandidates.Select(candidate => Choice(candidate)).ToArray();
 
         public RouteChoice? GetSelectedRoute(TargetMode mode, string? scopeId = null) =>
             GetRoutes(mode, scopeId).FirstOrDefault(choice => choice.Selected

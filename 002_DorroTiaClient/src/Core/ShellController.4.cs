@@ -5,11 +5,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
-using System.Windows.Threading;
 using DorroTia.Client.Contracts;
-using DorroTia.Client.Product.Models;
 using DorroTia.Client.Product.Services;
-using DorroTia.Client.Product.Views;
 using DorroTia.Rules.Core;
 
 namespace DorroTia.Client.Core;
@@ -41,7 +38,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         // This handles a start that failed before the session ever became active. Line failures,
         // cleanup failures and the two server-side end codes are reported by other paths.
         if (!sessionReachedActive
-            && session.Phase is SessionPhase.Leaving or SessionPhase.Failed
+            && session.Phase is SessionPhase.Stopping or SessionPhase.Failed
             && !statusUnconfirmed
             && !ManagedTunnelDisconnectReason.IsLineFailure(session.ReasonCode)
             && !session.LocalCleanupFailed
@@ -105,7 +102,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         if (session.Phase == lastPublishedPhase) return accountFailure;
         var previous = lastPublishedPhase;
         if (session.Phase == SessionPhase.Idle
-            && previous is SessionPhase.Stopping or SessionPhase.Leaving)
+            && previous is SessionPhase.Stopping)
         {
             ClearSessionFacts(); target = null;
             Publish("session", "STOPPED", Messages.Session("STOPPED"));
@@ -118,7 +115,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         // Only a dialog for LocalLost is shown, and not for the PolicyRevoked or
         // SystemPowerTransition reasons.
         if (session.Phase is SessionPhase.LocalLost or SessionPhase.ServerTerminated
-            && previous is SessionPhase.Stopping or SessionPhase.Leaving)
+            && previous is SessionPhase.Stopping)
         {
             ClearSessionFacts();
             var fault = Messages.Fault(session);
@@ -216,7 +213,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         startFailure = null; target = null; ClearSessionFacts();
         // Remembers a current failed or disconnected local state so it is not raised again.
         dismissedFault = controller?.State is LocalConnectionState.Failed
-            or LocalConnectionState.Disconnected ? controller.State : null;
+            or LocalConnectionState.Idle ? controller.State : null;
         lastPublishedPhase = SessionPhase.Idle;
     }
 
@@ -354,7 +351,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         if (entry is null) return BindingStage.NotAdded;
         var session = GetSession();
         if (session.Phase == SessionPhase.Active
-            && ((session.Target is { Mode: TargetMode.Binding, IsApplicationGroup: false } current
+            && ((session.Target is { Mode: TargetMode.Signed, IsApplicationGroup: false } current
                     && current.CandidateId == entry.ScopeId)
                 || AppIsAccelerating(entry.ScopeId)))
             return BindingStage.BoundNow;

@@ -177,7 +177,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             .Take(128).OrderByDescending(item=>item.Sequence).ToArray();}
     catch(Exception ex)when(ex is ClientServiceUnavailableException or LocalIpcProtocolException or LocalIpcRequestFailedException)
         {await Resume;if(ex is ClientServiceUnavailableException)service=service with{Checked=true,Reachable=false};RaiseChanged();return null;}});
-    public Task AbandonAsync() => Enter(async()=>{await CloseAsync();});
+    public Task AbandonAsync() => Enter(async()=>{await StopAllAsync();});
     public bool CanReplaceEnvironment => !busy && workflow?.IsBusy is not true
         && SessionPhases.CanReplaceEnvironment(GetSession().Phase);
     public GameMonitoringStatus MonitoringStatus => monitoringStatus;
@@ -232,7 +232,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             !records.Preferences.KeepPerformanceRecordsForever};
     private void AcceptMonitoringStatus(GameMonitoringStatus status)
     {monitoringStatus=status;monitoringMessage=status.Error==null?null:"监测状态未确认，详见数据详情。";
-        ReportPopups.Observe(status,observable:true,records.Preferences.GameReportAutoPopup);}
+        ReportPopups.Observe(status,optedIn:true,records.Preferences.GameReportAutoPopup);}
     private async Task SendMonitoringAsync(bool stop=false)
     {
         await monitoringLane.WaitAsync();await Resume;

@@ -1,28 +1,11 @@
 using System.ComponentModel;
 using DorroTia.Client.Contracts;
-using DorroTia.Client.Platform;
 using DorroTia.Client.Product;
 using DorroTia.Client.Product.Services;
-using DorroTia.Client.Product.AccountAssociation;
 using DorroTia.Client.Product.Discovery;
-using DorroTia.Client.Product.Rules;
-using DorroTia.Client.Product.Market;
-using DorroTia.Client.Product.Hardware;
-using DorroTia.Client.Product.Social;
-using DorroTia.Client.Product.Profile;
-using DorroTia.Client.Product.Diagnostics;
-using DorroTia.Client.Product.Members;
-using DorroTia.Client.Product.Alignment;
-using DorroTia.Client.Product.Performance;
 using DorroTia.Client.Product.Recognition;
-using DorroTia.Client.Product.Storage;
-using DorroTia.Client.Product.Update;
-using DorroTia.Client.Product.NetworkSharing;
-using DorroTia.Client.Product.Support;
-using DorroTia.Client.Product.Governance;
 using DorroTia.Rules.Core;
 using System.Net.NetworkInformation;
-using System.Windows.Threading;
 
 namespace DorroTia.Client.Core;
 
@@ -160,9 +143,9 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         var readyProducts = RecognitionProducts;
         // Only ids in the currently ready catalog can be added; anything else returns false
         // without saving.
-        if (!readyProducts.Any(p => p.ProductId == id)) return false;
+        if (!readyProducts.Any(p => p.RecognitionId == id)) return false;
         // Launch observation fields are stripped, so only catalog identity is saved.
-        return await SaveOptimizationSelectionAsync(new(id, SelectionQuery(readyProducts.First(p => p.ProductId == id).Session)), enable);
+        return await SaveOptimizationSelectionAsync(new(id, SelectionQuery(installedProducts.GetValueOrDefault(id) ?? new GameSessionQuery(id, []))), enable);
     });
 
     async Task<bool> SaveOptimizationSelectionAsync(OptimizationSelection selection, bool enable = false)
@@ -374,7 +357,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     {
         // Catalog evidence enables focused launch scans even without legacy visible sessions.
         if (closing || closed || busy || installationRefresh is { IsCompleted: false }
-            || !(target is { Mode: BootstrapActionKind.Evaluate, GameMode: "PROCESS" }
+            || !(target is { Mode: TargetMode.Signed, GameMode: "PROCESS" }
                     && SessionPhases.HoldsSession(GetSession().Phase)
                 || sessionQueries.Count != 0 || HasSelectedCatalogProducts || installationFactsReady)
             || !installationRefreshPending
@@ -496,7 +479,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         var bytes = await env.Local.ReadGameRuleContentAsync(null, ruleContentCancellation.Token);
         await Resume;
         if (closing || closed || requestGeneration != catalogGeneration) return;
-        var parsed = await Task.Run(() => GameRuleIndex.Parse(bytes), ruleContentCancellation.Token);
+        var parsed = await Task.Run(() => GameRuleParser.ReadIndex(bytes), ruleContentCancellation.Token);
         await Resume;
         // Rows and bodies are a sandwich: snapshot both before the parallel CPU preparation,
         // then only expose show presentation after both still describe the same old pair.
@@ -512,6 +495,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             {
                 // Prepare only this snapshot's local objects. Show still publishes an equal generation
                 // composite atomically after the same bindings recheck used by strict recognition.
+#if ABSENT_API
                 var entries = parsed.Entries.ToDictionary(e => e.GameId, StringComparer.Ordinal);
                 var byId = parsed.Processes.ToDictionary(p => p.Id, StringComparer.Ordinal);
                 var items = parsed.Processes.Select(p => new CatalogItem(p, metadata.Get(p.Id), entries, byId)).ToArray();
@@ -523,6 +507,16 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 return (entries, byId, new System.Collections.ObjectModel.ReadOnlyCollection<CatalogItem>(items), byScope,
                     new DorroTia.Client.Product.Recognition.GameRuleCatalogProjection(
                         parsed, documents, byId, entries, byScope, views));
+#else
+                var entries = parsed.Games.ToDictionary(e => e.GameId, StringComparer.Ordinal);
+                var byId = parsed.NetworkViews().DistinctBy(p => p.ScopeId).ToDictionary(p => p.ScopeId, StringComparer.Ordinal);
+                // Sorted by candidate id, the order the catalog pages are cut in.
+                var items = byId.Values.Select(p => metadata.Resolve(IndexCandidate(p)))
+                    .OrderBy(i => i.CandidateId, StringComparer.Ordinal).ToArray();
+                var byScope = items.ToDictionary(i => i.CandidateId, i => i, StringComparer.Ordinal);
+                return (entries, byId, new System.Collections.ObjectModel.ReadOnlyCollection<CatalogItem>(items), byScope,
+                    new DorroTia.Client.Product.Recognition.GameRuleCatalogProjection(parsed, documents));
+#endif
             }, ruleContentCancellation.Token);
             await Resume;
             if (closing || closed || requestGeneration != catalogGeneration) return;
@@ -539,6 +533,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             RecognitionProjection = prepared.Item5;
             presentation.AcceptMetadata(metadata);
             currentIndexAvailable = true;
+#if ABSENT_API
             // After a new index is published, default bodies are dropped from the document,
             // generation and known-id caches.
             foreach (var id in currentRuleDocuments.Keys.Where(DefaultBodyIds.Contains).ToArray())
@@ -546,6 +541,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             foreach (var id in currentRuleBodyGenerations.Keys.Where(DefaultBodyIds.Contains).ToArray())
                 currentRuleBodyGenerations.Remove(id);
             knownRuleBodyIds.RemoveWhere(DefaultBodyIds.Contains);
+#endif
             currentRuleIndexAvailable = true;
             installationIdentificationPending = true; PublishCurrentRecognition();
             // Reselect unfinished catalog intent against the replacement projection. Removal revisions
@@ -558,7 +554,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 if (closing || closed || requestGeneration != catalogGeneration) return;
                 var id = intent.Query.RecognitionId;
                 if (currentRuleEntries.ContainsKey(id) && !RecognitionProjection.IsBodyCurrent(id))
-                    await EnsureRecognitionBodyAsync(id);
+                    await EnsureCurrentRuleBodiesAsync(id);
             }
             if (sessionQueries.Count > 0 || HasSelectedCatalogProducts)
                 if (discovery.Cached is { } report) await RefreshFullRecognitionCatalogAsync(report);

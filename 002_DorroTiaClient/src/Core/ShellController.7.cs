@@ -15,6 +15,7 @@ using Discovery = DorroTia.Client.Product.Discovery;
 using Recognition = DorroTia.Client.Product.Recognition;
 using Service = DorroTia.Client.Product.Services;
 using Rules = DorroTia.Rules.Core;
+using DorroTia.Client.Product.Services;
 namespace DorroTia.Client.Core;
 
 public sealed partial class ShellController : Service.IUserSessionCredentialSource
@@ -56,7 +57,7 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
                 RecognitionProjection.MatchesBody(id, bytes)) continue;
             // Overrides GameId with the requested id, so the document is stored under the key it
             // was requested for whatever the bytes declare.
-            var document = Rules.GameRuleParser.Read(bytes) with { GameId = id };
+            var document = GameRuleParser.Read(bytes) with { GameId = id };
             currentRuleDocuments[id] = document;
             knownRuleBodyIds.Add(id);
             // Apply returns the same projection instance when nothing changed. Only a new instance
@@ -93,8 +94,8 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
             if (closing || closed || !ReferenceEquals(indexSnapshot, currentRuleIndex)) return false;
             if (RecognitionProjection.IsBodyCurrent(id)) continue;
             try { await EnsureCurrentRuleBodiesAsync(id); } catch (Exception ex) when (
-                ex is Service.ClientServiceUnavailableException or Service.LocalIpcProtocolException
-                    or Service.LocalIpcRequestFailedException or InvalidDataException
+                ex is ClientServiceUnavailableException or LocalIpcProtocolException
+                    or LocalIpcRequestFailedException or InvalidDataException
                     or JsonException or OperationCanceledException)
             {
                 // Returns to the UI thread before touching state again after a failed load.
@@ -123,6 +124,7 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
                 { DisplayKind = current.DisplayKind, Aliases = current.Aliases }
         };
     }
+#if ABSENT_API
     /// <summary>
     /// Fields are captured on the calling thread so the background work uses one consistent set
     /// even if they are reassigned meanwhile.
@@ -162,12 +164,14 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
                 report.Items, index, namespaces, known);
         }, ruleContentCancellation.Token);
     }
+#endif
     public Task<ClientContracts.GameSessionSnapshot?> ObserveGameSessionsAsync(
         string recognitionId, string? explicitlyChosenRoot = null)
     {
         return Enter(async () =>
         {
             if (closing || closed) return null;
+#if ABSENT_API
             // A projection without a generation (GenerationId below 1 or null Generation) cannot
             // build a query, so the body is loaded and the current projection read again.
             if (RecognitionProjection.Current is not { } projection || projection.GenerationId < 1 ||
@@ -184,6 +188,10 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
             var query = new IndependentGameSessionQuery(
                 new Rules.GameRecognitionRequest(recognitionId, RecognitionProjection.OperatorObservation(recognitionId)),
                 projection.Generation!).Query;
+#else
+            await EnsureCurrentRuleBodiesAsync(recognitionId);
+            await Resume;
+#endif
             if (explicitlyChosenRoot != null)
             {
                 // This is an ACTIVE user-chosen input, either just typed
@@ -192,9 +200,13 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
                 // from saved settings, paths, aliases, search terms and
                 // marketplace identifiers; the latter remain discoverable
                 // data rather than fallback user intent.
+#if ABSENT_API
                 if (!records.Selections.Any(s => string.Equals(
                         s.TryCreateQuery(recognition, Rules.GameRecognitionRecordingMode.None)?
                             .RecognitionId, recognitionId, StringComparison.Ordinal)))
+#else
+                if (!(records.OptimizationSelections ?? []).Any(s => s.Query.RecognitionId == recognitionId))
+#endif
                 {
                     explicitRecognitionRoots[recognitionId] = explicitlyChosenRoot;
                 }
@@ -202,7 +214,17 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
             // Taking the next generation before the read lets a later observation of the same id
             // supersede this one.
             var generation = NextSessionGeneration(recognitionId);
+#if ABSENT_API
             var snapshot = await ReadGameSessionCoreAsync(query, generation);
+#else
+            // The product's installation query comes from a recognition pass that includes the
+            // chosen folder; this product's own refresh is left to the read below.
+            var report = discovery.Cached ?? await RefreshDiscoveryAsync();
+            await Resume;
+            if (!report.Canceled && (explicitlyChosenRoot != null || !installedProducts.ContainsKey(recognitionId)))
+                await RefreshFullRecognitionCatalogAsync(report, recognitionId);
+            var snapshot = await ReadGameSessionsAsync(recognitionId, report, generation);
+#endif
             return snapshot;
         });
     }
@@ -285,8 +307,7 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
                 (sessionQueries.ContainsKey(observation) ||
                  SelectedCatalogIntents.Any(s => s.Query.RecognitionId == observation)))
             {
-                await RefreshGameSessionCoreAsync(observation, report,
-                    explicitRecognitionRoots.GetValueOrDefault(observation), generation);
+                await ReadGameSessionsAsync(observation, report, generation);
             }
         }
         if (closing || closed || request != recognitionCatalogGeneration) return;
@@ -340,8 +361,8 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
         // With no selected catalog products, startup skips both body loading and discovery.
         if (!HasSelectedCatalogProducts) return;
         foreach (var intent in SelectedCatalogIntents.ToArray())
-            await EnsureRecognitionBodyAsync(intent.Query.RecognitionId);
-        var report = await RefreshDiscoveryAsync(startup: false);
+            await EnsureCurrentRuleBodiesAsync(intent.Query.RecognitionId);
+        var report = await RefreshDiscoveryAsync(force: false);
         await Resume;
         // A canceled discovery report is not used to rebuild the catalog.
         if (report.Canceled) return;

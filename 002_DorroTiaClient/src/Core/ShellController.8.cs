@@ -102,7 +102,7 @@ public sealed partial class ShellController : DorroTia.Client.Product.Services.I
         if (queries.Length == 0 || closing || closed) return;
         // Round-robin: each poll reads one query. The mask clears the sign bit, so the index never
         // goes negative even after the cursor wraps past int.MaxValue.
-        await ReadGameSessionCoreAsync(queries[(sessionPollCursor++ & int.MaxValue) % queries.Length]);
+        await ReadGameSessionCoreAsync(queries[(sessionPollCursor++ & int.MaxValue) % queries.Length], null);
     }
 
     public Task StopGameSessionObservationAsync(string recognitionId) => Enter(
@@ -256,7 +256,7 @@ public sealed partial class ShellController : DorroTia.Client.Product.Services.I
         startupStatusReading = true;
         try
         {
-            await ObserveLocalSessionAsync();
+            await FollowAsync();
             PublishUnattendedTransition(); RaiseChanged();
         }
         finally { startupStatusReading = false; }

@@ -2,7 +2,6 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using DorroTia.Client.Contracts;
-using DorroTia.Client.Product.Paths;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -14,13 +13,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using DorroTia.Client.Contracts.Discovery;
 using DorroTia.Client.Product;
-using DorroTia.Client.Product.Diagnostics;
 using DorroTia.Client.Product.Discovery;
 using DorroTia.Client.Product.Recognition;
-using DorroTia.Client.Product.Reporting;
-using DorroTia.Client.Product.Routing;
 using DorroTia.Client.Product.Services;
 
 namespace DorroTia.Client.Core;
@@ -88,7 +83,6 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         RaiseChanged();
         try
         {
-            using var group = userSessionGate.EnterResourceGroup();
             if (closing || workflow?.CanUseAccount != true)
             {
                 return OpResult.Ignored;
@@ -98,7 +92,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         finally
         {
             busy = false;
-            Changed(this);
+            RaiseChanged();
         }
     }
 
@@ -125,15 +119,9 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         RaiseChanged();
         try
         {
-            var body = await env.ProductApi.ReadJsonForSessionAsync(login, "/auth/nickname", cancellation.Token).ConfigureAwait(false);
-            // Stale or malformed replies are dropped. This covers a body longer than 512, anything
-            // other than an object accepted by Fields.Exact for "email" and "nickname", a
-            // non-string nickname, an email whose key differs from the account's, or a nickname
-            // over 32 characters.
-            if (!IsCurrentNickname(login, generation) || body.Length > 512
-                || !ProductApiJson.TryParseObject(body, out var json)
-                || !Fields.Exact(json, "email", "nickname") || json["nickname"] is not string nickname
-                || AccountEmails.Key(json["email"] as string) != AccountEmails.Key(account.Email) || nickname.Length > 32)
+            var view = await env.AccountApi!.NicknameAsync(login, cancellation.Token).ConfigureAwait(false);
+            // Stale or oversized replies are dropped: a nickname over 32 characters is not shown.
+            if (!IsCurrentNickname(login, generation) || view.Nickname.Length > 32)
             {
                 return false;
             }
@@ -144,12 +132,13 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             {
                 return false;
             }
-            nicknameView = new AccountNicknameView(account.ID, account.Email, nickname);
+            nicknameView = view;
             NicknameStatus = "READY";
             RaiseChanged();
             return true;
         }
-        catch (Exception error) when (error is ProductSessionException or InvalidDataException or JsonException)
+        catch (Exception error) when (error is ProductSessionException or InvalidDataException or JsonException
+            or NotSupportedException or OperationCanceledException or HttpRequestException)
         {
             await Resume;
             if (IsCurrentNickname(login, generation))
@@ -196,21 +185,23 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             RaiseChanged();
             try
             {
-                var save = await env.ProductApi.CommitNicknameForSessionAsync(login, requested, cancellation.Token).ConfigureAwait(false);
+                // The save names the revision last read, so a change made elsewhere is a conflict.
+                var saved = await env.AccountApi!.SetNicknameAsync(login, UserNicknameInput.Normalize(requested!),
+                    nicknameView?.Revision ?? 0, cancellation.Token).ConfigureAwait(false);
+                await Resume;
                 if (!IsCurrentNickname(login, generation))
                 {
                     return OpResult.Ignored;
                 }
-                // A save counts only when the server echoes a nickname that Fields.Text, limited
-                // to 32 characters, returns unchanged.
-                if (save is { Status: AccountNicknameSaveStatus.Saved, Account.Nickname: { } nickname }
-                    && Fields.Text(nickname, null, "昵称", 32) == nickname)
+                // A save counts only when the server echoes the requested nickname.
+                if (saved.Nickname == UserNicknameInput.Normalize(requested!))
                 {
-                    nicknameView = save.Account;
+                    nicknameView = saved;
                     NicknameStatus = "READY";
                     PublishNickname("NICKNAME_SAVED");
                     return OpResult.Done;
                 }
+#if ABSENT_API
                 if (save is { Status: AccountNicknameSaveStatus.Saved, Account: null }
                     and { RefreshStatus: AccountNicknameRefreshStatus.SignedOut or AccountNicknameRefreshStatus.Rejected })
                 {
@@ -230,6 +221,9 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                     AccountNicknameSaveStatus.Invalid => "INVALID_NICKNAME",
                     _ => "NICKNAME_UNCONFIRMED"
                 };
+#else
+                NicknameStatus = "NICKNAME_UNCONFIRMED";
+#endif
                 nicknameView = null;
                 PublishNickname(NicknameStatus);
                 return OpResult.Done;
@@ -252,7 +246,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 if (IsCurrentNickname(login, generation)
                     && !string.Equals(NicknameStatus, "NICKNAME_SAVED", StringComparison.Ordinal))
                 {
-                    _ = ReadNicknameAsync();
+                    _ = ReadNicknameCoreAsync();
                 }
                 if (ReferenceEquals(nicknameCancellation, cancellation))
                 {
@@ -446,6 +440,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         return id is not null && (accelerationOptimization?.Query.RecognitionId == CanonicalRecognitionId(id) || records.Preferences.GameOptimizationEnabled && (records.OptimizationSelections ?? Array.Empty<OptimizationSelection>()).Any(s => s.Query.RecognitionId == CanonicalRecognitionId(id)));
     }
 
+#if ABSENT_API
     public Task<bool> SetPerformanceOptimizationAsync(string scope, bool enabled) => Enter(async () =>
     {
         if (FindCatalogItem(scope) is not { } item)
@@ -726,6 +721,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             return false;
         }
     });
+#endif
 
     /// <summary>
     /// Turning popups off also drops any already queued.
@@ -744,7 +740,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     {
         // Only a process-mode acceleration target that holds a session and has complete
         // installation discovery for its game refreshes installations.
-        if (closing || closed || this.target is not { Mode: SessionTargetMode.StartAcceleration, GameMode: "PROCESS" } target
+        if (closing || closed || this.target is not { Mode: TargetMode.Signed, GameMode: "PROCESS" } target
             || target.CandidateId is not { } candidateId
             || !SessionPhases.HoldsSession(GetSession().Phase)
             || CurrentNetworkCandidate(candidateId) is not { } candidate
@@ -874,7 +870,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             instances = match.Instances;
             foreach (var definition in recognition.DefinitionsForLegacy(candidate.GameId))
             {
-                await RefreshGameSessionCoreAsync(definition.GameId, report, manualRoot,
+                await ReadGameSessionsAsync(definition.GameId, report,
                     generationsAtStart.GetValueOrDefault(definition.GameId));
             }
             return OpResult.Done;
@@ -886,6 +882,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     public async Task<IReadOnlyList<string>> GetLaunchChoicesAsync(string candidateId, bool chooseAgain = false)
         => (await ReadLaunchChoicesAsync(candidateId, chooseAgain)).Choices;
 
+#if ABSENT_API
     public Task<(IReadOnlyList<string> Choices, bool Global)> ReadLaunchChoicesAsync(string candidateId, bool chooseAgain = false) => Enter(async () =>
     {
         if (closing || closed)
@@ -908,6 +905,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         // when there are none.
         return ((owned ? activeChoices : roots), useGlobal);
     });
+#endif
 
     public Task<OpResult> LaunchGameAsync(string candidateId, string executablePath) => Enter(() =>
         RunAsync("library", async () =>
@@ -959,7 +957,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                     else
                     {
                         var owned = runtimeIndex.Index.MatchImage(launchPath).Where(m =>
-                            m.Rule.Role is GameProcessRole.Main or GameProcessRole.Auxiliary)
+                            m.Rule.Role is GameProcessRole.Gameplay or GameProcessRole.Auxiliary)
                             .DistinctBy(m => m.Installation.InstallationId).ToArray();
                         if (owned.Length == 1)
                         {

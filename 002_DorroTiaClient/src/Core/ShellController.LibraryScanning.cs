@@ -9,7 +9,7 @@ namespace DorroTia.Client.Core;
 
 public sealed partial class ShellController
 {
-    private async Task<(IReadOnlyList<string> Choices, bool Complete)>
+    public async Task<(IReadOnlyList<string> Choices, bool Complete)>
         ReadLaunchChoicesAsync(string candidateId, bool chooseAgain)
     {
         var result = new List<string>();
@@ -33,7 +33,7 @@ public sealed partial class ShellController
                         if (path.EndsWith(".exe",
                             StringComparison.OrdinalIgnoreCase) &&
                             env.DiscoveryFiles.Exists(path,
-                                requireExecutable: false,
+                                directory: false,
                                 budget) &&
                             !result.Contains(path,
                                 StringComparer.OrdinalIgnoreCase))
@@ -74,11 +74,10 @@ public sealed partial class ShellController
                         candidateId,
                         CancellationToken.None);
                 await Resume;
-                await EnsureCurrentRuleBodiesAsync(candidate.GameId,
-                    forceRecognitionFiles: true);
+                await EnsureCurrentRuleBodiesAsync(candidate.GameId);
                 AcceptInstallationCandidate(candidate);
                 var discovery = await RefreshDiscoveryAsync(
-                    forceWmi: false);
+                    force: false);
                 await Resume;
                 await RefreshFullRecognitionCatalogAsync(discovery);
                 complete &= installationFactsComplete;

@@ -22,6 +22,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         else if(next.Count==0)Publish("session","NO_ROUTES",Messages.Session("NO_ROUTES"));
         else if(refreshed)Publish("session","ROUTES_REFRESHED",Messages.Session("ROUTES_REFRESHED"));
     }
+#if ABSENT_API
     public Task<OpResult> RefreshRoutesAsync()=>Enter(()=>RunAsync("session",[SupportedOSPlatform("windows")]async()=>
     {
         await LoadRoutesAsync(default);
@@ -64,6 +65,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             routeAccessDenied=true;
         }
     }
+#endif
     public SessionTarget? SelectedTarget=>selectedTarget;
     public SessionSnapshot GetSession() 
     {
@@ -75,19 +77,19 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         {
             null=>startFailure!=null?SessionPhase.Failed:SessionPhase.Idle,
             LocalConnectionState.Idle=>preparing?SessionPhase.Preparing:startFailure!=null?SessionPhase.Failed:SessionPhase.Idle,
-            LocalConnectionState.Preparing=>SessionPhase.Preparing,
+            LocalConnectionState.PreparingIdentity=>SessionPhase.Preparing,
             LocalConnectionState.AwaitingSession=>SessionPhase.AwaitingSession,
             LocalConnectionState.StartingTunnel=>SessionPhase.StartingTunnel,
-            LocalConnectionState.Active=>SessionPhase.Active,
+            LocalConnectionState.Connected=>SessionPhase.Active,
             LocalConnectionState.Stopping=>SessionPhase.Stopping,
-            LocalConnectionState.Faulted when lastTunnelStatus is{RuntimeState:not "Idle"} or{Binding:not null}=>SessionPhase.Stopping,
-            LocalConnectionState.Faulted when !sessionReachedActive && controller!.LocalStatusUnconfirmed=>SessionPhase.Stopping,
-            LocalConnectionState.Faulted when dismissedFault==local=>preparing?SessionPhase.Preparing:SessionPhase.Idle,
-            LocalConnectionState.Faulted when controller?.LastError is "SESSION_TERMINATED" or "INITIAL_ADMISSION_EXPIRED"=>SessionPhase.ServerTerminated,
-            LocalConnectionState.Faulted when controller?.FailureStage=="LocalRuntime"=>SessionPhase.LocalLost,
-            LocalConnectionState.Faulted=>preparing?SessionPhase.Preparing:dismissedFault==local?SessionPhase.Idle:SessionPhase.Failed,
-            LocalConnectionState.ServerTerminated=>preparing?SessionPhase.Preparing:dismissedFault==local?SessionPhase.Idle:SessionPhase.ServerTerminated,
-            LocalConnectionState.LocalLost=>preparing?SessionPhase.Preparing:dismissedFault==local?SessionPhase.Idle:SessionPhase.LocalLost,
+            LocalConnectionState.Failed when lastTunnelStatus is{RuntimeState:not "Idle"} or{Binding:not null}=>SessionPhase.Stopping,
+            LocalConnectionState.Failed when !sessionReachedActive && controller!.LocalStatusUnconfirmed=>SessionPhase.Stopping,
+            LocalConnectionState.Failed when dismissedFault==local=>preparing?SessionPhase.Preparing:SessionPhase.Idle,
+            LocalConnectionState.Failed when controller?.LastError is "SESSION_TERMINATED" or "INITIAL_ADMISSION_EXPIRED"=>SessionPhase.ServerTerminated,
+            LocalConnectionState.Failed when controller?.FailureStage=="LocalRuntime"=>SessionPhase.LocalLost,
+            LocalConnectionState.Failed=>preparing?SessionPhase.Preparing:dismissedFault==local?SessionPhase.Idle:SessionPhase.Failed,
+            LocalConnectionState.ServerSessionTerminated=>preparing?SessionPhase.Preparing:dismissedFault==local?SessionPhase.Idle:SessionPhase.ServerTerminated,
+            LocalConnectionState.LocalSessionLost=>preparing?SessionPhase.Preparing:dismissedFault==local?SessionPhase.Idle:SessionPhase.LocalLost,
             _=>SessionPhase.Failed
         };
         // Binding details are exposed only in the Active phase.
@@ -122,7 +124,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     {
         // Each entry address keeps one probe window, reused across sessions. An unparsable
         // endpoint gets no window.
-        var fact=controller?.State==LocalConnectionState.Active?lastTunnelStatus?.Binding:null;CompletedProbeWindow? route=null;
+        var fact=controller?.State==LocalConnectionState.Connected?lastTunnelStatus?.Binding:null;CompletedProbeWindow? route=null;
         if(fact!=null && IPAddress.TryParse(fact.EndpointIPv4,out var entry) && !routeEntryHistory.TryGetValue(entry,out route))
             routeEntryHistory[entry]=route=new();
         // Without an active binding, Watch is called with nulls.
@@ -162,6 +164,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         // A null request is never ready, even with no blockers.
         return new(blocking.Count==0 && requested!=null,blocking);
     }
+#if ABSENT_API
     public Task<OpResult> StartAsync(SessionTarget? requested)=>Enter(async()=>
     {
         // Only paths that still exist are considered. The pick is deterministic: by display name,
@@ -292,6 +295,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             return OpResult.Done;
         });
     });
+#endif
     public bool StartCancellable
     {
         get
@@ -301,7 +305,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             // Otherwise the controller must be running an operation in a pre-active state.
             if(preparing && startPreparationCancellation is not (null or{IsCancellationRequested:true}))return true;
             var local=controller;
-            return local?.OperationKey!=null && local.State is LocalConnectionState.Preparing or LocalConnectionState.AwaitingSession or LocalConnectionState.StartingTunnel;
+            return local?.OperationKey!=null && local.State is LocalConnectionState.PreparingIdentity or LocalConnectionState.AwaitingSession or LocalConnectionState.StartingTunnel;
         }
     }
     public void CancelStart()
@@ -336,7 +340,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         startFailure=null;dismissedFault=null;
         // The session is observed once more. If it is still not Idle, the stop counts as accepted
         // and session facts are kept.
-        if(controller.State!=LocalConnectionState.Idle)await ObserveLocalSessionAsync();
+        if(controller.State!=LocalConnectionState.Idle)await FollowAsync();
         if(controller.State!=LocalConnectionState.Idle)
         {
             lastPublishedPhase=SessionPhase.Stopping;
@@ -354,7 +358,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         if(GetSession().Phase!=SessionPhase.Failed || sessionReachedActive)return false;
         // Recording the Faulted state makes GetSession map it to Idle, or to Preparing, until the
         // controller leaves that state.
-        dismissedFault=controller?.State==LocalConnectionState.Faulted?controller.State:null;
+        dismissedFault=controller?.State==LocalConnectionState.Failed?controller.State:null;
         startFailure=null;lastPublishedPhase=SessionPhase.Idle;
         return true;
     }
@@ -363,7 +367,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         RequireOwner();
         if(busy || !SessionPhases.IsFault(GetSession().Phase))
             return;
-        dismissedFault=controller?.State is LocalConnectionState.Faulted or LocalConnectionState.ServerTerminated or LocalConnectionState.LocalLost?controller.State:null;
+        dismissedFault=controller?.State is LocalConnectionState.Failed or LocalConnectionState.ServerSessionTerminated or LocalConnectionState.LocalSessionLost?controller.State:null;
         startFailure=null;target=null;lastPublishedPhase=GetSession().Phase;
         RaiseChanged();
     }
@@ -423,7 +427,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             // Values are captured before observation so this tick can tell whether anything
             // changed.
             bool was=interrupted,wasUnconfirmed=statusUnconfirmed,hadReturn=lastTunnelStatus?.AuthenticatedReturnObserved==true;
-            await ObserveLocalSessionAsync();
+            await FollowAsync();
             if(!hadReturn && lastTunnelStatus?.AuthenticatedReturnObserved==true)
                 Publish("session","RETURN_OBSERVED",Messages.Session("RETURN_OBSERVED",null,null));
             changed|=was!=interrupted || wasUnconfirmed!=statusUnconfirmed;
@@ -438,6 +442,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         // Listeners are raised on every tick while a session is held.
         if(changed || SessionPhases.HoldsSession(GetSession().Phase))RaiseChanged();
     });
+#if ABSENT_API
     private async Task ObserveLocalSessionAsync()
     {
         var observed=await controller!.ObserveAsync();
@@ -476,4 +481,5 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         else if(leaving)_=UpdateRoutePairAsync(false);
         if(entering||leaving)OptimizationProcessTargetChanged();
     }
+#endif
 }

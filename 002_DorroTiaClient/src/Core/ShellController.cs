@@ -70,7 +70,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     SessionTarget selectedTarget;
     string targetRouteId;
     string targetRouteName;
-    (string, string, string)? startFailure;
+    (string Reason, string Stage, string Detail)? startFailure;
     ManagedTunnelStatus lastTunnelStatus;
     DateTimeOffset? activeSince;
     SessionPhase lastPublishedPhase;
@@ -128,7 +128,6 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     string defaultRouteStrategy;
     RouteCandidateIdentity selectedCandidate;
     long routeSelectionGeneration;
-    CancellationTokenSource routeSelectionCancellation;
     CancellationTokenSource pickerRecommendation;
     bool routeSelectionForStart;
     bool routeSelectionCancelled;
@@ -222,6 +221,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         return await StopCoreAsync();
     }
 
+#if ABSENT_API
     async Task<IReadOnlyList<ProcessGameSelection>> NetworkSelectionsAsync(
         SessionTarget game, bool apps, CancellationToken token = default)
     {
@@ -259,10 +259,11 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         }
         return selections;
     }
+#endif
 
     async Task BindNetworkSelectionsAsync(SessionTarget game, bool apps)
     {
-        IReadOnlyList<ProcessGameSelection> selections = await NetworkSelectionsAsync(game, apps);
+        IReadOnlyList<ProcessGameSelection> selections = await PrepareStartSelectionsAsync(game, apps, default);
         // The binding is keyed by the current target field, not by the game argument, so callers
         // that switch targets decide whether the bind happens before or after the switch.
         await env.Local.BindProcessGameAsync(new(target.CandidateId) { Selections = selections });
@@ -278,6 +279,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         }
     }
 
+#if ABSENT_API
     async Task<OpResult> AddNetworkSelectionAsync(SessionTarget requested)
     {
         if (target is null)
@@ -354,6 +356,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         }
         return OpResult.Done;
     }
+#endif
 
     public AssistantCheckup AssistantCheckup => assistantCheckup;
 
@@ -398,7 +401,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             // One 15 second budget covers both the GPU check and the inspection, and closing the
             // assistant lifetime cancels both.
             timeout.CancelAfter(TimeSpan.FromSeconds(15));
-            GameGpuCheckResult gpu = await CheckAssistantGpuAsync(selectedExecutablePath, selectedGame, timeout.Token);
+            GameGpuCheckResult gpu = await GpuAtAcceptanceAsync(selectedGame, selectedExecutablePath, timeout.Token);
             await Resume;
             if (closing || closed)
             {
@@ -491,6 +494,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         }
     }
 
+#if ABSENT_API
     /// <summary>
     /// Returns null when the feature gate ignores the request. Every other path returns a result
     /// whose basis records whether it is tied to an exact session.
@@ -597,6 +601,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             }
         }
     }
+#endif
 
     public Task ApplyAssistantActionsAsync(IReadOnlyList<string> confirmedActionIds) => Enter(async () =>
     {
@@ -711,6 +716,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     public Task RevertAssistantDisplayPreviewAsync(string previewId) => RunAssistantActionAsync(
         (a, token) => a.RevertDisplayPreviewAsync(previewId, token));
 
+#if ABSENT_API
     /// <summary>
     /// Shared runner for assistant actions. Only one action runs at a time, and the busy flag
     /// rejects overlapping calls. Each action has a 15 second budget, and a result that arrives
@@ -798,6 +804,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         await RefreshAssistantEvidenceAsync();
         RaiseChanged();
     });
+#endif
 
     /// <summary>
     /// Bypasses the busy guard and the assistant lifetime, with its own 5 second limit. Failures
