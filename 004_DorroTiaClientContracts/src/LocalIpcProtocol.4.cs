@@ -76,6 +76,9 @@ public enum LocalIpcOperation
 
     AttachClientLifetime,
 
+    /// <summary>Read one page of finished monitoring reports (request field GameMonitoringHistory).</summary>
+    GetGameMonitoringHistory,
+
     /// <summary>
     /// Earlier members take implicit values from 0 in declaration order, so inserting or reordering
     /// them shifts their numbers; Unknown stays at 999.

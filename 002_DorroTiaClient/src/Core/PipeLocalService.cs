@@ -107,7 +107,7 @@ public sealed class PipeLocalService(NamedPipeClientService pipe) : ILocalServic
             .ConfigureAwait(false)).GameMonitoringReport);
 
     public async Task<GameMonitoringHistoryPage> GetGameMonitoringHistoryAsync(GameMonitoringHistoryRequest request, CancellationToken cancellationToken = default) =>
-        Require((await SendAsync(LocalIpcOperation.GetGameMonitoringReport, cancellationToken, r => r with { GameMonitoringHistory = request })
+        Require((await SendAsync(LocalIpcOperation.GetGameMonitoringHistory, cancellationToken, r => r with { GameMonitoringHistory = request })
             .ConfigureAwait(false)).GameMonitoringHistory);
 
     public async Task<GameGpuCheckResult> CheckGameGpuAsync(GameGpuCheckRequest request, CancellationToken cancellationToken = default) =>

@@ -135,7 +135,8 @@ public sealed class NamedPipeClientService : IClientService
         return ValueTask.CompletedTask;
     }
 
-    private async Task<LocalIpcResponse> SendAsync(LocalIpcRequest request, CancellationToken cancellationToken)
+    /// <summary>One request and its reply; the client's operations beyond IClientService go through here.</summary>
+    public async Task<LocalIpcResponse> SendAsync(LocalIpcRequest request, CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         cancellationToken.ThrowIfCancellationRequested();
