@@ -1,0 +1,166 @@
+using DorroTia.Client.Product.GameAssistant;
+
+namespace DorroTia.Tests.Product;
+
+/// <summary>A machine held in memory: each setting has one value, and one display with 60 and 144 Hz modes.</summary>
+sealed class MemoryMachine : IAssistantSystem, IAssistantPowerSystem
+{
+    public static readonly AssistantDisplayMode Slow = new(2560, 1440, 0, 32, 60, 0, 0, 0, 0), Fast = Slow with { Frequency = 144 };
+    public static readonly AssistantDisplayState Display = new(@"\\.\DISPLAY1", "monitor-1", Slow, [Slow, Fast], "", Slow);
+    public Dictionary<AssistantSetting, AssistantValue> Values { get; } = new()
+    {
+        [new(AssistantSettingKind.PowerOverlay, "Windows/user/AC")] = GameAssistantActions.PowerValue(Guid.Empty),
+        [DisplayPreviewWatchdog.DisplaySetting(Display)] = DisplayPreviewWatchdog.DisplayValue(Slow),
+        [DisplayPreviewWatchdog.DisplaySetting(Display) with { Kind = AssistantSettingKind.DisplayRegistryMode }] = DisplayPreviewWatchdog.DisplayValue(Slow),
+    };
+    public List<AssistantSetting> Writes { get; } = [];
+
+    public Task<AssistantPowerState> InspectPowerAsync(CancellationToken token) => Task.FromResult(new AssistantPowerState(true,
+        Guid.Parse(Values[new(AssistantSettingKind.PowerOverlay, "Windows/user/AC")].RawValue), "")
+    { Observation = new(true, true, false, AssistantPowerSupply.Adequate, 2) });
+
+    public async Task<AssistantMachineState> InspectAsync(string selectedExecutablePath, CancellationToken token) =>
+        new(await InspectPowerAsync(token), Display) { Displays = [Display] };
+
+    public Task<AssistantValue> ReadAsync(AssistantSetting setting, CancellationToken token = default) => Task.FromResult(Values[setting]);
+
+    public Task WriteAsync(AssistantSetting setting, AssistantValue expected, AssistantValue value, CancellationToken token = default)
+    {
+        if (Values[setting].RawValue != expected.RawValue) throw new AssistantWriteNotStartedException("changed");
+        Writes.Add(setting);
+        Values[setting] = value;
+        return Task.CompletedTask;
+    }
+}
+
+public class AssistantTests : IDisposable
+{
+    readonly string directory = Directory.CreateTempSubdirectory("dorrotia-assistant-").FullName;
+    string Journal => Path.Combine(directory, "game-assistant-recovery.json");
+    public void Dispose() => Directory.Delete(directory, true);
+
+    static readonly AssistantSetting Ac = new(AssistantSettingKind.PowerOverlay, "Windows/user/AC");
+    static readonly AssistantPowerPolicy Windows = new(true, true, false);
+
+    [Fact]
+    public async Task SessionPowerIsJournaledAndRestored()
+    {
+        var machine = new MemoryMachine();
+        var actions = new GameAssistantActions(machine, new AssistantJournalStore(Journal));
+
+        var applied = await actions.ApplyAutomaticPowerAsync(Windows, new("g1", Guid.NewGuid()));
+        Assert.True(applied.Actions!.Success);
+        Assert.Equal(GameAssistantActions.PowerValue(GameAssistantActions.BestPerformance), machine.Values[Ac]);
+        Assert.Equal("Applied", Assert.Single(new AssistantJournalStore(Journal).Load().Entries).State);
+        Assert.True(actions.HasPowerRecovery);
+
+        var restored = await actions.RestoreAutomaticPowerAsync();
+        Assert.Equal(AssistantOutcomeStatus.Restored, Assert.Single(restored.Outcomes).Status);
+        Assert.Equal(GameAssistantActions.PowerValue(Guid.Empty), machine.Values[Ac]);
+        Assert.False(restored.HasRecovery);
+    }
+
+    [Fact]
+    public async Task RestoreLeavesAnOutsideChangeAndKeepsTheRecord()
+    {
+        var machine = new MemoryMachine();
+        var actions = new GameAssistantActions(machine, new AssistantJournalStore(Journal));
+        await actions.ApplyAutomaticPowerAsync(Windows, new("g1", Guid.NewGuid()));
+        machine.Values[Ac] = GameAssistantActions.PowerValue(GameAssistantActions.BestEfficiency);
+
+        var restored = await actions.RestoreAutomaticPowerAsync();
+
+        Assert.Equal(AssistantOutcomeStatus.Conflict, Assert.Single(restored.Outcomes).Status);
+        Assert.True(restored.HasRecovery);
+        Assert.Equal(GameAssistantActions.PowerValue(GameAssistantActions.BestEfficiency), machine.Values[Ac]);
+        // A second run sees the record of the first and stacks nothing on top of it.
+        var again = await new GameAssistantActions(machine, new AssistantJournalStore(Journal)).ApplyAutomaticPowerAsync(Windows, new("g1", Guid.NewGuid()));
+        Assert.Null(again.Actions);
+    }
+}
+
+/// <summary>A monotonic clock the test moves by hand.</summary>
+sealed class ManualClock : TimeProvider
+{
+    public long Ticks;
+    public override long TimestampFrequency => TimeSpan.TicksPerSecond;
+    public override long GetTimestamp() => Ticks;
+}
+
+/// <summary>The client's side of a preview: on "preview" it runs the step, then gives the decision.</summary>
+sealed class Decision(AssistantPreviewDecision decision, Action? meanwhile = null) : IAssistantDisplayControl
+{
+    readonly TaskCompletionSource<AssistantPreviewDecision> made = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public List<string> Events { get; } = [];
+    public Task<AssistantPreviewDecision> WaitForDecisionAsync(TimeSpan timeout, CancellationToken token) => made.Task;
+    public Task PublishAsync(AssistantDisplayReply reply, CancellationToken token)
+    {
+        Events.Add(reply.Event);
+        if (reply.Event == "preview") { meanwhile?.Invoke(); made.TrySetResult(decision); }
+        return Task.CompletedTask;
+    }
+}
+
+public class DisplayPreviewTests : IDisposable
+{
+    readonly string directory = Directory.CreateTempSubdirectory("dorrotia-preview-").FullName;
+    public void Dispose() => Directory.Delete(directory, true);
+
+    static readonly AssistantSetting Live = DisplayPreviewWatchdog.DisplaySetting(MemoryMachine.Display);
+    static readonly AssistantSetting Saved = Live with { Kind = AssistantSettingKind.DisplayRegistryMode };
+
+    async Task<(AssistantActionResult Result, MemoryMachine Machine, Decision Control, AssistantJournalStore Store)> Preview(
+        AssistantPreviewDecision choice, Action<MemoryMachine, ManualClock>? meanwhile = null)
+    {
+        var machine = new MemoryMachine(); var clock = new ManualClock();
+        var control = new Decision(choice, () => meanwhile?.Invoke(machine, clock));
+        var store = new AssistantJournalStore(Path.Combine(directory, "recovery.json"));
+        var request = new AssistantDisplayRequest(Guid.NewGuid().ToString("N"), "display", null, Live,
+            DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Slow), DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Fast), 1, 1,
+            DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Slow));
+        var result = await new DisplayPreviewWatchdog(machine, store, control, clock).RunAsync(request);
+        return (result, machine, control, store);
+    }
+
+    [Fact]
+    public async Task ConfirmedPreviewIsSavedAndLeavesNoRecord()
+    {
+        var (result, machine, control, store) = await Preview(AssistantPreviewDecision.Confirmed);
+
+        Assert.Equal(AssistantOutcomeStatus.Confirmed, Assert.Single(result.Outcomes).Status);
+        Assert.Equal(DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Fast), machine.Values[Saved]);
+        Assert.Empty(store.Load().Entries);
+        Assert.Equal(["armed", "preview", "finished"], control.Events);
+    }
+
+    [Fact]
+    public async Task ExpiredPreviewRestoresTheMode()
+    {
+        var (result, machine, _, _) = await Preview(AssistantPreviewDecision.Expired);
+
+        Assert.Equal(AssistantOutcomeStatus.Restored, Assert.Single(result.Outcomes).Status);
+        Assert.Equal(DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Slow), machine.Values[Live]);
+        Assert.DoesNotContain(Saved, machine.Writes);
+    }
+
+    [Fact]
+    public async Task ConfirmationAtTheDeadlineRestores()
+    {
+        var (result, machine, _, _) = await Preview(AssistantPreviewDecision.Confirmed,
+            (_, clock) => clock.Ticks += DisplayPreviewWatchdog.ConfirmationTimeout.Ticks);
+        Assert.Equal(AssistantOutcomeStatus.Restored, Assert.Single(result.Outcomes).Status);
+        Assert.Equal(DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Slow), machine.Values[Live]);
+    }
+
+    [Fact]
+    public async Task OutsideChangeDuringPreviewIsKeptWithItsRecord()
+    {
+        var outside = DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Slow with { Frequency = 120 });
+        var (result, machine, _, store) = await Preview(AssistantPreviewDecision.Cancelled, (m, _) => m.Values[Live] = outside);
+
+        Assert.Equal(AssistantOutcomeStatus.ConflictRetained, Assert.Single(result.Outcomes).Status);
+        Assert.Equal(outside, machine.Values[Live]);
+        Assert.True(result.HasRecovery);
+        Assert.NotEqual("Restored", Assert.Single(store.Load().Entries).State);
+    }
+}
