@@ -42,21 +42,22 @@ public class AssistantTests : IDisposable
     static readonly AssistantSetting Ac = new(AssistantSettingKind.PowerOverlay, "Windows/user/AC");
     static readonly AssistantPowerPolicy Windows = new(true, true, false);
 
+    /// <summary>Through the program's Windows adapter, with only its Win32 leaf in memory.</summary>
     [Fact]
     public async Task SessionPowerIsJournaledAndRestored()
     {
-        var machine = new MemoryMachine();
-        var actions = new GameAssistantActions(machine, new AssistantJournalStore(Journal));
+        var native = new MemoryNative();
+        var actions = new GameAssistantActions(new WindowsAssistantSystem(native), new AssistantJournalStore(Journal));
 
         var applied = await actions.ApplyAutomaticPowerAsync(Windows, new("g1", Guid.NewGuid()));
         Assert.True(applied.Actions!.Success);
-        Assert.Equal(GameAssistantActions.PowerValue(GameAssistantActions.BestPerformance), machine.Values[Ac]);
+        Assert.Equal(GameAssistantActions.BestPerformance, native.Mode);
         Assert.Equal("Applied", Assert.Single(new AssistantJournalStore(Journal).Load().Entries).State);
         Assert.True(actions.HasPowerRecovery);
 
         var restored = await actions.RestoreAutomaticPowerAsync();
         Assert.Equal(AssistantOutcomeStatus.Restored, Assert.Single(restored.Outcomes).Status);
-        Assert.Equal(GameAssistantActions.PowerValue(Guid.Empty), machine.Values[Ac]);
+        Assert.Equal(Guid.Empty, native.Mode);
         Assert.False(restored.HasRecovery);
     }
 
@@ -162,5 +163,43 @@ public class DisplayPreviewTests : IDisposable
         Assert.Equal(outside, machine.Values[Live]);
         Assert.True(result.HasRecovery);
         Assert.NotEqual("Restored", Assert.Single(store.Load().Entries).State);
+    }
+}
+
+/// <summary>The Win32 leaf of the Windows adapter, held in memory.</summary>
+sealed class MemoryNative : IAssistantWindowsNative
+{
+    public Guid Mode = Guid.Empty;
+    public AssistantDisplayMode Live = MemoryMachine.Slow, Saved = MemoryMachine.Slow;
+    public bool? ReadAcPower() => true;
+    public Guid ReadAcMode() => Mode;
+    public void SetAcMode(Guid value) => Mode = value;
+    public IReadOnlyList<AssistantDisplayState> InspectDisplays(CancellationToken token) => [MemoryMachine.Display with { CurrentMode = Live, PersistedMode = Saved }];
+    public AssistantDisplayMode ReadDisplayMode(AssistantDisplayTarget target, bool persisted = false) => persisted ? Saved : Live;
+    public void SetDisplayMode(AssistantDisplayTarget target, AssistantDisplayMode expected, AssistantDisplayMode value, bool persistOnly = false)
+    {
+        if ((persistOnly ? Saved : Live) != expected) throw new AssistantWriteNotStartedException("changed");
+        if (persistOnly) Saved = value; else Live = value;
+    }
+}
+
+public class WindowsAssistantSystemTests
+{
+    [Fact]
+    public async Task WritesCompareFirstAndDisplaySettingsPickTheirMode()
+    {
+        var native = new MemoryNative { Mode = GameAssistantActions.BestEfficiency };
+        var system = new WindowsAssistantSystem(native);
+        var ac = new AssistantSetting(AssistantSettingKind.PowerOverlay, "Windows/user/AC");
+
+        await Assert.ThrowsAsync<AssistantWriteNotStartedException>(() => system.WriteAsync(ac,
+            GameAssistantActions.PowerValue(Guid.Empty), GameAssistantActions.PowerValue(GameAssistantActions.BestPerformance)));
+        Assert.Equal(GameAssistantActions.BestEfficiency, native.Mode);
+        await Assert.ThrowsAsync<NotSupportedException>(() => system.ReadAsync(ac with { Target = "Windows/user/DC" }));
+
+        var saved = DisplayPreviewWatchdog.DisplaySetting(MemoryMachine.Display) with { Kind = AssistantSettingKind.DisplayRegistryMode };
+        await system.WriteAsync(saved, DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Slow), DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Fast));
+        Assert.Equal((MemoryMachine.Slow, MemoryMachine.Fast), (native.Live, native.Saved));
+        Assert.Equal(DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Fast), await system.ReadAsync(saved));
     }
 }
