@@ -75,10 +75,15 @@ internal sealed class AssistantWindowsNative : IAssistantWindowsNative
         if (result != 0) throw new IOException("Windows 拒绝了显示模式切换（" + result + "）。");
     }
 
+    /// <summary>A failed DXGI/DXCore call surfaces as a platform failure, which leaves the GPU state unknown.</summary>
     public AssistantDesktopGpuState? InspectDesktopGpu()
     {
-        using var inventory = new GameGpuAdapterInventory(includeOutputs: true);
-        return new(inventory.Inventory.Adapters, inventory.Outputs.ToArray(), inventory.Inventory.Complete);
+        try
+        {
+            using var inventory = new GameGpuAdapterInventory(includeOutputs: true);
+            return new(inventory.Inventory.Adapters, inventory.Outputs.ToArray(), inventory.Inventory.Complete);
+        }
+        catch (COMException exception) { throw new Win32Exception(exception.HResult, exception.Message); }
     }
 
     private static void RequireTarget(AssistantDisplayTarget target)

@@ -66,15 +66,24 @@ public sealed partial class NvidiaReplayInspector : IReplayInspector, IReplaySet
         bool before = ParseSetting(expected), after = ParseSetting(next);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
         deadline.CancelAfter(TimeSpan.FromSeconds(10));
-        await using var snapshot = await ObserveCoreAsync(deadline.Token).ConfigureAwait(false);
-        if (snapshot.Client is null || snapshot.Evidence.ConfigurationEnabled != before)
-            throw new AssistantWriteNotStartedException("NVIDIA 即时回放开关已变化或无法确认；未写入。");
-        if (!snapshot.Evidence.CanSetInstantReplay)
-            throw new AssistantWriteNotStartedException("当前 NVIDIA 接口未提供设置能力；未写入。");
-        if (before == after) return;
-        var response = await snapshot.Client.RequestAsync("tools/call",
-            new { name = CaptureTool, arguments = new { instantReplay = after } }, deadline.Token).ConfigureAwait(false);
-        ReplayMcpClient.ThrowIfToolFailed(response);
+        // Transport failures and the deadline become read failures, which callers report as an
+        // unconfirmed result; the caller's own cancellation still propagates.
+        try
+        {
+            await using var snapshot = await ObserveCoreAsync(deadline.Token).ConfigureAwait(false);
+            if (snapshot.Client is null || snapshot.Evidence.ConfigurationEnabled != before)
+                throw new AssistantWriteNotStartedException("NVIDIA 即时回放开关已变化或无法确认；未写入。");
+            if (!snapshot.Evidence.CanSetInstantReplay)
+                throw new AssistantWriteNotStartedException("当前 NVIDIA 接口未提供设置能力；未写入。");
+            if (before == after) return;
+            var response = await snapshot.Client.RequestAsync("tools/call",
+                new { name = CaptureTool, arguments = new { instantReplay = after } }, deadline.Token).ConfigureAwait(false);
+            ReplayMcpClient.ThrowIfToolFailed(response);
+        }
+        catch (OperationCanceledException) when (!token.IsCancellationRequested)
+        { throw new ReplayReadException(ReplayReadStatus.Unavailable, "NVIDIA MCP 响应超时；设置结果未确认。"); }
+        catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException)
+        { throw new ReplayReadException(ReplayReadStatus.Unavailable, "NVIDIA MCP 连接失败；设置结果未确认。"); }
     }
 
     private async Task<Snapshot> ObserveAsync(CancellationToken token)
