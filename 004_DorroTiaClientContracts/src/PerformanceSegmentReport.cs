@@ -29,4 +29,11 @@ public sealed record PerformanceSegmentReport(
     /// Optional text for the selection reason; null when not set.
     /// </summary>
     public string? SelectionReason { get; init; }
+
+    /// <summary>
+    /// Set on a stream segment's summary when it is written to the segment archive: the last
+    /// present before the segment ended. Null on a selection summary, which is how IncludeSegments
+    /// tells the two apart.
+    /// </summary>
+    public double? SuppressionStart { get; init; }
 }

@@ -5,8 +5,6 @@ using Microsoft.Extensions.Hosting;
 using DorroTia.Client.Service.GameRecognition;
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Service.GamePerformance;
-using DorroTia.Client.Service.GameServices;
-using DorroTia.Client.Service.Ipc;
 
 namespace DorroTia.Client.Service.GameMonitoring;
 
@@ -759,6 +757,15 @@ internal sealed partial class GameMonitoringHost : BackgroundService
                 Fps = null,FrameStream = null,FrameSelectionId = null,FrameCaptureId = null
             };
         owner.LiveTimelineRecording = current;
+    }
+
+    /// <summary>
+    /// The live timeline keeps the newest 600 points, the same 10 minutes as each recording's.
+    /// </summary>
+    private static void AppendRecent(List<PerformanceTimelinePoint> timeline,PerformanceTimelinePoint point)
+    {
+        timeline.Add(point);
+        if(timeline.Count > 600) timeline.RemoveRange(0,timeline.Count - 600);
     }
 
     private PerformanceTimelinePoint Point(Owner owner,GameMonitoringSession? session)

@@ -73,7 +73,7 @@ internal sealed class GameResourceCoordinator
     {
         GameResourceKind.CpuPriority => policy.CpuPriority,
         GameResourceKind.ExecutionQos => policy.ExecutionQos,
-        GameResourceKind.CpuAffinity => policy.CpuAffinity == GameCpuAffinityPolicy.Performance,
+        GameResourceKind.CpuAffinity => policy.CpuAffinity == GameCpuAffinityPolicy.PreferPerformanceCores,
         _ => false
     };
 

@@ -67,7 +67,7 @@ internal sealed class Win32ResourceApi : IWindowsResourceApi {
                 string sid = identity.User?.Value;
                 // A missing user SID still reports Live, just without an owner.
                 return new NativeResourceIdentity(
-                    ResourceLifetime.Live,
+                    ResourceLifetime.Alive,
                     DateTime.FromFileTimeUtc(created).Ticks,
                     path.ToString(),
                     sid != null
@@ -149,10 +149,11 @@ internal sealed class Win32ResourceApi : IWindowsResourceApi {
     private static extern bool SetProcessInformation(SafeProcessHandle process, int informationClass, ref PowerThrottling value, uint size);
 
     /// <summary>
-    /// SYNCHRONIZE (0x00100000) lets Identity wait on the handle, and 0x1000 is
-    /// PROCESS_QUERY_LIMITED_INFORMATION. OpenCpuSets adds 0x2000, PROCESS_SET_LIMITED_INFORMATION.
+    /// SYNCHRONIZE (0x00100000) lets Identity wait on the handle, 0x1000 is
+    /// PROCESS_QUERY_LIMITED_INFORMATION and 0x0200, PROCESS_SET_INFORMATION, lets SetPriority and
+    /// SetQos write. OpenCpuSets adds 0x2000, PROCESS_SET_LIMITED_INFORMATION, instead.
     /// </summary>
-    public INativeResourceProcess Open(uint pid) => Open(pid, 0x00100000 | 0x1000);
+    public INativeResourceProcess Open(uint pid) => Open(pid, 0x00100000 | 0x0200 | 0x1000);
     public INativeResourceProcess OpenCpuSets(uint pid) => Open(pid, 0x00100000 | 0x2000 | 0x1000);
 
     private static INativeResourceProcess Open(uint pid, uint access) {

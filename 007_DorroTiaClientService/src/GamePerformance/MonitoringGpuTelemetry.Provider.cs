@@ -23,9 +23,9 @@ internal sealed partial class MonitoringGpuTelemetry
     [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("gdi32.dll", SetLastError = false)] private static extern int D3DKMTOpenAdapterFromLuid(ref OpenAdapter adapter);
     [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("gdi32.dll", SetLastError = false)] private static extern int D3DKMTCloseAdapter(ref CloseAdapter adapter);
     [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("gdi32.dll", SetLastError = false)] private static extern int D3DKMTQueryAdapterInfo(ref QueryAdapter query);
-    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("pdh.dll", CharSet = CharSet.Unicode, SetLastError = false)] private static extern uint PdhOpenQueryW(string? source, nuint data, out nint query);
-    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("pdh.dll", CharSet = CharSet.Unicode, SetLastError = false)] private static extern uint PdhAddEnglishCounterW(nint query, string path, nuint data, out nint counter);
-    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("pdh.dll", SetLastError = false)] private static extern uint PdhCollectQueryData(nint query);
+    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("pdh.dll", CharSet = CharSet.Unicode, SetLastError = false)] internal static extern uint PdhOpenQueryW(string? source, nuint data, out nint query);
+    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("pdh.dll", CharSet = CharSet.Unicode, SetLastError = false)] internal static extern uint PdhAddEnglishCounterW(nint query, string path, nuint data, out nint counter);
+    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("pdh.dll", SetLastError = false)] internal static extern uint PdhCollectQueryData(nint query);
     [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("pdh.dll", SetLastError = false)] private static extern uint PdhGetFormattedCounterArrayW(nint counter, uint format, ref uint bytes, ref uint count, nint buffer);
-    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("pdh.dll", SetLastError = false)] private static extern uint PdhCloseQuery(nint query);
+    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)][DllImport("pdh.dll", SetLastError = false)] internal static extern uint PdhCloseQuery(nint query);
 }

@@ -12,7 +12,7 @@ internal sealed partial class MonitoringGpuTelemetry : IDisposable
     /// The engine counter is a rate, so it yields data only from the second collection onward. Read
     /// waits one sample before reading it.
     /// </summary>
-    private const string EngineCounter = "\\GPU Engine(*)\\Utilization Percentage";
+    internal const string EngineCounter = "\\GPU Engine(*)\\Utilization Percentage";
     private const string MemoryCounter = "\\GPU Adapter Memory(*)\\Dedicated Usage";
     private const int DxgiNotFound = unchecked((int)0x887A0002);
     private const uint PdhMoreData = 0x800007D2;
@@ -192,7 +192,7 @@ internal sealed partial class MonitoringGpuTelemetry : IDisposable
         return sum < 9.223372036854776E18 ? (long)sum : null;
     }
 
-    private static IReadOnlyList<MonitoringCounterValue>? ReadCounter(IntPtr counter)
+    internal static IReadOnlyList<MonitoringCounterValue>? ReadCounter(IntPtr counter)
     {
         if (counter == IntPtr.Zero) return null;
         const uint format = 0x00000200 | 0x00008000;

@@ -39,7 +39,7 @@ internal static class MonitoringOwnedTrace
     {
         // Names without the prefix and a GUID in "N" form are refused with 87 before any trace
         // call is made.
-        if (!name.StartsWith("DorroTia-", StringComparison.Ordinal) || !Guid.TryParseExact(name[10..], "N", out _))
+        if (!name.StartsWith("DorroTia-", StringComparison.Ordinal) || !Guid.TryParseExact(name["DorroTia-".Length..], "N", out _))
             return (87, default);
         // Room for the logger name after the struct: UTF-16 plus a terminator, e.g. 41 chars adds
         // 84 bytes.

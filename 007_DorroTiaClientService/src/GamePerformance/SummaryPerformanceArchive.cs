@@ -54,7 +54,7 @@ internal sealed class SummaryPerformanceArchive(string segmentFile) : IPerforman
                 // before the histogram is dropped.
                 var segment = segments[record.SegmentId];
                 pendingSegments.Enqueue(new(segment.Start.SegmentId, segment.Start.CaptureId, segment.Start.Stream,
-                    segment.Start.TimestampMs, segment.Last, record.Reason ?? "Unknown", segment.Histogram.Calculate()));
+                    segment.Start.TimestampMs, segment.Last, record.Reason ?? "Unknown", segment.Histogram.Calculate()) { SuppressionStart = segment.Last });
                 segments.Remove(record.SegmentId);
                 break;
             case "SelectionStarted": selected.Start(record); break;

@@ -2,8 +2,6 @@ using System.IO;
 using DorroTia.Client.Service.GameRecognition;
 using System.Collections.Concurrent;
 using DorroTia.Client.Contracts;
-using DorroTia.Client.Contracts.Communication;
-using DorroTia.Client.Contracts.Telemetry;
 using System.Buffers;
 using System.Buffers.Text;
 using System.Diagnostics;
@@ -18,7 +16,6 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Security.AccessControl;
 using System.Text.Encodings.Web;
-using DorroTia.Client.Service.Permissions;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using DorroTia.Client.Product.Discovery;
@@ -144,7 +141,7 @@ internal sealed class UnifiedGamePerformance : IDisposable
                 // reports come from sessions that are still tracked.
                 foreach (var key2 in recordings.Keys.Where(k => k.ProductId == previous.RecognitionId).ToArray()) Finish(key2, "SelectionChanged");
                 var release = previous with { Release = true, InstallationRoots = [], CatalogInstallations = null, Launch = null, RefreshCatalogInstallations = false, SeenRevision = 0, ObservationId = Guid.Empty };
-                if (fullCatalog == null) sessions.Read(owner, release); else fullCatalog.Read(sessions, owner, release);
+                if (fullCatalog == null) sessions.Read(owner, release); else fullCatalog.Read(sessions, owner, release, CancellationToken.None);
                 queries.Remove(previous.RecognitionId);
             }
             // Clearing failures lets sessions that failed earlier be recorded again once a
@@ -179,7 +176,7 @@ internal sealed class UnifiedGamePerformance : IDisposable
             GameSessionSnapshot snapshot;
             // A failed read only suspends bindings. The recordings and the stored query stay as
             // they were, so the next tick reads again.
-            try { snapshot = fullCatalog == null ? sessions.Read(owner, query) : fullCatalog.Read(sessions, owner, query); }
+            try { snapshot = fullCatalog == null ? sessions.Read(owner, query) : fullCatalog.Read(sessions, owner, query, CancellationToken.None); }
             catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException)
             {
                 SuspendProduct(query.RecognitionId, "ObservationUnknown");
@@ -205,7 +202,7 @@ internal sealed class UnifiedGamePerformance : IDisposable
                     // C:\Games\AB\a.exe. The identity pairs the process ID with its creation time,
                     // so a reused process ID is a different process.
                     var processes = session.Processes
-                        .Where(p => p.State == "Alive" && p.CreationTimeUtcTicks is not null && query.InstallationRoots.Any(root => p.ImagePath.StartsWith(DiscoveryPath.Normalize(root, exactRoot: true).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)))
+                        .Where(p => p.State == "Alive" && p.CreationTimeUtcTicks is not null && query.InstallationRoots.Any(root => p.ImagePath.StartsWith(DiscoveryPath.Normalize(root, allowDriveRoot: true).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)))
                         .Select(p => new ProcessInstanceIdentity(p.ProcessId, p.CreationTimeUtcTicks!.Value))
                         .Distinct().ToArray();
                     // A recording is created only once at least one matching process exists. A

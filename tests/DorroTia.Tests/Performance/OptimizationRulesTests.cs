@@ -1,0 +1,83 @@
+using DorroTia.Client.Contracts;
+using DorroTia.Client.Service.GameOptimization;
+
+namespace DorroTia.Tests.Performance;
+
+public sealed class OptimizationRulesTests : IDisposable
+{
+    private static readonly OptimizationOwner Owner = new("S-1-5-21-7-1001", 1);
+    private static readonly long Born = new DateTime(2026, 1, 5, 10, 0, 0, DateTimeKind.Utc).Ticks;
+    private const string Image = @"C:\Games\Nova\bin\nova.exe";
+    private static readonly GameResourcePolicy All = new(true, true, GameCpuAffinityPolicy.PreferPerformanceCores);
+    private readonly string directory = Directory.CreateTempSubdirectory("dorrotia-optimization-").FullName;
+    private readonly FakeWindowsResources api = new();
+
+    public void Dispose() => Directory.Delete(directory, true);
+
+    private GameResourceCoordinator Coordinator() =>
+        new(Owner, new WindowsProcessResources(api), new OptimizationRecoveryDirectory(directory).For(Owner));
+
+    private static HashSet<ResourceProcess> Set(params ResourceProcess[] processes) => [.. processes];
+
+    private static string State(GameResourceCoordinator coordinator, GameResourceKind kind) =>
+        coordinator.Reports.Last(r => r.Kind == kind).State;
+
+    [Fact]
+    public void OnlyAValueThisServiceWroteIsRestored()
+    {
+        var game = api.Add(900, Born, Image, Owner);
+        var process = ResourceProcess.From(900, Born, Image);
+        var coordinator = Coordinator();
+        coordinator.Reconcile(Set(process), Set(process), All);
+        Assert.Equal(ResourcePriority.AboveNormal, game.Priority);
+
+        // The user changed the priority meanwhile and put the CPU sets back by hand.
+        game.Priority = ResourcePriority.High;
+        game.Sets = [];
+        coordinator.Reconcile(Set(), Set(), All);
+
+        Assert.Equal(ResourcePriority.High, game.Priority);
+        Assert.Equal(new ExecutionQos(1, 0, 0), game.Qos);
+        Assert.Equal("ExternalChangePreserved", State(coordinator, GameResourceKind.CpuPriority));
+        Assert.Equal("Restored", State(coordinator, GameResourceKind.ExecutionQos));
+        Assert.Equal("Restored", State(coordinator, GameResourceKind.CpuAffinity));
+        Assert.Empty(new ResourceRecoveryStore(Path.Combine(directory, Owner.UserSid + "-session-1.json")).Load());
+    }
+
+    [Fact]
+    public void ProcessesThatAreNotPlainlyTheSelectedGameAreLeftAlone()
+    {
+        var raised = api.Add(901, Born, Image, Owner);
+        raised.Priority = ResourcePriority.High;
+        raised.Sets = [4, 5];
+        api.Add(902, Born, Image, Owner with { WindowsSessionId = 2 });
+        var reused = api.Add(903, Born + 1, Image, Owner);
+        var refusing = api.Add(904, Born, Image, Owner);
+        refusing.RefuseWrites = true;
+        var coordinator = Coordinator();
+        var processes = new uint[] { 901, 902, 903, 904 }.Select(pid => ResourceProcess.From(pid, Born, Image)).ToArray();
+
+        coordinator.Reconcile(Set(processes), Set(processes), All);
+
+        string Of(uint pid, GameResourceKind kind) => coordinator.Reports.Single(r => r.Process.Pid == pid && r.Kind == kind).State;
+        Assert.Equal(("Preserved", "Preserved"), (Of(901, GameResourceKind.CpuPriority), Of(901, GameResourceKind.CpuAffinity)));
+        Assert.Equal("OwnerMismatch", Of(902, GameResourceKind.CpuPriority));
+        Assert.Equal("Exited", Of(903, GameResourceKind.CpuPriority));
+        Assert.Equal(ResourcePriority.Normal, reused.Priority);
+        Assert.Equal("ApplyUnconfirmed", Of(904, GameResourceKind.CpuPriority));
+        // Unconfirmed writes stay journalled and count as unresolved; the applied QoS of 901 does not.
+        Assert.Equal((4, 3), (coordinator.PendingRecoveryCount, coordinator.UnresolvedRecoveryCount));
+    }
+
+    [Fact]
+    public void OnlyJournalsNamedForAUserAndSessionAreRecovered()
+    {
+        foreach (var name in new[] { "S-1-5-21-7-1001-session-1.json", "S-1-5-21-7-1001-session--1.json", "guest-session-1.json", "S-1-5-21-7-1001.json" })
+            File.WriteAllText(Path.Combine(directory, name), "{}");
+
+        var pending = new OptimizationRecoveryDirectory(directory).Pending().Select(p => p.Owner).ToArray();
+
+        Assert.Equal([Owner], pending);
+        Assert.Empty(new OptimizationRecoveryDirectory(Path.Combine(directory, "missing")).Pending());
+    }
+}
