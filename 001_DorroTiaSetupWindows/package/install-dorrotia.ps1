@@ -108,6 +108,11 @@ try {
         }
     }
 
+    # Files made by an elevated administrator belong to that account; the service accepts
+    # server.json only from SYSTEM, Administrators or TrustedInstaller.
+    & icacls.exe $versionRoot /setowner '*S-1-5-32-544' /T /C /Q | Out-Null
+    if ($LASTEXITCODE -ne 0) { throw "Could not set the owner of $versionRoot (icacls exit code $LASTEXITCODE)." }
+
     # Seed rules are copied only when the service has no rule folder yet, through a staging
     # folder moved into place in one step (as GameRuleStore.SeedIfMissing does).
     Set-Stage 60 'rules'
