@@ -110,7 +110,9 @@ public enum LocalIpcErrorCode
     MutationInProgress,
     LocalidentityConflict,
     UserSessionAlreadyExists,
-    GameUnsupported
+    GameUnsupported,
+    ClientProcessUnavailable,
+    Cancelled
 }
 
 public sealed record UserSessionCredentials(

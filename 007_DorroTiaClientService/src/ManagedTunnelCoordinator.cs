@@ -514,17 +514,7 @@ namespace DorroTia.Client.Service
         {
             lock (gate)
             {
-                var status = new ManagedTunnelStatus
-                {
-                    UserSession = operation?.User?.Status(state) ?? lastUserSession,
-                };
                 var budget = operation?.User?.Current?.MtuBudget;
-                status.Mtu = state == ManagedTunnelRuntimeState.Active
-                    ? new SessionMtuReading(budget?.Status, budget?.UplinkInnerIpv4,
-                        budget?.DownlinkInnerIpv4, binding?.PacketBudget?.UplinkInnerIpv4,
-                        binding?.PacketBudget?.DownlinkInnerIpv4)
-                    : null;
-                status.ProcessObserverAvailable = processObserver?.ObserverAvailable ?? false;
                 // Active is shown as Recovering or Unavailable while a fault window is open, the
                 // control channel is unavailable or a probe has gone unanswered for
                 // ProtocolProbeCadence or longer.
@@ -532,30 +522,40 @@ namespace DorroTia.Client.Service
                     (operation?.FirstFaultTimestamp != null ||
                      (operation?.User?.ControlUnavailable ?? false) ||
                      backend.UnansweredProbeAge >= BoringTunHost.ProtocolProbeCadence);
-                status.RuntimeState = degraded
-                    ? (operation?.RecoveryUnavailable ?? false) ? "Unavailable" : "Recovering"
-                    : state.ToString();
-                status.AccessProtectionMode = accessProtection?.Mode;
-                status.AccessProtectionState = accessProtection?.TryReadState();
-                status.OperationLocalIdentityId = operation?.IdentityId;
-                status.Binding = binding == null ? null : BindingSnapshot(binding);
-                status.SelectedApplications = selectedApplications.ToArray();
-                status.LastDisconnectReason = lastDisconnectReason;
-                status.SelectionMode = boundPolicy == null ? "Manual"
-                    : boundPolicy.IsRoute ? "DestinationRoute" : "SignedProcess";
-                status.PolicyBindingRef = boundPolicy?.Reference;
-                status.ProcessObservation =
-                    state == ManagedTunnelRuntimeState.Active && boundPolicy?.IsRoute != true
-                        ? boundPolicy?.ProcessObservation
-                        : null;
-                status.SelectedProcessPacketCommitted = boundPolicy?.ProcessSelection == null
-                    ? null
-                    : state == ManagedTunnelRuntimeState.Active && backend.ProcessPacketCommitted;
-                status.SelectedProcessReturnObserved = boundPolicy?.ProcessSelection == null
-                    ? null
-                    : state == ManagedTunnelRuntimeState.Active && backend.ProcessReturnObserved;
-                status.AuthenticatedReturnObserved =
-                    state == ManagedTunnelRuntimeState.Active && backend.AuthenticatedReturnObserved;
+                var status = new ManagedTunnelStatus
+                {
+                    UserSession = operation?.User?.Status(state) ?? lastUserSession,
+                    Mtu = state == ManagedTunnelRuntimeState.Active
+                        ? new SessionMtuReading(budget?.Status, budget?.UplinkInnerIpv4,
+                            budget?.DownlinkInnerIpv4, binding?.PacketBudget?.UplinkInnerIpv4,
+                            binding?.PacketBudget?.DownlinkInnerIpv4)
+                        : null,
+                    ProcessObserverAvailable = processObserver?.ObserverAvailable ?? false,
+                    RuntimeState = degraded
+                        ? (operation?.RecoveryUnavailable ?? false) ? "Unavailable" : "Recovering"
+                        : state.ToString(),
+                    AccessProtectionMode = accessProtection?.Mode,
+                    AccessProtectionState = accessProtection?.TryReadState(),
+                    OperationLocalIdentityId = operation?.IdentityId,
+                    Binding = binding == null ? null : BindingSnapshot(binding),
+                    SelectedApplications = selectedApplications.ToArray(),
+                    LastDisconnectReason = lastDisconnectReason,
+                    SelectionMode = boundPolicy == null ? "Manual"
+                        : boundPolicy.IsRoute ? "DestinationRoute" : "SignedProcess",
+                    PolicyBindingRef = boundPolicy?.Reference,
+                    ProcessObservation =
+                        state == ManagedTunnelRuntimeState.Active && boundPolicy?.IsRoute != true
+                            ? boundPolicy?.ProcessObservation
+                            : null,
+                    SelectedProcessPacketCommitted = boundPolicy?.ProcessSelection == null
+                        ? null
+                        : state == ManagedTunnelRuntimeState.Active && backend.ProcessPacketCommitted,
+                    SelectedProcessReturnObserved = boundPolicy?.ProcessSelection == null
+                        ? null
+                        : state == ManagedTunnelRuntimeState.Active && backend.ProcessReturnObserved,
+                    AuthenticatedReturnObserved =
+                        state == ManagedTunnelRuntimeState.Active && backend.AuthenticatedReturnObserved,
+                };
                 return status;
             }
         }
@@ -810,7 +810,7 @@ namespace DorroTia.Client.Service
                 // Observer recovery evidence must still be current. Otherwise the start fails
                 // before the backend is touched.
                 if (observerRecovery != null && processObserver?.IsRecoveryCurrent(observerRecovery) != true)
-                    validationFailure = new ManagedTunnelOperationResult(false, LocalIpcErrorCode.StartFailed,
+                    validationFailure = new ManagedTunnelOperationResult(false, LocalIpcErrorCode.ManagedTunnelStartFailed,
                         "PROCESS_OBSERVER_UNAVAILABLE");
                 if (validationFailure == null)
                 {
@@ -905,7 +905,7 @@ namespace DorroTia.Client.Service
                 current.BackendStartCompleted.TrySetResult(true);
             }
             current.User?.Diagnostic.Record(ServiceRuntimeLog.Stage.LocalStart,
-                succeeded ? ServiceRuntimeLog.Result.Succeeded
+                succeeded ? ServiceRuntimeLog.Result.Confirmed
                     : stopRequested ? ServiceRuntimeLog.Result.Cancelled : ServiceRuntimeLog.Result.Failed,
                 current.User?.ErrorCode, null, null);
             if (stopping)
@@ -919,7 +919,7 @@ namespace DorroTia.Client.Service
                     current.LocalStartResult.TrySetResult(!stopped.Success
                         ? stopped
                         : validationFailure ?? new ManagedTunnelOperationResult(false,
-                            LocalIpcErrorCode.StartFailed, "Managed tunnel start failed."));
+                            LocalIpcErrorCode.ManagedTunnelStartFailed, "Managed tunnel start failed."));
                 }
                 else
                 {
@@ -935,7 +935,7 @@ namespace DorroTia.Client.Service
             }
             current.LocalStartResult.TrySetResult(succeeded
                 ? new ManagedTunnelOperationResult(true, LocalIpcErrorCode.None, "OK")
-                : new ManagedTunnelOperationResult(false, LocalIpcErrorCode.StartFailed,
+                : new ManagedTunnelOperationResult(false, LocalIpcErrorCode.ManagedTunnelStartFailed,
                     "Managed tunnel start failed."));
         }
 
@@ -1077,7 +1077,7 @@ namespace DorroTia.Client.Service
             if (clean && !await RetirePipeOwnerForStopAsync(current).ConfigureAwait(false))
                 clean = false;
             current.User?.Diagnostic.Record(ServiceRuntimeLog.Stage.Cleanup,
-                clean ? ServiceRuntimeLog.Result.Succeeded : ServiceRuntimeLog.Result.Failed, null, null, null);
+                clean ? ServiceRuntimeLog.Result.Confirmed : ServiceRuntimeLog.Result.Failed, null, null, null);
             lock (gate)
             {
                 // Unclean cleanup keeps the operation current in Stopping. stopTask is cleared so
@@ -1647,11 +1647,10 @@ namespace DorroTia.Client.Service
             LocalIpcOperation.PrepareConnectionIdentity or
             LocalIpcOperation.DestroyConnectionIdentity or
             LocalIpcOperation.StopManagedTunnel or
-            LocalIpcOperation.StartManagedTunnel or
             LocalIpcOperation.SetSelectedApplications or
             LocalIpcOperation.StartUserSession or
             LocalIpcOperation.StopUserSession or
-            LocalIpcOperation.BindSelectionPolicy;
+            LocalIpcOperation.BindProcessGame;
 
         /// <summary>
         /// Only cleanup requests from LocalSystem or administrators are privileged. All others must
@@ -1672,7 +1671,7 @@ namespace DorroTia.Client.Service
                 return PipeDenied(request);
             // Binding a policy while nothing is owned or running is run at once, without claiming
             // ownership.
-            if (request == LocalIpcOperation.BindSelectionPolicy)
+            if (request == LocalIpcOperation.BindProcessGame)
             {
                 bool unowned;
                 lock (gate)
@@ -1696,8 +1695,8 @@ namespace DorroTia.Client.Service
                     if (state != ManagedTunnelRuntimeState.Idle || status.HasPreparedIdentity || binding != null)
                         return PipeDenied(request);
                     if (request is LocalIpcOperation.PrepareConnectionIdentity or
-                        LocalIpcOperation.StartManagedTunnel or LocalIpcOperation.SetSelectedApplications or
-                        LocalIpcOperation.StartUserSession or LocalIpcOperation.BindSelectionPolicy)
+                        LocalIpcOperation.SetSelectedApplications or
+                        LocalIpcOperation.StartUserSession or LocalIpcOperation.BindProcessGame)
                     {
                         if (localIdentityId != null && localIdentityId != status.LocalIdentityId)
                             return Task.FromResult(PipeFailure(request, LocalIpcErrorCode.IdentityMismatch,
@@ -1768,7 +1767,7 @@ namespace DorroTia.Client.Service
                 // request's first synchronous step see the same state. Policy binding and stops of
                 // a live tunnel are submitted after the gate is released. A throwing submit undoes
                 // the count before rethrowing.
-                if (request != LocalIpcOperation.BindSelectionPolicy &&
+                if (request != LocalIpcOperation.BindProcessGame &&
                     (!stop || state == ManagedTunnelRuntimeState.Idle))
                 {
                     try
@@ -2034,7 +2033,7 @@ namespace DorroTia.Client.Service
         }
 
         static Task<LocalIpcResponse> PipeDenied(LocalIpcOperation request) =>
-            Task.FromResult(PipeFailure(request, LocalIpcErrorCode.AccessDenied,
+            Task.FromResult(PipeFailure(request, LocalIpcErrorCode.Unauthorized,
                 "Caller does not own the current operation."));
 
         static LocalIpcResponse PipeFailure(LocalIpcOperation request, LocalIpcErrorCode error, string message) =>
@@ -2056,7 +2055,7 @@ namespace DorroTia.Client.Service
             DorroTia.Client.Contracts.UserSessionStartRequest request, PipeCallerIdentity caller)
         {
             if (userSessionFactory == null || !caller.TryGetProcess(out var instance))
-                return new ManagedTunnelOperationResult(false, LocalIpcErrorCode.AccessDenied,
+                return new ManagedTunnelOperationResult(false, LocalIpcErrorCode.Unauthorized,
                     "USER_SESSION_AUTHORITY_UNAVAILABLE");
             if (identities.GetStatus().LocalIdentityId != request.LocalIdentityId ||
                 !UserSessionRequestValidation.IsAccessProtectionRequest(request.AccessMode,
@@ -2080,7 +2079,7 @@ namespace DorroTia.Client.Service
                     return new ManagedTunnelOperationResult(false, LocalIpcErrorCode.InvalidRequest,
                         "CLIENT_VERSION_RETIRED");
                 if (!backend.IsSupported)
-                    return new ManagedTunnelOperationResult(false, LocalIpcErrorCode.Unsupported,
+                    return new ManagedTunnelOperationResult(false, LocalIpcErrorCode.ManagedNetworkingUnavailable,
                         "Managed networking is unavailable.");
                 // A policy reference must name the currently bound, admitting policy, with no
                 // manual application list and a matching scope when one is given. Without a

@@ -142,18 +142,13 @@ public static class Program
             services.GetRequiredService<EphemeralConnectionIdentityStore>(),
             new DataPlaneGenerationFactory(
                 services.GetRequiredService<EphemeralConnectionIdentityStore>(),
-                diagnostics: null,
-                recoveryObserver: null,
-                preflight: null,
-                metrics: null,
                 networkExperiments: networkExperiments),
             services.GetRequiredService<IPowerLifecycleSource>()));
         services.AddSingleton(services => new ManagedTunnelCoordinator(
             services.GetRequiredService<EphemeralConnectionIdentityStore>(),
             services.GetRequiredService<IManagedTunnelBackend>(),
-            factory: null,
-            sessionFactory: new InstalledUserSessionConnectionFactory(),
-            ownershipObserver: services.GetRequiredService<DorroTia.Client.Service.ProcessTree.ProcessTreeHostedService>()));
+            userSessionFactory: new InstalledUserSessionConnectionFactory(),
+            processObserver: services.GetRequiredService<DorroTia.Client.Service.ProcessTree.ProcessTreeHostedService>()));
         services.AddSingleton<IPipeCallerIdentityProvider, WindowsPipeCallerIdentityProvider>();
         services.AddSingleton(services => DorroTia.Client.Service.Rules.ProcessGameConfiguration.OpenContentDirectory());
         services.AddSingleton(services => DorroTia.Client.Product.Recognition.GameRuleCatalog.From(services.GetRequiredService<DorroTia.Rules.Core.GameRuleStore>()));
@@ -164,15 +159,13 @@ public static class Program
             return new GameSessionStore(
                 services.GetRequiredService<DorroTia.Client.Service.ProcessTree.ProcessTreeManager>(),
                 services.GetRequiredService<DorroTia.Client.Product.Recognition.IndependentRecognitionCatalogResult>(),
-                directoryChanges: null,
-                recognitionDemandChanged: processObservation.SetRecognitionDemand,
-                catalogFailureGeneration: null,
+                observationDemand: processObservation.SetRecognitionDemand,
                 historyDirectory: Path.Combine(DorroTiaProductPaths.DataRoot, "GameSessionHistory"));
         });
         services.AddSingleton(services => new ServiceFullCatalogRecognition(
             services.GetRequiredService<DorroTia.Client.Product.Recognition.IndependentRecognitionCatalogResult>(),
             new WindowsDiscoveryFileSystem(),
-            onRecognized: id => services.GetRequiredService<DorroTia.Client.Service.Rules.ProcessGameCatalog>().LoadCachedRecognition(id)));
+            loadCurrentRule: id => services.GetRequiredService<DorroTia.Client.Service.Rules.ProcessGameCatalog>().LoadCachedRecognition(id)));
         services.AddSingleton(services => new ServiceGameSessions(
             services.GetRequiredService<GameSessionStore>(),
             services.GetRequiredService<ServiceFullCatalogRecognition>()));
@@ -197,8 +190,7 @@ public static class Program
             services.GetRequiredService<GameSessionStore>(),
             services.GetRequiredService<IGameMonitoringFactory>(),
             services.GetRequiredService<ServiceFullCatalogRecognition>(),
-            diagnostics: null,
-            demandChanged: services.GetRequiredService<DorroTia.Client.Service.ProcessTree.ProcessTreeHostedService>().SetMonitoringDemand));
+            monitoringDemand: services.GetRequiredService<DorroTia.Client.Service.ProcessTree.ProcessTreeHostedService>().SetMonitoringDemand));
         services.AddSingleton<Microsoft.Extensions.Hosting.IHostedService>(services => services.GetRequiredService<GameMonitoringHost>());
         services.AddSingleton<DorroTia.Client.Service.Rules.ProcessGameCatalog>(services =>
         {
@@ -207,15 +199,14 @@ public static class Program
                 services.GetRequiredService<ManagedTunnelCoordinator>(),
                 store,
                 DorroTia.Client.Service.Rules.ProcessGameConfiguration.OpenUpdates(null),
-                processObservationRequested: () =>
+                processSnapshot: () =>
                 {
                     // Requests a fresh observation before reading the snapshot, so the returned
                     // snapshot reflects at least that request.
                     services.GetRequiredService<DorroTia.Client.Service.ProcessTree.ProcessTreeHostedService>().RequestObservation();
                     return services.GetRequiredService<DorroTia.Client.Service.ProcessTree.ProcessTreeManager>().CurrentSnapshot;
                 },
-                diagnostics: null,
-                onRecognitionChanged: next =>
+                catalogChanged: next =>
                 {
                     // Resolved inside the callback for the same reason: constructing the catalog
                     // must not require the recognition object.

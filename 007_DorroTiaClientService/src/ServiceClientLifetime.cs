@@ -33,13 +33,13 @@ internal sealed class ServiceClientLifetime : BackgroundService
     {
         // Only interactive callers whose process can be resolved may attach.
         if (!caller.IsInteractive || !caller.TryGetProcess(out var process))
-            return Reply(LocalIpcOperation.AttachClient, LocalIpcErrorCode.ClientProcessUnavailable, "CLIENT_PROCESS_UNAVAILABLE");
+            return Reply(LocalIpcOperation.AttachClientLifetime, LocalIpcErrorCode.ClientProcessUnavailable, "CLIENT_PROCESS_UNAVAILABLE");
         lock (gate)
         {
             if (stopping || host.ApplicationStopping.IsCancellationRequested)
-                return Reply(LocalIpcOperation.AttachClient, LocalIpcErrorCode.Cancelled, "SERVICE_STOPPING");
+                return Reply(LocalIpcOperation.AttachClientLifetime, LocalIpcErrorCode.Cancelled, "SERVICE_STOPPING");
             // A repeated attach from the same process succeeds without adding a second watch.
-            if (clients.ContainsKey(process)) return Reply(LocalIpcOperation.AttachClient, LocalIpcErrorCode.None, "OK");
+            if (clients.ContainsKey(process)) return Reply(LocalIpcOperation.AttachClientLifetime, LocalIpcErrorCode.None, "OK");
             var client = new Client(caller.ProcessPin.Retain());
             try
             {
@@ -49,7 +49,7 @@ internal sealed class ServiceClientLifetime : BackgroundService
                 client.Watch = client.Pin.WatchExit(() => OnExit(process, client));
                 // The first attach releases the 30-second startup wait in ExecuteAsync.
                 attached.TrySetResult();
-                return Reply(LocalIpcOperation.AttachClient, LocalIpcErrorCode.None, "OK");
+                return Reply(LocalIpcOperation.AttachClientLifetime, LocalIpcErrorCode.None, "OK");
             }
             catch
             {

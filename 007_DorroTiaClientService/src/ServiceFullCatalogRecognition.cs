@@ -154,7 +154,7 @@ internal sealed class ServiceFullCatalogRecognition
                 // 32/64-bit evidence and make a valid release disagree with the
                 // observation, then fail without changing catalog or operating state.
                 var evidence2 = RecognitionCatalogPipeline.ResolveInstallations(
-                    source, discoveryReport, files, manual, inspector: inspector, windowsBitness: windowsBitness, token: token);
+                    source, discoveryReport, files, manual, executableInspector: inspector, windowsBitness: windowsBitness, cancellationToken: token);
                 // Last caller cancellation has won before this point. Once the
                 // catalog store is committed, the rest of this synchronous block
                 // must publish every generation-derived cache coherently.

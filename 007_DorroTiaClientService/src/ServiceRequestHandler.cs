@@ -6,6 +6,7 @@ using DorroTia.Client.Service.Rules;
 using DorroTia.Client.Service.GameOptimization;
 using DorroTia.Client.Service.GameMonitoring;
 using DorroTia.Client.Service.GameAssistantDiagnostics;
+using DorroTia.Client.Service.Traffic;
 
 
 namespace DorroTia.Client.Service;
@@ -61,70 +62,67 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
  }
  async Task<LocalIpcResponse> HandleAuthorizedAsync(LocalIpcRequest request,PipeCallerIdentity caller,CancellationToken cancellationToken)
   {switch(request.Operation){
-   case LocalIpcOperation.GetVersion:
-    return new LocalIpcResponse{ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=request.Operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK",ServiceVersion=serviceVersion,Privilege=new(isPrivilegedProcess)};
+   case LocalIpcOperation.GetServiceStatus:
+    return Success(request.Operation) with{ServiceStatus=new(){ServiceVersion=serviceVersion,ProtocolVersion=LocalIpcProtocol.ProtocolVersion,ServiceState=tunnelCoordinator.State.ToString(),IsPrivilegedProcess=isPrivilegedProcess,ManagedNetworkingSupported=tunnelCoordinator.IsSupported,EphemeralManagedIdentitySupported=true}};
    case LocalIpcOperation.PrepareConnectionIdentity:
     return PrepareIdentity(request.Operation,request.LocalIdentityId);
    case LocalIpcOperation.DestroyConnectionIdentity:
     return DestroyIdentity(request.Operation,request.LocalIdentityId);
    case LocalIpcOperation.GetConnectionIdentityStatus:
     return GetIdentityStatus(request.Operation);
-   case LocalIpcOperation.StartManagedTunnel:
    case LocalIpcOperation.StopManagedTunnel:return await StopTunnelAsync(request,cancellationToken).ConfigureAwait(false);
    case LocalIpcOperation.SetSelectedApplications:return SetSelectedApplications(request);
    case LocalIpcOperation.GetManagedTunnelStatus:{
     return GetManagedTunnelStatus();
    }
-   case LocalIpcOperation.SessionSelectionGameSetGet:
-   case LocalIpcOperation.SessionSelectionGameSetCatalogPage:
-   case LocalIpcOperation.SessionSelectionProcessQuickSave:
-   case LocalIpcOperation.SessionSelectionProcessQuickCatalogPage:
-   case LocalIpcOperation.SessionSelectionProcessResolution:
+   case LocalIpcOperation.StartUserSession:
+    return ToResponse(request.Operation,tunnelCoordinator.StartUserSession(request.UserSessionStart!,caller));
+   case LocalIpcOperation.StopUserSession:
+    return ToResponse(request.Operation,await tunnelCoordinator.StopUserSessionAsync(request.UserSessionOperationKey,request.LocalIdentityId).WaitAsync(cancellationToken).ConfigureAwait(false));
+   case LocalIpcOperation.RefreshUserSessionCredentials:
+    return ToResponse(request.Operation,await tunnelCoordinator.RefreshUserCredentialsAsync(request.UserSessionOperationKey,request.UserSessionCredentials!,caller,cancellationToken).ConfigureAwait(false));
+   case LocalIpcOperation.GetProcessGames:
+   case LocalIpcOperation.InspectProcessGame:
+   case LocalIpcOperation.BindProcessGame:
+   case LocalIpcOperation.GetProcessGameInstances:
+   case LocalIpcOperation.SynchronizeProcessGames:
+   case LocalIpcOperation.GetProcessRulesSynchronization:
+   case LocalIpcOperation.GetGameRuleContent:
     return await ProcessGames.HandleAsync(request,caller,cancellationToken).ConfigureAwait(false);
-   case LocalIpcOperation.RuleRecognitionOpen:
-   case LocalIpcOperation.RuleRecognitionRead:
-    return new LocalIpcResponse{ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=request.Operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK",GameSession=await GameSessions.ReadAsync(request.GameSessionQuery!,caller,cancellationToken)};
-   case LocalIpcOperation.ApplyGameOptimization:
-   case LocalIpcOperation.ReadGameOptimizationStatus:
-   case LocalIpcOperation.StopGameOptimization:
-    var optimizationStatus=request.Operation==LocalIpcOperation.ApplyGameOptimization?
-     await GameOptimization.ApplyAsync(request.GameOptimization!,caller,cancellationToken):
-     request.Operation==LocalIpcOperation.StopGameOptimization?
-      await GameOptimization.StopAsync(caller,cancellationToken):
-      await GameOptimization.ReadAsync(caller,cancellationToken);
-    return new LocalIpcResponse{ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=request.Operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK",GameOptimization=optimizationStatus};
-   case LocalIpcOperation.StartGameMonitoring:
-   case LocalIpcOperation.ReadGameMonitoringStatus:
-   case LocalIpcOperation.StopGameMonitoring:
-    var monitoringStatus=request.Operation==LocalIpcOperation.StartGameMonitoring?
-     await GameMonitoring.StartAsync(request.GameMonitoring!.RecognitionId,caller,cancellationToken):
-     request.Operation==LocalIpcOperation.StopGameMonitoring?
-      await GameMonitoring.StopAsync(caller,cancellationToken):
-      await GameMonitoring.ReadAsync(caller,cancellationToken);
-    return new LocalIpcResponse{ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=request.Operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK",GameMonitoring=monitoringStatus};
-   case LocalIpcOperation.SubmitGameMonitoringReport:
-    return new LocalIpcResponse{ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=request.Operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK",GameMonitoringReport=await GameMonitoring.AcceptReportAsync(request.GameMonitoringReport!,caller,cancellationToken)};
-   case LocalIpcOperation.ReadGameMonitoringHistory:
-    return new LocalIpcResponse{ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=request.Operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK",GameMonitoringHistoryPage=await GameMonitoring.ReadHistoryAsync(caller,cancellationToken)};
-   case LocalIpcOperation.RunGameGpuCheck:
-    var gpuCheck=await GameGpuCheck.RunAsync(request.GameGpuCheck!,caller,cancellationToken);
-    // Only InternalError becomes a failed response. Every other outcome is returned with
-    // Success=true and the check's own message.
-    if(gpuCheck.Outcome==LocalIpcErrorCode.InternalError)return Failure(request.Operation,gpuCheck.Outcome.Value,gpuCheck.Message);
-    return new LocalIpcResponse{ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=request.Operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message=gpuCheck.Message,GameGpuCheck=gpuCheck};
-  }
-  // This is reached only when no case above returned. A transaction or credential import id in the
-  // request is handled before the operation switch below, whatever the operation is.
-  if(request.MainSessionApplyTransaction is not null)return await tunnelCoordinator.ApplyMainSessionPrivateTransactionAsync(request.MainSessionApplyTransaction).ConfigureAwait(false);
-  if(request.PrivateCredentialImportId is not null)return await tunnelCoordinator.ImportMainSessionCredentialAsync(request.PrivateCredentialImportId.Value).ConfigureAwait(false);
-  switch(request.Operation){
-   case LocalIpcOperation.PrepareUserSessionLogin:return await tunnelCoordinator.PrepareUserSessionLoginAsync(request.UserSessionLoginRequest,cancellationToken).ConfigureAwait(false);
-   case LocalIpcOperation.CommitPreparedUserSessionLogin:return await tunnelCoordinator.CommitPreparedUserSessionLoginAsync(request.PrepareUserSessionLoginId,cancellationToken).ConfigureAwait(false);
-   case LocalIpcOperation.CancelPreparedUserSessionLogin:return await tunnelCoordinator.CancelPreparedUserSessionLoginAsync(request.PrepareUserSessionLoginId,cancellationToken).ConfigureAwait(false);
+   case LocalIpcOperation.GetGameSessions:
+    return Success(request.Operation) with{GameSessions=await GameSessions.ReadAsync(request.GameSessionQuery!,caller,cancellationToken)};
+   case LocalIpcOperation.ConfigureGameOptimization:
+   case LocalIpcOperation.GetGameOptimization:
+    // A read passes no configuration.
+    var optimizationStatus=await GameOptimization.RequestAsync(request.Operation==LocalIpcOperation.ConfigureGameOptimization?request.GameOptimization:null,caller,cancellationToken);
+    return Success(request.Operation) with{GameOptimization=optimizationStatus};
+   case LocalIpcOperation.ConfigureGameMonitoring:
+   case LocalIpcOperation.GetGameMonitoring:
+    // The monitoring history is read through GetGameMonitoring with a history request.
+    if(request.Operation==LocalIpcOperation.GetGameMonitoring&&request.GameMonitoringHistory is not null)
+     return Success(request.Operation) with{GameMonitoringHistory=await GameMonitoring.HistoryAsync(request.GameMonitoringHistory,caller,cancellationToken)};
+    var monitoringStatus=await GameMonitoring.RequestAsync(request.Operation==LocalIpcOperation.ConfigureGameMonitoring?request.GameMonitoring:null,caller,cancellationToken,request.GameMonitoringWindows);
+    return Success(request.Operation) with{GameMonitoring=monitoringStatus};
+   case LocalIpcOperation.GetGameMonitoringReport:
+    return Success(request.Operation) with{GameMonitoringReport=await GameMonitoring.ReportAsync(request.GameMonitoringReport!,caller,cancellationToken)};
+   case LocalIpcOperation.CheckGameGpu:
+    var gpuCheck=await GameGpuCheck.CheckAsync(request.GameGpuCheck!,caller,cancellationToken);
+    // A check that fails throws; every evidence, Unknown included, is returned with Success=true
+    // and the evidence's own detail as message.
+    return new LocalIpcResponse{ProtocolVersion=LocalIpcProtocol.ProtocolVersion,Operation=request.Operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message=gpuCheck.Evidence.Detail,GameGpuCheck=gpuCheck};
+   case LocalIpcOperation.ClearMtuCache:
+    // The cache is kept per Windows user, the owner the user session measures under.
+    if(!caller.TryGetProcess(out var owner))return Failure(request.Operation,LocalIpcErrorCode.Unauthorized,"CLIENT_PROCESS_UNAVAILABLE");
+    MtuCache.Shared.Clear(owner.UserSid);
+    return Success(request.Operation);
+   case LocalIpcOperation.AttachClientLifetime:
+    return ClientLifetime.Attach(caller);
    case LocalIpcOperation.GetDiagnostics:return CreateDiagnosticsResponse(request.Operation);
-   default:return Failure(request.Operation,LocalIpcErrorCode.UnsupportedOperation,"The requested operation is not supported by this service version.");
+   default:return Failure(request.Operation,LocalIpcErrorCode.UnknownOperation,"The requested operation is not supported by this service version.");
   }
  }
+ static LocalIpcResponse Success(LocalIpcOperation operation)
+  =>new(){ProtocolVersion=LocalIpcProtocol.ProtocolVersion,Operation=operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK"};
  /// <summary>
  /// This checks only that the payload an operation needs is present. Operations not listed always
  /// pass, and field contents are not inspected here.
@@ -132,13 +130,13 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
  static bool IsPayloadShapeValid(LocalIpcRequest request)
   =>request.Operation switch{
    LocalIpcOperation.StartUserSession=>request.UserSessionStart?.Credentials is not null,
-   LocalIpcOperation.ImportMainSessionCredentials=>request.UserSessionCredentials is not null,
-   LocalIpcOperation.RuleRecognitionRead=>request.GameSessionQuery is not null,
+   LocalIpcOperation.RefreshUserSessionCredentials=>request.UserSessionCredentials is not null,
+   LocalIpcOperation.GetGameSessions=>request.GameSessionQuery is not null,
    LocalIpcOperation.SetSelectedApplications=>request.SelectedApplications is not null,
-   LocalIpcOperation.ApplyGameOptimization=>request.GameOptimization is not null,
-   LocalIpcOperation.RunGameGpuCheck=>request.GameGpuCheck is not null,
-   LocalIpcOperation.StartGameMonitoring=>request.GameMonitoring is not null,
-   LocalIpcOperation.SubmitGameMonitoringReport=>request.GameMonitoringReport is not null,
+   LocalIpcOperation.ConfigureGameOptimization=>request.GameOptimization is not null,
+   LocalIpcOperation.CheckGameGpu=>request.GameGpuCheck is not null,
+   LocalIpcOperation.ConfigureGameMonitoring=>request.GameMonitoring is not null,
+   LocalIpcOperation.GetGameMonitoringReport=>request.GameMonitoringReport is not null,
    _=>true
   };
  /// <summary>
@@ -146,10 +144,11 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
  /// the message "Already prepared.".
  /// </summary>
  LocalIpcResponse PrepareIdentity(LocalIpcOperation operation,string localIdentityId){
-  var preparation=tunnelCoordinator.PrepareConnectionIdentity(localIdentityId);
+  // Without an id the store prepares its own current identity.
+  var preparation=localIdentityId is null?tunnelCoordinator.PrepareConnectionIdentity():tunnelCoordinator.PrepareConnectionIdentity(localIdentityId);
   if(preparation is null)
    return Failure(operation,LocalIpcErrorCode.IdentityMismatch,"The preparation operation is no longer current.");
-  return new LocalIpcResponse{ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message=preparation.ReusedExisting?"Already prepared.":"OK",PreparedIdentity=preparation};
+  return new LocalIpcResponse{ProtocolVersion=LocalIpcProtocol.ProtocolVersion,Operation=operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message=preparation.ReusedExisting?"Already prepared.":"OK",PreparedIdentity=preparation};
  }
  LocalIpcResponse DestroyIdentity(LocalIpcOperation operation,string localIdentityId){
   var result=tunnelCoordinator.DestroyConnectionIdentity(localIdentityId);
@@ -157,11 +156,11 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
   return result switch{
    IdentityDestroyResult.IdentityMismatch=>Failure(operation,LocalIpcErrorCode.IdentityMismatch,"The identity did not match."),
    IdentityDestroyResult.IdentityInUse=>Failure(operation,LocalIpcErrorCode.IdentityInUse,"The identity is in use."),
-   _=>new LocalIpcResponse{ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message=result==IdentityDestroyResult.AlreadyAbsent?"Already absent.":"OK"}
+   _=>new LocalIpcResponse{ProtocolVersion=LocalIpcProtocol.ProtocolVersion,Operation=operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message=result==IdentityDestroyResult.AlreadyAbsent?"Already absent.":"OK"}
   };
  }
  LocalIpcResponse GetIdentityStatus(LocalIpcOperation operation)
-  =>new LocalIpcResponse{ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK",IdentityStatus=tunnelCoordinator.GetConnectionIdentityStatus()};
+  =>new LocalIpcResponse{ProtocolVersion=LocalIpcProtocol.ProtocolVersion,Operation=operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK",IdentityStatus=tunnelCoordinator.GetConnectionIdentityStatus()};
  async Task<LocalIpcResponse> StopTunnelAsync(LocalIpcRequest request,CancellationToken cancellationToken){
   // Cancellation abandons only the caller's wait; the coordinator's
   // stop is not cancelled and runs to completion on its own.
@@ -180,7 +179,7 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
  internal static LocalIpcResponse CreateManagedTunnelStatusResponse(ManagedTunnelStatus status)
   =>new()
   {
-   ProtocolVersion=LocalIpcContract.ProtocolVersion,
+   ProtocolVersion=LocalIpcProtocol.ProtocolVersion,
    Operation=LocalIpcOperation.GetManagedTunnelStatus,
    Success=true,
    ErrorCode=LocalIpcErrorCode.None,
@@ -189,13 +188,13 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
   };
  static LocalIpcResponse ToResponse(LocalIpcOperation operation,ManagedTunnelOperationResult result)
   =>new()
-   {ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=operation,Success=result.Success,ErrorCode=result.ErrorCode,Message=result.Message};
+   {ProtocolVersion=LocalIpcProtocol.ProtocolVersion,Operation=operation,Success=result.Success,ErrorCode=result.ErrorCode,Message=result.Message};
  static bool IsCanonicalLocalIdentityId(string? value)
   =>value is not null&&value.Length==32&&value.All(c=>(c>='0'&&c<='9')||(c>='a'&&c<='f'));
  static LocalIpcResponse Failure(LocalIpcOperation operation,LocalIpcErrorCode errorCode,string message)
   =>new()
   {
-   ProtocolVersion=LocalIpcContract.ProtocolVersion,
+   ProtocolVersion=LocalIpcProtocol.ProtocolVersion,
    Operation=operation,
    Success=false,
    ErrorCode=errorCode,
@@ -204,6 +203,6 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
  LocalIpcResponse CreateDiagnosticsResponse(LocalIpcOperation operation){
   // ToArray copies the snapshot's events into a new array for the response.
   var events=diagnostics.Snapshot().Events.ToArray();
-  return new(){ProtocolVersion=LocalIpcContract.ProtocolVersion,Operation=operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK",Diagnostics=new(){Events=events}};
+  return new(){ProtocolVersion=LocalIpcProtocol.ProtocolVersion,Operation=operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK",Diagnostics=new(){Events=events}};
  }
 }

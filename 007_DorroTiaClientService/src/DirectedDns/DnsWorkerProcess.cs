@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text.Json;
-using DorroTia.Client.Contracts.Ipc;
-using DorroTia.Client.Contracts.Ipc.Directed;
 using DorroTia.Client.Service.Rules;
 using DorroTia.Client.Service.Traffic;
 namespace DorroTia.Client.Service.DirectedDns;

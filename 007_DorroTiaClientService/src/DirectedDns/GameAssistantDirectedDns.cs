@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.Json;
 using DorroTia.Client.Service.Traffic;
+using Microsoft.Extensions.Hosting;
 
 namespace DorroTia.Client.Service.DirectedDns;
 

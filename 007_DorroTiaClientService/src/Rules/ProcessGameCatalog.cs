@@ -15,7 +15,7 @@ using Microsoft.Extensions.Hosting;
 
 namespace DorroTia.Client.Service.Rules;
 
-internal sealed class ProcessGameCatalog : BackgroundService
+internal sealed partial class ProcessGameCatalog : BackgroundService
 {
     private readonly SemaphoreSlim updateGate = new(1, 1);
     private readonly SemaphoreSlim synchronizationRequested = new(0, 1);
