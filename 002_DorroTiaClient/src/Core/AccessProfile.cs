@@ -83,8 +83,11 @@ public sealed record AccessProfile(string Origin,
         }
     }
 
-    /// <summary>A handler that owns the trusted certificate and disposes it with itself.</summary>
-    private sealed class TrustOwner(X509Certificate2 certificate) : DelegatingHandler
+    /// <summary>
+    /// A handler that owns the trusted certificate and disposes it with itself. Its inner handler
+    /// takes the server's chain only when it ends at that certificate.
+    /// </summary>
+    private sealed class TrustOwner(X509Certificate2 certificate) : DelegatingHandler(ProductHttpTransport.CreateHandler([certificate]))
     {
         protected override void Dispose(bool disposing)
         {
