@@ -136,17 +136,7 @@ public sealed class DisplayPreviewHost : IAssistantDisplayPreviewHost
             return Failure("没有可用的独立显示恢复程序，未修改显示器。", request.ActionId, hasRecovery: false);
         var parent = PowerRecoveryHost.CurrentParent();
         request = request with { ParentProcessId = parent.ParentProcessId, ParentStartTimeUtcTicks = parent.ParentStartTimeUtcTicks };
-        var startInfo = new ProcessStartInfo(executable)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WindowStyle = ProcessWindowStyle.Hidden,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        };
-        startInfo.ArgumentList.Add("--display-preview");
-        startInfo.ArgumentList.Add(recovery);
+        var startInfo = PowerRecoveryHost.HelperStartInfo(executable, "--display-preview", recovery);
         Process process;
         try { process = Process.Start(startInfo) ?? throw new IOException("无法启动独立显示恢复程序。"); }
         catch (Exception exception) when (exception is Win32Exception or IOException or InvalidOperationException)

@@ -23,6 +23,22 @@ public sealed class PowerRecoveryHost : IAssistantPowerRecoveryHost
     /// </summary>
     public PowerRecoveryHost(string recoveryPath)
         : this(() => ProcessChild.Start(recoveryPath, null), CurrentParent) { }
+    /// <summary>The helper in one of its two modes: no window, all three standard streams redirected.</summary>
+    internal static ProcessStartInfo HelperStartInfo(string helper, string mode, string recoveryPath)
+    {
+        var startInfo = new ProcessStartInfo(helper)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            WindowStyle = ProcessWindowStyle.Hidden,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        startInfo.ArgumentList.Add(mode);
+        startInfo.ArgumentList.Add(Path.GetFullPath(recoveryPath));
+        return startInfo;
+    }
     internal static AssistantPowerRecoveryRequest CurrentParent()
     {
         using var self = Process.GetCurrentProcess();
@@ -199,17 +215,7 @@ public sealed class PowerRecoveryHost : IAssistantPowerRecoveryHost
                 || !File.Exists(Path.ChangeExtension(helper, ".runtimeconfig.json"))
                 || !File.Exists(Path.ChangeExtension(helper, ".deps.json")))
                 throw new IOException("没有可用的独立电源恢复程序，禁止电源写入。");
-            var startInfo = new ProcessStartInfo(helper)
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                WindowStyle = ProcessWindowStyle.Hidden,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            startInfo.ArgumentList.Add("--power-recovery");
-            startInfo.ArgumentList.Add(Path.GetFullPath(recoveryPath));
+            var startInfo = HelperStartInfo(helper, "--power-recovery", recoveryPath);
             var process = Process.Start(startInfo) ?? throw new IOException("无法启动独立电源恢复程序。");
             // Drains redirected stderr so a full error pipe cannot stall the child.
             process.StandardError.ReadToEndAsync();

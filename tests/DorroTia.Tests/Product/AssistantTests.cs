@@ -203,3 +203,43 @@ public class WindowsAssistantSystemTests
         Assert.Equal(DisplayPreviewWatchdog.DisplayValue(MemoryMachine.Fast), await system.ReadAsync(saved));
     }
 }
+
+public class DisplayPreviewHostTests : IDisposable
+{
+    // Beside the test binaries rather than in the temp folder, which may forbid running programs.
+    readonly string directory = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "preview-host-" + Guid.NewGuid().ToString("N"))).FullName;
+    public void Dispose() => Directory.Delete(directory, true);
+
+    /// <summary>
+    /// A stand-in for DorroTia.DisplayPreview.exe (a shell script, so Unix only): it keeps the request
+    /// and its arguments, replies "armed" and "preview", then "finished" with the decision line.
+    /// </summary>
+    [Fact]
+    public async Task BeginStartsTheHelperAndConfirmEndsIt()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var helper = Path.Combine(directory, "preview.sh");
+        File.WriteAllText(helper, """
+            #!/bin/sh
+            read request
+            printf '%s\n%s\n' "$*" "$request" > "$0.seen"
+            echo '{"Event":"armed","Result":{"Success":false,"Summary":"","Outcomes":[],"HasRecovery":true}}'
+            echo '{"Event":"preview","Result":{"Success":true,"Summary":"","Outcomes":[],"HasRecovery":true,"PendingDisplayPreview":{"Id":"p1","ActionId":"a1","ExpiresAt":"2030-01-01T00:00:00Z","OldValue":"60","NewValue":"144"}}}'
+            read decision
+            printf '{"Event":"finished","Result":{"Success":true,"Summary":"%s","Outcomes":[],"HasRecovery":false}}\n' "$decision"
+            """.ReplaceLineEndings("\n"));
+        File.SetUnixFileMode(helper, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var journal = Path.Combine(directory, "recovery.json");
+        var host = new DisplayPreviewHost(journal, helper);
+        var value = new AssistantValue("{}", "60 Hz");
+
+        var begun = await host.BeginAsync(new("p1", "a1", null, DisplayPreviewWatchdog.DisplaySetting(MemoryMachine.Display), value, value, 0, 0), CancellationToken.None);
+        var confirmed = await host.ConfirmAsync("p1", CancellationToken.None);
+
+        Assert.Equal("p1", begun.PendingDisplayPreview!.Id);
+        Assert.Equal((true, "confirm:p1"), (confirmed.Success, confirmed.Summary));
+        var seen = File.ReadAllLines(helper + ".seen");
+        Assert.Equal("--display-preview " + journal, seen[0]);
+        Assert.Contains($"\"ParentProcessId\":{Environment.ProcessId}", seen[1]);
+    }
+}
