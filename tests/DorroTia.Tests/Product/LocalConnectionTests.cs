@@ -19,13 +19,17 @@ sealed class ServicePipe : IAsyncDisposable
         while (!stop.IsCancellationRequested)
         {
             await using var pipe = new NamedPipeServerStream(Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            try { await pipe.WaitForConnectionAsync(stop.Token); }
+            try
+            {
+                await pipe.WaitForConnectionAsync(stop.Token);
+                // A client that hangs up without sending (an untrusted server) leaves no request.
+                if (await LocalIpcFraming.ReadFrameAsync(pipe, stop.Token) is not { } frame) continue;
+                var request = LocalIpcJson.Deserialize<LocalIpcRequest>(frame);
+                lock (Requests) Requests.Add(request);
+                await LocalIpcFraming.WriteFrameAsync(pipe, LocalIpcJson.Serialize(handle(request)), stop.Token);
+            }
             catch (OperationCanceledException) { return; }
-            // A client that hangs up without sending (an untrusted server) leaves no request.
-            if (await LocalIpcFraming.ReadFrameAsync(pipe, stop.Token) is not { } frame) continue;
-            var request = LocalIpcJson.Deserialize<LocalIpcRequest>(frame);
-            lock (Requests) Requests.Add(request);
-            await LocalIpcFraming.WriteFrameAsync(pipe, LocalIpcJson.Serialize(handle(request)), stop.Token);
+            catch (IOException) { }
         }
     }
 
