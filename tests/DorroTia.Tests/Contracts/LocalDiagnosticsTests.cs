@@ -3,6 +3,8 @@ using DorroTia.Client.Contracts;
 
 namespace DorroTia.Tests.Contracts;
 
+/// <summary>The log is process-wide: these tests run alone so no other test logs into their folder.</summary>
+[Collection(nameof(ProcessWideLog))]
 public class LocalDiagnosticsTests
 {
     [Fact]
@@ -16,8 +18,10 @@ public class LocalDiagnosticsTests
                 "sent Bearer abc.def password=hunter2&keep=1 https://control.test/v1/a?code=42 done");
             LocalDiagnostics.Error("sync", "failed", new InvalidOperationException("token: s3cr3t"));
 
+            // Work that other tests left running may still log into the process-wide log.
             var log = Assert.Single(Directory.GetFiles(Path.Combine(root, "logs"), "*-tests-*.jsonl"));
-            var entries = File.ReadAllLines(log).Select(line => JsonDocument.Parse(line).RootElement).ToArray();
+            var entries = File.ReadAllLines(log).Select(line => JsonDocument.Parse(line).RootElement)
+                .Where(e => e.GetProperty("operation").GetString() is "process.start" or "sign-in" or "sync").ToArray();
             Assert.Equal(["process.start", "sign-in", "sync"], entries.Select(e => e.GetProperty("operation").GetString()));
             Assert.Equal(
                 "sent Bearer [redacted] password=[redacted]&keep=1 https://control.test/v1/a?[redacted] done",
@@ -26,7 +30,8 @@ public class LocalDiagnosticsTests
             Assert.Equal("token: [redacted]",
                 entries[2].GetProperty("errors")[0].GetProperty("message").GetString());
 
-            var crash = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(root, "crash_reports"))));
+            var crash = Assert.Single(Directory.GetFiles(Path.Combine(root, "crash_reports")).Select(File.ReadAllText),
+                report => report.Contains("\"operation\": \"sync\""));
             Assert.DoesNotContain("s3cr3t", crash);
             Assert.DoesNotContain("hunter2", crash);
         }
@@ -46,3 +51,6 @@ public class LocalDiagnosticsTests
         Assert.Equal("no secrets here", LocalDiagnostics.Redact("no secrets here"));
     }
 }
+
+[CollectionDefinition(nameof(ProcessWideLog), DisableParallelization = true)]
+public class ProcessWideLog;
