@@ -5,8 +5,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using DorroTia.Client.Contracts;
-using DorroTia.Client.Service.Diagnostics;
-using DorroTia.Client.Service.NativeInterop.WinDivert;
 using DorroTia.Client.Service.ProcessTree;
 using DorroTia.Client.Service.Rules;
 using DorroTia.Client.Service.Traffic;
@@ -803,7 +801,7 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
         // Live events pass creation time 0, and the destination is null for an unconnected socket.
         var udp = table.BeginUdpBinding(address.Flow_LocalAddr0, address.Flow_LocalPort,
             address.Flow_ProcessId, address.Flow_EndpointId,
-            createdFileTime: 0, destination: destination);
+            created: 0, connected: destination);
         if (udp is null) return null;
         // A binding that is already classified returns its existing decision.
         if (!udp.Classifying) return udp.Decision;
@@ -858,8 +856,8 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
             // Owners newer than the cutoff are left to the live socket events, so each binding is
             // seeded only once.
             if (owner.CreatedFileTime > current.SocketSnapshotCutoffFileTime) continue;
-            var binding = current.Table.BeginUdpBinding(owner.LocalAddressNbo, owner.LocalPort, owner.ProcessId,
-                createdFileTime: owner.CreatedFileTime);
+            var binding = current.Table.BeginUdpBinding(owner.LocalAddressNbo, owner.LocalPort, owner.ProcessId, endpoint: 0,
+                created: owner.CreatedFileTime);
             if (binding is not null) bindings.Add((owner, binding));
         }
         foreach (var (owner, binding) in bindings)

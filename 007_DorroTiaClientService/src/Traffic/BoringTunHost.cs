@@ -224,7 +224,7 @@ internal sealed class BoringTunHost
     {
         // Observed before MTU handling, so the observation happens even when the packet is
         // answered locally.
-        GameExitObservation?.Observe(identity,originalPacket,published:true);
+        GameExitObservation?.Observe(identity,originalPacket,outbound:true);
         // Path MTU enforcement. Read under _gate; never block while held.
         var mtu = PathMtu?.Snapshot;
         // Without a path MTU controller, 1440 is the inner MTU.
@@ -534,7 +534,7 @@ internal sealed class BoringTunHost
             if(_returnFragmentAdmissionClosed)
                 return InboundResult.Drop(InboundDisposition.DropHostUnavailable,"GenerationStopping");
             var fragment=_returnFragments.Accept(inner,out var repaired,out var fragmentReason);
-            if(fragment==Ipv4ReassemblyDisposition.Incomplete)
+            if(fragment==Ipv4ReassemblyDisposition.Pending)
                 return InboundResult.InboundNoOutput();
             if(fragment==Ipv4ReassemblyDisposition.Invalid)
                 return InboundResult.Drop(InboundDisposition.DropInvalidInnerPacket,fragmentReason);
@@ -650,7 +650,7 @@ internal sealed class BoringTunHost
         // than delivering it to a released local port.
         if(!_preparer.ObserveActiveMapping(entry.Identity))
             return InboundResult.Drop(InboundDisposition.DropNoMapping,"MappingDisappearedBeforeObserve");
-        GameExitObservation?.Observe(entry.Identity,restored,published:false);
+        GameExitObservation?.Observe(entry.Identity,restored,outbound:false);
         return InboundResult.InboundRestoredIpv4(entry.Identity,entry,restored);
     }
 
@@ -783,6 +783,47 @@ internal sealed class BoringTunHost
                 PoisonLocked("NativeDrainException: "+ex.GetType().Name);
             }
             return TickResult.Poisoned(_poisonReason);
+        }
+    }
+
+    /// <summary>
+    /// One timer tick of the native tunnel. With the connection probe on, a handshake is forced
+    /// when nothing has been authenticated yet, or nothing for ProtocolProbeCadence since the last
+    /// authentication or probe; the first unanswered probe starts UnansweredProbeAge.
+    /// </summary>
+    internal TickResult ProcessTick()
+    {
+        lock(_gate)
+        {
+            if(_state!=HostState.Healthy)
+                return TickResult.HostUnavailable(_state==HostState.Closed?"HostClosed":_poisonReason??"HostPoisoned");
+            try
+            {
+                var since=_probeStarted??_authenticatedAt;
+                bool probe=_connectionProbeEnabled&&!_outboundAdmissionClosed&&
+                    (since is null||_connectionClock.GetElapsedTime(since.Value)>=ProtocolProbeCadence);
+                var result=InvokeReplicationNativeLocked(probe?BoringTunAccessOperation.ForceHandshake:
+                    BoringTunAccessOperation.Tick,ReadOnlySpan<byte>.Empty,out _);
+                if(probe)
+                {
+                    _probeStarted=_connectionClock.GetTimestamp();
+                    if(Interlocked.Read(ref _unansweredProbeTimestamp)<0)
+                        Interlocked.Exchange(ref _unansweredProbeTimestamp,_probeStarted.Value);
+                }
+                if(result.Operation==BoringTunResultType.Done)return TickResult.TickNoOutput();
+                if(result.Operation==BoringTunResultType.WriteToNetwork&&result.Size>(nuint)0&&result.Size<=(nuint)65600)
+                {
+                    var datagram=MaterializeNetworkDatagram((int)result.Size);
+                    MarkNetworkOutput(datagram);
+                    return TickResult.TickNetworkDatagram(datagram);
+                }
+                PoisonLocked($"NativeTick{result.Operation}: {result.Size} {TickContext()}");
+            }
+            catch(Exception ex)
+            {
+                PoisonLocked("NativeTickException: "+ex.GetType().Name);
+            }
+            return TickResult.Poisoned(_poisonReason!);
         }
     }
 

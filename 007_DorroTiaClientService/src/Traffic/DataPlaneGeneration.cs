@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using DorroTia.Client.Service.ProcessTree;
-using DorroTia.Rules.Core.Transport;
 
 namespace DorroTia.Client.Service.Traffic;
 
@@ -46,7 +45,7 @@ public readonly record struct ConnectionIdentity(
                 Protocol == TransportProtocol.Udp &&
                 ProcessKey.ProcessId == 0 &&
                 ProcessKey.Source == ProcessIdentitySource.None &&
-                EpochSource is ProtocolEpochSource.None or ProtocolEpochSource.UdpOwnerSnapshot,
+                EpochSource is ProtocolEpochSource.NativeEndpoint or ProtocolEpochSource.UdpOwnerSnapshot,
             SelectionAuthority.Destination =>
                 ProcessKey.ProcessId == 0 &&
                 ProcessKey.Source == ProcessIdentitySource.None &&

@@ -114,13 +114,13 @@ internal sealed class DataPlaneGenerationFactory : IDataPlaneGenerationFactory
             else if (context.MtuStartup is null)
             {
                 // The replication budget is sealed only when no startup measurement will choose
-                // the sizes. It starts with zero reprepares.
+                // the sizes. It carries zero replication bytes.
                 var replication = context.AppliedReplicationBudget;
                 if (replication is not null)
                     pmtu!.Seal(new FrozenPacketBudget(
                         replication.UplinkInnerIpv4, replication.DownlinkInnerIpv4,
                         replication.UplinkOuterIpv4, replication.DownlinkOuterIpv4,
-                        replication.BudgetId, Reprepares: 0));
+                        replication.BudgetId, ReplicationBytes: 0));
             }
             preparer = new TunnelPacketPreparer(table, generation, localIpNbo, pmtu);
             tunnel = BoringTunTunnel.Create(_identityStore, context.LocalIdentityId, context.Binding.ExitPeerPublicKey,
@@ -129,7 +129,7 @@ internal sealed class DataPlaneGenerationFactory : IDataPlaneGenerationFactory
             // The prefix lets the fault consumer tell a tunnel-host fault from a network-host
             // fault.
             Action<string>? onHostFault = onFault is null ? null : reason => onFault("BoringTunHostPoisoned:" + reason);
-            var host = new BoringTunHost(generation, preparer, tunnel, exitIpNbo, exitPort, onHostFault, ownsTunnel: true, _timeProvider)
+            var host = new BoringTunHost(generation, preparer, tunnel, exitIpNbo, exitPort, onHostFault, connectionProbeEnabled: true, _timeProvider)
             {
                 GameExitObservation = context.NativeOperation?.User?.GameExit
             };
@@ -155,7 +155,7 @@ internal sealed class DataPlaneGenerationFactory : IDataPlaneGenerationFactory
             // The actor must exist before the WinDivert host is built. Until Target is set,
             // restored packets are completed without being delivered anywhere.
             var deferredSink = new DeferredRestoredIpv4Sink();
-            actor = new OuterUdpActor(host, transport, scheduler, deferredSink, observation, trafficLease, onProgress: () => context.NativeOperation?.NotifyEntryConnectionStarted());
+            actor = new OuterUdpActor(host, transport, scheduler, deferredSink, observation, trafficLease, onConnectionAttemptStarted: () => context.NativeOperation?.NotifyEntryConnectionStarted());
             var actorAlreadyStarted = false;
             // Preparing the MTU measurement starts the actor. The flag tells the generation not to
             // start it a second time.
@@ -254,9 +254,9 @@ internal sealed class DataPlaneGenerationFactory : IDataPlaneGenerationFactory
                 throw new DataPlaneConstructionException(
                     "data plane data-plane construction failed; all partial resources were cleaned up successfully.",
                     ex,
-                    cleanupSucceeded: true,
-                    errorCode: ex is OuterUdpTransportConfigurationException ? "OUTER_UDP_CONFIG" : null,
-                    adapterError: ex is OuterUdpTransportConfigurationException
+                    cleanupSafe: true,
+                    failureStage: ex is OuterUdpTransportConfigurationException ? "OUTER_UDP_CONFIG" : null,
+                    failureCode: ex is OuterUdpTransportConfigurationException
                         ? "UDP_CONNRESET_CONFIG_FAILED"
                         : null);
 
@@ -269,11 +269,11 @@ internal sealed class DataPlaneGenerationFactory : IDataPlaneGenerationFactory
             var finalEx = new DataPlaneConstructionException(
                 "data plane data-plane construction failed and partial resource cleanup was incomplete.",
                 ex,
-                cleanupSucceeded: false,
-                secondaryException: secondaryException,
-                partialCleanup: holder,
-                errorCode: ex is OuterUdpTransportConfigurationException ? "OUTER_UDP_CONFIG" : null,
-                adapterError: ex is OuterUdpTransportConfigurationException
+                cleanupSafe: false,
+                cleanupException: secondaryException,
+                partialCleanupHolder: holder,
+                failureStage: ex is OuterUdpTransportConfigurationException ? "OUTER_UDP_CONFIG" : null,
+                failureCode: ex is OuterUdpTransportConfigurationException
                     ? "UDP_CONNRESET_CONFIG_FAILED"
                     : null);
             throw finalEx;

@@ -1288,7 +1288,7 @@ public sealed class FlowAuthorityTable : IDisposable
                     if (current.HadSelectedAuthority)
                     { Volatile.Write(ref _hasSelectedPathUnavailable, 1); }
                     return current.HadSelectedAuthority ? FlowLookupOutcome.SelectedPathUnavailable
-                      : FlowLookupOutcome.Ambiguous;
+                      : FlowLookupOutcome.AmbiguousDirect;
                 }
                 // When the same endpoint is republished, the existing identity is kept and no new
                 // one is issued.
@@ -1335,7 +1335,7 @@ public sealed class FlowAuthorityTable : IDisposable
                 }
                 return current.HadSelectedAuthority
                   ? FlowLookupOutcome.SelectedPathUnavailable
-                  : FlowLookupOutcome.Ambiguous;
+                  : FlowLookupOutcome.AmbiguousDirect;
             }
 
             // Admission is asked only for a new matched flow. Existing records and unmatched
@@ -1439,7 +1439,7 @@ public sealed class FlowAuthorityTable : IDisposable
         var shouldHaveIdentity = protocol is TransportProtocol.Tcp or
           TransportProtocol.Udp && epoch.Value != 0 &&
           candidate.Decision.IsMatched && candidate.Decision.HasSelectionAuthority;
-        var identity = !shouldHaveIdentity ? null : new ConnectionIdentity(
+        var identity = !shouldHaveIdentity ? (ConnectionIdentity?)null : new ConnectionIdentity(
           record.Tuple.Protocol, record.Tuple.OriginalLocalAddressNbo,
           record.Tuple.OriginalLocalPort, record.Tuple.RemoteAddressNbo, record.Tuple.RemotePort,
           candidate.Decision.TargetKey, candidate.Decision.PolicyVersion,
@@ -1650,7 +1650,7 @@ public sealed class FlowAuthorityTable : IDisposable
                       ? FlowLookupOutcome.SelectedPathUnavailable
                       : tuple.Protocol == TransportProtocol.Udp
                       ? FlowLookupOutcome.Unknown
-                      : FlowLookupOutcome.Ambiguous, null, record);
+                      : FlowLookupOutcome.AmbiguousDirect, null, record);
                 }
                 return record.Identity is { } identity
                   ? new(FlowLookupOutcome.TunnelCandidate, identity, record)

@@ -28,7 +28,7 @@ public sealed class FlowRecord
         CurrentTcpSnapshotMember is { } member &&
         CurrentEndpoint is { } endpoint &&
         (ConflictingDecisions is null ||
-         ReferenceEquals(ConflictingDecisions.GetValueOrDefault(endpoint).SnapshotMember, member));
+         ReferenceEquals(ConflictingDecisions.GetValueOrDefault(endpoint).TcpSnapshotMember, member));
     internal bool NativeEndpointObserved { get; set; }
     public long DataPlaneGeneration { get; }
     internal bool IsDestination { get; set; }
@@ -47,7 +47,7 @@ public sealed class FlowRecord
     public bool HadSelectedAuthority { get; internal set; }
     internal bool OriginalHadSelectedAuthority { get; set; }
     internal FlowEndpoint? CurrentEndpoint { get; set; }
-    internal Dictionary<FlowEndpoint, (AttributionDecision Decision, bool Pending, TcpSnapshotMember? SnapshotMember)>?
+    internal Dictionary<FlowEndpoint, (AttributionDecision Decision, bool HadSelected, TcpSnapshotMember? TcpSnapshotMember)>?
         ConflictingDecisions { get; set; }
 
     internal FlowRecord(
@@ -87,5 +87,5 @@ public readonly record struct FlowLookupResult(
     /// <summary>
     /// Both direct outcomes count as direct, including one whose owner is still pending.
     /// </summary>
-    public bool IsDirect => Outcome is FlowLookupOutcome.DirectHit or FlowLookupOutcome.DirectPendingOwner;
+    public bool IsDirect => Outcome is FlowLookupOutcome.DirectFinal or FlowLookupOutcome.AmbiguousDirect;
 }

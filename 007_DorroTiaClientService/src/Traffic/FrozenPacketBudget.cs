@@ -7,7 +7,7 @@ internal sealed record FrozenPacketBudget(
     int UplinkOuterIpv4,
     int DownlinkOuterIpv4,
     string BudgetId,
-    int ReplicationBytes = ReservedReplicationBytes)
+    int ReplicationBytes = FrozenPacketBudget.ReservedReplicationBytes)
 {
     internal const int OriginalIpv4Capacity = 65_535;
     internal const int WireGuardDataOverhead = 32;

@@ -124,6 +124,33 @@ internal sealed class GameExitObservation
         catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException) { }
     }
 
+    /// <summary>
+    /// Ends the observation and returns its report: one row per destination (address, port,
+    /// protocol, attribution, shape, bytes and packets each way, first and last seen in ms from
+    /// the start). Null once already finished.
+    /// </summary>
+    internal byte[]? Finish(string sessionId, string routeId, string pathId)
+    {
+        List<object[]> rows;
+        long duration;
+        lock (gate)
+        {
+            if (ended) return null;
+            ended = true;
+            duration = Milliseconds(Stopwatch.GetTimestamp());
+            rows = targets.Select(pair => new object[]
+            {
+                new System.Net.IPAddress(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(pair.Key.Remote)).ToString(),
+                pair.Key.Port, pair.Key.Protocol.ToString().ToLowerInvariant(), pair.Value.AttributionName, pair.Value.Shape,
+                pair.Value.Up.Bytes, pair.Value.Up.Packets, pair.Value.Down.Bytes, pair.Value.Down.Packets,
+                Milliseconds(pair.Value.First), Milliseconds(pair.Value.Last)
+            }).ToList();
+        }
+        return Finish((this, sessionId, routeId, pathId), (duration, rows));
+    }
+
+    private long Milliseconds(long timestamp) => (long)Stopwatch.GetElapsedTime(started, timestamp).TotalMilliseconds;
+
     private byte[] Finish(
         (GameExitObservation Observation, string sessionId, string routeId, string pathId) state,
         (long duration, List<object[]> rows) result) => JsonSerializer.SerializeToUtf8Bytes(

@@ -18,10 +18,10 @@ internal sealed class InboundResult(InboundDisposition disposition, ConnectionId
     /// <summary>
     /// Eight dispositions count as drops; poisoned and no-output do not.
     /// </summary>
-    public bool IsDrop => Disposition is InboundDisposition.InboundDropNoMapping or InboundDisposition.InboundDropExpired
-        or InboundDisposition.InboundDropAuthentication or InboundDisposition.InboundDropReplay
-        or InboundDisposition.InboundDropOldBeforeCommit or InboundDisposition.InboundDropUnauthenticatedClose
-        or InboundDisposition.InboundDropPostPoison or InboundDisposition.InboundDropPreDecrypt;
+    public bool IsDrop => Disposition is InboundDisposition.DropWrongEndpoint or InboundDisposition.DropInvalidOuterDatagram
+        or InboundDisposition.DropUnauthenticatedOrMalformed or InboundDisposition.DropIpv6
+        or InboundDisposition.DropInvalidInnerPacket or InboundDisposition.DropUnsupportedInnerProtocol
+        or InboundDisposition.DropNoMapping or InboundDisposition.DropHostUnavailable;
     public static InboundResult InboundRestoredIpv4(ConnectionIdentity identity, TranslationEntry translationEntry, byte[] restoredPacket) => new(InboundDisposition.InboundRestoredIpv4, identity, translationEntry, restoredPacket, [], "WriteToTunnelIpv4");
     public static InboundResult InboundNetworkDatagram(byte[] datagram) => new(InboundDisposition.InboundNetworkDatagram, null, null, [], datagram, "WriteToNetwork");
     public static InboundResult InboundNoOutput() => new(InboundDisposition.InboundNoOutput, null, null, [], [], "Done");

@@ -1,4 +1,3 @@
-using DorroTia.Client.Contracts.Rules;
 
 using System.Diagnostics.CodeAnalysis;
 using System.Text;

@@ -55,6 +55,35 @@ internal sealed class NetworkPathSource : INetworkPathSource
         }
     }
 
+    /// <summary>
+    /// The route to the peer as the host picks it: a connected UDP socket (nothing is sent) names
+    /// the local address, and the interface holding it gives the key and its IPv4 MTU.
+    /// "unavailable" when there is no route, "unresolved-interface/ADDRESS" when no interface
+    /// holds the address.
+    /// </summary>
+    public NetworkPathSnapshot ReadCurrentPath()
+    {
+        IPAddress local;
+        try
+        {
+            using var probe = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork,
+                System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
+            probe.Connect(_peer);
+            local = ((IPEndPoint)probe.LocalEndPoint!).Address;
+        }
+        catch (System.Net.Sockets.SocketException) { return new("unavailable", null); }
+        foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
+        {
+            var properties = nic.GetIPProperties();
+            if (!properties.UnicastAddresses.Any(unicast => unicast.Address.Equals(local))) continue;
+            int? mtu = null;
+            try { mtu = properties.GetIPv4Properties()?.Mtu; }
+            catch (NetworkInformationException) { }
+            return new($"interface/{nic.Id}/{local}", mtu);
+        }
+        return new($"unresolved-interface/{local}", null);
+    }
+
     private void AddressChanged(object? sender, EventArgs args)
     { Notify(); }
     private void AvailabilityChanged(

@@ -505,8 +505,7 @@ internal sealed class OuterUdpActor : IAsyncDisposable, IMtuProbeChannel
                 return nonblockingTransport.TrySubmitCopy(
                     payload,
                     _host.ExitAddressNbo,
-                    _host.ExitPort,
-                    pathFragmentedOuter: false);
+                    _host.ExitPort);
             }
         }
         finally
@@ -571,8 +570,7 @@ internal sealed class OuterUdpActor : IAsyncDisposable, IMtuProbeChannel
             try
             {
                 submission = nonblockingTransport.TrySubmitCopy(
-                    datagram, _host.ExitAddressNbo, _host.ExitPort,
-                    pathFragmentedOuter: false);
+                    datagram, _host.ExitAddressNbo, _host.ExitPort);
             }
             catch
             {
@@ -1458,7 +1456,7 @@ internal sealed class OuterUdpActor : IAsyncDisposable, IMtuProbeChannel
                 this.mtuDiagnostic?.Trial(direction, id, outerIpv4,
                     direction == MtuDirectionUp &&
                     error.SocketErrorCode == SocketError.MessageSize
-                        ? ServiceRuntimeLog.Result.RateLimited
+                        ? ServiceRuntimeLog.Result.SizeRejected
                         : ServiceRuntimeLog.Result.Unknown);
                 // A send failure completes the trial at once: MessageSize on uplink gives
                 // SizeRejected, and anything else gives Unknown.
@@ -1480,9 +1478,9 @@ internal sealed class OuterUdpActor : IAsyncDisposable, IMtuProbeChannel
                     channel.Token).ConfigureAwait(false);
                 this.mtuDiagnostic?.Trial(direction, id, outerIpv4,
                     outcome == MtuTrialOutcome.Confirmed
-                        ? ServiceRuntimeLog.Result.Ok
+                        ? ServiceRuntimeLog.Result.Confirmed
                         : outcome == MtuTrialOutcome.SizeRejected
-                            ? ServiceRuntimeLog.Result.RateLimited
+                            ? ServiceRuntimeLog.Result.SizeRejected
                             : ServiceRuntimeLog.Result.Unknown);
                 if (outcome == MtuTrialOutcome.Confirmed)
                     rtt = this.mtuClock.GetElapsedTime(started);
@@ -1610,8 +1608,7 @@ internal sealed class OuterUdpActor : IAsyncDisposable, IMtuProbeChannel
                     try
                     {
                         probeSubmission = nonblockingTransport.TrySubmitCopy(
-                            probe, _host.ExitAddressNbo, _host.ExitPort,
-                            pathFragmentedOuter: false).Evidence;
+                            probe, _host.ExitAddressNbo, _host.ExitPort).Evidence;
                     }
                     catch { probeSubmission = SubmissionEvidence.Unknown; }
                 // Submission is recorded with a fresh timestamp taken after the send.

@@ -427,7 +427,7 @@ public sealed class PacketAdmissionController
             // Failing to own budget here drops the packet rather than sending it direct, because
             // its classification is still unknown.
             if (!WorkOwner.TryOwn(pending, packet, address, cancellation, classificationWork,
-                ownsClassification: false))
+                active: false))
                 return DropUnknown(tuple, "OwnedWorkBudgetFull");
             // If the classification finished before this work was owned, resolve it here. That way
             // the outcome does not depend on a completion notification arriving after ownership.
@@ -445,7 +445,7 @@ public sealed class PacketAdmissionController
         // A selected flow whose packet cannot be owned fails closed. The TCP start is noted only
         // after ownership succeeds, which later lets mid-stream packets take the ObservedTcpFlow
         // path.
-        if (!WorkOwner.TryOwn(result, packet, address, cancellation, null, ownsClassification: false))
+        if (!WorkOwner.TryOwn(result, packet, address, cancellation, null, active: false))
             return AdmissionResult.FailClosedSelected(result.Tuple, "OwnedWorkBudgetFull");
         _flowAuthorityTable.NoteCapturedTcpStart(result.CandidateIdentity!.Value);
         return result;
@@ -456,7 +456,7 @@ public sealed class PacketAdmissionController
     {
         object? owner = _flowAuthorityTable.CaptureDirectAuthority(result.Tuple);
         return owner is not null && WorkOwner.TryOwn(result, packet, address, cancellation, owner,
-            ownsClassification: false, paceEligible: false);
+            active: false, pace: false);
     }
 
     public AdmissionResult? ResolvePendingAuthority(OriginalPacketTuple tuple, bool tcpSocketAuthorityReady)

@@ -246,7 +246,7 @@ internal sealed class PlainUdpProbe
         entry.ReplyUs = receivedUs;
         if (accepted) _replies++; else _unknownReplies++;
         _latest = new(sequence,
-            accepted ? PlainProbeOutcome.Replied : PlainProbeOutcome.ReplyUnknownSend,
+            accepted ? PlainProbeOutcome.Reply : PlainProbeOutcome.UnknownSendReply,
             receivedUs, availableUs,
             TimeSpan.FromTicks(checked((receivedUs - entry.SentUs) * 10)));
         CompleteDiagnostic(availableUs);
@@ -266,7 +266,7 @@ internal sealed class PlainUdpProbe
             if (latest is { } complete && entry.DeadlineUs < complete.EventUs)
                 continue;
             latest = new(entry.Sequence, accepted ?
-                PlainProbeOutcome.Timeout : PlainProbeOutcome.TimeoutUnknownSend,
+                PlainProbeOutcome.Timeout : PlainProbeOutcome.UnknownSendTimeout,
                 entry.DeadlineUs, nowUs, null);
         }
         if (latest is not null) _latest = latest;

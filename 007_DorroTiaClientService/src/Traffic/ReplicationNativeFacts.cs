@@ -1,4 +1,3 @@
-using DorroTia.Client.Contracts.Protocol;
 using DorroTia.Client.Service.Runtime;
 
 namespace DorroTia.Client.Service.Traffic;

@@ -125,7 +125,7 @@ internal sealed class ReplicationSession
         lock (_gate)
         {
             if (_closed || !_keyExecution.TryGetValue(tag, out var execution)) return null;
-            return new ControlDownState(ControlPressure.Running, new ControlPolicy(execution.Plan.Revision, execution.Plan.ExecutionEpoch, execution.Plan.MeanExtra, (ulong)execution.Plan.SpreadUs, execution.FromCounter));
+            return new ControlDownState(ControlPressure.Active, new ControlPolicy(execution.Plan.Revision, execution.Plan.ExecutionEpoch, execution.Plan.MeanExtra, (ulong)execution.Plan.SpreadUs, execution.FromCounter));
         }
     }
 

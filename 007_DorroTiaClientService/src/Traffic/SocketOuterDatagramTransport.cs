@@ -114,11 +114,11 @@ internal sealed class SocketOuterDatagramTransport : IOuterDatagramTransport, IN
     {
         if (_duplicateTarget is null || Volatile.Read(in _disposed) != 0)
             return new CopySubmission(SubmissionEvidence.KnownNotSubmitted, CopyFailure.Unavailable,
-                CorrelationKeyRetained: false);
+                Attempted: false);
 
         if (destinationAddressNbo != _expectedExitAddressNbo || destinationPort != _expectedExitPort)
             return new CopySubmission(SubmissionEvidence.KnownNotSubmitted, CopyFailure.OwnerChanged,
-                CorrelationKeyRetained: false);
+                Attempted: false);
 
         try
         {
@@ -127,31 +127,31 @@ internal sealed class SocketOuterDatagramTransport : IOuterDatagramTransport, IN
             var bytesSent = _socket.SendTo(datagram.Span, SocketFlags.None, _duplicateTarget);
             return bytesSent == datagram.Length
                 ? new CopySubmission(SubmissionEvidence.KnownAccepted, CopyFailure.None,
-                    CorrelationKeyRetained: true)
+                    Attempted: true)
                 : new CopySubmission(SubmissionEvidence.Unknown, CopyFailure.Unexpected,
-                    CorrelationKeyRetained: true);
+                    Attempted: true);
         }
         catch (SocketException exception) when (exception.SocketErrorCode is SocketError.WouldBlock
             or SocketError.NoBufferSpaceAvailable)
         {
             return new CopySubmission(SubmissionEvidence.KnownNotSubmitted, CopyFailure.WouldBlock,
-                CorrelationKeyRetained: true);
+                Attempted: true);
         }
         catch (SocketException exception) when (exception.SocketErrorCode == SocketError.MessageSize)
         {
             return new CopySubmission(SubmissionEvidence.KnownNotSubmitted, CopyFailure.MessageSize,
-                CorrelationKeyRetained: true);
+                Attempted: true);
         }
         catch (ObjectDisposedException)
         {
             return new CopySubmission(SubmissionEvidence.KnownNotSubmitted, CopyFailure.Unavailable,
-                CorrelationKeyRetained: false);
+                Attempted: false);
         }
         catch
         {
             // Other errors give no proof either way, so evidence is Unknown.
             return new CopySubmission(SubmissionEvidence.Unknown, CopyFailure.Unexpected,
-                CorrelationKeyRetained: true);
+                Attempted: true);
         }
     }
 

@@ -1,4 +1,3 @@
-using DorroTia.Client.Contracts.Connections;
 
 namespace DorroTia.Client.Service.Traffic;
 

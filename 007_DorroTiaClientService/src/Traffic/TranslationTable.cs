@@ -465,9 +465,9 @@ public sealed class TranslationTable
         }
         authority?.PollInitialTcpSnapshot();
         var pendingSnapshots = authority?.CapturePendingTcpSnapshots();
-        var maintenance = authority?.CaptureMaintenance(closedTcpCleanup: true);
-        var retiredMembers = maintenance?.RetiredMembers ?? Array.Empty<CapturedTcpSnapshotMember>();
-        var directRetirements = maintenance?.DirectRetirements ?? Array.Empty<(OriginalPacketTuple Tuple, FlowRecord Record, long Epoch)>();
+        var maintenance = authority?.CaptureMaintenance(captureTcp: true);
+        var retiredMembers = maintenance?.Snapshots ?? Array.Empty<CapturedTcpSnapshotMember>();
+        var directRetirements = maintenance?.DirectTcp ?? Array.Empty<(OriginalPacketTuple Tuple, FlowRecord Record, long Epoch)>();
         var mutateTcp = retiredMembers.Length > 0 || pendingSnapshots is { Length: > 0 };
         Runtime.WindowsTcpConnectionSnapshot.Snapshot? snapshot = null;
         // The TCP snapshot is read only when some entry or pending authority work needs it.

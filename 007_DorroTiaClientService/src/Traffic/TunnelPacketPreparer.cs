@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using DorroTia.Client.Service.Relay;
 
 namespace DorroTia.Client.Service.Traffic;
 

@@ -1,4 +1,3 @@
-using DorroTia.Client.Service.Relay;
 using DorroTia.Client.Service.Runtime;
 
 namespace DorroTia.Client.Service.Traffic;

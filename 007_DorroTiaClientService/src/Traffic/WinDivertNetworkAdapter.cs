@@ -571,10 +571,11 @@ internal sealed class WinDivertNetworkAdapter
     }
 }
 
-internal sealed class NetworkCloseUnconfirmedException:InvalidOperationException
+internal sealed class NetworkCloseUnconfirmedException(long generation,int? nativeErrorCode)
+    :InvalidOperationException($"WinDivert NETWORK close unconfirmed: generation={generation} code={nativeErrorCode}")
 {
-    internal long Generation{get;}
-    internal int? NativeErrorCode{get;}
+    internal long Generation{get;}=generation;
+    internal int? NativeErrorCode{get;}=nativeErrorCode;
 }
 internal interface IWinDivertNative
 {
