@@ -95,11 +95,10 @@ sealed class TestEnvironment : IShellEnvironment
     public List<string> Launched { get; } = [];
     public bool? StartWithWindows;
 
-    public TestEnvironment()
-    {
-        System.IO.Directory.CreateDirectory(Directory);
-        LocalDiagnostics.Initialize("client-tests", Path.Combine(Directory, "diagnostics"));
-    }
+    /// <summary>The diagnostics log is one per process, so all tests share one folder for it.</summary>
+    static TestEnvironment() => LocalDiagnostics.Initialize("client-tests", Path.Combine(Path.GetTempPath(), "dorrotia-client-tests"));
+
+    public TestEnvironment() => System.IO.Directory.CreateDirectory(Directory);
 
     public IClientStartupRegistration? ClientStartup => new Startup(this);
     public Func<DateTimeOffset> Clock => () => Now;
@@ -166,7 +165,7 @@ sealed class TestService : ILocalService
     public ProcessGameSelection? Bound;
     public int Stops;
     public GameRuleIndex Index = TestData.Index();
-    public Dictionary<string, GameRuleDocument> Bodies = [];
+    public Dictionary<string, GameRuleDocument> Bodies = TestData.Bodies().ToDictionary(body => body.GameId);
     public GameMonitoringConfiguration? Monitoring;
     public GameOptimizationConfiguration? Optimization;
     public GameGpuCheckResult? GpuCheck;
@@ -407,18 +406,27 @@ static class TestData
 {
     public const string Scope = "scope-a";
 
-    /// <summary>One game and one application, both with network acceleration.</summary>
-    public static GameRuleIndex Index() => new()
+    /// <summary>One game (Steam 100) and one application (Steam 200), both with network acceleration.</summary>
+    public static GameRuleDocument[] Bodies() =>
+    [
+        Body("game-a", "Game A", "game", Scope, "100", routes: true),
+        Body("app-b", "App B", "app", "scope-b", "200", routes: false),
+    ];
+
+    public static GameRuleIndex Index() => new() { Games = Bodies().Select(body => body.ToIndex()).ToArray() };
+
+    private static GameRuleDocument Body(string id, string name, string kind, string scope, string steamId, bool routes) => new()
     {
-        Games =
-        [
-            Entry("game-a", "Game A", "game", new GameRuleScopeIndex(Scope, "v1", "", "", ["PROCESS", "ROUTE"], "ACTIVE", "", "")),
-            Entry("app-b", "App B", "app", new GameRuleScopeIndex("scope-b", "v1", "", "", ["PROCESS"], "ACTIVE", "", "")),
-        ],
+        GameId = id, DisplayName = name, DisplayKind = kind, SupportsNetworkAcceleration = true, RulesUpdatedAt = "2026-01-01T00:00:00Z",
+        Recognition = new GameRuleRecognition
+        {
+            Stores = [new GameRuleStoreIdentity("Steam", steamId)],
+            Processes = [new GameRuleProcess(id + ".exe", "Gameplay", "ExactRelativePath")],
+        },
+        Scopes = [new GameRuleScope(scope, "v1", "", "", "ACTIVE", "", "", Empty, routes ? Empty : null)],
     };
 
-    private static GameRuleIndexEntry Entry(string id, string name, string kind, GameRuleScopeIndex scope) =>
-        new(id, name, "product", [], [], true, "2026-01-01T00:00:00Z", "", "", [scope]) { DisplayKind = kind };
+    private static readonly System.Text.Json.JsonElement Empty = System.Text.Json.JsonDocument.Parse("{}").RootElement;
 
     public static RouteSelectionCandidate Route(string id, int hops, double priority, string entry) => new()
     {
