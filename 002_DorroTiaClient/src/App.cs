@@ -122,10 +122,10 @@ namespace DorroTia.Client
             => new LiveEnvironment(null!, null!, null!);
 
         internal static CatalogPresentation PresentationOf(IShellEnvironment environment)
-            => null!;
+            => CatalogPresentation.CreateCurrent(environment.CurrentImagesDirectory, deferArtwork: true);
 
         internal static GameActions AssistantOf(IShellEnvironment environment)
-            => null!;
+            => new(ShellController.AssistantRecoveryPath);
 
         /// <summary>Refuses a second copy.</summary>
         private static readonly string[] ExclusiveNames =

@@ -440,6 +440,10 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         return id is not null && (accelerationOptimization?.Query.RecognitionId == CanonicalRecognitionId(id) || records.Preferences.GameOptimizationEnabled && (records.OptimizationSelections ?? Array.Empty<OptimizationSelection>()).Any(s => s.Query.RecognitionId == CanonicalRecognitionId(id)));
     }
 
+    /// <summary>The recognition id a title's optimization selection is saved under; null for an unknown scope.</summary>
+    public string? OptimizationRecognitionId(string scope)
+        => (FindCatalogItem(scope)?.GameId ?? FindLibrary(scope)?.GameId) is { } id ? CanonicalRecognitionId(id) : null;
+
 #if ABSENT_API
     public Task<bool> SetPerformanceOptimizationAsync(string scope, bool enabled) => Enter(async () =>
     {

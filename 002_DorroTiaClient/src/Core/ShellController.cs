@@ -856,7 +856,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         e is IOException or UnauthorizedAccessException or InvalidOperationException or NotSupportedException or
             OperationCanceledException or Win32Exception or JsonException;
 
-    static string AssistantRecoveryPath =>
+    internal static string AssistantRecoveryPath =>
         Path.Combine(AccessProfile.UserDirectory, "game-assistant-recovery.json");
 
     public Task<bool> SetGamePowerOptimizationAsync(bool enabled, bool windowsPerformance, bool oemPerformance) => Enter(async () =>

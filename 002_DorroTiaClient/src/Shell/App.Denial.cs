@@ -5,6 +5,7 @@ using System.Windows.Shapes;
 using System.Windows.Shell;
 using DorroTia.Client.Core;
 using DorroTia.Client.Visual;
+using Type = DorroTia.Client.Visual.Type;
 
 namespace DorroTia.Client.Shell;
 

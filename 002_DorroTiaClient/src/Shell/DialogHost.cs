@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using Ui = DorroTia.Client.Visual.Inline;
+using Ui = DorroTia.Client.Visual.Ui;
 using Palette = DorroTia.Client.Visual.Palette;
 using Type = DorroTia.Client.Visual.Type;
 

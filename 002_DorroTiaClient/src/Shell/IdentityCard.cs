@@ -1120,7 +1120,7 @@ public sealed class IdentityCard : Border
         var cancel = Controller.CaptureAccountWait();
         if (!Controller.GetAccount().SignedIn && !registering && !resetting &&
             !await host!.ConfirmAsync("停止等待登录？",
-                "请求可能已到达服务器，建议再等一会儿。", "仍然停止", "继续等待", danger: true))
+                "请求可能已到达服务器，建议再等一会儿。", "仍然停止", "继续等待", caution: true))
         {
             return;
         }
@@ -1138,7 +1138,7 @@ public sealed class IdentityCard : Border
         // Confirmation is asked only when the session is holding acceleration.
         if (SessionPhases.HoldsSession(Controller.GetSession().Phase) &&
             !await host!.ConfirmAsync("退出登录会先停止加速", "",
-                "停止并退出登录", "取消", danger: false))
+                "停止并退出登录", "取消", caution: false))
         {
             return;
         }

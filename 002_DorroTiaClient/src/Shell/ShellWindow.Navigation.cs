@@ -156,9 +156,9 @@ public partial class ShellWindow
         // still.
         Stage.ShowMetrics = current == "home" && entry == EntryPhase.Shell && !accountOpen && !accountMoving;
         var readings = Pages.GameMonitoringView.Readings(controller.MonitoringStatus.Hardware, controller.Preferences.MonitoringGpuId);
-        Stage.UpdateMetrics(readings.Processor.Percent, readings.Graphics.Percent, readings.Memory.Percent);
+        Stage.UpdateMetrics(readings.Cpu.Percent, readings.Gpu.Percent, readings.Ram.Percent);
         Stage.ReduceMotion = controller.Preferences.ReduceMotion;
-        Stage.Mode = s.UiState == AccelerationUiState.Active ? StageMode.ActiveGlow : StageMode.Ready;
+        Stage.Mode = s.UiState == AccelerationUiState.Active ? StageMode.Active : StageMode.Idle;
         // Start-up phases map to fixed progress fractions. Every other phase reads as 0.
         Stage.Progress = s.Phase switch
         {

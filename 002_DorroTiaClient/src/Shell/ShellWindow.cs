@@ -101,6 +101,8 @@ public partial class ShellWindow : IShellHost
         // never shown.
         if (controller.ShuttingDown || allowClose) return;
         tick.Start();
+        // Follows a start in progress four times a second; the read does nothing otherwise.
+        startupTick.Start();
         RefreshAll();
         _ = controller.IdentifyInstalledAsync();
         // Sign-in overlaps the rest of the splash. The status label changes only if sign-in did

@@ -297,7 +297,7 @@ public partial class ShellWindow : Window
             return;
         }
         // allowClose must be set before Close so that OnClosing lets this close through.
-        if (await controller.CloseAsync()) { allowClose = true; Close(); return; }
+        if (await controller.StopAllAsync()) { allowClose = true; Close(); return; }
         if (controller.Busy || controller.GetAccount().Busy)
         {
             Toast(new MessageText(NoticeTone.Info, "正在结束当前操作", "请等它结束后再关闭。"));

@@ -33,7 +33,7 @@ public static class Targets
             .ThenByDescending(item => item.Pinned)
             .FirstOrDefault();
         // Null when the library is empty or holds only apps.
-        return entry == null ? null : new SessionTarget(TargetMode.Signed, entry.ScopeId, entry.GameId);
+        return entry == null ? null : new SessionTarget(TargetMode.Signed, entry.ScopeId, entry.GameId, Array.Empty<string>());
     }
 
     // The currently focused catalog or library item.
@@ -49,6 +49,6 @@ public static class Targets
         return entry == null ? null : Of(entry);
     }
 
-    public static SessionTarget Of(LibraryEntry entry) => new(TargetMode.Signed, entry.ScopeId, entry.GameId);
-    public static SessionTarget Of(CatalogItem item) => new(TargetMode.Signed, item.CandidateId, item.GameId);
+    public static SessionTarget Of(LibraryEntry entry) => new(TargetMode.Signed, entry.ScopeId, entry.GameId, Array.Empty<string>());
+    public static SessionTarget Of(CatalogItem item) => new(TargetMode.Signed, item.CandidateId, item.GameId, Array.Empty<string>());
 }

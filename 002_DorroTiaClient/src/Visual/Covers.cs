@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using DorroTia.Client.Core;
+using DorroTia.Brand;
 
 namespace DorroTia.Client.Visual;
 

@@ -578,7 +578,7 @@ public sealed class OrbitStage : FrameworkElement
     // ------------------------------------------------------------------
 
     protected override int VisualChildrenCount => 3;
-    protected override Visual GetVisualChild(int index) => index switch
+    protected override System.Windows.Media.Visual GetVisualChild(int index) => index switch
     {
         0 => field,
         1 => ground,

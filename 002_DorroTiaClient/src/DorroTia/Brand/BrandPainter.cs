@@ -23,8 +23,10 @@ public static class BrandPainter
     /// <param name="faceted">True to draw the star's shaded facet when the palette
     /// gives it its own color.</param>
     /// <param name="inset">Fraction of the square kept clear around the mark.</param>
+    /// <param name="snap">True to put the mark's center on a whole unit, so a large mark's
+    /// edges fall on the same pixels at every position.</param>
     public static void Draw(DrawingContext context, BrandGeometry.StaticMark mark, MarkColors colors, Rect bounds,
-        bool faceted = true, double inset = 0.06)
+        bool faceted = true, double inset = 0.06, bool snap = false)
     {
         // Scale maps a mark spanning 2 × Extent onto the smaller side less the inset on both
         // edges. For a 100×80 square, inset 0.06 and Extent 10: 80 × 0.88 / 20 = 3.52.
@@ -35,8 +37,9 @@ public static class BrandPainter
         // moves to the square's center. Reversed, the center offset would be scaled too.
         var transform = new TransformGroup();
         transform.Children.Add(new ScaleTransform(scale, scale));
-        transform.Children.Add(new TranslateTransform(
-            bounds.X + bounds.Width / 2.0, bounds.Y + bounds.Height / 2.0));
+        var center = new Point(bounds.X + bounds.Width / 2.0, bounds.Y + bounds.Height / 2.0);
+        if (snap) center = new Point(Math.Round(center.X), Math.Round(center.Y));
+        transform.Children.Add(new TranslateTransform(center.X, center.Y));
 
         var brushes = new Dictionary<SlatTone, Brush>
         {

@@ -59,7 +59,7 @@ public sealed class ApplicationTile : Button
             {
                 Text = status, FontFamily = Visual.Type.Text, FontSize = 10.5,
                 Foreground = statusLook == 'a' ? Palette.Accent :
-                    statusLook == 's' ? Palette.InkSoft : Palette.InkMuted,
+                    statusLook == 's' ? Palette.InkSoft : Palette.InkFaint,
                 FontWeight = statusLook == 's' ? FontWeights.Bold : FontWeights.Normal,
                 TextAlignment = TextAlignment.Center, Height = 16,
             });

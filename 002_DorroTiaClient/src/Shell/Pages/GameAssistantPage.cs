@@ -419,10 +419,10 @@ public sealed class GameAssistantPage : ShellPage
         // Optional actions go into one-click only if the user ticked them. The set is pruned in
         // BuildActions, so stale ids never match.
         var actions = allFindings.Where(a => !IsOptionalAction(a) || selectedOptionalActions.Contains(a.Id)).ToArray();
-        var changes = actions.Where(x => x.Kind is AssistantActionKind.Priority or AssistantActionKind.Power).ToArray();
+        var changes = actions.Where(x => x.Kind is AssistantActionKind.ReversibleChange or AssistantActionKind.SavedConfigurationChange).ToArray();
         // At most one refresh-rate action is applied. Its description comes last, after the
         // priority and power changes, separated by a blank line.
-        var display = actions.FirstOrDefault(x => x.Kind == AssistantActionKind.DisplayRefreshRate);
+        var display = actions.FirstOrDefault(x => x.Kind == AssistantActionKind.DisplayPreview);
         // With nothing to apply, the outcome line says so and no confirmation is shown.
         if (changes.Length == 0 && display is null) { outcome.Text = "暂无可应用的调整。"; outcome.Visibility = Visibility.Visible; return; }
         var description = string.Join("\n\n", changes.Select(Describe)) + (display is null ? "" : (changes.Length == 0 ? "" : "\n\n") + Describe(display));
@@ -470,9 +470,9 @@ public sealed class GameAssistantPage : ShellPage
             var header = new DockPanel();
             // A recommended finding with no actions has nothing to apply. It is labelled "待复查" in
             // the soft colour, not the attention colour.
-            var informational = finding.Status == AssistantFindingStatus.Recommended && finding.Actions.Count == 0;
+            var informational = finding.Status == AssistantFindingStatus.ActionAvailable && finding.Actions.Count == 0;
             var statusText = informational ? "待复查" : FindingStatus(finding.Status);
-            var statusBrush = finding.Status == AssistantFindingStatus.Recommended && !informational
+            var statusBrush = finding.Status == AssistantFindingStatus.ActionAvailable && !informational
                 ? Palette.AttentionInk : Palette.InkSoft;
             var badge = Ui.Text(statusText, "T.Small", statusBrush, wrap: false);
             DockPanel.SetDock(badge, Dock.Right);
@@ -486,7 +486,7 @@ public sealed class GameAssistantPage : ShellPage
             var details = new StackPanel();
             details.Children.Add(Ui.Text(finding.Detail, "T.Small"));
             var quickActions = new WrapPanel();
-            var optional = finding.Actions.Where(a => IsOptionalAction(a) && a.Kind != AssistantActionKind.OpenSettings).ToArray();
+            var optional = finding.Actions.Where(a => IsOptionalAction(a) && a.Kind != AssistantActionKind.SettingsLink).ToArray();
             if (optional.Length > 0)
                 stack.Children.Add(Ui.Text(finding.Id == "replay" ? "一键优化时关闭" : "一键优化时应用", "T.Small",
                     margin: new Thickness(0, 4, 0, 4), wrap: false));
@@ -510,15 +510,15 @@ public sealed class GameAssistantPage : ShellPage
                     item.Unchecked += (_, _) => selectedOptionalActions.Remove(action.Id);
                     options.Children.Add(item);
                 }
-                var button = Button(action.Kind == AssistantActionKind.OpenSettings ? "打开设置" :
-                    action.Kind == AssistantActionKind.DisplayRefreshRate ? "预览" : "确认并应用",
+                var button = Button(action.Kind == AssistantActionKind.SettingsLink ? "打开设置" :
+                    action.Kind == AssistantActionKind.DisplayPreview ? "预览" : "确认并应用",
                     () => RunFindingActionAsync(action), "B.Quiet");
                 button.Tag = action.Id;
                 button.Margin = new Thickness(0, 2, 8, 2);
                 // Refresh-rate previews and settings links, except those of the replay finding,
                 // sit on the card itself. All other actions are inside "详情".
-                if (action.Kind == AssistantActionKind.DisplayRefreshRate ||
-                    action.Kind == AssistantActionKind.OpenSettings && finding.Id != "replay")
+                if (action.Kind == AssistantActionKind.DisplayPreview ||
+                    action.Kind == AssistantActionKind.SettingsLink && finding.Id != "replay")
                     quickActions.Children.Add(button);
                 else
                     details.Children.Add(button);
@@ -536,7 +536,7 @@ public sealed class GameAssistantPage : ShellPage
             var card = FindingCard(stack);
             card.Tag = finding.Id;
             // Only recommended findings go in the main grid; all other statuses go under "所有检查".
-            if (finding.Status == AssistantFindingStatus.Recommended) findingGrid.Children.Add(card);
+            if (finding.Status == AssistantFindingStatus.ActionAvailable) findingGrid.Children.Add(card);
             else secondary.Children.Add(card);
         }
         ArrangeFindings();
@@ -637,7 +637,7 @@ public sealed class GameAssistantPage : ShellPage
         if (checkup is null || !CanUseCheckup(checkup) ||
             !checkup.Findings.Where(f => !f.Dismissed).SelectMany(f => f.Actions).Any(a => ReferenceEquals(a, action)))
             return;
-        if (action.Kind == AssistantActionKind.OpenSettings)
+        if (action.Kind == AssistantActionKind.SettingsLink)
         {
             outcome.Visibility = Visibility.Visible;
             // Only absolute ms-settings URIs are launched through the shell; any other value
@@ -659,30 +659,30 @@ public sealed class GameAssistantPage : ShellPage
         if (!await Host.ConfirmAsync(GameAssistantPresentation.ActionName(action), Describe(action), "确认", "取消", true)) return;
         // Re-checked after the confirmation await, for the same reason as in OptimizeAsync.
         if (!CanUseCheckup(checkup)) return;
-        if (action.Kind == AssistantActionKind.DisplayRefreshRate)
+        if (action.Kind == AssistantActionKind.DisplayPreview)
             await Controller.BeginAssistantDisplayPreviewAsync(action.Id);
         else await Controller.ApplyAssistantActionsAsync([action.Id]);
         Refresh();
     }
     static string FindingStatus(AssistantFindingStatus status) => status switch
     {
-        AssistantFindingStatus.Recommended => "可调整",
-        AssistantFindingStatus.Safe => "正常",
-        AssistantFindingStatus.Manual => "待选择",
-        AssistantFindingStatus.Issue => "待处理",
+        AssistantFindingStatus.ActionAvailable => "可调整",
+        AssistantFindingStatus.Healthy => "正常",
+        AssistantFindingStatus.SelectionRequired => "待选择",
+        AssistantFindingStatus.Blocked => "待处理",
         _ => "未知"
     };
     static string OutcomeStatus(AssistantOutcomeStatus status) => status switch
     {
         AssistantOutcomeStatus.Applied => "已应用",
-        AssistantOutcomeStatus.Reverted => "已恢复",
-        AssistantOutcomeStatus.Unchanged => "已在原始状态",
-        AssistantOutcomeStatus.ConfigurationClosed => "配置已关闭（停录未确认）",
-        AssistantOutcomeStatus.Pending => "预览中",
+        AssistantOutcomeStatus.Restored => "已恢复",
+        AssistantOutcomeStatus.AlreadyRestored => "已在原始状态",
+        AssistantOutcomeStatus.ConfigurationSaved => "配置已关闭（停录未确认）",
+        AssistantOutcomeStatus.PreviewStarted => "预览中",
         AssistantOutcomeStatus.Confirmed => "已确认保留",
-        AssistantOutcomeStatus.ManualRequired => "需要手动设置",
-        AssistantOutcomeStatus.Skipped => "未执行",
-        AssistantOutcomeStatus.Preserved => "已保留外部变更",
+        AssistantOutcomeStatus.SettingsRequired => "需要手动设置",
+        AssistantOutcomeStatus.Rejected => "未执行",
+        AssistantOutcomeStatus.ConflictRetained => "已保留外部变更",
         _ => "未完成"
     };
 
@@ -860,7 +860,7 @@ public sealed class GameAssistantPage : ShellPage
         gamePriority.Children.Add(Ui.Text(selections.Count == 0
             ? "尚未选择游戏。在上方游戏列表勾选“自动优化”，再开启下面的功能。"
             : $"适用于上方选中的 {selections.Count} 个游戏；游戏运行时应用，结束后恢复。",
-            "T.Small", Palette.InkSoft, new Thickness(0, 6, 0, 18)));
+            "T.Small", Palette.InkSoft, margin: new Thickness(0, 6, 0, 18)));
         var cpuPanel = new StackPanel();
         var powerPanel = new StackPanel();
         cpuPanel.Children.Add(Ui.Text("CPU 调度", "T.Strong", size: 15,
@@ -892,10 +892,10 @@ public sealed class GameAssistantPage : ShellPage
             async value => await Controller.SetGameOptimizationAsync(p.GameOptimizationEnabled, value, p.GameExecutionQos));
         var qos = PriorityToggle(p.GameExecutionQos,
             async value => await Controller.SetGameOptimizationAsync(p.GameOptimizationEnabled, p.GameCpuPriority, value));
-        var affinity = PriorityToggle(p.GameCpuAffinity == GameCpuAffinityPolicy.PerformanceCores,
+        var affinity = PriorityToggle(p.GameCpuAffinity == GameCpuAffinityPolicy.PreferPerformanceCores,
             async value => await Controller.SetGameOptimizationAsync(p.GameOptimizationEnabled,
                 p.GameCpuPriority, p.GameExecutionQos, value
-                    ? GameCpuAffinityPolicy.PerformanceCores : GameCpuAffinityPolicy.Automatic));
+                    ? GameCpuAffinityPolicy.PreferPerformanceCores : GameCpuAffinityPolicy.SystemDefault));
         // The CPU options can be edited only while auto-apply is off. Their setters pass the
         // current enabled flag through unchanged.
         priority.IsEnabled = qos.IsEnabled = affinity.IsEnabled =
@@ -908,7 +908,7 @@ public sealed class GameAssistantPage : ShellPage
         {
             p.GameCpuPriority ? "进程优先级" : null,
             p.GameExecutionQos ? "关闭进程节能" : null,
-            p.GameCpuAffinity == GameCpuAffinityPolicy.PerformanceCores ? "高性能核心" : null
+            p.GameCpuAffinity == GameCpuAffinityPolicy.PreferPerformanceCores ? "高性能核心" : null
         }.OfType<string>().ToArray();
         cpuOptionsDisclosure.Header = "调整选项 · " + (selectedCpuOptions.Length == 0
             ? "尚未选择" : string.Join("、", selectedCpuOptions));

@@ -178,7 +178,7 @@ public sealed class GameMonitoringView : UserControl
         lastStatus = GameMonitoringStatus.Off;
         refreshProcesses = refreshTechnical = null;
         processes.Children.Clear(); technical.Children.Clear(); alerts.Children.Clear(); breakdown.Children.Clear();
-        chart.SetHistoryReader(null);
+        chart.SetHistoryReader(null!, null);
         chart.Update(Array.Empty<PerformanceTimelinePoint>());
         gpus.ItemsSource = null;
         chart.MovePointer(null);
@@ -300,7 +300,7 @@ public sealed class GameMonitoringView : UserControl
                 processes.Children.Add(Ui.Text(hardware is null ? "没有进程采样" : report is null ? "采样 " + Ui.Clock(hardware.At) : "报告保留末次采样计数", "T.Small", muted: true));
                 processes.Children.Add(Ui.Text($"应用 {hardware?.ApplicationCount?.ToString() ?? "—"} · 后台 {hardware?.BackgroundCount?.ToString() ?? "—"}", "T.Small", muted: true));
                 processes.ToolTip = "CPU 占用前 20 个进程；应用和后台计数包含全部采样进程。";
-                foreach (ProcessCpuReading process in hardware?.Processes.OrderByDescending(x => x.CpuPercent) ?? [])
+                foreach (ProcessCpuReading process in hardware?.Processes.OrderByDescending(x => x.CpuPercent) ?? Enumerable.Empty<ProcessCpuReading>())
                     processes.Children.Add(Ui.Text($"{process.Name}  {GameAssistantPresentation.Number(process.CpuPercent, "%")}", "T.Small", muted: true, margin: new(0, 8, 0, 0)));
             };
             if (processDisclosure.IsExpanded) refreshProcesses();

@@ -450,7 +450,7 @@ public sealed class HomePage : ShellPage
         {
             if (Controller.GetSession().Target is { Mode: TargetMode.Signed, CandidateId: { } id } launch)
             {
-                await GameLaunch.RunAsync(Host, id, Targets.Name(Controller, launch));
+                await GameLaunch.RunAsync(Host, id, Targets.Name(Controller, launch), null);
             }
         };
         actions.Children.Add(boostLaunch);
@@ -618,7 +618,7 @@ public sealed class HomePage : ShellPage
         boostLaunch.IsEnabled = !Controller.Busy && !SessionPhases.IsPreparing(session.Phase);
         boostStop.IsEnabled = !Controller.Busy;
         // The hint shows only when the game process is matched but not yet carried.
-        boostHint.Visibility = observed && Messages.Carried(session) != CarriedState.Carried
+        boostHint.Visibility = observed && Messages.Carried(session) != Messages.Carriage.Answered
             ? Visibility.Visible
             : Visibility.Collapsed;
         boostPerformance.Refresh(Host, session.Target?.CandidateId, false);
@@ -900,7 +900,7 @@ public sealed class HomePage : ShellPage
             if (stage == BindingStage.BoundNow && !recentSession.HideStatus)
             {
                 flags.Add(Messages.Accelerating(recentSession)
-                    ? CoverTile.Badge("加速中", active: true)
+                    ? CoverTile.Badge("加速中", strong: true)
                     : CoverTile.AttentionTag(Messages.PhaseLabel(recentSession)));
             }
             if (entry.Pinned)
@@ -912,7 +912,7 @@ public sealed class HomePage : ShellPage
                 entry.StartCount > 0
                     ? Ui.Ago(entry.LastStartedAt, now)
                     : Controller.IsInstalled(entry.ScopeId) ? "已安装" : "尚未使用", flags,
-                width: 186, decorative: false, highlight: stage == BindingStage.BoundNow
+                width: 186, marked: stage == BindingStage.BoundNow
                     && Messages.Accelerating(recentSession))
             {
                 VerticalAlignment = VerticalAlignment.Top

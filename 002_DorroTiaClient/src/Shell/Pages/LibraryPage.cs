@@ -558,7 +558,7 @@ public sealed class LibraryPage : ShellPage
         var mine = tabMine.IsChecked.GetValueOrDefault();
         var session = Controller.GetSession();
         // Only an active, local, non-group session marks a tile as accelerating.
-        var busy = session is { Phase: SessionPhase.Active, Target: { Mode: TargetMode.Local, IsApplicationGroup: false } target }
+        var busy = session is { Phase: SessionPhase.Active, Target: { Mode: TargetMode.Signed, IsApplicationGroup: false } target }
             ? target.CandidateId
             : null;
         // The lookup is rebuilt only when the library list instance changes. When entries share a
@@ -804,7 +804,7 @@ public sealed class LibraryPage : ShellPage
         var readiness = Controller.GetReadiness(target);
         // Unlike the tiles, which need an active session, this counts any local session phase for
         // this title.
-        var busy = session.Target is { Mode: TargetMode.Local } st && st.CandidateId == item.CandidateId;
+        var busy = session.Target is { Mode: TargetMode.Signed } st && st.CandidateId == item.CandidateId;
         var notice = Controller.LastNotice("session");
         var installs = Controller.InstallChoices(item.CandidateId);
         // The panel is rebuilt only when one of these inputs changes. This keeps an open popup or
@@ -850,7 +850,7 @@ public sealed class LibraryPage : ShellPage
                 artRow.Children.Add(new Border { Height = 3, VerticalAlignment = VerticalAlignment.Top, Background = Palette.Signal });
             detail.Children.Add(artRow);
         }
-        detail.Children.Add(Ui.Text(item.DisplayName, "T.Title", fontSize: 22, margin: new Thickness(0, 14, 0, 0), wrap: true).With(block => block.ToolTip = "标识 " + item.GameId));
+        detail.Children.Add(Ui.Text(item.DisplayName, "T.Title", size: 22, margin: new Thickness(0, 14, 0, 0), wrap: true).With(block => block.ToolTip = "标识 " + item.GameId));
         if (Subtitle(item) is { } secondary)
         {
             detail.Children.Add(Ui.Text(secondary, "T.Small", Palette.InkFaint, 12, new Thickness(0, 4, 0, 0)));
@@ -943,7 +943,7 @@ public sealed class LibraryPage : ShellPage
         {
             detail.Children.Add(Ui.Text("共用线路：" + Messages.ReturnObservation(session),
                 "T.Small", Palette.InkSoft, 12, new Thickness(1, 10, 0, 0), wrap: true));
-            if (acceleratingHere && Messages.Carried(session) == ReturnCarry.No)
+            if (acceleratingHere && Messages.Carried(session) == Messages.Carriage.None)
             {
                 detail.Children.Add(Ui.Text("已打开的游戏可能要重连一次。",
                     "T.Small", Palette.InkFaint, 11.5, new Thickness(1, 6, 0, 0), wrap: true));
@@ -996,7 +996,7 @@ public sealed class LibraryPage : ShellPage
                     ? $"已找到 {installs.Count} 处安装，自动跟随运行版本"
                     : "已找到安装目录"
                 : Controller.Identifying ? "正在查找…" : "没有找到安装目录",
-            "T.Strong", fontSize: 12.5));
+            "T.Strong", size: 12.5));
         locationsList.Children.Add(locationsSummary);
         foreach (var root in installs)
         {
@@ -1028,7 +1028,7 @@ public sealed class LibraryPage : ShellPage
             if (session.Target?.IsApplicationGroup != true)
             {
                 detail.Children.Add(Ui.Text("《" + Targets.Name(Controller, session.Target) + "》正在加速，请先在底部停止。",
-                    "T.Body", fontSize: 12.5, margin: new Thickness(0, 16, 0, 0)));
+                    "T.Body", size: 12.5, margin: new Thickness(0, 16, 0, 0)));
                 return;
             }
         }
@@ -1070,7 +1070,7 @@ public sealed class LibraryPage : ShellPage
             container.ColumnDefinitions.Add(new ColumnDefinition());
             container.Children.Add(new Border { Width = 10, Height = 10, BorderBrush = Palette.LineStrong, BorderThickness = new Thickness(1), Background = selected ? Palette.Ink : Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
             var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
-            text.Children.Add(Ui.Text(name, selected ? "T.Strong" : "T.Base", fontSize: 13));
+            text.Children.Add(Ui.Text(name, selected ? "T.Strong" : "T.Base", size: 13));
             text.Children.Add(Ui.Text(note, "T.Small", Palette.InkFaint, 11.5, new Thickness(0, 2, 0, 0)));
             container.Children.Add(text.In(column: 1));
             var row = new Button { Style = Look("B.Tile"), Content = container, IsEnabled = enabled };

@@ -291,7 +291,7 @@ internal sealed class PerformanceCurve : FrameworkElement
     private void Label(DrawingContext dc, string text, double x, double y, Brush brush, double size = 10, double maxWidth = double.PositiveInfinity)
     {
         var formatted = new FormattedText(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-            new Typeface(Visual.Type.Text), size, brush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
+            new Typeface(Visual.Type.Text, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal), size, brush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
         // A finite width marks a tooltip line, which is kept to one line and trimmed with an
         // ellipsis.
         if (double.IsFinite(maxWidth))

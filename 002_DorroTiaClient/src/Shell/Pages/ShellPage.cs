@@ -142,7 +142,7 @@ public abstract class ShellPage : UserControl, IShellPage
     }
 
     /// <summary>The reveal origin a page advertises; none by default.</summary>
-    public virtual (Point From, double Diameter)? Stage => null;
+    public virtual (Point, double)? Stage => null;
 
     /// <summary>Whether the visible content belongs to the given scope; none by default.</summary>
     public virtual bool Shows(string scope)
