@@ -10,13 +10,6 @@ internal interface IManagedTunnelRuntimeFaultSource
     void SetRuntimeFaultSink(Action<string> faultSink);
 }
 
-public interface IPowerLifecycleSource : IDisposable
-{
-    bool HasCleanupIncomplete { get; }
-    void Register(Action<string> onPowerEvent);
-    void Unregister();
-}
-
 public interface IPrivilegeEnvironment
 {
     bool IsLocalSystem { get; }

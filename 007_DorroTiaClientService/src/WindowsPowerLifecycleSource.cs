@@ -3,6 +3,13 @@ using System.Runtime.InteropServices;
 
 namespace DorroTia.Client.Service;
 
+public interface IPowerLifecycleSource : IDisposable
+{
+    bool HasCleanupIncomplete { get; }
+    void Register(Action<string> onPowerEvent);
+    void Unregister();
+}
+
 /// <summary>
 /// Encapsulates all P/Invoke calls to Windows native power notification APIs
 /// for testability.
