@@ -14,6 +14,42 @@ public sealed class PerformanceCaptureTests : IDisposable
     public void Dispose() => Directory.Delete(directory, true);
 
     [Fact]
+    public async Task APresentMonCsvOfFramesGivesTheReportFigures()
+    {
+        using var game = new RunningGame();
+        var store = new MonitoringReportStore(directory);
+        using var recorder = new UnifiedGamePerformance(game.Sessions, store.CreateFrames);
+        recorder.Configure(new GamePerformanceConfiguration(true, [game.Query]));
+        // One present opens the stream, then 120 at 10 ms (two of them dropped) and 60 at 20 ms.
+        var runtime = new FakeCaptureRuntime(FakeCaptureRuntime.Csv(game.Pid, [(0, false),
+            .. Enumerable.Range(0, 120).Select(i => (10.0, i is 5 or 6)), .. Enumerable.Repeat((20.0, false), 60)]));
+        await using var source = new PresentMonCaptureSource("PresentMon.exe", runtime);
+        var accepted = 0;
+        async Task Update() => await source.UpdateAsync(recorder.ActiveBindings,
+            (binding, input) => accepted += recorder.Submit(binding, input) ? 1 : 0, recorder.SourceLost, CancellationToken.None);
+        await Update();
+        await runtime.Drained.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await Update();
+        Assert.Equal(181, accepted);
+        Assert.Equal(["--process_id", "4242", "--output_stdout", "--v1_metrics"], Assert.Single(runtime.Started).Take(4));
+
+        game.Exit();
+        recorder.Tick();
+        var report = Assert.Single(recorder.CompletedReports);
+
+        Assert.Equal(("GameExited", true, "nova"), (report.EndReason, report.Finalized, report.RecognitionId));
+        var stream = Assert.Single(report.Streams);
+        Assert.Equal(new PerformanceStreamId(game.Identity, 0x2A), stream.Stream);
+        var statistics = stream.Statistics;
+        Assert.Equal((180L, 2L), (statistics.ValidIntervals, statistics.DroppedPresentCount));
+        Assert.Equal(75, statistics.AverageFps!.Value, 6);
+        Assert.Equal((50.0, 100.0), (Math.Round(statistics.MinimumFps!.Value, 6), Math.Round(statistics.MaximumFps!.Value, 6)));
+        Assert.Equal(20, statistics.P99FrameTimeMs!.Value, 2);
+        Assert.Equal("GameExited", Assert.Single(stream.Segments).EndReason);
+        Assert.Empty(report.Diagnostics);
+    }
+
+    [Fact]
     public void CsvRowsAreCheckedAgainstTheHeaderAndTheBoundProcess()
     {
         Assert.Equal("PRESENTMON_V1_PRESENT_INTERVALS_REQUIRED",

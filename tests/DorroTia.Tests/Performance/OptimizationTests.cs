@@ -1,9 +1,10 @@
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Service.GameOptimization;
+using DorroTia.Tests.Host;
 
 namespace DorroTia.Tests.Performance;
 
-public sealed class OptimizationRulesTests : IDisposable
+public sealed class OptimizationTests : IDisposable
 {
     private static readonly OptimizationOwner Owner = new("S-1-5-21-7-1001", 1);
     private static readonly long Born = new DateTime(2026, 1, 5, 10, 0, 0, DateTimeKind.Utc).Ticks;
@@ -21,6 +22,51 @@ public sealed class OptimizationRulesTests : IDisposable
 
     private static string State(GameResourceCoordinator coordinator, GameResourceKind kind) =>
         coordinator.Reports.Last(r => r.Kind == kind).State;
+
+    private static GameOptimizationConfiguration Everything(GameSessionQuery query) =>
+        new(true, true, true, [query]) { CpuAffinity = GameCpuAffinityPolicy.PreferPerformanceCores };
+
+    [Fact]
+    public async Task ASelectedGameIsOptimizedAndPutBackWhenOptimizationStops()
+    {
+        using var game = new RunningGame(900);
+        var native = api.Add(900, RunningGame.Born.Ticks, RunningGame.Image, new(game.Client.Instance.UserSid, 1));
+        var host = new GameOptimizationHost(game.Sessions, new WindowsProcessResources(api), new OptimizationRecoveryDirectory(directory));
+        var caller = game.Caller();
+
+        var status = await host.RequestAsync(Everything(game.Query), caller, CancellationToken.None);
+
+        Assert.Equal((true, 1, 1, 0), (status.Enabled, status.SelectedProducts, status.RunningSessions, status.PendingRecovery));
+        Assert.Equal(["CpuPriority:Applied", "ExecutionQos:Applied", "CpuAffinity:Applied"], status.Actions.Select(a => a.Kind + ":" + a.State));
+        Assert.Equal((900u, "NOVA.EXE"), (status.Actions[0].ProcessId, status.Actions[0].ImageName));
+        Assert.Equal((ResourcePriority.AboveNormal, 1u, "4,5"), (native.Priority, native.Qos!.ExecutionBits, string.Join(",", native.Sets!)));
+        Assert.Equal(3, Assert.Single(new OptimizationRecoveryDirectory(directory).Pending()).Store.Load().Count);
+
+        status = await host.RequestAsync(GameOptimizationConfiguration.Disabled, caller, CancellationToken.None);
+
+        Assert.False(status.Enabled);
+        Assert.Equal((ResourcePriority.Normal, new ExecutionQos(1, 0, 0), 0), (native.Priority, native.Qos, native.Sets!.Length));
+        Assert.All(status.Actions, a => Assert.Equal("Restored", a.State));
+        Assert.Empty(Assert.Single(new OptimizationRecoveryDirectory(directory).Pending()).Store.Load());
+        Assert.True(await host.ShutdownAsync());
+    }
+
+    [Fact]
+    public async Task AfterACrashTheJournalPutsTheGameBackOnTheNextStart()
+    {
+        using var game = new RunningGame(900);
+        var native = api.Add(900, RunningGame.Born.Ticks, RunningGame.Image, new(game.Client.Instance.UserSid, 1));
+        var crashed = new GameOptimizationHost(game.Sessions, new WindowsProcessResources(api), new OptimizationRecoveryDirectory(directory));
+        await crashed.RequestAsync(Everything(game.Query), game.Caller(), CancellationToken.None);
+        Assert.Equal(ResourcePriority.AboveNormal, native.Priority);
+
+        var restarted = new GameOptimizationHost(game.Sessions, new WindowsProcessResources(api), new OptimizationRecoveryDirectory(directory));
+        await restarted.PulseAsync();
+
+        Assert.Equal((ResourcePriority.Normal, new ExecutionQos(1, 0, 0), 0), (native.Priority, native.Qos, native.Sets!.Length));
+        Assert.Empty(Assert.Single(new OptimizationRecoveryDirectory(directory).Pending()).Store.Load());
+        Assert.True(await restarted.ShutdownAsync());
+    }
 
     [Fact]
     public void OnlyAValueThisServiceWroteIsRestored()

@@ -1,10 +1,11 @@
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Product.GameAssistant;
 using DorroTia.Client.Service.GameAssistantDiagnostics;
+using DorroTia.Client.Service.GamePerformance;
 
 namespace DorroTia.Tests.Performance;
 
-public sealed class GpuCheckRulesTests
+public sealed class GpuCheckTests
 {
     internal const string Integrated = "luid_0x00000000_0x0000a001", Discrete = "luid_0x00000000_0x0000b002";
     internal static readonly GameGpuInventory TwoGpus = new(
@@ -16,6 +17,22 @@ public sealed class GpuCheckRulesTests
 
     private static string Analyze(params GameGpuEngineReading[] readings) =>
         GameGpuEvidenceAnalyzer.Analyze([Game], TwoGpus, [.. Enumerable.Repeat(new GameGpuInterval(readings, true), 3)]).Status;
+
+    [Fact]
+    public async Task AGpuCheckSamplesTheRunningGameAndNamesTheGpuItUsed()
+    {
+        using var game = new RunningGame(700);
+        var native = new FakeGpuFactory([Engine(Integrated, "3D", 40), Engine(Discrete, "3D", 0), Engine(Discrete, "Compute", 0)]);
+        var check = new ServiceGameGpuCheck(game.Sessions, new WindowsGameGpuProbe(native, delay: (_, _) => Task.CompletedTask));
+
+        var result = await check.CheckAsync(new GameGpuCheckRequest(game.Query), game.Caller(), CancellationToken.None);
+
+        Assert.Equal(("IntegratedOnly", 3), (result.Evidence.Status, result.Evidence.ValidIntervals));
+        Assert.Equal([new GameGpuActivity(700, RunningGame.Born.Ticks, Integrated, "3D", 40)], result.Evidence.Activity.Where(a => a.UsagePercent > 0));
+        Assert.Equal([game.Identity], native.Targets);
+        Assert.Equal(("nova", RunningGame.Image), (result.RecognitionId, result.GameExecutablePath));
+        Assert.NotNull(result.SessionId);
+    }
 
     [Fact]
     public void EvidenceNamesOneGpuOnlyWhenTheOtherIsExplicitlyIdle()
@@ -74,7 +91,7 @@ internal sealed class FakeGpuFactory(IReadOnlyList<GameGpuEngineReading> reading
         return this;
     }
 
-    public GameGpuInventory Inventory => GpuCheckRulesTests.TwoGpus;
+    public GameGpuInventory Inventory => GpuCheckTests.TwoGpus;
     public bool ValidateTargets() => reads < ValidAfterReads;
     public bool IsInventoryCurrent() => true;
     public bool WarmUp() => true;
