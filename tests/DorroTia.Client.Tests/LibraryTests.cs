@@ -25,7 +25,7 @@ public class LibraryTests
         await using var shell = await Shell.StartAsync(env => env.Discovery = new DiscoveryReport(
             [new InstalledGameHint("Game A", @"C:\Games\GameA", "Steam", "100")], false, false, [], 1, 0, 0, TimeSpan.Zero));
         // The bodies arrive as the titles come into view.
-        await shell.Run(async c => { c.SetVisibleCatalogItems(["game-a", "app-b"]); await Task.Delay(50); });
+        await shell.ShowTitlesAsync("game-a", "app-b");
         Assert.Equal(1, await shell.Run(c => c.IdentifyInstalledAsync()));
         var entry = (await shell.Read(c => c.Library)).Single();
         Assert.Equal((TestData.Scope, @"C:\Games\GameA", true), (entry.ScopeId, entry.LaunchDirectory, entry.Detected));

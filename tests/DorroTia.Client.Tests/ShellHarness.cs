@@ -48,7 +48,7 @@ sealed class Shell : IAsyncDisposable
 {
     public UiThread Ui { get; } = new();
     public TestEnvironment Env { get; } = new();
-    public ShellController Controller { get; private set; } = null!;
+    public ShellController Controller { get; set; } = null!;
 
     public static async Task<Shell> StartAsync(Action<TestEnvironment>? arrange = null, bool initialize = true)
     {
@@ -65,6 +65,23 @@ sealed class Shell : IAsyncDisposable
     public Task<T> Run<T>(Func<ShellController, Task<T>> body) => Ui.Run(() => body(Controller));
     public Task Run(Func<ShellController, Task> body) => Ui.Run(() => body(Controller));
     public Task<T> Read<T>(Func<ShellController, T> read) => Ui.Run(() => Task.FromResult(read(Controller)));
+
+    /// <summary>Waits for background work the controller started, such as loading rule bodies in view.</summary>
+    public async Task UntilAsync(Func<ShellController, bool> done)
+    {
+        for (var wait = 0; !await Read(done); wait++)
+        {
+            Assert.True(wait < 500, "timed out");
+            await Task.Delay(10);
+        }
+    }
+
+    /// <summary>Shows the catalog's titles, which loads their rule bodies.</summary>
+    public async Task ShowTitlesAsync(params string[] gameIds)
+    {
+        await Run(c => { c.SetVisibleCatalogItems(gameIds); return Task.CompletedTask; });
+        await UntilAsync(c => gameIds.All(id => c.RecognitionProducts.Any(p => p.RecognitionId == id && p.Matchable)));
+    }
 
     /// <summary>Signs in with the double's account; routes and nickname load with it.</summary>
     public async Task SignInAsync()
