@@ -1610,7 +1610,7 @@ public sealed class FlowAuthorityTable : IDisposable
             { return new(FlowLookupOutcome.SelectedPathUnavailable, null, null); }
             if (_records.TryGetValue(tuple, out var blockedPending) &&
               blockedPending.Selections
-                is { } mutableSelections &&
+                is { Count: > 0 } mutableSelections &&
                 !mutableSelections.Any(policy => policy.Selected))
             { return new(FlowLookupOutcome.DirectFinal, null, blockedPending); }
             if (LookupSharedUdpLocked(tuple) is { } sharedLookup)
@@ -2039,7 +2039,7 @@ public sealed class FlowAuthorityTable : IDisposable
         // Lifecycle context may have mutated selected state after the sealed
         // decision completed. A false selected edge is final exclusion; a
         // stale true edge still is not local-bypass authority.
-        if (binding.Decision?.Selections is { } mutableSelections &&
+        if (binding.Decision?.Selections is { Count: > 0 } mutableSelections &&
           !mutableSelections.Any(policy => policy.Selected))
         { return new(FlowLookupOutcome.DirectFinal, null, null); }
         if (binding.Decision?.IsDestination == true &&
