@@ -51,18 +51,21 @@ public class LocalIpcServerTests
     }
 
     [Fact]
-    public async Task ARequestOverThePipeReachesTheHandlerWithItsCallerAndGetsTheAnswer()
+    public async Task StatusAndDiagnosticsRequestsOverThePipeReachTheServiceHandler()
     {
         var diagnostics = new BoundedDiagnosticBuffer();
         diagnostics.Record("SERVICE_READY");
         var process = FakeProcess.Any();
-        var handler = new RecordingHandler(diagnostics);
+        var handler = new ServiceRequestHandler(diagnostics, new WindowsPrivilegeEnvironment(),
+            new EphemeralConnectionIdentityStore(new RandomKeys()));
         await using var server = new RunningServer(handler, new FakeCallerIdentity(process));
+        var client = server.Client();
 
-        var response = await server.Client().GetDiagnosticsAsync();
+        var status = (await client.GetServiceStatusAsync()).ServiceStatus!;
+        var events = (await client.GetDiagnosticsAsync()).Diagnostics!.Events;
 
-        Assert.Equal("SERVICE_READY", Assert.Single(response.Diagnostics!.Events).Message);
-        Assert.Equal((LocalIpcOperation.GetDiagnostics, process.Instance), Assert.Single(handler.Seen));
+        Assert.Equal(("Idle", false, false), (status.ServiceState, status.ManagedNetworkingSupported, status.IsPrivilegedProcess));
+        Assert.Equal("SERVICE_READY", Assert.Single(events).Message);
         // The connection's pins end with it; only what a handler retains stays open.
         Assert.Equal(0, process.OpenPins);
     }
