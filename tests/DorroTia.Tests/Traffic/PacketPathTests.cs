@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Text;
 using DorroTia.Client.Service;
 using DorroTia.Client.Service.ProcessTree;
@@ -29,53 +30,90 @@ public sealed class PacketPathTests
         return flows;
     }
 
+    /// <summary>One data-plane generation, put together as DataPlaneGenerationFactory does.</summary>
+    private sealed class Rig : IAsyncDisposable
+    {
+        internal readonly ExitPeer Peer = new();
+        internal readonly FakeWinDivert Divert = new();
+        internal readonly DataPlaneGeneration Generation;
+
+        internal Rig(OriginalPacketTuple tuple)
+        {
+            var flows = SelectedFlow(tuple);
+            var identities = new EphemeralConnectionIdentityStore(new CountingKeys());
+            var identity = identities.Prepare();
+            var translations = new TranslationTable(PacketPathTests.Generation);
+            var preparer = new TunnelPacketPreparer(translations, PacketPathTests.Generation, ClientVpn, null);
+            var tunnel = BoringTunTunnel.Create(identities, identity.LocalIdentityId, PeerKey, 0, 1, new FakeBoringTun());
+            var host = new BoringTunHost(PacketPathTests.Generation, preparer, tunnel, ExitPeer.AddressNbo, Peer.Port);
+            var contexts = new WinDivertInjectionContextTable();
+            var network = new WinDivertNetworkHost(PacketPathTests.Generation, ExitPeer.AddressNbo, Peer.Port, Divert);
+            var actor = new OuterUdpActor(host, new SocketOuterDatagramTransport(ExitPeer.AddressNbo, Peer.Port),
+                new PeriodicTickScheduler(), new RestoredIpv4WinDivertSink(contexts, network));
+            var admission = new PacketAdmissionController(flows);
+            var adapter = new WinDivertNetworkAdapter(PacketPathTests.Generation, admission, actor, host, contexts, network);
+            Generation = new DataPlaneGeneration(PacketPathTests.Generation, flows, admission, translations, contexts, host, actor,
+                adapter, network, tunnel);
+            Generation.Start(() => true);
+        }
+
+        internal async Task<byte[]> InjectedAsync() =>
+            (await Divert.Injected.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10))).Packet;
+
+        public async ValueTask DisposeAsync()
+        {
+            await Generation.StopAsync();
+            Peer.Dispose();
+        }
+    }
+
     [Fact]
     public async Task CapturedPacketOfSelectedGameCrossesTheTunnelAndItsReplyReturnsToTheGame()
     {
-        var tuple = new OriginalPacketTuple(TransportProtocol.Udp, Local, 50000, Remote, 27015);
-        var flows = SelectedFlow(tuple);
-        using var peer = new ExitPeer();
-        var divert = new FakeWinDivert();
-        var identities = new EphemeralConnectionIdentityStore(new CountingKeys());
-        var identity = identities.Prepare();
-        // Put together as DataPlaneGenerationFactory does.
-        var translations = new TranslationTable(Generation);
-        var preparer = new TunnelPacketPreparer(translations, Generation, ClientVpn, null);
-        var tunnel = BoringTunTunnel.Create(identities, identity.LocalIdentityId, PeerKey, 0, 1, new FakeBoringTun());
-        var host = new BoringTunHost(Generation, preparer, tunnel, ExitPeer.AddressNbo, peer.Port);
-        var contexts = new WinDivertInjectionContextTable();
-        var network = new WinDivertNetworkHost(Generation, ExitPeer.AddressNbo, peer.Port, divert);
-        var actor = new OuterUdpActor(host, new SocketOuterDatagramTransport(ExitPeer.AddressNbo, peer.Port),
-            new PeriodicTickScheduler(), new RestoredIpv4WinDivertSink(contexts, network));
-        var admission = new PacketAdmissionController(flows);
-        var adapter = new WinDivertNetworkAdapter(Generation, admission, actor, host, contexts, network);
-        var generation = new DataPlaneGeneration(Generation, flows, admission, translations, contexts, host, actor, adapter,
-            network, tunnel);
-        generation.Start(() => true);
-        try
-        {
-            divert.Capture(Packets.Udp(Local, 50000, Remote, 27015, "ping"u8.ToArray()));
+        await using var rig = new Rig(new OriginalPacketTuple(TransportProtocol.Udp, Local, 50000, Remote, 27015));
+        rig.Divert.Capture(Packets.Udp(Local, 50000, Remote, 27015, "ping"u8.ToArray()));
 
-            var outer = await peer.ReceiveAsync();
-            var sent = Packets.ReadUdp(FakeBoringTun.Unwrap(outer.Buffer));
-            Assert.Equal((ClientVpn, Remote, (ushort)27015, "ping"),
-                (sent.Source, sent.Destination, sent.DestinationPort, Encoding.ASCII.GetString(sent.Payload)));
+        var outer = await rig.Peer.ReceiveAsync();
+        var sent = Packets.ReadUdp(FakeBoringTun.Unwrap(outer.Buffer));
+        Assert.Equal((ClientVpn, Remote, (ushort)27015, "ping"),
+            (sent.Source, sent.Destination, sent.DestinationPort, Encoding.ASCII.GetString(sent.Payload)));
 
-            var reply = Packets.Udp(Remote, 27015, ClientVpn, sent.SourcePort, "pong"u8.ToArray());
-            await peer.Socket.SendAsync(FakeBoringTun.Wrap(reply), outer.RemoteEndPoint);
+        var reply = Packets.Udp(Remote, 27015, ClientVpn, sent.SourcePort, "pong"u8.ToArray());
+        await rig.Peer.Socket.SendAsync(FakeBoringTun.Wrap(reply), outer.RemoteEndPoint);
 
-            var (restored, address) = await divert.Injected.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
-            var back = Packets.ReadUdp(restored);
-            Assert.Equal((Remote, (ushort)27015, Local, (ushort)50000, "pong"),
-                (back.Source, back.SourcePort, back.Destination, back.DestinationPort, Encoding.ASCII.GetString(back.Payload)));
-            Assert.Equal(Packets.Udp(Remote, 27015, Local, 50000, "pong"u8.ToArray()), restored);
-            // Re-injected inbound, on the interface it was captured on.
-            Assert.Equal((0UL, 5u), (address.LayerEventFlags & WinDivertAddress.OutboundFlag, address.IfIdx));
-            Assert.True(generation.ProcessPacketCommitted);
-        }
-        finally
-        {
-            await generation.StopAsync();
-        }
+        var (restored, address) = await rig.Divert.Injected.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(Packets.Udp(Remote, 27015, Local, 50000, "pong"u8.ToArray()), restored);
+        // Re-injected inbound, on the interface it was captured on.
+        Assert.Equal((0UL, 5u), (address.LayerEventFlags & WinDivertAddress.OutboundFlag, address.IfIdx));
+        Assert.True(rig.Generation.ProcessPacketCommitted);
+    }
+
+    [Fact]
+    public async Task PacketsOverTheInnerMtuAreFragmentedOrRefusedLocallyWhenTheyMayNotBe()
+    {
+        await using var rig = new Rig(new OriginalPacketTuple(TransportProtocol.Udp, Local, 50001, Remote, 27015));
+        var payload = Enumerable.Range(0, 2000).Select(i => (byte)i).ToArray();
+        rig.Divert.Capture(Packets.Udp(Local, 50001, Remote, 27015, payload, dontFragment: false));
+
+        var first = FakeBoringTun.Unwrap((await rig.Peer.ReceiveAsync()).Buffer);
+        var second = FakeBoringTun.Unwrap((await rig.Peer.ReceiveAsync()).Buffer);
+        Assert.True(first.Length <= PathMtuController.FrozenInnerMtu);
+        Assert.Equal((0x2000, 0), (BinaryPrimitives.ReadUInt16BigEndian(first.AsSpan(6)) & 0x2000,
+            BinaryPrimitives.ReadUInt16BigEndian(second.AsSpan(6)) & 0x2000));
+        var offset = (BinaryPrimitives.ReadUInt16BigEndian(second.AsSpan(6)) & 0x1FFF) * 8;
+        Assert.Equal(first.Length - 20, offset);
+        Assert.Equal(BinaryPrimitives.ReadUInt16BigEndian(first.AsSpan(4)), BinaryPrimitives.ReadUInt16BigEndian(second.AsSpan(4)));
+        Assert.Equal(ClientVpn, BinaryPrimitives.ReadUInt32BigEndian(second.AsSpan(12)));
+        Assert.Equal(payload, first[28..].Concat(second[20..]).ToArray());
+
+        // With don't-fragment set, the game is told the path MTU, as if by the exit.
+        var refused = Packets.Udp(Local, 50001, Remote, 27015, payload);
+        rig.Divert.Capture(refused);
+        var feedback = await rig.InjectedAsync();
+        Assert.Equal((1, 3, 4, PathMtuController.FrozenInnerMtu), (feedback[9], feedback[20], feedback[21],
+            (int)BinaryPrimitives.ReadUInt16BigEndian(feedback.AsSpan(26))));
+        Assert.Equal((ExitPeer.AddressNbo, Local), (BinaryPrimitives.ReadUInt32BigEndian(feedback.AsSpan(12)),
+            BinaryPrimitives.ReadUInt32BigEndian(feedback.AsSpan(16))));
+        Assert.Equal(refused[..28], feedback[28..]);
     }
 }

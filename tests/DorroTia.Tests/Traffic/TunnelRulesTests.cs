@@ -146,6 +146,25 @@ public sealed class TunnelRulesTests
     }
 
     [Fact]
+    public async Task AuthorityThatCannotOpenCaptureIsNotReadyAndStillReleasesOwnership()
+    {
+        // No WinDivert driver here: both observers fail to open, as on a machine without it.
+        var router = new OwnedProcessAuthorityRouter();
+        var authority = router.StartAuthorityOnly("198.51.100.7", ExitPort);
+        var readiness = await authority.WaitForReadinessAsync(TimeSpan.FromSeconds(10), CancellationToken.None);
+        Assert.False(readiness.Ready);
+        Assert.False(authority.IsTcpSocketAuthorityReady);
+        Assert.Throws<InvalidOperationException>(() => router.StartAuthorityOnly("198.51.100.7", ExitPort));
+        Assert.False(router.ReplaceSelectedApplications(["game.exe"]));
+
+        Assert.True((await authority.StopAsync()).Safe);
+        Assert.False(router.IsRunning);
+        Assert.True(authority.FlowAuthorityTable.IsClosed);
+        Assert.True(router.ReplaceSelectedApplications(["game.exe"]));
+        Assert.Throws<ArgumentException>(() => router.StartAuthorityOnly("exit.example"));
+    }
+
+    [Fact]
     public void ExperimentsComeFromConfigurationAndPaceOnlyWithTheOutboundQueue()
     {
         Assert.False(ClientNetworkExperiments.FromConfiguration(null).AdaptiveMtu);
