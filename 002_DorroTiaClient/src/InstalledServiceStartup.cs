@@ -6,12 +6,16 @@ using DorroTia.Client.Product.Services;
 namespace DorroTia.Client;
 
 /// <summary>
-/// The client's first step: the installed Windows service is started when it is not running, then
-/// the client attaches to it, so the service follows this process's lifetime.
+/// The client's first step: the installed Windows service must run (it is set to start with
+/// Windows; a stopped one is started), then this process attaches to its lifetime with
+/// AttachClientLifetime, so the service winds acceleration down when the last client exits.
+/// A missing service or a refused start is a Win32Exception, a start that does not finish in
+/// time or an unreachable pipe a ClientServiceUnavailableException, and a refused attach a
+/// LocalIpcRequestFailedException: App reports each and exits.
 /// </summary>
-internal static class InstalledServiceStartup
+public static class InstalledServiceStartup
 {
-    private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan StartWait = TimeSpan.FromSeconds(30);
 
     public static async Task StartAndAttachAsync(CancellationToken cancellationToken = default)
     {
@@ -21,30 +25,23 @@ internal static class InstalledServiceStartup
             .ConfigureAwait(false);
     }
 
-    /// <summary>
-    /// A missing or refused service surfaces as its Win32Exception; a service that does not reach
-    /// Running in time as a cancellation.
-    /// </summary>
     private static void EnsureRunning()
     {
-        using var service = new ServiceController(LocalIpcProtocol.ServiceName);
+        using var service = new ServiceController(DorroTiaProductPaths.ServiceName);
         try
         {
             if (service.Status == ServiceControllerStatus.Running) return;
-            if (service.Status is ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending)
-            {
-                service.WaitForStatus(ServiceControllerStatus.Stopped, StartTimeout);
-                service.Start();
-            }
-            service.WaitForStatus(ServiceControllerStatus.Running, StartTimeout);
+            if (service.Status == ServiceControllerStatus.Stopped) service.Start();
+            service.WaitForStatus(ServiceControllerStatus.Running, StartWait);
         }
-        catch (InvalidOperationException error) when (error.InnerException is Win32Exception native)
+        catch (InvalidOperationException exception) when (exception.InnerException is Win32Exception win32)
         {
-            throw native;
+            // Not installed, or the user may not start it.
+            throw win32;
         }
-        catch (System.ServiceProcess.TimeoutException error)
+        catch (System.ServiceProcess.TimeoutException exception)
         {
-            throw new OperationCanceledException("SERVICE_START_TIMEOUT", error);
+            throw new ClientServiceUnavailableException("The local service did not start in time.", exception);
         }
     }
 }
