@@ -156,4 +156,33 @@ public sealed class UserSessionStartTests : IDisposable
         Assert.Empty(backend.Started);
         Assert.False(identities.GetStatus().HasPreparedIdentity);
     }
+
+    [Fact]
+    public async Task OnlyTheStartingClientOwnsTheSessionAndItsExitEndsIt()
+    {
+        var handler = new ServiceRequestHandler(new BoundedDiagnosticBuffer(), false, tunnelCoordinator: coordinator);
+        var start = new LocalIpcRequest
+        {
+            ProtocolVersion = LocalIpcProtocol.ProtocolVersion, Operation = LocalIpcOperation.StartUserSession,
+            LocalIdentityId = identities.GetStatus().LocalIdentityId!, UserSessionStart = StartRequest(SessionCreateAttempt.GenerateIdempotencyKey()),
+        };
+        Assert.True((await handler.HandleAsync(start, Caller(), CancellationToken.None)).Success);
+        await WaitForAsync(status => status.RuntimeState == "Active");
+        var stranger = FakeProcess.Any(5151);
+        var strangerCaller = new PipeCallerIdentity(false, false, true, stranger.Instance.UserSid, stranger.Instance.SessionId, stranger.Capture());
+
+        var refused = await handler.HandleAsync(new LocalIpcRequest
+        {
+            ProtocolVersion = LocalIpcProtocol.ProtocolVersion, Operation = LocalIpcOperation.StopManagedTunnel,
+            LocalIdentityId = identities.GetStatus().LocalIdentityId!,
+        }, strangerCaller, CancellationToken.None);
+        Assert.Equal(LocalIpcErrorCode.Unauthorized, refused.ErrorCode);
+        Assert.Equal("Active", coordinator.GetStatus().RuntimeState);
+
+        process.Exit();
+        var ended = await WaitForAsync(status => status.RuntimeState == "Idle" && !identities.GetStatus().HasPreparedIdentity);
+
+        Assert.Equal(("Idle", "INSTANCE_CRASHED"), (ended.RuntimeState, ended.UserSession!.TerminationReason));
+        Assert.Equal(1, backend.Stops);
+    }
 }
