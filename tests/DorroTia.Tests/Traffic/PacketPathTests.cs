@@ -1,4 +1,6 @@
 using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using DorroTia.Client.Service;
 using DorroTia.Client.Service.ProcessTree;
@@ -30,31 +32,34 @@ public sealed class PacketPathTests
         return flows;
     }
 
-    /// <summary>One data-plane generation, put together as DataPlaneGenerationFactory does.</summary>
+    /// <summary>One data-plane generation as DataPlaneGenerationFactory builds it for a started session.</summary>
     private sealed class Rig : IAsyncDisposable
     {
         internal readonly ExitPeer Peer = new();
         internal readonly FakeWinDivert Divert = new();
-        internal readonly DataPlaneGeneration Generation;
+        internal IDataPlaneGeneration Generation = null!;
 
-        internal Rig(OriginalPacketTuple tuple)
+        internal static async Task<Rig> StartAsync(OriginalPacketTuple tuple)
         {
-            var flows = SelectedFlow(tuple);
+            var rig = new Rig();
             var identities = new EphemeralConnectionIdentityStore(new CountingKeys());
-            var identity = identities.Prepare();
-            var translations = new TranslationTable(PacketPathTests.Generation);
-            var preparer = new TunnelPacketPreparer(translations, PacketPathTests.Generation, ClientVpn, null);
-            var tunnel = BoringTunTunnel.Create(identities, identity.LocalIdentityId, PeerKey, 0, 1, new FakeBoringTun());
-            var host = new BoringTunHost(PacketPathTests.Generation, preparer, tunnel, ExitPeer.AddressNbo, Peer.Port);
-            var contexts = new WinDivertInjectionContextTable();
-            var network = new WinDivertNetworkHost(PacketPathTests.Generation, ExitPeer.AddressNbo, Peer.Port, Divert);
-            var actor = new OuterUdpActor(host, new SocketOuterDatagramTransport(ExitPeer.AddressNbo, Peer.Port),
-                new PeriodicTickScheduler(), new RestoredIpv4WinDivertSink(contexts, network));
-            var admission = new PacketAdmissionController(flows);
-            var adapter = new WinDivertNetworkAdapter(PacketPathTests.Generation, admission, actor, host, contexts, network);
-            Generation = new DataPlaneGeneration(PacketPathTests.Generation, flows, admission, translations, contexts, host, actor,
-                adapter, network, tunnel);
-            Generation.Start(() => true);
+            var binding = ManagedTunnelBinding.Create("session-1", IPAddress.Parse("10.7.0.2"),
+                PeerKey, new IPEndPoint(IPAddress.Loopback, rig.Peer.Port));
+            var factory = new DataPlaneGenerationFactory(identities, new FakeBoringTun(), rig.Divert);
+            rig.Generation = await factory.CreateGenerationAsync(PacketPathTests.Generation, SelectedFlow(tuple),
+                new ManagedTunnelStartContext(identities.Prepare().LocalIdentityId, binding), 1, null, CancellationToken.None);
+            rig.Generation.Start(() => true);
+            return rig;
+        }
+
+        /// <summary>The next data message at the exit; the entry handshakes the probe forces are passed over.</summary>
+        internal async Task<UdpReceiveResult> DataAsync()
+        {
+            while (true)
+            {
+                var received = await Peer.ReceiveAsync();
+                if (received.Buffer[0] == 4) return received;
+            }
         }
 
         internal async Task<byte[]> InjectedAsync() =>
@@ -70,10 +75,10 @@ public sealed class PacketPathTests
     [Fact]
     public async Task CapturedPacketOfSelectedGameCrossesTheTunnelAndItsReplyReturnsToTheGame()
     {
-        await using var rig = new Rig(new OriginalPacketTuple(TransportProtocol.Udp, Local, 50000, Remote, 27015));
+        await using var rig = await Rig.StartAsync(new OriginalPacketTuple(TransportProtocol.Udp, Local, 50000, Remote, 27015));
         rig.Divert.Capture(Packets.Udp(Local, 50000, Remote, 27015, "ping"u8.ToArray()));
 
-        var outer = await rig.Peer.ReceiveAsync();
+        var outer = await rig.DataAsync();
         var sent = Packets.ReadUdp(FakeBoringTun.Unwrap(outer.Buffer));
         Assert.Equal((ClientVpn, Remote, (ushort)27015, "ping"),
             (sent.Source, sent.Destination, sent.DestinationPort, Encoding.ASCII.GetString(sent.Payload)));
@@ -91,12 +96,12 @@ public sealed class PacketPathTests
     [Fact]
     public async Task PacketsOverTheInnerMtuAreFragmentedOrRefusedLocallyWhenTheyMayNotBe()
     {
-        await using var rig = new Rig(new OriginalPacketTuple(TransportProtocol.Udp, Local, 50001, Remote, 27015));
+        await using var rig = await Rig.StartAsync(new OriginalPacketTuple(TransportProtocol.Udp, Local, 50001, Remote, 27015));
         var payload = Enumerable.Range(0, 2000).Select(i => (byte)i).ToArray();
         rig.Divert.Capture(Packets.Udp(Local, 50001, Remote, 27015, payload, dontFragment: false));
 
-        var first = FakeBoringTun.Unwrap((await rig.Peer.ReceiveAsync()).Buffer);
-        var second = FakeBoringTun.Unwrap((await rig.Peer.ReceiveAsync()).Buffer);
+        var first = FakeBoringTun.Unwrap((await rig.DataAsync()).Buffer);
+        var second = FakeBoringTun.Unwrap((await rig.DataAsync()).Buffer);
         Assert.True(first.Length <= PathMtuController.FrozenInnerMtu);
         Assert.Equal((0x2000, 0), (BinaryPrimitives.ReadUInt16BigEndian(first.AsSpan(6)) & 0x2000,
             BinaryPrimitives.ReadUInt16BigEndian(second.AsSpan(6)) & 0x2000));
