@@ -83,9 +83,12 @@ public class PerformanceTests
             return shell.Controller.InitializeAsync();
         });
         await using var _ = shell;
-        await shell.Run(c => c.InspectAssistantAsync());
+        await shell.Run(c => c.InspectAssistantAsync(@"C:\Games\GameA\game-a.exe"));
         var checkup = await shell.Read(c => c.AssistantCheckup);
         Assert.NotNull(checkup);
+        // The GPU check asks the service about the chosen game before the inspection.
+        Assert.Contains(LocalIpcOperation.CheckGameGpu, shell.Env.Service.Calls);
+        Assert.Equal("Unknown", (await shell.Read(c => c.AssistantGpuCheck))!.Evidence.Status);
         var power = checkup!.Findings.Single(f => f.Id == "power").Actions.Single();
         await shell.Run(c => c.ApplyAssistantActionsAsync([power.Id]));
         Assert.True((await shell.Read(c => c.AssistantResult))!.Success);
