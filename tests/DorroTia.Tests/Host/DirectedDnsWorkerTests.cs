@@ -155,6 +155,17 @@ public class DirectedDnsRoutingRulesTests
     }
 
     [Fact]
+    public void AnUdpAnswerMayBeAsLargeAsTheAskerAdvertised()
+    {
+        var plain = Dns("a.game.example");
+        var edns = plain.Concat(new byte[] { 0, 0, 41, 0x04, 0xd0, 0, 0, 0, 0, 0, 0 }).ToArray();
+        edns[11] = 1;
+
+        Assert.Equal(512, DnsMessage.UdpLimit(plain));
+        Assert.Equal(1232, DnsMessage.UdpLimit(edns));
+    }
+
+    [Fact]
     public async Task ProxiedTcpQueriesAreAnsweredInTheOrderTheyCameWhicheverWayTheyGo()
     {
         var tunnel = new TaskCompletionSource<byte[]?>();

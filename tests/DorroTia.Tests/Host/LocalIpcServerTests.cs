@@ -88,4 +88,17 @@ public class LocalIpcServerTests
         Assert.Equal(LocalIpcErrorCode.MalformedFrame, malformed.ErrorCode);
         Assert.Empty(handler.Seen);
     }
+
+    [Fact]
+    public void DiagnosticsKeepTheLastEventsCutToTheMessageLimit()
+    {
+        var diagnostics = new BoundedDiagnosticBuffer();
+        for (var i = 0; i < LocalIpcProtocol.MaxDiagnosticEvents + 2; i++) diagnostics.Record(i + new string('x', 300));
+
+        var events = diagnostics.Snapshot().Events;
+
+        Assert.Equal(LocalIpcProtocol.MaxDiagnosticEvents, events.Count);
+        Assert.Equal((3L, "2xx"), (events[0].Sequence, events[0].Message[..3]));
+        Assert.All(events, e => Assert.Equal(LocalIpcProtocol.MaxDiagnosticMessageChars, e.Message.Length));
+    }
 }
