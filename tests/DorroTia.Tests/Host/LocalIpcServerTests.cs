@@ -90,6 +90,26 @@ public class LocalIpcServerTests
     }
 
     [Fact]
+    public async Task ClientsThatSendNothingAreDroppedAndTheOthersStillServed()
+    {
+        var handler = new RecordingHandler(new BoundedDiagnosticBuffer());
+        await using var server = new RunningServer(handler, new FakeCallerIdentity(FakeProcess.Any()));
+        var silent = new List<NamedPipeClientStream>();
+        for (var i = 0; i < LocalIpcProtocol.MaxConcurrentClients; i++)
+        {
+            var pipe = new NamedPipeClientStream(".", server.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await pipe.ConnectAsync(5000);
+            silent.Add(pipe);
+        }
+
+        // Every slot holds a silent client until the request lifetime drops it.
+        await server.Client().GetDiagnosticsAsync().WaitAsync(TimeSpan.FromSeconds(15));
+
+        Assert.Single(handler.Seen);
+        foreach (var pipe in silent) await pipe.DisposeAsync();
+    }
+
+    [Fact]
     public void DiagnosticsKeepTheLastEventsCutToTheMessageLimit()
     {
         var diagnostics = new BoundedDiagnosticBuffer();
