@@ -53,7 +53,11 @@ public sealed class ProcessGameCatalogTests : IDisposable
         var process = FakeProcess.Any();
         var caller = new PipeCallerIdentity(false, false, true, process.Instance.UserSid, process.Instance.SessionId, process.Capture());
 
-        await catalog.SynchronizeAsync(CancellationToken.None);
+        var synchronization = new ProcessGameCatalogHostedService(catalog);
+        await synchronization.StartAsync(CancellationToken.None);
+
+        await handler.HandleAsync(Request(LocalIpcOperation.SynchronizeProcessGames), caller, CancellationToken.None);
+        for (var waited = 0; catalog.SynchronizationState != "COMPLETE" && waited < 100; waited++) await Task.Delay(100);
         var listed = await handler.HandleAsync(Request(LocalIpcOperation.GetProcessGames), caller, CancellationToken.None);
         var inspected = await handler.HandleAsync(Request(LocalIpcOperation.InspectProcessGame) with { ProcessScopeId = "g1-global" },
             caller, CancellationToken.None);
@@ -69,5 +73,6 @@ public sealed class ProcessGameCatalogTests : IDisposable
         Assert.Equal("SignedProcess", coordinator.GetStatus().SelectionMode);
         var instance = Assert.Single(instances.ProcessGameInstances!);
         Assert.Equal((4242u, "game.exe", ProcessCandidateBasis.LegacyRule), (instance.Instance.ProcessId, instance.ExecutableName, instance.Basis));
+        await synchronization.StopAsync(CancellationToken.None);
     }
 }
