@@ -102,7 +102,9 @@ public class LocalIpcServerTests
             silent.Add(pipe);
         }
 
-        // Every slot holds a silent client until the request lifetime drops it.
+        // Every slot holds a silent client until the request lifetime (5 s) drops it; the client's own
+        // connect waits up to 5 s, so it starts 3 s in.
+        await Task.Delay(3000);
         await server.Client().GetDiagnosticsAsync().WaitAsync(TimeSpan.FromSeconds(15));
 
         Assert.Single(handler.Seen);
