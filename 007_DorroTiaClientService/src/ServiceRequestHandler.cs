@@ -98,11 +98,10 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
     return Success(request.Operation) with{GameOptimization=optimizationStatus};
    case LocalIpcOperation.ConfigureGameMonitoring:
    case LocalIpcOperation.GetGameMonitoring:
-    // The monitoring history is read through GetGameMonitoring with a history request.
-    if(request.Operation==LocalIpcOperation.GetGameMonitoring&&request.GameMonitoringHistory is not null)
-     return Success(request.Operation) with{GameMonitoringHistory=await GameMonitoring.HistoryAsync(request.GameMonitoringHistory,caller,cancellationToken)};
     var monitoringStatus=await GameMonitoring.RequestAsync(request.Operation==LocalIpcOperation.ConfigureGameMonitoring?request.GameMonitoring:null,caller,cancellationToken,request.GameMonitoringWindows);
     return Success(request.Operation) with{GameMonitoring=monitoringStatus};
+   case LocalIpcOperation.GetGameMonitoringHistory:
+    return Success(request.Operation) with{GameMonitoringHistory=await GameMonitoring.HistoryAsync(request.GameMonitoringHistory!,caller,cancellationToken)};
    case LocalIpcOperation.GetGameMonitoringReport:
     return Success(request.Operation) with{GameMonitoringReport=await GameMonitoring.ReportAsync(request.GameMonitoringReport!,caller,cancellationToken)};
    case LocalIpcOperation.CheckGameGpu:
@@ -137,6 +136,7 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
    LocalIpcOperation.CheckGameGpu=>request.GameGpuCheck is not null,
    LocalIpcOperation.ConfigureGameMonitoring=>request.GameMonitoring is not null,
    LocalIpcOperation.GetGameMonitoringReport=>request.GameMonitoringReport is not null,
+   LocalIpcOperation.GetGameMonitoringHistory=>request.GameMonitoringHistory is not null,
    _=>true
   };
  /// <summary>

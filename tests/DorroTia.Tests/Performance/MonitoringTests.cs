@@ -1,4 +1,5 @@
 using DorroTia.Client.Contracts;
+using DorroTia.Client.Service;
 using DorroTia.Client.Service.GameMonitoring;
 using DorroTia.Client.Service.GamePerformance;
 
@@ -56,7 +57,14 @@ public sealed class MonitoringTests : IDisposable
 
         game.Exit();
         await host.PulseAsync();
-        var page = await host.HistoryAsync(new GameMonitoringHistoryRequest(), caller, CancellationToken.None);
+        // The client reads the history with its own operation; the service routes it to the host.
+        var handler = new ServiceRequestHandler(new BoundedDiagnosticBuffer(), isPrivilegedProcess: true,
+            new EphemeralConnectionIdentityStore(new Host.RandomKeys())) { GameMonitoring = host };
+        var page = (await handler.HandleAsync(new LocalIpcRequest
+        {
+            ProtocolVersion = LocalIpcProtocol.ProtocolVersion, Operation = LocalIpcOperation.GetGameMonitoringHistory,
+            LocalIdentityId = null!, SelectedApplications = [], GameMonitoringHistory = new(),
+        }, caller, CancellationToken.None)).GameMonitoringHistory!;
         var listed = Assert.Single(page.Reports);
         Assert.Equal(live.RecordingId, listed.Performance.RecordingId);
         var report = await host.ReportAsync(new GameMonitoringReportRequest(live.RecordingId), caller, CancellationToken.None);
