@@ -38,6 +38,9 @@ public class ProcessTreeTests
             Assert.Equal(new[] { launcher }, snapshot.GetAncestors(game, out var complete).Select(a => a.Key));
             Assert.True(complete);
             Assert.True(snapshot.IsDescendantOf(game, launcher));
+            // A selected launcher attributes the game it started to itself.
+            var attribution = new PolicyTableSnapshot(1, DateTime.UtcNow, snapshot, new ProcessRuleEngine(["launcher.exe"])).MatchPid(200);
+            Assert.Equal((AttributionVerdict.Matched, (ProcessInstanceKey?)launcher), (attribution.Verdict, attribution.MatchedRootKey));
 
             host.Exit(200);
             source.Stopped(200, 20, Born.AddSeconds(5), Born.AddSeconds(60));
