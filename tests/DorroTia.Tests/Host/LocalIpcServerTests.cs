@@ -95,16 +95,20 @@ public class LocalIpcServerTests
         var handler = new RecordingHandler(new BoundedDiagnosticBuffer());
         await using var server = new RunningServer(handler, new FakeCallerIdentity(FakeProcess.Any()));
         var silent = new List<NamedPipeClientStream>();
+        var first = System.Diagnostics.Stopwatch.StartNew();
         for (var i = 0; i < LocalIpcProtocol.MaxConcurrentClients; i++)
         {
             var pipe = new NamedPipeClientStream(".", server.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
             await pipe.ConnectAsync(5000);
             silent.Add(pipe);
+            // The slots free one by one: on Linux .NET's pipe instances share one socket, which closes
+            // when all are dropped at once and resets the client waiting on it.
+            await Task.Delay(400);
         }
 
         // Every slot holds a silent client until the request lifetime (5 s) drops it; the client's own
-        // connect waits up to 5 s, so it starts 3 s in.
-        await Task.Delay(3000);
+        // connect waits up to 5 s, so it starts 3 s after the first one.
+        if (TimeSpan.FromSeconds(3) - first.Elapsed is var rest && rest > TimeSpan.Zero) await Task.Delay(rest);
         await server.Client().GetDiagnosticsAsync().WaitAsync(TimeSpan.FromSeconds(15));
 
         Assert.Single(handler.Seen);

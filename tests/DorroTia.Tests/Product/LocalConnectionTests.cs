@@ -4,44 +4,6 @@ using DorroTia.Client.Product.Services;
 
 namespace DorroTia.Tests.Product;
 
-/// <summary>A service pipe started by the test: one frame in, one frame out per connection, answered by a handler.</summary>
-sealed class ServicePipe : IAsyncDisposable
-{
-    readonly CancellationTokenSource stop = new();
-    readonly Task serving;
-    public string Name { get; } = "dorrotia-test-" + Guid.NewGuid().ToString("N");
-    public List<LocalIpcRequest> Requests { get; } = [];
-
-    public ServicePipe(Func<LocalIpcRequest, LocalIpcResponse> handle) => serving = Task.Run(() => Serve(handle));
-
-    async Task Serve(Func<LocalIpcRequest, LocalIpcResponse> handle)
-    {
-        while (!stop.IsCancellationRequested)
-        {
-            await using var pipe = new NamedPipeServerStream(Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            try
-            {
-                await pipe.WaitForConnectionAsync(stop.Token);
-                // A client that hangs up without sending (an untrusted server) leaves no request.
-                if (await LocalIpcFraming.ReadFrameAsync(pipe, stop.Token) is not { } frame) continue;
-                var request = LocalIpcJson.Deserialize<LocalIpcRequest>(frame);
-                lock (Requests) Requests.Add(request);
-                await LocalIpcFraming.WriteFrameAsync(pipe, LocalIpcJson.Serialize(handle(request)), stop.Token);
-            }
-            catch (OperationCanceledException) { return; }
-            catch (IOException) { }
-        }
-    }
-
-    public static LocalIpcResponse Ok(LocalIpcRequest request) => new()
-    {
-        ProtocolVersion = LocalIpcProtocol.ProtocolVersion, Operation = request.Operation,
-        Success = true, ErrorCode = LocalIpcErrorCode.None, Message = "OK",
-    };
-
-    public async ValueTask DisposeAsync() { stop.Cancel(); await serving; }
-}
-
 sealed class Credentials : IUserSessionCredentialSource
 {
     public UserSessionCredentials GetSessionCredentials() => new("https://product.test", "account-1", "device-1", "token-1");
