@@ -37,6 +37,8 @@ public class LocalDiagnosticsTests
         }
         finally
         {
+            // The log goes back where it was, under its lock, so no later write lands in the folder being deleted.
+            LocalDiagnostics.Initialize("client", Path.Combine(DorroTiaProductPaths.UserRoot, "Diagnostics"));
             Directory.Delete(root, true);
         }
     }
