@@ -251,13 +251,7 @@ namespace DorroTia.Client.Service
                 sealedBudget.AccessUplinkOuterIpv4.Value, sealedBudget.AccessDownlinkOuterIpv4.Value,
                 sealedBudget.AccessProbe);
             candidate.SealPacketBudget(budget);
-            if (sealedBudget.ReplicationPlacement == "wireguard_reserved_byte")
-                candidate.SealAppliedReplicationBudget(new AppliedReplicationBudget(candidate.SessionId,
-                    sealedBudget.BudgetId, view.SessionVersion, view.NodeAppliedSessionVersion,
-                    sealedBudget.Status, view.NodeApplicationStatus, sealedBudget.Contract,
-                    sealedBudget.ReplicationPlacement, sealedBudget.ReservedReplicationBytes,
-                    budget.UplinkInnerIpv4, budget.DownlinkInnerIpv4, budget.UplinkOuterIpv4,
-                    budget.DownlinkOuterIpv4));
+            SealAppliedReplication(candidate, view, budget);
         }
 
         /// <summary>

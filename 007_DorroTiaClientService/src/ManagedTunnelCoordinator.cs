@@ -1583,7 +1583,6 @@ namespace DorroTia.Client.Service
                 if (view.CurrentAccessStatus == "OFF")
                     accessProtection?.Stop();
             }
-            var sealedBudget = view.MtuBudget;
             lock (gate)
             {
                 CheckUserCurrent(current);
@@ -1593,15 +1592,25 @@ namespace DorroTia.Client.Service
                 sessionAdmission = Admission(view, user.Intent.AccessMode);
                 if (view.CurrentAccessAdmission is { Status: "ADMITTED" } refreshed)
                     accessProtection?.RefreshAuthenticatedObservation(refreshed);
-                if (sealedBudget.ReplicationPlacement == "wireguard_reserved_byte")
-                    candidate.SealAppliedReplicationBudget(new AppliedReplicationBudget(candidate.SessionId,
-                        sealedBudget.BudgetId, view.SessionVersion, view.NodeAppliedSessionVersion,
-                        sealedBudget.Status, view.NodeApplicationStatus, sealedBudget.Contract,
-                        sealedBudget.ReplicationPlacement, sealedBudget.ReservedReplicationBytes,
-                        budget.UplinkInnerIpv4, budget.DownlinkInnerIpv4, budget.UplinkOuterIpv4,
-                        budget.DownlinkOuterIpv4));
+                SealAppliedReplication(candidate, view, budget);
             }
             return budget;
+        }
+
+        /// <summary>
+        /// Seals the applied replication budget when the sealed MTU budget places replication in
+        /// WireGuard's reserved bytes.
+        /// </summary>
+        static void SealAppliedReplication(ManagedTunnelBinding candidate, ProductSessionView view, FrozenPacketBudget budget)
+        {
+            var sealedBudget = view.MtuBudget;
+            if (sealedBudget.ReplicationPlacement == "wireguard_reserved_byte")
+                candidate.SealAppliedReplicationBudget(new AppliedReplicationBudget(candidate.SessionId,
+                    sealedBudget.BudgetId, view.SessionVersion, view.NodeAppliedSessionVersion,
+                    sealedBudget.Status, view.NodeApplicationStatus, sealedBudget.Contract,
+                    sealedBudget.ReplicationPlacement, sealedBudget.ReservedReplicationBytes,
+                    budget.UplinkInnerIpv4, budget.DownlinkInnerIpv4, budget.UplinkOuterIpv4,
+                    budget.DownlinkOuterIpv4));
         }
 
         /// <summary>
