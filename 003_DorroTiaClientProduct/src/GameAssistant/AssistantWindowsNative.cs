@@ -19,7 +19,7 @@ internal sealed class AssistantWindowsNative : IAssistantWindowsNative
 
     public bool? ReadAcPower()
     {
-        if (!GetSystemPowerStatus(out var status)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        if (!WindowsPowerObservation.GetSystemPowerStatus(out var status)) throw new Win32Exception(Marshal.GetLastWin32Error());
         return status.AcLineStatus switch { 1 => true, 0 => false, _ => null };
     }
 
@@ -119,8 +119,6 @@ internal sealed class AssistantWindowsNative : IAssistantWindowsNative
     private static DevMode NewDevMode() => new() { dmDeviceName = "", dmFormName = "", dmSize = (ushort)Marshal.SizeOf<DevMode>() };
     private static DisplayDevice NewDisplayDevice() => new() { cb = (uint)Marshal.SizeOf<DisplayDevice>(), DeviceName = "", DeviceString = "", DeviceID = "", DeviceKey = "" };
 
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetSystemPowerStatus(out WindowsPowerObservation.SystemPowerStatus status);
     [DllImport("powrprof.dll")]
     private static extern uint PowerGetUserConfiguredACPowerMode(out Guid mode);
     [DllImport("powrprof.dll")]

@@ -40,7 +40,7 @@ internal sealed class WindowsPowerObservation : IAssistantPowerProbe
     [DllImport("powrprof.dll")]
     private static extern uint PowerDeterminePlatformRoleEx(uint version);
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetSystemPowerStatus(out SystemPowerStatus status);
+    internal static extern bool GetSystemPowerStatus(out SystemPowerStatus status);
     [DllImport("powrprof.dll")]
     private static extern int CallNtPowerInformation(int level, nint input, uint inputLength, out BatteryState output, uint outputLength);
 
