@@ -178,14 +178,14 @@ public sealed class NamedPipeClientService : IClientService
             throw new ClientServiceUnavailableException("The local service closed the connection without a reply.");
         }
 
+        if (frame.Length > LocalIpcProtocol.MaxFrameBytes)
+        {
+            throw new LocalIpcProtocolException("The reply exceeds the local frame limit.");
+        }
+
         LocalIpcResponse response;
         try
         {
-            if (frame.Length > LocalIpcProtocol.MaxFrameBytes)
-            {
-                throw new JsonException("The reply exceeds the local frame limit.");
-            }
-
             response = LocalIpcJson.Deserialize<LocalIpcResponse>(frame);
         }
         catch (JsonException exception)
