@@ -45,7 +45,7 @@ public sealed class AmdReplayInspector : IReplayInspector, IReplaySettings
     }
 
     public async Task<AssistantValue> ReadSettingAsync(CancellationToken token = default)
-    { var provider = (await InspectAsync(token).ConfigureAwait(false)).Providers[0]; if (provider.ReadStatus != ReplayReadStatus.Read || provider.ConfigurationEnabled is not { } enabled) throw new InvalidOperationException(provider.Detail); return new AssistantValue(enabled ? "true" : "false", enabled ? "开启" : "关闭"); }
+        => (await InspectAsync(token).ConfigureAwait(false)).Providers[0].SavedSetting();
 
     public async Task WriteSettingAsync(AssistantValue expected, AssistantValue next, CancellationToken token = default)
     {

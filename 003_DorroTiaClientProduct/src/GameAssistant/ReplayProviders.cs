@@ -15,6 +15,9 @@ public sealed record ReplayProviderEvidence(
     public bool CanDisableSavedConfiguration { get; init; }
     public ReplayConfigurationEvidenceKind EvidenceKind { get; init; }
     public bool HasConflictingCaptureConfiguration { get; init; }
+    /// <summary>The saved switch as a setting value; anything but a successful read throws the detail.</summary>
+    internal AssistantValue SavedSetting() => ReadStatus == ReplayReadStatus.Read && ConfigurationEnabled is { } enabled
+        ? new(enabled ? "true" : "false", enabled ? "开启" : "关闭") : throw new InvalidOperationException(Detail);
 }
 
 public sealed record ReplayInspection(IReadOnlyList<ReplayProviderEvidence> Providers);
