@@ -760,7 +760,8 @@ internal sealed partial class GameMonitoringHost : BackgroundService
     }
 
     /// <summary>
-    /// The live timeline keeps the newest 600 points, the same 10 minutes as each recording's.
+    /// Adds the point and keeps the newest 600, in the live timeline as in each recording's, the
+    /// same 10 minutes.
     /// </summary>
     private static void AppendRecent(List<PerformanceTimelinePoint> timeline,PerformanceTimelinePoint point)
     {
@@ -814,10 +815,10 @@ internal sealed partial class GameMonitoringHost : BackgroundService
                 var gap = new PerformanceTimelinePoint(timeline[^1].At.AddSeconds(1),null,null,null,null);
                 owner.Store.Append(session.RecordingId,gap);timeline.Add(gap);
             }
-            owner.Store.Append(session.RecordingId,point);timeline.Add(point);
+            owner.Store.Append(session.RecordingId,point);
             // Memory keeps the newest 600 points, 10 minutes at one sample per second. The store
             // keeps the full timeline.
-            if(timeline.Count > 600) timeline.RemoveRange(0,timeline.Count - 600);
+            AppendRecent(timeline,point);
             // Each alert id is raised at most once per recording.
             CountAlert(alerts,"ApplicationCount","打开的应用较多",owner.Latest?.ApplicationCount,
                 owner.Configuration.ApplicationWarningThreshold);
