@@ -93,12 +93,12 @@ internal sealed class GameGpuNativeQuery : IGameGpuNativeQuery, ISharedGameGpuQu
         var readings = new List<GameGpuEngineReading>();
         foreach (var value in values)
         {
-            var target = pids.Any(pid => value.Name.StartsWith("pid_" + pid + "_", StringComparison.OrdinalIgnoreCase));
             if (value.Valid && GameGpuEvidenceAnalyzer.TryParse(value.Name, value.Value, out var reading))
             {
                 if (pids.Contains(reading!.ProcessId)) readings.Add(reading);
             }
-            else if (target) return new([], false, "GpuCounterReadUnavailable");
+            else if (pids.Any(pid => value.Name.StartsWith("pid_" + pid + "_", StringComparison.OrdinalIgnoreCase)))
+                return new([], false, "GpuCounterReadUnavailable");
         }
         return new(readings, true);
     }
