@@ -7,8 +7,8 @@ namespace DorroTia.Tests.Performance;
 public sealed class OptimizationTests : IDisposable
 {
     private static readonly OptimizationOwner Owner = new("S-1-5-21-7-1001", 1);
-    private static readonly long Born = new DateTime(2026, 1, 5, 10, 0, 0, DateTimeKind.Utc).Ticks;
-    private const string Image = @"C:\Games\Nova\bin\nova.exe";
+    private static readonly long Born = RunningGame.Born.Ticks;
+    private const string Image = RunningGame.Image;
     private static readonly GameResourcePolicy All = new(true, true, GameCpuAffinityPolicy.PreferPerformanceCores);
     private readonly string directory = Directory.CreateTempSubdirectory("dorrotia-optimization-").FullName;
     private readonly FakeWindowsResources api = new();
