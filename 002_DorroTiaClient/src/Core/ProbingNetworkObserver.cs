@@ -180,19 +180,16 @@ internal sealed class CompletedProbeWindow
     /// Success and timeout both count as completed attempts and clear the last error. Failed
     /// neither counts nor adds an entry.
     /// </summary>
-    internal void Add(double? latency, DateTimeOffset at)
-    {
-        probeError = null;
-        results.Enqueue((latency, at, latency is not null));
-        CompletedAttempts++;
-        while (results.Count > ProbingNetworkObserver.Window) results.Dequeue();
-    }
+    internal void Add(double? latency, DateTimeOffset at) => Enqueue(latency, at, latency is not null);
 
     /// <summary>A transport probe of the entry: it counts toward loss and answers, not latency.</summary>
-    internal void Record(ClientEntryMeasurementStream.TransportKind transport, bool answered)
+    internal void Record(ClientEntryMeasurementStream.TransportKind transport, bool answered) =>
+        Enqueue(null, DateTimeOffset.UtcNow, answered);
+
+    private void Enqueue(double? latency, DateTimeOffset at, bool answered)
     {
         probeError = null;
-        results.Enqueue((null, DateTimeOffset.UtcNow, answered));
+        results.Enqueue((latency, at, answered));
         CompletedAttempts++;
         while (results.Count > ProbingNetworkObserver.Window) results.Dequeue();
     }
