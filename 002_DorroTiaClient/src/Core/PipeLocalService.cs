@@ -21,7 +21,8 @@ public sealed class PipeLocalService(NamedPipeClientService pipe) : ILocalServic
     private Task<LocalIpcResponse> SendAsync(LocalIpcOperation operation, CancellationToken cancellationToken,
         Func<LocalIpcRequest, LocalIpcRequest>? fill = null)
     {
-        var request = new LocalIpcRequest { ProtocolVersion = LocalIpcProtocol.ProtocolVersion, Operation = operation };
+        // The pipe client stamps the protocol version and caller on every request it sends.
+        var request = new LocalIpcRequest { Operation = operation };
         return pipe.SendAsync(fill is null ? request : fill(request), cancellationToken);
     }
 
