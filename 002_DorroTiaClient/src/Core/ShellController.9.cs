@@ -436,8 +436,8 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     /// </summary>
     public bool IsPerformanceOptimizationEnabled(string scope)
     {
-        var id = FindCatalogItem(scope)?.GameId ?? FindLibrary(scope)?.GameId;
-        return id is not null && (accelerationOptimization?.Query.RecognitionId == CanonicalRecognitionId(id) || records.Preferences.GameOptimizationEnabled && (records.OptimizationSelections ?? Array.Empty<OptimizationSelection>()).Any(s => s.Query.RecognitionId == CanonicalRecognitionId(id)));
+        var id = OptimizationRecognitionId(scope);
+        return id is not null && (accelerationOptimization?.Query.RecognitionId == id || records.Preferences.GameOptimizationEnabled && (records.OptimizationSelections ?? Array.Empty<OptimizationSelection>()).Any(s => s.Query.RecognitionId == id));
     }
 
     /// <summary>The recognition id a title's optimization selection is saved under; null for an unknown scope.</summary>
