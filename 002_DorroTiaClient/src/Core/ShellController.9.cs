@@ -186,7 +186,8 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             try
             {
                 // The save names the revision last read, so a change made elsewhere is a conflict.
-                var saved = await env.AccountApi!.SetNicknameAsync(login, UserNicknameInput.Normalize(requested!),
+                var nickname = UserNicknameInput.Normalize(requested!);
+                var saved = await env.AccountApi!.SetNicknameAsync(login, nickname,
                     nicknameView?.Revision ?? 0, cancellation.Token).ConfigureAwait(false);
                 await Resume;
                 if (!IsCurrentNickname(login, generation))
@@ -194,7 +195,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                     return OpResult.Ignored;
                 }
                 // A save counts only when the server echoes the requested nickname.
-                if (saved.Nickname == UserNicknameInput.Normalize(requested!))
+                if (saved.Nickname == nickname)
                 {
                     nicknameView = saved;
                     NicknameStatus = "READY";
