@@ -115,14 +115,7 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
         var observed = FindCatalogItem(scope)?.Candidate;
         if (!currentNetworkViews.TryGetValue(scope, out var current))
             return null;
-        return new(current.ScopeId, current.GameId)
-        {
-            Modes = current.AvailableModes.ToArray(), SupportsNetworkAcceleration = current.SupportsNetworkAcceleration,
-            DiscoveryHints = observed?.DiscoveryHints,
-            Presentation = new ClientContracts.ProcessGamePresentation(
-                current.DisplayName, current.VariantName, current.ScopeName)
-                { DisplayKind = current.DisplayKind, Aliases = current.Aliases }
-        };
+        return IndexCandidate(current) with { DiscoveryHints = observed?.DiscoveryHints };
     }
 #if ABSENT_API
     /// <summary>

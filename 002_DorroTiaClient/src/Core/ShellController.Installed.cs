@@ -82,7 +82,7 @@ public sealed partial class ShellController
     /// <summary>One network view of the rule index as the candidate the catalog lists.</summary>
     private static ProcessGameCandidate IndexCandidate(ProcessGameInfo view) => new(view.ScopeId, view.GameId)
     {
-        Modes = (view.Modes ?? []).ToArray(),
+        Modes = view.AvailableModes.ToArray(),
         SupportsNetworkAcceleration = view.SupportsNetworkAcceleration,
         Presentation = new ProcessGamePresentation(view.DisplayName, view.VariantName, view.ScopeName)
             { DisplayKind = view.DisplayKind, Aliases = view.Aliases },
