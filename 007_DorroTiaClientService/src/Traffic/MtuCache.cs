@@ -115,29 +115,20 @@ internal sealed class MtuCache
     {
         try
         {
-            // Connecting a UDP socket sends nothing. It only makes the OS pick the local IPv4
-            // address it would route from to reach entry.
-            using var selector = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily
-                .InterNetwork, System.Net.Sockets.SocketType.Dgram
-                , System.Net.Sockets.ProtocolType.Udp);
-            selector.Connect(new System.Net.IPEndPoint(entry, port));
-            var local = ((System.Net.IPEndPoint)selector.LocalEndPoint!).Address;
-            foreach (var adapter in System.Net.NetworkInformation.NetworkInterface
-                .GetAllNetworkInterfaces())
+            // The local IPv4 address the OS would route from to reach entry, and its adapter.
+            var (local, adapter, properties, address) =
+                NetworkPathSource.RouteTo(new System.Net.IPEndPoint(entry, port));
+            if (adapter is not null)
             {
-                var properties = adapter.GetIPProperties();
-                var address = properties.UnicastAddresses.FirstOrDefault(
-                    a => a.Address.Equals(local));
-                if (address is null) continue;
                 if (!Guid.TryParse(adapter.Id, out var adapterId)) return null;
                 var profile = NetworkProfileId(adapterId);
-                if (profile is null || properties.GetIPv4Properties()?.Mtu is not { } mtu)
+                if (profile is null || properties!.GetIPv4Properties()?.Mtu is not { } mtu)
                     return null;
                 // Fields are joined by "\n". Gateways are sorted so their reported order does not
                 // change the key.
                 return string.Join("\n", [
                     origin, entry.ToString(), port.ToString(), peer, adapter.Id, profile,
-                    local.ToString(), address.PrefixLength.ToString(), mtu.ToString()
+                    local.ToString(), address!.PrefixLength.ToString(), mtu.ToString()
                     , string.Join(",", properties.GatewayAddresses.Select(
                         a => a.Address.ToString()).Order())]);
             }

@@ -63,25 +63,37 @@ internal sealed class NetworkPathSource : INetworkPathSource
     /// </summary>
     public NetworkPathSnapshot ReadCurrentPath()
     {
-        IPAddress local;
         try
         {
-            using var probe = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork,
-                System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
-            probe.Connect(_peer);
-            local = ((IPEndPoint)probe.LocalEndPoint!).Address;
-        }
-        catch (System.Net.Sockets.SocketException) { return new("unavailable", null); }
-        foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
-        {
-            var properties = nic.GetIPProperties();
-            if (!properties.UnicastAddresses.Any(unicast => unicast.Address.Equals(local))) continue;
+            var (local, nic, properties, _) = RouteTo(_peer);
+            if (nic is null) return new($"unresolved-interface/{local}", null);
             int? mtu = null;
-            try { mtu = properties.GetIPv4Properties()?.Mtu; }
+            try { mtu = properties!.GetIPv4Properties()?.Mtu; }
             catch (NetworkInformationException) { }
             return new($"interface/{nic.Id}/{local}", mtu);
         }
-        return new($"unresolved-interface/{local}", null);
+        catch (System.Net.Sockets.SocketException) { return new("unavailable", null); }
+    }
+
+    /// <summary>
+    /// The local IPv4 address the host routes from to reach the peer (connecting a UDP socket sends
+    /// nothing), with the first interface holding it, its properties and that address; the
+    /// interface is null when none holds it. Throws SocketException when there is no route.
+    /// </summary>
+    internal static (IPAddress Local, NetworkInterface? Nic, IPInterfaceProperties? Properties,
+        UnicastIPAddressInformation? Address) RouteTo(IPEndPoint peer)
+    {
+        using var probe = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork,
+            System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
+        probe.Connect(peer);
+        var local = ((IPEndPoint)probe.LocalEndPoint!).Address;
+        foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
+        {
+            var properties = nic.GetIPProperties();
+            if (properties.UnicastAddresses.FirstOrDefault(unicast => unicast.Address.Equals(local)) is { } address)
+                return (local, nic, properties, address);
+        }
+        return (local, null, null, null);
     }
 
     private void AddressChanged(object? sender, EventArgs args)
