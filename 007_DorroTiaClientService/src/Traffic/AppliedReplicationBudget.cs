@@ -29,16 +29,16 @@ internal sealed record AppliedReplicationBudget(
             throw new InvalidOperationException("REPLICATION_BUDGET_NOT_APPLIED");
         if (ReplicationPlacement != ReservedBytePlacement || ReservedReplicationBytes != 0)
             throw new InvalidOperationException("REPLICATION_BUDGET_PLACEMENT");
-        Uplink(sessionId, validated: true).Validate();
+        UplinkBudget.Validate();
         new FinalReplicationBudget(DownlinkInnerIpv4, 0, DownlinkOuterIpv4).Validate();
     }
 
     /// <summary>The uplink copy budget, after checking the budget belongs to the session.</summary>
-    internal FinalReplicationBudget Uplink(string sessionId) => Uplink(sessionId, validated: false);
-
-    private FinalReplicationBudget Uplink(string sessionId, bool validated)
+    internal FinalReplicationBudget Uplink(string sessionId)
     {
-        if (!validated) Validate(sessionId);
-        return new FinalReplicationBudget(UplinkInnerIpv4, ReservedReplicationBytes, UplinkOuterIpv4);
+        Validate(sessionId);
+        return UplinkBudget;
     }
+
+    private FinalReplicationBudget UplinkBudget => new(UplinkInnerIpv4, ReservedReplicationBytes, UplinkOuterIpv4);
 }
