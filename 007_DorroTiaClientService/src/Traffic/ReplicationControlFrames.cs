@@ -72,14 +72,13 @@ internal sealed record ControlScope(byte[] WireSession, ulong Sequence, ulong Tr
 /// </summary>
 internal readonly record struct ControlPacketBudget(int OuterIpv4)
 {
-    internal const int WireGuardDataOverhead = 32;
     internal const int OuterHeaders = 28;
 
     /// <summary>A WireGuard datagram of this length fits.</summary>
     internal bool Fits(int wireGuardLength) =>
-        wireGuardLength > WireGuardDataOverhead && wireGuardLength + OuterHeaders <= OuterIpv4;
+        wireGuardLength > FrozenPacketBudget.WireGuardDataOverhead && wireGuardLength + OuterHeaders <= OuterIpv4;
 
     /// <summary>An inner IPv4 packet of this length fits once encrypted.</summary>
     internal bool FitsInner(int innerLength) =>
-        innerLength > 0 && Fits(checked((innerLength + 15) / 16 * 16 + WireGuardDataOverhead));
+        innerLength > 0 && Fits(checked((innerLength + 15) / 16 * 16 + FrozenPacketBudget.WireGuardDataOverhead));
 }
