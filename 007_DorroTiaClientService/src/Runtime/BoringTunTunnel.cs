@@ -174,16 +174,14 @@ internal sealed class BoringTunTunnel : IDisposable
     private readonly IBoringTunNative _native;
     private nint _handle;
 
-    private BoringTunTunnel(IBoringTunNative native, nint handle, uint packetIndex)
+    private BoringTunTunnel(IBoringTunNative native, nint handle)
     {
         _native = native;
         _handle = handle;
-        PacketIndex = packetIndex;
         Generation = Interlocked.Increment(ref nextGeneration);
     }
 
     internal long Generation { get; }
-    internal uint PacketIndex { get; }
     internal bool IsAdmissionOpen { get { lock (_gate) return _handle != 0; } }
 
     /// <summary>
@@ -203,7 +201,7 @@ internal sealed class BoringTunTunnel : IDisposable
         var handle = identities.UsePrivateKey(localIdentityId,
             privateKey => native.NewTunnel(privateKey, peerPublicKey, (ushort)keepaliveSeconds, packetIndex));
         if (handle == 0) throw new InvalidOperationException("BoringTun rejected the tunnel keys.");
-        return new BoringTunTunnel(native, handle, packetIndex);
+        return new BoringTunTunnel(native, handle);
     }
 
     internal BoringTunResult Write(long generation, ReadOnlySpan<byte> source, Span<byte> destination)

@@ -18,7 +18,6 @@ internal struct WinDivertAddress
     [FieldOffset(20)] internal uint SubIfIdx;
     [FieldOffset(16)] internal WinDivertEndpointData Endpoint;
 
-    internal readonly WinDivertLayer Layer => (WinDivertLayer)(LayerEventFlags & 0xFF);
     internal readonly WinDivertEvent DivertEvent => (WinDivertEvent)((LayerEventFlags >> 8) & 0xFF);
     internal readonly bool Outbound => (LayerEventFlags & OutboundFlag) != 0;
     internal readonly bool Loopback => (LayerEventFlags & LoopbackFlag) != 0;

@@ -85,14 +85,12 @@ internal sealed class FakeWinDivert : IWinDivertNative
 {
     private readonly BlockingCollection<(byte[] Packet, WinDivertAddress Address)> captured = new();
     internal readonly Channel<(byte[] Packet, WinDivertAddress Address)> Injected = Channel.CreateUnbounded<(byte[], WinDivertAddress)>();
-    internal string? Filter;
 
     internal void Capture(byte[] packet) =>
         captured.Add((packet, new WinDivertAddress { LayerEventFlags = WinDivertAddress.OutboundFlag, IfIdx = 5 }));
 
     public nint Open(string filter, WinDivertLayer layer, short priority, ulong flags, out int lastError)
     {
-        Filter = filter;
         lastError = 0;
         return 11;
     }
