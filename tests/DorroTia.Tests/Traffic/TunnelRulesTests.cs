@@ -12,14 +12,6 @@ public sealed class TunnelRulesTests
     private static readonly uint Exit = Packets.Address("198.51.100.7");
     private static readonly string PeerKey = Convert.ToBase64String(new byte[32]);
 
-    private sealed class ManualClock : TimeProvider
-    {
-        internal long Now = 1;
-        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
-        public override long GetTimestamp() => Now;
-        internal void Advance(TimeSpan by) => Now += by.Ticks;
-    }
-
     private static (BoringTunTunnel Tunnel, FakeBoringTun Native) Tunnel()
     {
         var store = new EphemeralConnectionIdentityStore(new CountingKeys());
@@ -81,14 +73,14 @@ public sealed class TunnelRulesTests
     [Fact]
     public void TickProbesTheEntryUntilItAnswersAndAgainAfterASilentCadence()
     {
-        var clock = new ManualClock();
+        var clock = new Product.ManualClock();
         var (tunnel, _) = Tunnel();
         var host = Host(tunnel, clock, probe: true);
 
         var first = host.ProcessTick();
         Assert.Equal(1, first.NetworkDatagram[0]);
         Assert.Equal(TimeSpan.Zero, host.UnansweredProbeAge);
-        clock.Advance(TimeSpan.FromSeconds(10));
+        clock.Ticks += TimeSpan.FromSeconds(10).Ticks;
         Assert.True(host.ProcessTick().IsNoOutput);
         Assert.Equal(TimeSpan.FromSeconds(10), host.UnansweredProbeAge);
         Assert.False(host.EntryConnectionConfirmed);
@@ -97,9 +89,9 @@ public sealed class TunnelRulesTests
         host.ProcessInboundDatagram(Exit, ExitPort, FakeBoringTun.Wrap(new byte[24]));
         Assert.True(host.EntryConnectionConfirmed);
         Assert.Null(host.UnansweredProbeAge);
-        clock.Advance(BoringTunHost.ProtocolProbeCadence - TimeSpan.FromTicks(1));
+        clock.Ticks += BoringTunHost.ProtocolProbeCadence.Ticks - 1;
         Assert.True(host.ProcessTick().IsNoOutput);
-        clock.Advance(TimeSpan.FromTicks(1));
+        clock.Ticks++;
         Assert.True(host.ProcessTick().IsNetworkDatagram);
         Assert.Equal(TimeSpan.Zero, host.UnansweredProbeAge);
 
