@@ -108,7 +108,7 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
     var gpuCheck=await GameGpuCheck.CheckAsync(request.GameGpuCheck!,caller,cancellationToken);
     // A check that fails throws; every evidence, Unknown included, is returned with Success=true
     // and the evidence's own detail as message.
-    return new LocalIpcResponse{ProtocolVersion=LocalIpcProtocol.ProtocolVersion,Operation=request.Operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message=gpuCheck.Evidence.Detail,GameGpuCheck=gpuCheck};
+    return Success(request.Operation) with{Message=gpuCheck.Evidence.Detail,GameGpuCheck=gpuCheck};
    case LocalIpcOperation.ClearMtuCache:
     // The cache is kept per Windows user, the owner the user session measures under.
     if(!caller.TryGetProcess(out var owner))return Failure(request.Operation,LocalIpcErrorCode.Unauthorized,"CLIENT_PROCESS_UNAVAILABLE");
@@ -120,7 +120,7 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
    default:return Failure(request.Operation,LocalIpcErrorCode.UnknownOperation,"The requested operation is not supported by this service version.");
   }
  }
- static LocalIpcResponse Success(LocalIpcOperation operation)
+ internal static LocalIpcResponse Success(LocalIpcOperation operation)
   =>new(){ProtocolVersion=LocalIpcProtocol.ProtocolVersion,Operation=operation,Success=true,ErrorCode=LocalIpcErrorCode.None,Message="OK"};
  /// <summary>
  /// This checks only that the payload an operation needs is present. Operations not listed always
@@ -186,12 +186,12 @@ public sealed class ServiceRequestHandler:IAuthenticatedLocalIpcRequestHandler,I
    Message="OK",
    ManagedTunnelStatus=status
   };
- static LocalIpcResponse ToResponse(LocalIpcOperation operation,ManagedTunnelOperationResult result)
+ internal static LocalIpcResponse ToResponse(LocalIpcOperation operation,ManagedTunnelOperationResult result)
   =>new()
    {ProtocolVersion=LocalIpcProtocol.ProtocolVersion,Operation=operation,Success=result.Success,ErrorCode=result.ErrorCode,Message=result.Message};
  static bool IsCanonicalLocalIdentityId(string? value)
   =>value is not null&&value.Length==32&&value.All(c=>(c>='0'&&c<='9')||(c>='a'&&c<='f'));
- static LocalIpcResponse Failure(LocalIpcOperation operation,LocalIpcErrorCode errorCode,string message)
+ internal static LocalIpcResponse Failure(LocalIpcOperation operation,LocalIpcErrorCode errorCode,string message)
   =>new()
   {
    ProtocolVersion=LocalIpcProtocol.ProtocolVersion,
