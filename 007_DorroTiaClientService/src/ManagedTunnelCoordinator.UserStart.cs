@@ -32,9 +32,15 @@ namespace DorroTia.Client.Service
                 var connection = await userSessionFactory.OpenAsync(user.Credentials, clock, token).ConfigureAwait(false);
                 lock (gate)
                 {
-                    if (!ReferenceEquals(operation, current) || current.StopRequested)
+                    try
+                    {
+                        CheckUserCurrent(current);
+                    }
+                    catch
+                    {
                         connection.Dispose();
-                    CheckUserCurrent(current);
+                        throw;
+                    }
                     user.Connection = connection;
                     user.Phase = "AwaitingSession";
                 }
