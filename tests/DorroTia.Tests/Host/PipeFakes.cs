@@ -19,6 +19,9 @@ sealed class FakeProcess(PipeProcessInstance instance)
 
     internal IPipeProcessPin Capture() => new ProcessPin(this);
 
+    /// <summary>This process asking as an interactive user, with a user and session in its token.</summary>
+    internal PipeCallerIdentity Caller() => new(false, false, true, Instance.UserSid, Instance.SessionId, Capture());
+
     public void Exit()
     {
         Action[] fire;

@@ -5,18 +5,9 @@ using DorroTia.Client.Service.ProcessTree;
 using DorroTia.Client.Service.Rules;
 using DorroTia.Rules.Core;
 using DorroTia.Tests.Rules;
+using DorroTia.Tests.Service;
 
 namespace DorroTia.Tests.Host;
-
-/// <summary>The image of a live snapshot entry, as Windows would read it.</summary>
-sealed class SnapshotImages : IProcessObservationVerifier
-{
-    public bool TryRead(ProcessSnapshotEntry entry, out RuntimeProcessImage image)
-    {
-        image = new RuntimeProcessImage(entry.ImageName, entry.ImagePath);
-        return entry.IsAlive;
-    }
-}
 
 public sealed class ProcessGameCatalogTests : IDisposable
 {
@@ -48,10 +39,9 @@ public sealed class ProcessGameCatalogTests : IDisposable
         });
         var coordinator = new ManagedTunnelCoordinator(new EphemeralConnectionIdentityStore(new RandomKeys()), new FakeBackend());
         using var catalog = new ProcessGameCatalog(coordinator, new GameRuleStore(Path.Combine(folder, "rules")),
-            new GameRuleClient(rules.Origin), new SnapshotImages(), () => Running(4242, @"D:\Games\One\bin\game.exe"));
+            new GameRuleClient(rules.Origin), new TreeImageVerifier(), () => Running(4242, @"D:\Games\One\bin\game.exe"));
         var handler = new ServiceRequestHandler(new BoundedDiagnosticBuffer(), false, tunnelCoordinator: coordinator) { ProcessGames = catalog };
-        var process = FakeProcess.Any();
-        var caller = new PipeCallerIdentity(false, false, true, process.Instance.UserSid, process.Instance.SessionId, process.Capture());
+        var caller = FakeProcess.Any().Caller();
 
         var synchronization = new ProcessGameCatalogHostedService(catalog);
         await synchronization.StartAsync(CancellationToken.None);

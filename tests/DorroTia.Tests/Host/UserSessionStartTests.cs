@@ -83,8 +83,6 @@ public sealed class UserSessionStartTests : IDisposable
         AccessProtectionVersion = 4,
     };
 
-    PipeCallerIdentity Caller() => new(false, false, true, process.Instance.UserSid, process.Instance.SessionId, process.Capture());
-
     async Task<ManagedTunnelStatus> WaitForAsync(Func<ManagedTunnelStatus, bool> reached)
     {
         for (var waited = 0; waited < 100; waited++)
@@ -101,7 +99,7 @@ public sealed class UserSessionStartTests : IDisposable
     {
         var key = SessionCreateAttempt.GenerateIdempotencyKey();
 
-        var accepted = coordinator.StartUserSession(StartRequest(key), Caller());
+        var accepted = coordinator.StartUserSession(StartRequest(key), process.Caller());
         var active = await WaitForAsync(status => status.RuntimeState == "Active");
 
         Assert.True(accepted.Success);
@@ -132,7 +130,7 @@ public sealed class UserSessionStartTests : IDisposable
             ProtocolVersion = LocalIpcProtocol.ProtocolVersion, Operation = LocalIpcOperation.StartUserSession,
             LocalIdentityId = identities.GetStatus().LocalIdentityId!, UserSessionStart = StartRequest(key),
         };
-        var caller = Caller();
+        var caller = process.Caller();
 
         Assert.True((await handler.HandleAsync(start, caller, CancellationToken.None)).Success);
         await WaitForAsync(status => status.RuntimeState == "Active");
@@ -148,7 +146,7 @@ public sealed class UserSessionStartTests : IDisposable
     {
         createReply = (403, new { error = "FORBIDDEN", outcome = "NOT_APPLIED" });
 
-        Assert.True(coordinator.StartUserSession(StartRequest(SessionCreateAttempt.GenerateIdempotencyKey()), Caller()).Success);
+        Assert.True(coordinator.StartUserSession(StartRequest(SessionCreateAttempt.GenerateIdempotencyKey()), process.Caller()).Success);
         var failed = await WaitForAsync(status => status.RuntimeState == "Idle" && status.UserSession?.Phase == "Failed");
 
         Assert.Equal(("Failed", "FORBIDDEN", "ProductSession"),
@@ -166,10 +164,9 @@ public sealed class UserSessionStartTests : IDisposable
             ProtocolVersion = LocalIpcProtocol.ProtocolVersion, Operation = LocalIpcOperation.StartUserSession,
             LocalIdentityId = identities.GetStatus().LocalIdentityId!, UserSessionStart = StartRequest(SessionCreateAttempt.GenerateIdempotencyKey()),
         };
-        Assert.True((await handler.HandleAsync(start, Caller(), CancellationToken.None)).Success);
+        Assert.True((await handler.HandleAsync(start, process.Caller(), CancellationToken.None)).Success);
         await WaitForAsync(status => status.RuntimeState == "Active");
-        var stranger = FakeProcess.Any(5151);
-        var strangerCaller = new PipeCallerIdentity(false, false, true, stranger.Instance.UserSid, stranger.Instance.SessionId, stranger.Capture());
+        var strangerCaller = FakeProcess.Any(5151).Caller();
 
         var refused = await handler.HandleAsync(new LocalIpcRequest
         {

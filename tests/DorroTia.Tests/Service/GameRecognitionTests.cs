@@ -16,16 +16,6 @@ public sealed class GameRecognitionTests : IDisposable
 
     public void Dispose() => Directory.Delete(history, true);
 
-    /// <summary>Reads the image the tree recorded, as the Windows verifier does for a live process.</summary>
-    private sealed class TreeImageVerifier(string? reportedName = null) : IProcessObservationVerifier
-    {
-        public bool TryRead(ProcessSnapshotEntry entry, out RuntimeProcessImage image)
-        {
-            image = new(reportedName ?? entry.ImageName, entry.ImagePath);
-            return entry.IsAlive;
-        }
-    }
-
     private GameSessionStore Store(IProcessObservationVerifier? verifier = null) => new(tree,
         new IndependentRecognitionCatalogResult(
             [new GameIdentityDefinition("nova", "1", [], [

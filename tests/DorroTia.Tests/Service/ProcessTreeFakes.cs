@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using DorroTia.Client.Service.ProcessTree;
+using DorroTia.Client.Service.Rules;
 
 namespace DorroTia.Tests.Service;
 
@@ -38,6 +39,16 @@ internal sealed class FakeKernelEventSource : IEtwEventSource
 
     private void Raise(ushort id, Dictionary<string, byte[]> properties) =>
         ProcessEventReceived?.Invoke(KernelProcessManifestDecoder.Decode(id, properties.GetValueOrDefault)!);
+}
+
+/// <summary>Reads the image the tree recorded, as the Windows verifier does for a live process.</summary>
+internal sealed class TreeImageVerifier(string? reportedName = null) : IProcessObservationVerifier
+{
+    public bool TryRead(ProcessSnapshotEntry entry, out RuntimeProcessImage image)
+    {
+        image = new(reportedName ?? entry.ImageName, entry.ImagePath);
+        return entry.IsAlive;
+    }
 }
 
 /// <summary>The host's view of running processes: what the resolver reads and the rundown lists.</summary>
