@@ -13,12 +13,11 @@ sealed class CapturedNetwork : IWinDivertNative
 {
     readonly Channel<byte[]> captured = Channel.CreateUnbounded<byte[]>();
     public Channel<(byte[] Packet, WinDivertAddress Address)> Sent { get; } = Channel.CreateUnbounded<(byte[], WinDivertAddress)>();
-    public string? Filter;
 
     public void Capture(byte[] packet) => captured.Writer.TryWrite(packet);
 
     public nint Open(string filter, WinDivertLayer layer, short priority, ulong flags, out int lastError)
-    { Filter = filter; lastError = 0; return 7; }
+    { lastError = 0; return 7; }
     public bool SetParam(nint handle, uint param, ulong value, out int lastError) { lastError = 0; return true; }
     public bool Recv(nint handle, byte[] packet, uint packetLen, ref uint readLen, ref WinDivertAddress address, out int lastError)
     {
