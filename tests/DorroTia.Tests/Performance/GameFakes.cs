@@ -6,6 +6,7 @@ using DorroTia.Client.Service.GameRecognition;
 using DorroTia.Client.Service.ProcessTree;
 using DorroTia.Client.Service.Rules;
 using DorroTia.Tests.Host;
+using DorroTia.Tests.Service;
 
 namespace DorroTia.Tests.Performance;
 
@@ -36,20 +37,11 @@ internal sealed class RunningGame : IDisposable
     internal ProcessInstanceIdentity Identity => new(Pid, Born.Ticks);
 
     /// <summary>The client process asking, with a user and session in its token.</summary>
-    internal PipeCallerIdentity Caller() => new(false, false, true, Client.Instance.UserSid, Client.Instance.SessionId, Client.Capture());
+    internal PipeCallerIdentity Caller() => Client.Caller();
 
     internal void Exit() => Assert.True(Tree.HandleStopEvidence(Tree.Generation, Pid, Pid * 10UL, Born));
 
     public void Dispose() => Sessions.Dispose();
-
-    private sealed class TreeImageVerifier : IProcessObservationVerifier
-    {
-        public bool TryRead(ProcessSnapshotEntry entry, out RuntimeProcessImage image)
-        {
-            image = new(entry.ImageName, entry.ImagePath);
-            return entry.IsAlive;
-        }
-    }
 }
 
 /// <summary>
