@@ -1,7 +1,7 @@
 # Installs DorroTia from the package this script sits in (see package/README in the repository
 # README, "Installer package"). DorroTia.Setup.exe in the package's setup folder starts it elevated
 # with -SetupWorker and follows the lines it appends to -InstallLogPath:
-#   SETUP_PROGRESS=<percent>|<stage>   SETUP_ERROR=<text>   SETUP_DESKTOP_WARNING=<text>
+#   SETUP_PROGRESS=<percent above the window's 35>|<stage>   SETUP_ERROR=<text>   SETUP_DESKTOP_WARNING=<text>
 # Exit code 0 means installed; any other code means nothing of this run is left behind.
 # Windows PowerShell 5.1 runs on .NET Framework and cannot load the net10.0 DorroTia.Setup.Core,
 # so the public deployment checks of its PublicDeployment.Stage are made here the same way.
@@ -36,14 +36,14 @@ function Protect-Folder([string]$Path) {
     if ($LASTEXITCODE -ne 0) { throw "Could not set the permissions of $Path (icacls exit code $LASTEXITCODE)." }
 }
 
-$created = @{ Root = $null; Version = $null; Service = $false; Registry = $false }
+$created = @{ Root = $null; Version = $null; Rules = $null; Service = $false; Shortcut = $null; Registry = $false }
 try {
     if (-not $InstallLogPath -or -not $InstallationRoot -or -not $DeploymentManifest) {
         throw 'Usage: install-dorrotia.ps1 -SetupWorker -InstallLogPath <log> -InstallationRoot <folder> [-NoDesktopShortcut] -DeploymentManifest <deployment.json> -DeploymentSha256 <hex>'
     }
     $package = $PSScriptRoot
 
-    Set-Stage 5 'package'
+    Set-Stage 38 'package'
     $manifestPath = [IO.Path]::GetFullPath($DeploymentManifest)
     $deployment = Split-Path -Parent $manifestPath
     $actual = (Get-FileHash -Algorithm SHA256 -LiteralPath $manifestPath).Hash
@@ -71,7 +71,7 @@ try {
         }
     }
 
-    Set-Stage 15 'prepare'
+    Set-Stage 42 'prepare'
     $root = [IO.Path]::GetFullPath($InstallationRoot).TrimEnd('\')
     if (Test-Path -LiteralPath (Join-Path $root 'current.txt')) { throw 'DorroTia is already installed in this folder. Uninstall it first.' }
     if (Get-Service -Name $ServiceName -ErrorAction SilentlyContinue) {
@@ -88,7 +88,7 @@ try {
     $created.Version = $versionRoot
     Protect-Folder $versionRoot
 
-    Set-Stage 30 'copy'
+    Set-Stage 46 'copy'
     Copy-Item -Path (Join-Path $package 'payload\*') -Destination $versionRoot -Recurse
     $setup = New-Item -ItemType Directory -Path (Join-Path $versionRoot 'setup')
     Get-ChildItem -LiteralPath (Join-Path $package 'setup') | Where-Object { $_.Name -ne 'deployment' } |
@@ -123,14 +123,17 @@ try {
         $null = New-Item -ItemType Directory -Path $staging -Force
         Copy-Item -Path (Join-Path $seed '*.json') -Destination $staging
         Move-Item -LiteralPath $staging -Destination $rules
+        $created.Rules = $rules
     }
 
     # New-Service registers an own-process service running as LocalSystem, which the service's
-    # privilege check demands.
+    # privilege check demands; interactive users may also start it (the client does) and query it.
     Set-Stage 70 'service'
     $serviceExe = Join-Path $versionRoot 'service\DorroTia.Client.Service.exe'
     $null = New-Service -Name $ServiceName -DisplayName $ServiceName -BinaryPathName ('"' + $serviceExe + '"') -StartupType Automatic
     $created.Service = $true
+    & sc.exe sdset $ServiceName 'D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWRPLOCRRC;;;IU)(A;;CCLCSWLOCRRC;;;SU)' | Out-Null
+    if ($LASTEXITCODE -ne 0) { throw "Could not set the permissions of the service (sc.exe exit code $LASTEXITCODE)." }
     Start-Service -Name $ServiceName
 
     Set-Stage 85 'shortcuts'
@@ -142,6 +145,7 @@ try {
             $shortcut.TargetPath = $client
             $shortcut.WorkingDirectory = Split-Path -Parent $client
             $shortcut.Save()
+            $created.Shortcut = $shortcut.FullName
         }
         catch {
             Write-SetupLog "SETUP_DESKTOP_WARNING=The desktop shortcut was not created: $($_.Exception.Message)"
@@ -167,13 +171,15 @@ try {
     exit 0
 }
 catch {
-    Write-SetupLog "SETUP_ERROR=$($_.Exception.Message)"
+    try { Write-SetupLog "SETUP_ERROR=$($_.Exception.Message)" } catch { }
     # Undo what this run made, newest first; a failing step does not stop the others.
     if ($created.Registry) { Remove-Item -Path $UninstallKey -Recurse -Force -ErrorAction SilentlyContinue }
+    if ($created.Shortcut) { Remove-Item -LiteralPath $created.Shortcut -Force -ErrorAction SilentlyContinue }
     if ($created.Service) {
         Stop-Service -Name $ServiceName -Force -ErrorAction SilentlyContinue
         & sc.exe delete $ServiceName | Out-Null
     }
+    if ($created.Rules) { Remove-Item -LiteralPath $created.Rules -Recurse -Force -ErrorAction SilentlyContinue }
     if ($created.Version) { Remove-Item -LiteralPath $created.Version -Recurse -Force -ErrorAction SilentlyContinue }
     # Directory.Delete refuses a folder that is not empty, so nothing else in the root is lost.
     if ($created.Root) { try { [IO.Directory]::Delete($created.Root) } catch { } }
