@@ -123,12 +123,12 @@ public class RouteScoringTests
     {
         var window = new CompletedProbeWindow();
         Assert.False(window.Read().Measured);
-        window.Record(ClientEntryMeasurementStream.TransportKind.Udp, false);
-        window.Record(ClientEntryMeasurementStream.TransportKind.Tcp, true);
+        window.Record(ClientEntryMeasurementStream.TransportKind.Udp, null);
+        window.Record(ClientEntryMeasurementStream.TransportKind.Tcp, 30);
         window.Add(20, DateTimeOffset.UnixEpoch);
         window.Add(40, DateTimeOffset.UnixEpoch.AddSeconds(1));
         var reading = window.Read();
-        Assert.Equal((30d, 25d, 2, 40d, 20d, 40d), (reading.LatencyMs, reading.LossPercent, reading.Samples, reading.LatestLatencyMs,
+        Assert.Equal((30d, 25d, 3, 40d, 20d, 40d), (reading.LatencyMs, reading.LossPercent, reading.Samples, reading.LatestLatencyMs,
             reading.MinimumLatencyMs, reading.MaximumLatencyMs));
         Assert.Equal((true, DateTimeOffset.UnixEpoch.AddSeconds(1)), (reading.LastAttemptAnswered, reading.LatestAnsweredAt));
     }

@@ -1,3 +1,5 @@
+using System.Net;
+using DorroTia.Client.Contracts;
 using DorroTia.Client.Core;
 
 namespace DorroTia.Client.Tests;
@@ -56,6 +58,64 @@ public class SessionTests
         await shell.Run(c => c.TickAsync());
         Assert.Equal(1, shell.Env.Service.Stops);
         Assert.Equal(SessionPhase.Idle, (await shell.Read(c => c.GetSession())).Phase);
+    }
+
+    [Fact]
+    public async Task EveryStartCanBeCancelledWhileItOpensOrPrepares()
+    {
+        await using var shell = await Shell.StartAsync();
+        await shell.SignInAsync();
+        // While the session opens, the cancel stops it in the service.
+        var reply = new TaskCompletionSource();
+        shell.Env.Service.Holds[LocalIpcOperation.StartUserSession] = reply.Task;
+        var opening = shell.Run(c => c.StartAsync(Game));
+        await shell.UntilAsync(c => c.GetSession().Phase == SessionPhase.AwaitingSession && c.StartCancellable);
+        await shell.Run(c => { c.CancelStart(); return Task.CompletedTask; });
+        reply.SetResult();
+        await opening;
+        Assert.Equal(1, shell.Env.Service.Stops);
+        // The next start reads Preparing while its game is bound, and its cancel ends it before the service is asked.
+        var bind = new TaskCompletionSource();
+        shell.Env.Service.Holds[LocalIpcOperation.BindProcessGame] = bind.Task;
+        shell.Env.Service.Started = null;
+        var preparing = shell.Run(c => c.StartAsync(Game));
+        await shell.UntilAsync(c => c.GetSession().Phase == SessionPhase.Preparing && c.StartCancellable);
+        await shell.Run(c => { c.CancelStart(); return Task.CompletedTask; });
+        bind.SetResult();
+        Assert.Equal("START_CANCELLED", (await preparing).Code);
+        Assert.Null(shell.Env.Service.Started);
+        Assert.Equal(SessionPhase.Idle, (await shell.Read(c => c.GetSession())).Phase);
+    }
+
+    [Fact]
+    public async Task AnAutomaticStartTakesTheRouteWhoseEntryAnswersFastest()
+    {
+        await using var shell = await Shell.StartAsync(env =>
+        {
+            env.Candidates = TestData.Candidates() with
+            {
+                DefaultRouteStrategy = "nearest_single_hop", EntryAddresses = ["127.0.0.1", "127.0.0.2"],
+                Routes = [TestData.Route("r1", 0, 0, "127.0.0.1"), TestData.Route("r2", 0, 0, "127.0.0.2")],
+            };
+            env.EntryLatency = entry => entry.Equals(IPAddress.Parse("127.0.0.2")) ? 20 : 90;
+        });
+        await shell.SignInAsync();
+        await shell.Run(c => c.StartAsync(Game));
+        Assert.Equal("r2", shell.Env.Service.Started!.RouteId);
+    }
+
+    [Fact]
+    public async Task AManualStartWithoutARouteRefreshesTheRoutesOnce()
+    {
+        await using var shell = await Shell.StartAsync();
+        var routes = shell.Env.Routes.ToArray();
+        shell.Env.Routes.Clear();
+        await shell.SignInAsync();
+        await shell.Run(c => { c.AddManualApplication("foo.exe"); return Task.CompletedTask; });
+        // The route was added on the server after sign-in.
+        shell.Env.Routes.AddRange(routes);
+        Assert.Equal(OpStatus.Done, (await shell.Run(c => c.StartAsync(new SessionTarget(TargetMode.Manual, null!, null!, [])))).Status);
+        Assert.Equal("r1", shell.Env.Service.Started!.RouteId);
     }
 
     [Fact]

@@ -111,6 +111,7 @@ sealed class TestEnvironment : IShellEnvironment
     public DiscoveryReport Discovery { get; set; } = new([], false, false, [], 0, 0, 0, TimeSpan.Zero);
     public List<string> Launched { get; } = [];
     public bool? StartWithWindows;
+    public Func<IPAddress, double?> EntryLatency = _ => 20;
 
     /// <summary>The diagnostics log is one per process, so all tests share one folder for it.</summary>
     static TestEnvironment() => LocalDiagnostics.Initialize("client-tests", Path.Combine(Path.GetTempPath(), "dorrotia-client-tests"));
@@ -144,10 +145,10 @@ sealed class TestEnvironment : IShellEnvironment
     public Task<ClientVersionSnapshot> StartupClientVersion => Task.FromResult(new ClientVersionSnapshot());
     public IGameLauncher GameLauncher => new Launcher(this);
 
-    /// <summary>Every entry answers in 20 ms, so automatic selection has a measured entry.</summary>
-    Func<IPAddress, CompletedProbeWindow, CancellationToken, Task> IShellEnvironment.RouteEntryMeasurement => (_, window, _) =>
+    /// <summary>Each entry answers its TCP probe in its EntryLatency (20 ms unless a test says otherwise).</summary>
+    Func<IPAddress, CompletedProbeWindow, CancellationToken, Task> IShellEnvironment.RouteEntryMeasurement => (entry, window, _) =>
     {
-        lock (window) window.Add(20, Now);
+        lock (window) window.Record(ClientEntryMeasurementStream.TransportKind.Tcp, EntryLatency(entry));
         return Task.CompletedTask;
     };
 
@@ -187,11 +188,16 @@ sealed class TestService : ILocalService
     public GameOptimizationConfiguration? Optimization;
     public GameGpuCheckResult? GpuCheck;
     public List<LocalIpcOperation> Calls = [];
+    /// <summary>The next reply to an operation waits for its task; the request is applied at once.</summary>
+    public Dictionary<LocalIpcOperation, Task> Holds = [];
 
-    private Task<T> Answer<T>(LocalIpcOperation operation, Func<T> value)
+    private async Task<T> Answer<T>(LocalIpcOperation operation, Func<T> value)
     {
         Calls.Add(operation);
-        return Reachable ? Task.FromResult(value()) : Task.FromException<T>(new ClientServiceUnavailableException("SERVICE_UNREACHABLE"));
+        if (!Reachable) throw new ClientServiceUnavailableException("SERVICE_UNREACHABLE");
+        var answer = value();
+        if (Holds.Remove(operation, out var reply)) await reply;
+        return answer;
     }
 
     public ManagedTunnelStatus Status() => new()

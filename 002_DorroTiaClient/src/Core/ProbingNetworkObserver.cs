@@ -182,9 +182,9 @@ internal sealed class CompletedProbeWindow
     /// </summary>
     internal void Add(double? latency, DateTimeOffset at) => Enqueue(latency, at, latency is not null);
 
-    /// <summary>A transport probe of the entry: it counts toward loss and answers, not latency.</summary>
-    internal void Record(ClientEntryMeasurementStream.TransportKind transport, bool answered) =>
-        Enqueue(null, DateTimeOffset.UtcNow, answered);
+    /// <summary>A transport probe of the entry: its time when answered, null when not.</summary>
+    internal void Record(ClientEntryMeasurementStream.TransportKind transport, double? latency) =>
+        Enqueue(latency, DateTimeOffset.UtcNow, latency is not null);
 
     private void Enqueue(double? latency, DateTimeOffset at, bool answered)
     {

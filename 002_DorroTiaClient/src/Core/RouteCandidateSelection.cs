@@ -215,7 +215,7 @@ public static class RouteCandidateSelection
                 var latency = await ClientEntryMeasurementStream.MeasureTcpAsync(address, RouteSelectionMeasurement.MeasureAttemptTimeout, stop).ConfigureAwait(false);
                 // Failures are recorded as well, so a window gains samples even for entries that
                 // never answer.
-                lock (observations) observations.Record(ClientEntryMeasurementStream.TransportKind.Tcp, latency.HasValue);
+                lock (observations) observations.Record(ClientEntryMeasurementStream.TransportKind.Tcp, latency);
                 if (latency is not null) tcp = true;
             }
             if (!udp)
@@ -226,7 +226,7 @@ public static class RouteCandidateSelection
                     settings: new UdpMeasurementSettings(RouteSelectionMeasurement.MeasureAttemptTimeout),
                     cancellationToken: stop,
                     sequence: sequence++).ConfigureAwait(false);
-                lock (observations) observations.Record(ClientEntryMeasurementStream.TransportKind.Udp, latency.HasValue);
+                lock (observations) observations.Record(ClientEntryMeasurementStream.TransportKind.Udp, latency);
                 if (latency is not null) udp = true;
             }
         }

@@ -75,7 +75,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         // start that never went active has unconfirmed local status.
         SessionPhase phase=local switch
         {
-            null=>startFailure!=null?SessionPhase.Failed:SessionPhase.Idle,
+            null=>preparing?SessionPhase.Preparing:startFailure!=null?SessionPhase.Failed:SessionPhase.Idle,
             LocalConnectionState.Idle=>preparing?SessionPhase.Preparing:startFailure!=null?SessionPhase.Failed:SessionPhase.Idle,
             LocalConnectionState.PreparingIdentity=>SessionPhase.Preparing,
             LocalConnectionState.AwaitingSession=>SessionPhase.AwaitingSession,
@@ -318,7 +318,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             if(routeSelectionForStart){routeSelectionCancelled=true;routeSelectionCancellation?.Cancel();}
             RaiseChanged();
         }else if(!busy)StopAsync();
-        else{cancelStop=controller!.StopAsync();RaiseChanged();}
+        else{var stop=cancelStop=controller!.StopAsync();RaiseChanged();_=Enter(async()=>{await stop;await Resume;if(cancelStop==stop){cancelStop=null;RaiseChanged();}});}
     }
     public Task<OpResult> StopAsync()=>Enter<OpResult>(()=>RunAsync("session",StopGameCoreAsync));
     private async Task<OpResult> StopCoreAsync()

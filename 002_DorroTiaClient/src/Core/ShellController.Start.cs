@@ -22,6 +22,12 @@ public sealed partial class ShellController
                 || (!requested.IsApplicationGroup && !target.IsApplicationGroup)) throw new ShellOperationException("SESSION");
             return await ExecuteRequestedTargetAsync(requested);
         }
+        // A manual start refreshes the routes once before it gives up for want of one.
+        if (requested.Mode == TargetMode.Manual && GetSelectedRoute(TargetMode.Manual) is null && workflow?.CanUseAccount == true)
+        {
+            try { await RefreshRoutesAsync(); } catch (ProductSessionException) { }
+            await Resume;
+        }
         // The gate is held here, so the readiness check leaves out its own BUSY.
         if (GetReadiness(requested).Blockers.FirstOrDefault(code => code != "BUSY") is { } blocker)
             throw new ShellOperationException(blocker);
