@@ -72,6 +72,17 @@ public class PerformanceTests
     }
 
     [Fact]
+    public async Task ThePerGameSwitchOptimizesTheGameInItsFolderOrSaysTheFolderIsUnknown()
+    {
+        await using var shell = await WithInstalledGameAsync();
+        Assert.False(await shell.Run(c => c.SetGameOptimizationAsync("app-b", true)));
+        Assert.StartsWith("尚未发现该游戏的安装位置", await shell.Read(c => c.OptimizationMessage));
+        Assert.True(await shell.Run(c => c.SetGameOptimizationAsync("game-a", true)));
+        Assert.Equal([@"C:\Games\GameA"], shell.Env.Service.Optimization!.Selections.Single().InstallationRoots);
+        Assert.True(await shell.Read(c => c.IsPerformanceOptimizationEnabled(TestData.Scope)));
+    }
+
+    [Fact]
     public async Task TheAssistantInspectsThenAppliesTheConfirmedAction()
     {
         var machine = new TestMachine();
@@ -83,12 +94,13 @@ public class PerformanceTests
             return shell.Controller.InitializeAsync();
         });
         await using var _ = shell;
-        await shell.Run(c => c.InspectAssistantAsync(@"C:\Games\GameA\game-a.exe"));
+        await shell.SignInAsync();
+        await shell.Run(c => c.StartAsync(new SessionTarget(TargetMode.Signed, TestData.Scope, "game-a", [])));
+        // As the page asks: no game named, so the GPU check asks the service about the accelerated game.
+        await shell.Run(c => c.InspectAssistantAsync());
         var checkup = await shell.Read(c => c.AssistantCheckup);
         Assert.NotNull(checkup);
-        // The GPU check asks the service about the chosen game before the inspection.
-        Assert.Contains(LocalIpcOperation.CheckGameGpu, shell.Env.Service.Calls);
-        Assert.Equal("Unknown", (await shell.Read(c => c.AssistantGpuCheck))!.Evidence.Status);
+        Assert.Equal(("game-a", "Unknown"), (await shell.Read(c => c.AssistantGpuCheck)) is { } gpu ? (gpu.RecognitionId, gpu.Evidence.Status) : default);
         var power = checkup!.Findings.Single(f => f.Id == "power").Actions.Single();
         await shell.Run(c => c.ApplyAssistantActionsAsync([power.Id]));
         Assert.True((await shell.Read(c => c.AssistantResult))!.Success);

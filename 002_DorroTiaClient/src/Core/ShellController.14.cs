@@ -23,9 +23,11 @@ namespace DorroTia.Client.Core
             string? selectedExecutablePath,
             CancellationToken token)
         {
+            // With neither a game nor a path, the game of the current session is checked.
             if (selectedGame == null && string.IsNullOrWhiteSpace(selectedExecutablePath))
             {
-                return null;
+                if (GetGameSession().Target?.GameId is not { } playing) return null;
+                selectedGame = installedProducts.GetValueOrDefault(playing) ?? new GameSessionQuery(playing, []);
             }
             // Taken before the query is built, so failure results carry the same request time.
             DateTimeOffset requestedAt = env.Clock();

@@ -9,7 +9,7 @@ namespace DorroTia.Client.Shell;
 
 /// <summary>
 /// The per-game 性能优化 switch and its state. For a performance-only title it is the main action:
-/// the switch adds the game to automatic optimization or removes it. For an accelerated title it
+/// the switch adds the game, with its installation roots, to automatic optimization or removes it. For an accelerated title it
 /// is the companion choice to optimize the game while it is accelerated.
 /// </summary>
 public sealed class PerformanceOptimizationControl : UserControl
@@ -85,7 +85,7 @@ public sealed class PerformanceOptimizationControl : UserControl
             return;
         }
         if (controller.OptimizationRecognitionId(scope) is not { } id) return;
-        if (enabled) await controller.AddOptimizationProductAsync(id, true);
+        if (enabled) await controller.SetGameOptimizationAsync(id, true);
         else await controller.RemoveOptimizationSelectionAsync(id);
         Refresh(host, scope, performanceOnly);
     }
