@@ -33,6 +33,19 @@ public class LibraryTests
     }
 
     [Fact]
+    public async Task ATitleFoundByItsDiscoveryHintsOffersItsExecutable()
+    {
+        // Installed from a store the rule does not name: only the rule's executable finds it.
+        await using var shell = await Shell.StartAsync(env => env.Discovery = new DiscoveryReport(
+            [new InstalledGameHint("Other", @"D:\Other\GameA", "Epic", "x")], false, false, [], 1, 0, 0, TimeSpan.Zero));
+        shell.Env.Files.Files.Add(@"D:\Other\GameA\game-a.exe");
+        await shell.Run(c => { c.AddToLibrary(c.FindCatalogItem(TestData.Scope)!); return Task.CompletedTask; });
+        var (choices, _) = await shell.Run(c => c.ReadLaunchChoicesAsync(TestData.Scope, false));
+        Assert.Equal([@"D:\Other\GameA\game-a.exe"], choices);
+        Assert.True(await shell.Read(c => c.IsInstalled(TestData.Scope)));
+    }
+
+    [Fact]
     public async Task ManualApplicationsAreExecutableNamesOnly()
     {
         await using var shell = await Shell.StartAsync();

@@ -264,7 +264,8 @@ sealed class TestService : ILocalService
         Answer(LocalIpcOperation.BindProcessGame, () => Bound = selection);
     public Task<ProcessGameCandidate> InspectProcessGameAsync(string scopeId, CancellationToken cancellationToken = default) =>
         Answer(LocalIpcOperation.InspectProcessGame, () => Index.NetworkViews().Where(v => v.ScopeId == scopeId)
-            .Select(v => new ProcessGameCandidate(v.ScopeId, v.GameId)).Single());
+            .Select(v => new ProcessGameCandidate(v.ScopeId, v.GameId)
+                { DiscoveryHints = new([.. Bodies[v.GameId].Recognition.Processes.Select(p => p.RelativePath)]) }).Single());
     public Task<IReadOnlyList<ProcessGameInstance>> GetProcessGameInstancesAsync(string scopeId, CancellationToken cancellationToken = default) =>
         Answer<IReadOnlyList<ProcessGameInstance>>(LocalIpcOperation.GetProcessGameInstances, () => []);
     public Task<ProcessRulesSynchronizationStatus> SynchronizeProcessGamesAsync(CancellationToken cancellationToken = default) =>

@@ -56,12 +56,30 @@ public sealed partial class ShellController
     /// <summary>
     /// Publishes one installation query per recognized product from the resolved catalog: the
     /// installed products and their roots, which the install choices, optimization, monitoring
-    /// and session observation read. A product found nowhere is dropped.
+    /// and session observation read. A product found nowhere is dropped. Catalog candidates the
+    /// service described with discovery hints are matched against the scan as well: a complete
+    /// match replaces their roots, a partial or canceled one keeps them.
     /// </summary>
-    private Task PublishInstallationQueriesAsync(DiscoveryReport report, long request)
+    private async Task PublishInstallationQueriesAsync(DiscoveryReport report, long request)
     {
-        if (closing || closed || request != recognitionCatalogGeneration) return Task.CompletedTask;
+        var (adapter, files) = (recognition, env.DiscoveryFiles);
+        var hinted = currentCatalogByScope.Values.Concat(catalogByScope.Values).Select(item => item.Candidate)
+            .Where(candidate => candidate.DiscoveryHints is not null).DistinctBy(candidate => candidate.ScopeId).ToArray();
+        var matches = await Task.Run(() => hinted.ToDictionary(candidate => candidate.ScopeId,
+            candidate => adapter.MatchInstalled(candidate, report, files, default)));
+        await Resume;
+        if (closing || closed || request != recognitionCatalogGeneration) return;
         var changed = false;
+        foreach (var scope in installedApplications.Keys.Union(matches.Keys).ToArray())
+        {
+            var before = installedApplications.GetValueOrDefault(scope) ?? [];
+            IReadOnlyList<string> after = !matches.TryGetValue(scope, out var match) ? []
+                : match.Partial || match.Canceled ? before
+                : [.. match.Suggestions.Select(s => s.Installation.Root).Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase)];
+            if (!before.SequenceEqual(after, StringComparer.OrdinalIgnoreCase)) changed = true;
+            if (after.Count > 0) installedApplications[scope] = after;
+            else installedApplications.Remove(scope);
+        }
         foreach (var id in recognition.Catalog.Definitions.Select(definition => definition.GameId)
             .Concat(installedProducts.Keys).Concat(sessionQueries.Keys).Distinct(StringComparer.Ordinal).ToArray())
         {
@@ -76,7 +94,6 @@ public sealed partial class ShellController
         installationFactsComplete = !report.Partial && !report.Canceled;
         installationFactsReady = true;
         if (changed) InstallChoicesRevision++;
-        return Task.CompletedTask;
     }
 
     /// <summary>One network view of the rule index as the candidate the catalog lists.</summary>
