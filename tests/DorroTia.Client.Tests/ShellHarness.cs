@@ -321,7 +321,8 @@ sealed class TestAccountApi : IUserAccountWorkflowApi
     public List<string> Requests = [];
     public bool LoggedOut;
 
-    private static ProductSessionException Refused(string code) => new(code, new ProductApiError { Code = code, Outcome = "LIVE", Retryable = false });
+    /// <summary>A refusal as UserAccountClient reports it: not applied.</summary>
+    private static UserApiException Refused(string code) => new(code, unknown: false);
 
     public Task<UserLoginSession> LoginAsync(string email, string password, string deviceId, CancellationToken ct)
     {
@@ -362,7 +363,7 @@ sealed class TestAccountApi : IUserAccountWorkflowApi
             : Task.FromResult(Nickname = new UserNicknameView { Nickname = nickname, Revision = expectedRevision + 1 });
     public Task<UserRedemptionReceipt> RedeemAsync(UserLoginSession login, string operationId, string code, CancellationToken ct)
     {
-        if (code != Cdk) return Task.FromException<UserRedemptionReceipt>(new ProductSessionException("NOT_FOUND", new ProductApiError { Code = "NOT_FOUND", Outcome = "NOT_APPLIED", Retryable = false }));
+        if (code != Cdk) return Task.FromException<UserRedemptionReceipt>(Refused("NOT_FOUND"));
         Account = Account with { PaidUntil = Account.PaidUntil.AddDays(30) };
         return Task.FromResult(new UserRedemptionReceipt { CodeId = "c-1", Until = Account.PaidUntil });
     }

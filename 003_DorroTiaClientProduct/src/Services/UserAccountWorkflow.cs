@@ -101,13 +101,14 @@ public sealed class UserAccountWorkflow(
         // The action receives the generation set just above. Any later Cancel, captured
         // cancellation or newer workflow raises it, and EnsureCurrent or CommitCurrent then drop
         // this run's result. In the handlers below, UNAUTHENTICATED is checked first whatever its
-        // outcome. LIVE errors fail with a code filtered by SafeCode. UNKNOWN, missing errors,
+        // outcome. NOT_APPLIED errors (a definite refusal) fail with a code filtered by SafeCode;
+        // ACCOUNT_EMAIL_VERIFICATION_REQUIRED keeps its code below. UNKNOWN, missing errors,
         // HTTP failures and timeouts report Pending, since the request may have applied. A plain
         // OperationCanceledException from EnsureCurrent is not caught and reaches the caller.
         try { return await action(workflowCancellation.Token != ct ? Interlocked.Read(ref generation) : Interlocked.Read(ref generation), workflowCancellation.Token); }
         catch (ProductSessionException ex) when (ex.Error?.Code == "UNAUTHENTICATED")
         { MarkAuthenticationRejected(); return Result(UserAccountWorkflowOutcome.Pending, "SESSION_TERMINATED_AND_RESTART_REQUIRED"); }
-        catch (ProductSessionException ex) when (ex.Error?.Outcome == "LIVE") { return Result(UserAccountWorkflowOutcome.Failed, SafeCode(ex.Error.Code)); }
+        catch (ProductSessionException ex) when (ex.Error is { Outcome: "NOT_APPLIED", Code: not "ACCOUNT_EMAIL_VERIFICATION_REQUIRED" }) { return Result(UserAccountWorkflowOutcome.Failed, SafeCode(ex.Error.Code)); }
         catch (ProductSessionException ex) when (ex.Error?.Outcome == "UNKNOWN" || ex.Error == null) { return Result(UserAccountWorkflowOutcome.Pending, cancellationCode); }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return Result(UserAccountWorkflowOutcome.Pending, cancellationCode); }
         catch (Exception ex) when (ex is ArgumentException or UserApiException or InvalidDataException or IOException or TimeoutException)
