@@ -24,4 +24,16 @@ public class PipeLocalServiceTests
         // The content changes between chunks: the read is refused, not stitched together.
         await Assert.ThrowsAsync<LocalIpcProtocolException>(() => local.ReadGameRuleContentAsync("game-a"));
     }
+
+    [Fact]
+    public async Task ProcessInstancesAreReadPageByPage()
+    {
+        ProcessGameInstance Instance(uint id) => new(new(id, DateTime.UnixEpoch.Ticks + id), "game-a.exe", @"C:\Games\GameA\game-a.exe");
+        await using var server = new ServicePipe(request => request.CatalogCursor is null
+            ? new ProcessGameInstancesPage([Instance(1)], "page-2").ToResponse()
+            : new ProcessGameInstancesPage([Instance(2)], null).ToResponse());
+        var local = new PipeLocalService(new NamedPipeClientService(server.Name, null));
+        Assert.Equal([1u, 2u], (await local.GetProcessGameInstancesAsync("scope-a")).Select(i => i.Instance.ProcessId));
+        Assert.Equal([null, "page-2"], server.Requests.Select(r => r.CatalogCursor));
+    }
 }

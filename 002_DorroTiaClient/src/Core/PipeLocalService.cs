@@ -56,9 +56,20 @@ public sealed class PipeLocalService(NamedPipeClientService pipe) : ILocalServic
         Require((await SendAsync(LocalIpcOperation.InspectProcessGame, cancellationToken, r => r with { ProcessScopeId = scopeId })
             .ConfigureAwait(false)).InspectedProcessGame);
 
-    public async Task<IReadOnlyList<ProcessGameInstance>> GetProcessGameInstancesAsync(string scopeId, CancellationToken cancellationToken = default) =>
-        Require((await SendAsync(LocalIpcOperation.GetProcessGameInstances, cancellationToken, r => r with { ProcessScopeId = scopeId })
-            .ConfigureAwait(false)).ProcessGameInstances);
+    /// <summary>Reads every page of the instances, following the service's cursor.</summary>
+    public async Task<IReadOnlyList<ProcessGameInstance>> GetProcessGameInstancesAsync(string scopeId, CancellationToken cancellationToken = default)
+    {
+        var instances = new List<ProcessGameInstance>();
+        string? cursor = null;
+        do
+        {
+            var page = await SendAsync(LocalIpcOperation.GetProcessGameInstances, cancellationToken,
+                r => r with { ProcessScopeId = scopeId, CatalogCursor = cursor }).ConfigureAwait(false);
+            instances.AddRange(Require(page.ProcessGameInstances));
+            cursor = page.NextCatalogCursor;
+        } while (cursor is not null);
+        return instances;
+    }
 
     public async Task<ProcessRulesSynchronizationStatus> SynchronizeProcessGamesAsync(CancellationToken cancellationToken = default) =>
         Require((await SendAsync(LocalIpcOperation.SynchronizeProcessGames, cancellationToken).ConfigureAwait(false)).ProcessRulesSynchronization);
