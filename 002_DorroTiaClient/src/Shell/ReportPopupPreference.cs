@@ -5,7 +5,7 @@ namespace DorroTia.Client.Shell;
 
 /// <summary>
 /// "Do not pop up the report again": checked means the finished-game report no longer opens by
-/// itself. It writes GameReportAutoPopup through the recording settings, passing the others on.
+/// itself. It writes GameReportAutoPopup through SetGameReportAutoPopup.
 /// </summary>
 public sealed class ReportPopupPreference : CheckBox
 {
@@ -13,18 +13,15 @@ public sealed class ReportPopupPreference : CheckBox
     {
         Content = text;
         IsChecked = !controller.Preferences.GameReportAutoPopup;
-        IsEnabled = !controller.MonitoringBusy;
-        Checked += async (_, _) => await SaveAsync(controller, false);
-        Unchecked += async (_, _) => await SaveAsync(controller, true);
+        Checked += (_, _) => Save(controller, false);
+        Unchecked += (_, _) => Save(controller, true);
     }
 
-    private async Task SaveAsync(ShellController controller, bool autoPopup)
+    private void Save(ShellController controller, bool autoPopup)
     {
-        var preferences = controller.Preferences;
-        if (preferences.GameReportAutoPopup == autoPopup) return;
-        await controller.SetGameRecordingAsync(preferences.GameRecordingEnabled, autoPopup,
-            preferences.ApplicationWarningThreshold, preferences.BackgroundWarningThreshold, preferences.MonitoringGpuId);
-        // A refused or failed save leaves the box on the stored choice.
+        if (controller.Preferences.GameReportAutoPopup == autoPopup) return;
+        controller.SetGameReportAutoPopup(autoPopup);
+        // A failed save leaves the box on the stored choice.
         IsChecked = !controller.Preferences.GameReportAutoPopup;
     }
 }

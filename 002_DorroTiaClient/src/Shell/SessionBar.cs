@@ -212,14 +212,6 @@ public sealed class SessionBar : Border
             // GameMode is cleared so every start begins without a carried mode; the button is
             // disabled unless readiness allows it.
             Set("play", "开始加速", readiness.CanStart, () => controller.StartAsync(next with { GameMode = null }));
-            // The route for that start is chosen beside it; picking one starts with it.
-            if (!performanceOnly)
-            {
-                secondary.Content = "选择线路";
-                secondary.IsEnabled = !controller.Busy;
-                secondary.Visibility = Visibility.Visible;
-                secondaryAction = () => host.PickRouteAsync(Targets.Name(controller, next), next.Mode, next.CandidateId);
-            }
         }
     }
 
