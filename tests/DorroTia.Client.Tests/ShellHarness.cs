@@ -111,6 +111,7 @@ sealed class TestEnvironment : IShellEnvironment
     public DiscoveryReport Discovery { get; set; } = new([], false, false, [], 0, 0, 0, TimeSpan.Zero);
     public List<string> Launched { get; } = [];
     public bool? StartWithWindows;
+    public Func<IPAddress, double?> EntryLatency = _ => 20;
 
     /// <summary>The diagnostics log is one per process, so all tests share one folder for it.</summary>
     static TestEnvironment() => LocalDiagnostics.Initialize("client-tests", Path.Combine(Path.GetTempPath(), "dorrotia-client-tests"));
@@ -144,10 +145,10 @@ sealed class TestEnvironment : IShellEnvironment
     public Task<ClientVersionSnapshot> StartupClientVersion => Task.FromResult(new ClientVersionSnapshot());
     public IGameLauncher GameLauncher => new Launcher(this);
 
-    /// <summary>Every entry answers in 20 ms, so automatic selection has a measured entry.</summary>
-    Func<IPAddress, CompletedProbeWindow, CancellationToken, Task> IShellEnvironment.RouteEntryMeasurement => (_, window, _) =>
+    /// <summary>Each entry answers its TCP probe in its EntryLatency (20 ms unless a test says otherwise).</summary>
+    Func<IPAddress, CompletedProbeWindow, CancellationToken, Task> IShellEnvironment.RouteEntryMeasurement => (entry, window, _) =>
     {
-        lock (window) window.Add(20, Now);
+        lock (window) window.Record(ClientEntryMeasurementStream.TransportKind.Tcp, EntryLatency(entry));
         return Task.CompletedTask;
     };
 
@@ -187,11 +188,16 @@ sealed class TestService : ILocalService
     public GameOptimizationConfiguration? Optimization;
     public GameGpuCheckResult? GpuCheck;
     public List<LocalIpcOperation> Calls = [];
+    /// <summary>The next reply to an operation waits for its task; the request is applied at once.</summary>
+    public Dictionary<LocalIpcOperation, Task> Holds = [];
 
-    private Task<T> Answer<T>(LocalIpcOperation operation, Func<T> value)
+    private async Task<T> Answer<T>(LocalIpcOperation operation, Func<T> value)
     {
         Calls.Add(operation);
-        return Reachable ? Task.FromResult(value()) : Task.FromException<T>(new ClientServiceUnavailableException("SERVICE_UNREACHABLE"));
+        if (!Reachable) throw new ClientServiceUnavailableException("SERVICE_UNREACHABLE");
+        var answer = value();
+        if (Holds.Remove(operation, out var reply)) await reply;
+        return answer;
     }
 
     public ManagedTunnelStatus Status() => new()
@@ -258,7 +264,8 @@ sealed class TestService : ILocalService
         Answer(LocalIpcOperation.BindProcessGame, () => Bound = selection);
     public Task<ProcessGameCandidate> InspectProcessGameAsync(string scopeId, CancellationToken cancellationToken = default) =>
         Answer(LocalIpcOperation.InspectProcessGame, () => Index.NetworkViews().Where(v => v.ScopeId == scopeId)
-            .Select(v => new ProcessGameCandidate(v.ScopeId, v.GameId)).Single());
+            .Select(v => new ProcessGameCandidate(v.ScopeId, v.GameId)
+                { DiscoveryHints = new([.. Bodies[v.GameId].Recognition.Processes.Select(p => p.RelativePath)]) }).Single());
     public Task<IReadOnlyList<ProcessGameInstance>> GetProcessGameInstancesAsync(string scopeId, CancellationToken cancellationToken = default) =>
         Answer<IReadOnlyList<ProcessGameInstance>>(LocalIpcOperation.GetProcessGameInstances, () => []);
     public Task<ProcessRulesSynchronizationStatus> SynchronizeProcessGamesAsync(CancellationToken cancellationToken = default) =>
@@ -314,7 +321,8 @@ sealed class TestAccountApi : IUserAccountWorkflowApi
     public List<string> Requests = [];
     public bool LoggedOut;
 
-    private static ProductSessionException Refused(string code) => new(code, new ProductApiError { Code = code, Outcome = "LIVE", Retryable = false });
+    /// <summary>A refusal as UserAccountClient reports it: not applied.</summary>
+    private static UserApiException Refused(string code) => new(code, unknown: false);
 
     public Task<UserLoginSession> LoginAsync(string email, string password, string deviceId, CancellationToken ct)
     {
@@ -355,7 +363,7 @@ sealed class TestAccountApi : IUserAccountWorkflowApi
             : Task.FromResult(Nickname = new UserNicknameView { Nickname = nickname, Revision = expectedRevision + 1 });
     public Task<UserRedemptionReceipt> RedeemAsync(UserLoginSession login, string operationId, string code, CancellationToken ct)
     {
-        if (code != Cdk) return Task.FromException<UserRedemptionReceipt>(new ProductSessionException("NOT_FOUND", new ProductApiError { Code = "NOT_FOUND", Outcome = "NOT_APPLIED", Retryable = false }));
+        if (code != Cdk) return Task.FromException<UserRedemptionReceipt>(Refused("NOT_FOUND"));
         Account = Account with { PaidUntil = Account.PaidUntil.AddDays(30) };
         return Task.FromResult(new UserRedemptionReceipt { CodeId = "c-1", Until = Account.PaidUntil });
     }
