@@ -33,12 +33,22 @@ public static class Program
             LocalDiagnostics.Error("service.start", "Service requires its configured Windows service identity; privilege check failed.");
             return 5;
         }
+        return await RunAsync(args).ConfigureAwait(false);
+    }
 
+    /// <summary>
+    /// What Main does after its privilege check. standIns runs right after ConfigureServices and
+    /// dnsCapture is the worker's WinDivert (the real one when null): the start in stubs/ uses
+    /// them to put stand-ins in place of the Windows parts.
+    /// </summary>
+    internal static async Task<int> RunAsync(string[] args, Action<IServiceCollection>? standIns = null,
+        IWinDivertNative? dnsCapture = null)
+    {
         // This check runs before authority acquisition and host building, so worker mode never
         // takes the machine-wide authority. The pattern matches only when this is the sole
-        // argument; the privilege check above still applies.
+        // argument; the privilege check in Main still applies.
         if (args is ["--directed-dns-worker"])
-            return await DorroTia.Client.Service.DirectedDns.DirectedDnsWorker.RunAsync().ConfigureAwait(false);
+            return await DorroTia.Client.Service.DirectedDns.DirectedDnsWorker.RunAsync(dnsCapture).ConfigureAwait(false);
 
         // A null result means another instance holds the authority. Acquisition happens before the
         // host is built, so a losing process starts no hosted services.
@@ -54,6 +64,7 @@ public static class Program
             HostApplicationBuilder builder = Host.CreateApplicationBuilder(args);
             builder.Services.AddWindowsService(options => options.ServiceName = "DorroTia Client Service");
             ConfigureServices(builder.Services, builder.Configuration);
+            standIns?.Invoke(builder.Services);
             using IHost host = builder.Build();
             // Must run after Build, because the buffer comes from the container. Resolving it here
             // also runs its factory, so any MTU note is recorded before the host starts.

@@ -91,6 +91,15 @@ internal sealed class InstalledUserSessionConnectionFactory : IUserSessionConnec
         string directory = AppContext.BaseDirectory; string serverPath = Path.Combine(directory, "server.json"); CheckAccountDestination(serverPath); PublicServerConfiguration server = PublicServerConfiguration.Load(serverPath);
         // A certificate file named in the settings gets the same check. A null name skips it.
         string? certificate = server.CertificateFile; if (certificate is not null) CheckAccountDestination(Path.Combine(directory, certificate));
+        return await OpenAsync(directory, server, credentials, clock, token).ConfigureAwait(false);
+    }
+    /// <summary>
+    /// Opens the connection to the origin of a server.json already loaded from directory (a
+    /// certificate file it names is read from there too).
+    /// </summary>
+    internal static async Task<UserSessionConnection> OpenAsync(string directory, PublicServerConfiguration server,
+        UserSessionCredentials credentials, TimeProvider clock, CancellationToken token)
+    {
         // Only scheme, host and port of the configured origin are compared, lowercased.
         // credentials.Origin is compared as given and must match exactly.
         if (new Uri(server.Origin).GetComponents(UriComponents.SchemeAndServer, UriFormat.UriEscaped).ToLowerInvariant() != credentials.Origin) throw new InvalidOperationException(@"ACCOUNT_ORIGIN_CHANGED");

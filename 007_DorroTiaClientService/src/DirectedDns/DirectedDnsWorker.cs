@@ -31,11 +31,11 @@ internal sealed partial class DirectedDnsWorker : IAsyncDisposable
   this.native = native ?? DefaultWinDivertNative.Instance; this.commands = commands ?? Console.In;
   this.events = events ?? Console.Out; }
 
- internal static async Task<int> RunAsync()
+ internal static async Task<int> RunAsync(IWinDivertNative? native = null)
  { try { var first = await Console.In.ReadLineAsync().ConfigureAwait(false);
    if (first is null || JsonSerializer.Deserialize<DnsWorkerMessage>(first) is not { Kind: "configure" } msg
     || msg.Config is null) return 2;
-   await using var worker = new DirectedDnsWorker(msg.Config); return await worker.RunToCompletionAsync().ConfigureAwait(false); }
+   await using var worker = new DirectedDnsWorker(msg.Config, native); return await worker.RunToCompletionAsync().ConfigureAwait(false); }
   catch (Exception ex) when (ex is not OutOfMemoryException)
   { Console.Error.WriteLine("DIRECTED_DNS_WORKER_FAILED " + ex.GetType().Name);
    return 1; } }

@@ -58,6 +58,7 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
     private readonly ProcessTreeManager? tree;
     private readonly IProcessIdentityResolver? resolver;
     private readonly ProcessTreeIngestionPipeline? ingestion;
+    private readonly IWinDivertNative divert;
     private readonly TimeProvider clock;
     private ActivePolicyBinding? binding;
     private PolicyTableSnapshot? policy;
@@ -219,11 +220,13 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
     }
 
     public OwnedProcessAuthorityRouter(ProcessTreeManager? processTreeManager = null,
-        IProcessIdentityResolver? identityResolver = null, ProcessTreeIngestionPipeline? processTreePipeline = null)
+        IProcessIdentityResolver? identityResolver = null, ProcessTreeIngestionPipeline? processTreePipeline = null,
+        IWinDivertNative? winDivertNative = null)
     {
         tree = processTreeManager;
         resolver = identityResolver;
         ingestion = processTreePipeline;
+        divert = winDivertNative ?? DefaultWinDivertNative.Instance;
         clock = TimeProvider.System;
         PublishPolicy();
     }
@@ -443,19 +446,18 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
                 if (!ReferenceEquals(session, current) || current.Stopping) return;
                 if (layer == WinDivertLayer.Socket)
                     current.SocketSnapshotCutoffFileTime = (ulong)clock.GetUtcNow().UtcDateTime.ToFileTimeUtc();
-                handle = WinDivertNative.WinDivertOpen(filter, layer, 0, 5);
+                handle = divert.Open(filter, layer, 0, 5, out int opened);
                 if (handle == IntPtr.Zero || handle == new IntPtr(-1))
                 {
-                    int opened = Marshal.GetLastWin32Error();
                     throw new Win32Exception(opened, $"WinDivertOpen failed; layer={layer}; generation={current.Id}; win32={opened}; {new Win32Exception(opened).Message}");
                 }
                 if (layer == WinDivertLayer.Flow) current.Flow = handle; else current.Socket = handle;
                 // Queue limits are 16384 events, 2000 ms, and 33554432 bytes (32 × 1024 × 1024, so
                 // 32 MiB).
-                WinDivertNative.WinDivertSetParam(handle, (uint)WinDivertParam.QueueLength, 16384);
-                WinDivertNative.WinDivertSetParam(handle, (uint)WinDivertParam.QueueTime, 2000);
-                WinDivertNative.WinDivertSetParam(handle, (uint)WinDivertParam.QueueSize,
-                    33554432);
+                divert.SetParam(handle, (uint)WinDivertParam.QueueLength, 16384, out _);
+                divert.SetParam(handle, (uint)WinDivertParam.QueueTime, 2000, out _);
+                divert.SetParam(handle, (uint)WinDivertParam.QueueSize,
+                    33554432, out _);
                 MarkReady(current, component, true);
                 ServiceRuntimeLog.Info($"CAPTURE_OPEN_READY generation={current.Id} layer={layer}", nameof(Observe));
             }
@@ -466,10 +468,10 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
                 // Flow and socket layers deliver only address metadata, so the receive uses an
                 // empty buffer. A failure after cancellation is the expected result of Stop
                 // closing the handle, and it is not reported.
-                if (!WinDivertNative.WinDivertRecv(handle, Array.Empty<byte>(), 0, ref received, ref address))
+                if (!divert.Recv(handle, Array.Empty<byte>(), 0, ref received, ref address, out int recvError))
                 {
                     if (!current.Cancellation.IsCancellationRequested) Fail(current, component,
-                        $"WinDivert {layer.ToString().ToUpperInvariant()} recv failed: {Marshal.GetLastWin32Error()}");
+                        $"WinDivert {layer.ToString().ToUpperInvariant()} recv failed: {recvError}");
                     return;
                 }
                 PublishEvent(current.Id, layer, address, null);
@@ -1009,9 +1011,8 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
     {
         // Zero and -1 mean there is no handle, and both count as closed.
         if (handle == IntPtr.Zero || handle == new IntPtr(-1)) return true;
-        if (!WinDivertNative.WinDivertClose(handle))
+        if (!divert.Close(handle, out int error))
         {
-            int error = Marshal.GetLastWin32Error();
             // Only error 6 is treated as closed. Any other error keeps the handle stored and
             // reports failure.
             if (error != 6) return false;

@@ -1,0 +1,52 @@
+// Stands in for the Windows service host of the service (007): Windows starts DorroTia.Client.Service.exe
+// as the service "DorroTia Client Service" under LocalSystem, which is what Program.Main's privilege check
+// asks for. This start runs what Main runs after that check (Program.RunAsync: worker mode, the machine-wide
+// authority, the host with Program.ConfigureServices) and then puts in place of each Windows part the
+// stand-in in this folder.
+using DorroTia.Client.Contracts;
+using DorroTia.Client.Service;
+using DorroTia.Client.Service.ProcessTree;
+using DorroTia.Client.Service.Runtime;
+using DorroTia.Client.Service.Traffic;
+using DorroTia.Rules.Core;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DorroTia.Stubs.ServiceHost;
+
+static class ServiceHostProgram
+{
+    static async Task<int> Main(string[] args)
+    {
+        LocalDiagnostics.Initialize("service", Path.Combine(DorroTiaProductPaths.DataRoot, "Diagnostics"));
+        var divert = new DriverlessWinDivert();
+        return await Program.RunAsync(args, services => StandIns(services, divert), divert).ConfigureAwait(false);
+    }
+
+    /// <summary>Registered after ConfigureServices, so each replaces the Windows part registered there.</summary>
+    static void StandIns(IServiceCollection services, DriverlessWinDivert divert)
+    {
+        services.AddSingleton<IPipeCallerIdentityProvider, PeerCredentialCallerIdentity>();
+        services.AddSingleton<IWireGuardKeyPairGenerator, X25519KeyPairs>();
+        // The rule store under the user's own data folder instead of ProgramData.
+        services.AddSingleton(_ => new GameRuleStore(Path.Combine(DorroTiaProductPaths.UserRoot, "ProcessRules", "current")));
+        services.AddSingleton(services => new OwnedProcessAuthorityRouter(
+            services.GetRequiredService<ProcessTreeManager>(),
+            services.GetRequiredService<IProcessIdentityResolver>(),
+            services.GetRequiredService<ProcessTreeIngestionPipeline>(),
+            divert));
+        services.AddSingleton<IManagedTunnelBackend>(services => new ManagedTunnelBackend(
+            services.GetRequiredService<IManagedTrafficRouter>(),
+            services.GetRequiredService<EphemeralConnectionIdentityStore>(),
+            new DataPlaneGenerationFactory(
+                services.GetRequiredService<EphemeralConnectionIdentityStore>(),
+                new FramingBoringTun(),
+                divert,
+                networkExperiments: services.GetRequiredService<ClientNetworkExperiments>()),
+            services.GetRequiredService<IPowerLifecycleSource>()));
+        services.AddSingleton(services => new ManagedTunnelCoordinator(
+            services.GetRequiredService<EphemeralConnectionIdentityStore>(),
+            services.GetRequiredService<IManagedTunnelBackend>(),
+            userSessionFactory: new ServerJsonConnections(AppContext.BaseDirectory),
+            processObserver: services.GetRequiredService<ProcessTreeHostedService>()));
+    }
+}
