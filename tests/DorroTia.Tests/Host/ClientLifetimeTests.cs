@@ -5,6 +5,7 @@ using DorroTia.Client.Service.GameOptimization;
 using DorroTia.Client.Service.GamePerformance;
 using DorroTia.Tests.Performance;
 using Microsoft.Extensions.Hosting;
+using DorroTia.Stubs.ServiceHost;
 
 namespace DorroTia.Tests.Host;
 
@@ -35,7 +36,7 @@ public sealed class ClientLifetimeTests : IDisposable
     {
         using var game = new RunningGame();
         var lifetime = new Lifetime();
-        var coordinator = new ManagedTunnelCoordinator(new EphemeralConnectionIdentityStore(new RandomKeys()), new FakeBackend());
+        var coordinator = new ManagedTunnelCoordinator(new EphemeralConnectionIdentityStore(new X25519KeyPairs()), new FakeBackend());
         var clientLifetime = new ServiceClientLifetime(lifetime, coordinator, new GameMonitoringHost(game.Sessions, new NoMonitoring()),
             new GameOptimizationHost(game.Sessions, new WindowsProcessResources(new FakeWindowsResources()), new OptimizationRecoveryDirectory(directory)));
         var handler = new ServiceRequestHandler(new BoundedDiagnosticBuffer(), false, tunnelCoordinator: coordinator) { ClientLifetime = clientLifetime };

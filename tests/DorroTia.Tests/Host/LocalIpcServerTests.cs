@@ -3,6 +3,7 @@ using System.Text;
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Product.Services;
 using DorroTia.Client.Service;
+using DorroTia.Stubs.ServiceHost;
 
 namespace DorroTia.Tests.Host;
 
@@ -57,7 +58,7 @@ public class LocalIpcServerTests
         diagnostics.Record("SERVICE_READY");
         var process = FakeProcess.Any();
         var handler = new ServiceRequestHandler(diagnostics, new WindowsPrivilegeEnvironment(),
-            new EphemeralConnectionIdentityStore(new RandomKeys()));
+            new EphemeralConnectionIdentityStore(new X25519KeyPairs()));
         await using var server = new RunningServer(handler, new FakeCallerIdentity(process));
         var client = server.Client();
 

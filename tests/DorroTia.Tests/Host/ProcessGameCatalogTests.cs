@@ -6,6 +6,7 @@ using DorroTia.Client.Service.Rules;
 using DorroTia.Rules.Core;
 using DorroTia.Tests.Rules;
 using DorroTia.Tests.Service;
+using DorroTia.Stubs.ServiceHost;
 
 namespace DorroTia.Tests.Host;
 
@@ -37,7 +38,7 @@ public sealed class ProcessGameCatalogTests : IDisposable
             ["/rules/v3/games"] = (200, GameRuleParser.Serialize(new GameRuleIndex { Games = [document.ToIndex()] }), null),
             ["/rules/v3/games/g1/rules"] = (200, Encoding.UTF8.GetBytes(RuleJson), null),
         });
-        var coordinator = new ManagedTunnelCoordinator(new EphemeralConnectionIdentityStore(new RandomKeys()), new FakeBackend());
+        var coordinator = new ManagedTunnelCoordinator(new EphemeralConnectionIdentityStore(new X25519KeyPairs()), new FakeBackend());
         using var catalog = new ProcessGameCatalog(coordinator, new GameRuleStore(Path.Combine(folder, "rules")),
             new GameRuleClient(rules.Origin), new TreeImageVerifier(), () => Running(4242, @"D:\Games\One\bin\game.exe"));
         var handler = new ServiceRequestHandler(new BoundedDiagnosticBuffer(), false, tunnelCoordinator: coordinator) { ProcessGames = catalog };

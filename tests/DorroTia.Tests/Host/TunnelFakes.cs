@@ -1,15 +1,8 @@
-using System.Security.Cryptography;
 using DorroTia.Client.Product.Services;
 using DorroTia.Client.Service;
 using DorroTia.Tests.Product;
 
 namespace DorroTia.Tests.Host;
-
-/// <summary>Random 32-byte keys in place of CNG's X25519.</summary>
-sealed class RandomKeys : IWireGuardKeyPairGenerator
-{
-    public WireGuardKeyPair Generate() => new(RandomNumberGenerator.GetBytes(32), RandomNumberGenerator.GetBytes(32));
-}
 
 /// <summary>The data plane seam: a backend that is up as soon as it starts and records what it was given.</summary>
 sealed class FakeBackend : IManagedTunnelBackend

@@ -5,6 +5,7 @@ using DorroTia.Client.Contracts;
 using DorroTia.Client.Product.Services;
 using DorroTia.Client.Service;
 using DorroTia.Tests.Product;
+using DorroTia.Stubs.ServiceHost;
 
 namespace DorroTia.Tests.Host;
 
@@ -15,7 +16,7 @@ namespace DorroTia.Tests.Host;
 public sealed class UserSessionStartTests : IDisposable
 {
     readonly string deadline = DateTimeOffset.UtcNow.AddMinutes(10).ToString("yyyy-MM-ddTHH:mm:ssZ");
-    readonly EphemeralConnectionIdentityStore identities = new(new RandomKeys());
+    readonly EphemeralConnectionIdentityStore identities = new(new X25519KeyPairs());
     readonly FakeBackend backend = new();
     readonly FakeProcess process = FakeProcess.Any();
     readonly ProductServer server;

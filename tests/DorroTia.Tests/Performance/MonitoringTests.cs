@@ -59,7 +59,7 @@ public sealed class MonitoringTests : IDisposable
         await host.PulseAsync();
         // The client reads the history with its own operation; the service routes it to the host.
         var handler = new ServiceRequestHandler(new BoundedDiagnosticBuffer(), isPrivilegedProcess: true,
-            new EphemeralConnectionIdentityStore(new Host.RandomKeys())) { GameMonitoring = host };
+            new EphemeralConnectionIdentityStore(new DorroTia.Stubs.ServiceHost.X25519KeyPairs())) { GameMonitoring = host };
         var page = (await handler.HandleAsync(new LocalIpcRequest
         {
             ProtocolVersion = LocalIpcProtocol.ProtocolVersion, Operation = LocalIpcOperation.GetGameMonitoringHistory,

@@ -1,130 +1,48 @@
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Channels;
 using DorroTia.Client.Service;
 using DorroTia.Client.Service.Runtime;
 using DorroTia.Client.Service.Traffic;
+using DorroTia.Stubs.ServiceHost;
 
 namespace DorroTia.Tests.Traffic;
 
-/// <summary>
-/// A BoringTun stand-in without cryptography: a written packet goes out as a data message
-/// (type 4, receiver index, little-endian counter, then the packet), and a data message read back
-/// yields the packet inside it.
-/// </summary>
-internal sealed class FakeBoringTun : IBoringTunNative
+/// <summary>The BoringTun stand-in, which also keeps the key it was lent and counts the tunnels freed.</summary>
+internal sealed class FakeBoringTun : FramingBoringTun
 {
-    internal const int Header = 16;
-    private ulong counter;
     internal byte[]? PrivateKeySeen, PrivateKeyLent;
     internal int Freed;
 
-    public nint NewTunnel(byte[] privateKeyBase64, string peerPublicKeyBase64, ushort keepaliveSeconds, uint index)
+    public override nint NewTunnel(byte[] privateKeyBase64, string peerPublicKeyBase64, ushort keepaliveSeconds, uint index)
     {
         PrivateKeySeen = privateKeyBase64.ToArray();
         PrivateKeyLent = privateKeyBase64;
-        return 7;
+        return base.NewTunnel(privateKeyBase64, peerPublicKeyBase64, keepaliveSeconds, index);
     }
 
-    public void FreeTunnel(nint tunnel) => Freed++;
-
-    public BoringTunResult Write(nint tunnel, ReadOnlySpan<byte> source, Span<byte> destination)
+    public override void FreeTunnel(nint tunnel)
     {
-        destination[..Header].Clear();
-        destination[0] = 4;
-        BinaryPrimitives.WriteUInt64LittleEndian(destination[8..], counter++);
-        source.CopyTo(destination[Header..]);
-        return new(BoringTunResultType.WriteToNetwork, (nuint)(Header + source.Length));
-    }
-
-    public BoringTunResult Read(nint tunnel, ReadOnlySpan<byte> source, Span<byte> destination)
-    {
-        if (source.IsEmpty) return new(BoringTunResultType.Done, 0);
-        if (source.Length < Header || source[0] != 4 || source[1] != 0) return new(BoringTunResultType.Error, 3);
-        source[Header..].CopyTo(destination);
-        return new(BoringTunResultType.WriteToTunnelIpv4, (nuint)(source.Length - Header));
-    }
-
-    public BoringTunResult Tick(nint tunnel, Span<byte> destination) => new(BoringTunResultType.Done, 0);
-
-    public BoringTunResult ForceHandshake(nint tunnel, Span<byte> destination)
-    {
-        destination[..148].Clear();
-        destination[0] = 1;
-        return new(BoringTunResultType.WriteToNetwork, 148);
-    }
-
-    public BoringTunResult Access(nint tunnel, BoringTunAccessOperation operation, ReadOnlySpan<byte> source,
-        Span<byte> destination, out BoringTunAccessObservation observation)
-    {
-        observation = default;
-        return operation == BoringTunAccessOperation.Read ? Read(tunnel, source, destination) : Write(tunnel, source, destination);
-    }
-
-    public int AccessKeys(nint tunnel, Span<BoringTunAccessKey> keys) => 0;
-
-    /// <summary>What the peer does: the packet inside a data message, or a packet wrapped in one.</summary>
-    internal static byte[] Unwrap(byte[] datagram) => datagram[Header..];
-
-    internal static byte[] Wrap(byte[] packet)
-    {
-        var datagram = new byte[Header + packet.Length];
-        datagram[0] = 4;
-        packet.CopyTo(datagram, Header);
-        return datagram;
+        Freed++;
+        base.FreeTunnel(tunnel);
     }
 }
 
 /// <summary>
-/// The WinDivert NETWORK handle as the driver behaves for one outbound capture: Recv hands out the
-/// packets the test captures and Send records what the service injects.
+/// The WinDivert stand-in with the driver's part played by the test: Capture hands the NETWORK handle an
+/// outbound packet and Injected holds what the service sends back in.
 /// </summary>
-internal sealed class FakeWinDivert : IWinDivertNative
+internal sealed class FakeWinDivert : DriverlessWinDivert
 {
-    private readonly BlockingCollection<(byte[] Packet, WinDivertAddress Address)> captured = new();
     internal readonly Channel<(byte[] Packet, WinDivertAddress Address)> Injected = Channel.CreateUnbounded<(byte[], WinDivertAddress)>();
 
     internal void Capture(byte[] packet) =>
-        captured.Add((packet, new WinDivertAddress { LayerEventFlags = WinDivertAddress.OutboundFlag, IfIdx = 5 }));
+        Deliver(WinDivertLayer.Network, packet, new WinDivertAddress { LayerEventFlags = WinDivertAddress.OutboundFlag, IfIdx = 5 });
 
-    public nint Open(string filter, WinDivertLayer layer, short priority, ulong flags, out int lastError)
-    {
-        lastError = 0;
-        return 11;
-    }
-
-    public bool SetParam(nint handle, uint param, ulong value, out int lastError) { lastError = 0; return true; }
-
-    public bool Recv(nint handle, byte[] packet, uint packetLen, ref uint readLen, ref WinDivertAddress address, out int lastError)
-    {
-        lastError = 232;
-        if (!captured.TryTake(out var next, Timeout.Infinite)) return false;
-        next.Packet.CopyTo(packet, 0);
-        readLen = (uint)next.Packet.Length;
-        address = next.Address;
-        lastError = 0;
-        return true;
-    }
-
-    public bool Send(nint handle, byte[] packet, uint packetLen, nint sendLen, ref WinDivertAddress address, out int lastError)
+    public override bool Send(nint handle, byte[] packet, uint packetLen, nint sendLen, ref WinDivertAddress address, out int lastError)
     {
         Injected.Writer.TryWrite((packet[..(int)packetLen], address));
-        lastError = 0;
-        return true;
-    }
-
-    public bool Shutdown(nint handle, WinDivertShutdownMode how, out int lastError)
-    {
-        captured.CompleteAdding();
-        lastError = 0;
-        return true;
-    }
-
-    public bool Close(nint handle, out int lastError)
-    {
-        captured.CompleteAdding();
         lastError = 0;
         return true;
     }
