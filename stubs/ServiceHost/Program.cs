@@ -2,7 +2,8 @@
 // as the service "DorroTia Client Service" under LocalSystem, which is what Program.Main's privilege check
 // asks for. This start runs what Main runs after that check (Program.RunAsync: worker mode, the machine-wide
 // authority, the host with Program.ConfigureServices) and then puts in place of each Windows part the
-// stand-in in this folder.
+// stand-in in this folder. What Main keeps in ProgramData, the diagnostics log and the rule store, it keeps
+// in the user's own data folder (~/.local/share/DorroTia).
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Service;
 using DorroTia.Client.Service.ProcessTree;
@@ -17,7 +18,8 @@ static class ServiceHostProgram
 {
     static async Task<int> Main(string[] args)
     {
-        LocalDiagnostics.Initialize("service", Path.Combine(DorroTiaProductPaths.DataRoot, "Diagnostics"));
+        // The log Main opens in ProgramData, here in the user's own data folder.
+        LocalDiagnostics.Initialize("service", Path.Combine(DorroTiaProductPaths.UserRoot, "Diagnostics"));
         var divert = new DriverlessWinDivert();
         return await Program.RunAsync(args, services => StandIns(services, divert), divert).ConfigureAwait(false);
     }
@@ -27,7 +29,6 @@ static class ServiceHostProgram
     {
         services.AddSingleton<IPipeCallerIdentityProvider, PeerCredentialCallerIdentity>();
         services.AddSingleton<IWireGuardKeyPairGenerator, X25519KeyPairs>();
-        // The rule store under the user's own data folder instead of ProgramData.
         services.AddSingleton(_ => new GameRuleStore(Path.Combine(DorroTiaProductPaths.UserRoot, "ProcessRules", "current")));
         services.AddSingleton(services => new OwnedProcessAuthorityRouter(
             services.GetRequiredService<ProcessTreeManager>(),
