@@ -46,7 +46,7 @@ public static class Program
     {
         // This check runs before authority acquisition and host building, so worker mode never
         // takes the machine-wide authority. The pattern matches only when this is the sole
-        // argument; the privilege check in Main still applies.
+        // argument; in Main the privilege check comes first.
         if (args is ["--directed-dns-worker"])
             return await DorroTia.Client.Service.DirectedDns.DirectedDnsWorker.RunAsync(dnsCapture).ConfigureAwait(false);
 
