@@ -38,7 +38,7 @@ internal static class ProcessGameConfiguration
         HttpMessageHandler handler = config.CertificateFile is null
             ? DorroTia.Client.Product.Services.ProductHttpTransport.CreateHandler(null, DorroTia.Client.Service.Traffic.ServiceControlSockets.Shared.Register)
             : new TrustOwner(PublicServerConfiguration.ParsePublicCa(File.ReadAllBytes(Path.Combine(directory, config.CertificateFile))));
-        try { return new DorroTia.Client.Product.Services.UserAccountClient(new Uri(config.Origin), handler); }
+        try { return new DorroTia.Client.Product.Services.UserAccountClient(new Uri(config.Origin), handler, disposeHandler: true); }
         catch { handler.Dispose(); throw; }
     }
 
