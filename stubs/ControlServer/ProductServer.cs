@@ -1,3 +1,5 @@
+// Stands in for the transport of the product's control server: HTTPS on 127.0.0.1, one request a
+// connection. The control server stand-in (ControlServer.cs) and the tests' per-test servers answer through it.
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -6,38 +8,50 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 
-namespace DorroTia.Tests.Product;
+namespace DorroTia.Stubs;
 
 /// <summary>One request the product server received.</summary>
 sealed record ProductRequest(string Method, string Path, string? Authorization, JsonElement? Body);
 
+/// <summary>A reply whose bytes are sent as they are, with extra header lines ("Name: value\r\n").</summary>
+sealed record ProductReply(byte[] Bytes, string Headers = "");
+
 /// <summary>
-/// A product API server on 127.0.0.1 over TLS with a throwaway certificate, as the client reaches
-/// the real one: each request is answered by the handler with a status and a JSON body, then closed.
+/// A product API server on 127.0.0.1 over TLS, by default on a free port with a throwaway certificate,
+/// as the client reaches the real one: each request is answered by the handler with a status and a
+/// JSON body, then closed.
 /// </summary>
 sealed class ProductServer : IDisposable
 {
-    readonly TcpListener listener = new(IPAddress.Loopback, 0);
+    readonly TcpListener listener;
     readonly X509Certificate2 certificate;
     readonly Func<ProductRequest, (int Status, object Body)> handle;
     public X509Certificate2 Root { get; }
     public Uri Origin { get; }
     public List<ProductRequest> Requests { get; } = [];
 
-    public ProductServer(Func<ProductRequest, (int Status, object Body)> handle)
+    public ProductServer(Func<ProductRequest, (int Status, object Body)> handle, IPEndPoint? endpoint = null, X509Certificate2? certificate = null)
     {
         this.handle = handle;
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256);
-        var names = new SubjectAlternativeNameBuilder();
-        names.AddIpAddress(IPAddress.Loopback);
-        request.CertificateExtensions.Add(names.Build());
-        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1));
-        certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
-        Root = X509CertificateLoader.LoadCertificate(created.RawData);
+        this.certificate = certificate ?? CreateCertificate(TimeSpan.FromHours(1));
+        Root = X509CertificateLoader.LoadCertificate(this.certificate.RawData);
+        listener = new(endpoint ?? new IPEndPoint(IPAddress.Loopback, 0));
         listener.Start();
         Origin = new Uri($"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
         _ = Task.Run(Serve);
+    }
+
+    /// <summary>A self-signed certificate, its own root, for localhost and 127.0.0.1, with its key.</summary>
+    public static X509Certificate2 CreateCertificate(TimeSpan lifetime)
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.Add(lifetime));
+        return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
     }
 
     async Task Serve()
@@ -73,9 +87,9 @@ sealed class ProductServer : IDisposable
                 length == 0 ? null : JsonDocument.Parse(new string(body)).RootElement.Clone());
             lock (Requests) Requests.Add(received);
             var (status, reply) = handle(received);
-            var bytes = reply as byte[] ?? JsonSerializer.SerializeToUtf8Bytes(reply);
+            var bytes = (reply as ProductReply)?.Bytes ?? reply as byte[] ?? JsonSerializer.SerializeToUtf8Bytes(reply);
             await tls.WriteAsync(Encoding.ASCII.GetBytes(
-                $"HTTP/1.1 {status} X\r\nContent-Type: application/json\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n"));
+                $"HTTP/1.1 {status} X\r\nContent-Type: application/json\r\nContent-Length: {bytes.Length}\r\n{(reply as ProductReply)?.Headers}Connection: close\r\n\r\n"));
             await tls.WriteAsync(bytes);
         }
         catch (Exception error) when (error is IOException or System.Security.Authentication.AuthenticationException) { }
