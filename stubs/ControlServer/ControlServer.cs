@@ -211,7 +211,11 @@ sealed class ControlServer(string rules, ControlSettings settings)
     public void Stopped(string id, string clientIpv4)
     {
         lock (gate)
-            if (sessions.TryGetValue(id, out var session) && session.ClientIpv4 == clientIpv4) End(session, "USER_STOP");
+            if (sessions.TryGetValue(id, out var session) && session.ClientIpv4 == clientIpv4)
+            {
+                End(session, "USER_STOP");
+                Console.WriteLine($"exit peer: session {id} stopped from {clientIpv4}");
+            }
     }
 
     static void End(Session session, string reason)

@@ -38,6 +38,7 @@ sealed class ExitPeer : IDisposable
                 RandomNumberGenerator.Fill(response.AsSpan(4, 4));
                 datagram.AsSpan(4, 4).CopyTo(response.AsSpan(8));
                 await socket.SendAsync(response, received.RemoteEndPoint);
+                Console.WriteLine($"exit peer: handshake answered to {received.RemoteEndPoint}");
             }
             // The stop is an IPv4 packet of protocol 253 from the client address: "SCS1", then the
             // 16 bytes of the session id.
