@@ -70,15 +70,4 @@ internal class FramingBoringTun : IBoringTunNative
     }
 
     public int AccessKeys(nint tunnel, Span<BoringTunAccessKey> keys) => 0;
-
-    /// <summary>What the exit peer does: the packet inside a data message, or a packet wrapped in one.</summary>
-    internal static byte[] Unwrap(byte[] datagram) => datagram[Header..];
-
-    internal static byte[] Wrap(byte[] packet)
-    {
-        var datagram = new byte[Header + packet.Length];
-        datagram[0] = 4;
-        packet.CopyTo(datagram, Header);
-        return datagram;
-    }
 }

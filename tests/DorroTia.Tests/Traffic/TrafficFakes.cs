@@ -9,7 +9,7 @@ using DorroTia.Stubs.ServiceHost;
 
 namespace DorroTia.Tests.Traffic;
 
-/// <summary>The BoringTun stand-in, which also keeps the key it was lent and counts the tunnels freed.</summary>
+/// <summary>The BoringTun stand-in, which also keeps the key it was lent, counts the tunnels freed and frames as the exit does.</summary>
 internal sealed class FakeBoringTun : FramingBoringTun
 {
     internal byte[]? PrivateKeySeen, PrivateKeyLent;
@@ -26,6 +26,17 @@ internal sealed class FakeBoringTun : FramingBoringTun
     {
         Freed++;
         base.FreeTunnel(tunnel);
+    }
+
+    /// <summary>The exit's side: the packet inside a data message, or a packet wrapped in one.</summary>
+    internal static byte[] Unwrap(byte[] datagram) => datagram[Header..];
+
+    internal static byte[] Wrap(byte[] packet)
+    {
+        var datagram = new byte[Header + packet.Length];
+        datagram[0] = 4;
+        packet.CopyTo(datagram, Header);
+        return datagram;
     }
 }
 
