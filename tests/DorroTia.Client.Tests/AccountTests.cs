@@ -28,7 +28,8 @@ public class AccountTests
         await shell.Run(c => c.LoginAsync("player", TestAccountApi.Password));
         await shell.Run(c => c.LoginAsync(TestAccountApi.Email, "wrong password"));
         Assert.False((await shell.Read(c => c.GetAccount())).SignedIn);
-        Assert.Equal([1, 2], denials.Select(d => d.ConsecutiveCount));
+        Assert.Equal([1, 2, 3], denials.Select(d => d.ConsecutiveCount));
+        Assert.Equal(("UNAUTHENTICATED", "登录未通过"), (denials[2].Code, denials[2].Title));
     }
 
     [Fact]

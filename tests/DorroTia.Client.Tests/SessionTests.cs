@@ -25,6 +25,7 @@ public class SessionTests
         Assert.Equal(SessionPhase.Active, session.Phase);
         Assert.Equal("127.0.0.1:443", session.EntryEndpoint);
         Assert.Equal("127.0.0.1", shell.Env.Observer.Watched[^1]);
+        Assert.Contains(await shell.Read(c => c.Notices), n => n is { Code: "START_ACCEPTED", Title: "正在开始加速" });
 
         Assert.Equal(OpStatus.Done, (await shell.Run(c => c.StopAsync())).Status);
         Assert.Equal(1, shell.Env.Service.Stops);

@@ -287,7 +287,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             RememberStart(requested!,entry,routeId);
             if(group && env.ConfirmInitialGroupRoutes(lastTunnelStatus?.UserSession?.Routes))
                 routeAccessDenied=true;
-            Publish("session","START_REQUESTED",Messages.Session("START_REQUESTED",null,null));
+            Publish("session","START_ACCEPTED",Messages.Session("START_ACCEPTED",null,null));
             if(group && routeAccessDenied)
                 Publish("session","ROUTE_ACCESS_REQUIRED",Messages.Session("ROUTE_ACCESS_REQUIRED",null,null));
             StartupStarted();

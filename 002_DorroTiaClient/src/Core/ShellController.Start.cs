@@ -108,7 +108,7 @@ public sealed partial class ShellController
             throw;
         }
         routeAccessDenied = false;
-        Publish("session", "START_REQUESTED", Messages.Session("START_REQUESTED", null, null));
+        Publish("session", "START_ACCEPTED", Messages.Session("START_ACCEPTED", null, null));
         await FollowAsync();
         return OpResult.Done;
     }, nameof(StartAsync)));

@@ -184,6 +184,8 @@ public sealed class UserAccountWorkflow(
             // Only a flag this call set is rolled back; the operation id is kept for the next
             // attempt.
             if (saved.DeviceId == null && !firstLoginPending) store.Save(saved with { FirstLoginPending = false });
+            // A refused email or password is this sign-in's own answer, not a lost login.
+            if (ex.Error.Code == "UNAUTHENTICATED") return Result(UserAccountWorkflowOutcome.AuthenticationRequired, "UNAUTHENTICATED");
             throw;
         }
         // A remembered device must come back with the same identity.
