@@ -6,6 +6,7 @@
 // in the user's own data folder (~/.local/share/DorroTia).
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Service;
+using DorroTia.Client.Service.GameMonitoring;
 using DorroTia.Client.Service.ProcessTree;
 using DorroTia.Client.Service.Runtime;
 using DorroTia.Client.Service.Traffic;
@@ -29,6 +30,7 @@ static class ServiceHostProgram
     {
         services.AddSingleton<IPipeCallerIdentityProvider, PeerCredentialCallerIdentity>();
         services.AddSingleton<IWireGuardKeyPairGenerator, X25519KeyPairs>();
+        services.AddSingleton<IGameMonitoringFactory, ProcHardwareMonitoring>();
         services.AddSingleton(_ => new GameRuleStore(Path.Combine(DorroTiaProductPaths.UserRoot, "ProcessRules", "current")));
         services.AddSingleton(services => new OwnedProcessAuthorityRouter(
             services.GetRequiredService<ProcessTreeManager>(),
