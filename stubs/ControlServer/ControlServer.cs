@@ -1,30 +1,26 @@
 // Stands in for the product's control server API as the service and the product library call it:
-// accounts, tokens, routes, user sessions and session operations under user/v1/, kept in memory,
-// and the rules v3 index, bodies and images read from a folder of rule JSON files (<game id>.json,
-// its cover <game id>.png or .jpg). Each answer is computed from the request and that state.
+// accounts, tokens, routes, route candidates, the client version, user sessions and session operations
+// under user/v1/, kept in memory (the accounts' part is ControlServer.Accounts.cs), and the rules v3
+// index, bodies and images read from a folder of rule JSON files (<game id>.json, its cover
+// <game id>.png or .jpg). Each answer is computed from the request and that state.
+using System.Collections.Specialized;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Web;
 using DorroTia.Rules.Core;
 
 namespace DorroTia.Stubs;
 
 /// <summary>
 /// The stand-in's own settings: the exit peer's UDP endpoint handed out as ingress_endpoint, the
-/// routes (id to name) and how many days a new account may start sessions.
+/// routes (id to name) and the lowest client version still supported.
 /// </summary>
-sealed record ControlSettings(string Ingress, Dictionary<string, string> Routes, int EntitlementDays);
+sealed record ControlSettings(string Ingress, Dictionary<string, string> Routes, string LowestClientVersion);
 
-sealed class ControlServer(string rules, ControlSettings settings)
+sealed partial class ControlServer(string rules, ControlSettings settings)
 {
-    sealed class Account(string email, string password, int days)
-    {
-        // The id follows from the email, so an account registered again after a restart keeps it.
-        public readonly string Id = "account-" + Hex(email)[..12], Email = email, Password = password;
-        public readonly DateTimeOffset PaidUntil = DateTimeOffset.UtcNow.AddDays(days);
-        public ulong Version = 1;
-    }
-
     sealed class Login(Account account, string deviceId)
     {
         public readonly Account Account = account;
@@ -68,8 +64,11 @@ sealed class ControlServer(string rules, ControlSettings settings)
                     ("GET", ["rules", "v3", "games", var id, "rules"]) =>
                         File.Exists(RuleFile(id)) ? (200, File.ReadAllBytes(RuleFile(id))) : (410, new { error = "RETIRED" }),
                     ("GET", ["rules", "v3", "images", var id]) => Image(id),
+                    ("GET", ["user", "v1", "client-version"]) => ClientVersion(HttpUtility.ParseQueryString(request.Path.Split('?').ElementAtOrDefault(1) ?? "")),
                     ("POST", ["user", "v1", "register"]) => Register(request.Body!.Value),
                     ("POST", ["user", "v1", "login", "v3"]) => SignIn(request.Body!.Value),
+                    ("POST", ["user", "v1", "password", "email"]) => MailPasswordCode(request.Body!.Value),
+                    ("POST", ["user", "v1", "password", "reset"]) => ResetPassword(request.Body!.Value),
                     (_, ["user", "v1", .. var rest]) => tokens.GetValueOrDefault(token) is { Revoked: false } login
                         ? Authorized(request.Method, rest, login, request.Body) : Error(401, "UNAUTHENTICATED"),
                     _ => Error(404, "NOT_FOUND"),
@@ -86,8 +85,14 @@ sealed class ControlServer(string rules, ControlSettings settings)
     (int, object) Authorized(string method, string[] path, Login login, JsonElement? body) => (method, path) switch
     {
         ("GET", ["account"]) => (200, View(login.Account)),
+        ("POST", ["account", "email"]) => MailEmailCode(login.Account),
+        ("POST", ["account", "email", "verify"]) => VerifyEmail(login.Account, body!.Value),
+        ("GET", ["profile", "v1", "nickname"]) => (200, Nickname(login.Account)),
+        ("PUT", ["profile", "v1", "nickname"]) => SetNickname(login.Account, body!.Value),
+        ("POST", ["redeem"]) => Redeem(body!.Value),
         ("POST", ["logout"]) => Logout(login),
         ("GET", ["routes"]) => (200, new { routes = settings.Routes.Select(route => new { id = route.Key, name = route.Value }), read_errors = new { } }),
+        ("POST", ["route-selection", "v1", "candidates"]) => Candidates(body!.Value),
         ("POST", ["access-protection" or "route-selection", "v1", "sessions"]) => Create(login, body!.Value),
         ("GET", ["sessions", var id]) => Owned(login, id) is { } session ? (200, Current(session)) : Error(404, "NOT_FOUND"),
         ("POST", ["sessions", var id, "mtu", "finalize"]) => Finalize(Owned(login, id), body!.Value),
@@ -97,6 +102,7 @@ sealed class ControlServer(string rules, ControlSettings settings)
                 ? (200, new { schema = "game-domain-dns.selection.v1", session_id = session.Id, mode = Text(body!.Value, "mode"), status = "NOT_ATTACHED" })
                 : Error(404, "NOT_FOUND"),
         ("POST", ["session-operations", var operation, "cancel"]) => Cancel(login, operation, body!.Value),
+        ("POST", ["session-operations", var operation, "query"]) => Query(login, operation, body!.Value),
         ("POST", ["game-exit-reports"]) => Report(body!.Value),
         _ => Error(404, "NOT_FOUND"),
     };
@@ -120,38 +126,32 @@ sealed class ControlServer(string rules, ControlSettings settings)
 
     string RuleFile(string id) => Path.Combine(rules, Path.GetFileName(id) + ".json");
 
-    (int, object) Register(JsonElement body)
+    /// <summary>
+    /// The client version asked for on a platform: only windows is configured, and a version below
+    /// the lowest supported one is retired.
+    /// </summary>
+    (int, object) ClientVersion(NameValueCollection query)
     {
-        var email = Text(body, "email").Trim().ToLowerInvariant();
-        var password = Text(body, "password");
-        if (!email.Contains('@') || password.EnumerateRunes().Count() < 8 || Encoding.UTF8.GetByteCount(password) > 72)
-            return Error(400, "INVALID_REQUEST");
-        if (accounts.ContainsKey(email)) return Error(409, "CONFLICT");
-        return (201, View(accounts[email] = new Account(email, password, settings.EntitlementDays)));
-    }
-
-    (int, object) SignIn(JsonElement body)
-    {
-        if (!accounts.TryGetValue(Text(body, "email").Trim().ToLowerInvariant(), out var account) || account.Password != Text(body, "password"))
-            return Error(403, "FORBIDDEN");
-        var device = Text(body, "deviceId");
-        if (device.Length == 0)
+        var (platform, version) = (query["platform"] ?? "", Version.Parse(query["version"] ?? throw new FormatException("version")));
+        return (200, new
         {
-            // A first sign-in gets a new device; retried with the same operation id, the same one.
-            var operation = account.Id + "\0" + (Optional(body, "firstLoginOperationId") ?? Guid.NewGuid().ToString());
-            device = firstLogins.TryGetValue(operation, out var known) ? known : firstLogins[operation] = "device-" + Hex(operation)[..16];
-        }
-        var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        tokens[token] = new Login(account, device);
-        return (200, new { token, device_id = device, login_validity = "LONG" });
+            platform, client_version = version.ToString(), configured = platform == "windows",
+            status = platform != "windows" ? "UNCONFIGURED" : version < Version.Parse(settings.LowestClientVersion) ? "RETIRED" : "CURRENT",
+        });
     }
 
-    (int, object) Logout(Login login)
+    /// <summary>The candidates for a scope: every route, one path each, with the exit peer as its entry.</summary>
+    (int, object) Candidates(JsonElement body)
     {
-        login.Revoked = true;
-        var open = sessions.Values.Where(s => s.AccountId == login.Account.Id && s.DeviceId == login.DeviceId && s.State != "CLOSED").ToList();
-        open.ForEach(session => End(session, "LOGOUT"));
-        return (200, new { token_state = "REVOKED", session_state = open.Count == 0 ? "NONE" : "CLOSED", termination_confirmed = true });
+        var scope = Text(body, "scopeId");
+        if (scope.Length == 0) return Error(400, "INVALID_REQUEST");
+        var entry = IPEndPoint.Parse(settings.Ingress).Address.ToString();
+        return (200, new
+        {
+            status = "OK", selected_scope_id = scope, default_route_strategy = "fastest", entry_addresses = new[] { entry },
+            routes = settings.Routes.Select(route => new { id = route.Key, name = route.Value, path_id = "path-" + route.Key, path_version = "1", entry_address = entry }),
+            regions = Array.Empty<object>(), read_errors = new { },
+        });
     }
 
     /// <summary>The id the client derives too: SHA-256 of account, device, operation and expected version.</summary>
@@ -168,6 +168,7 @@ sealed class ControlServer(string rules, ControlSettings settings)
         var route = Text(body, "route_id");
         if (!settings.Routes.ContainsKey(route))
             return (404, new { error = "NOT_FOUND", outcome = "NOT_APPLIED", route_id = route, read_error = "ROUTE_UNKNOWN" });
+        // An account with no paid time, or past it, is refused.
         if (DateTimeOffset.UtcNow >= login.Account.PaidUntil) return Error(403, "FORBIDDEN");
         login.Account.Version++;
         var n = ++addresses;
@@ -194,12 +195,23 @@ sealed class ControlServer(string rules, ControlSettings settings)
         // A cancel before any create fences the operation: a later create of it is refused.
         if (!sessions.TryGetValue(id, out var session)) fenced.Add(id);
         else End(session, Optional(body, "end_reason") ?? "USER_STOP");
-        return (200, new
-        {
-            operation_id = operation, expected_account_version = version, state = session?.State ?? "FENCED",
-            termination_confirmed = true, session = session is null ? null : Reference(session),
-        });
+        return (200, Operation(operation, version, session));
     }
+
+    /// <summary>What became of an operation: its session, or none once a cancel fenced it.</summary>
+    (int, object) Query(Login login, string operation, JsonElement body)
+    {
+        var version = Text(body, "expected_account_version");
+        var id = SessionId(login, operation, version);
+        if (!sessions.TryGetValue(id, out var session) && !fenced.Contains(id)) return Error(404, "NOT_FOUND");
+        return (200, Operation(operation, version, session));
+    }
+
+    static object Operation(string operation, string version, Session? session) => new
+    {
+        operation_id = operation, expected_account_version = version, state = session?.State ?? "FENCED",
+        termination_confirmed = session is null || session.State == "CLOSED", session = session is null ? null : Reference(session),
+    };
 
     (int, object) Report(JsonElement body)
     {
@@ -224,13 +236,6 @@ sealed class ControlServer(string rules, ControlSettings settings)
         (session.State, session.EndReason) = ("CLOSED", reason);
         session.Version++;
     }
-
-    static object View(Account account) => new
-    {
-        ID = account.Id, Email = account.Email, EmailVerified = false, Status = "ACTIVE", Group = "standard", BaseGroup = "standard",
-        PaidUntil = account.PaidUntil, Balances = Array.Empty<object>(), GroupUntil = account.PaidUntil, GraceUntil = account.PaidUntil,
-        Version = account.Version, SessionCreateVersioned = true,
-    };
 
     static object Reference(Session session) => new
     {

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Product.Services;
@@ -10,74 +8,45 @@ using DorroTia.Stubs.ServiceHost;
 namespace DorroTia.Tests.Host;
 
 /// <summary>
-/// A user session started through the coordinator as the pipe handler starts it, with the product
-/// service on 127.0.0.1, a fake data plane backend and a fake caller process.
+/// A user session started through the coordinator as the pipe handler starts it, against the control
+/// server stand-in on 127.0.0.1, with a fake data plane backend and a fake caller process.
 /// </summary>
 public sealed class UserSessionStartTests : IDisposable
 {
-    readonly string deadline = DateTimeOffset.UtcNow.AddMinutes(10).ToString("yyyy-MM-ddTHH:mm:ssZ");
+    const string Email = "player@example.com";
     readonly EphemeralConnectionIdentityStore identities = new(new X25519KeyPairs());
     readonly FakeBackend backend = new();
     readonly FakeProcess process = FakeProcess.Any();
+    readonly ControlServer control = new("", new("127.0.0.1:51820", new() { ["route-1"] = "Route 1" }, "1.0.0"));
     readonly ProductServer server;
     readonly ManagedTunnelCoordinator coordinator;
-    string? createdId;
-    (int Status, object Body)? createReply;
+    readonly UserSessionCredentials credentials;
 
     public UserSessionStartTests()
     {
-        server = new ProductServer(Answer);
+        server = new ProductServer(control.Answer);
         coordinator = new ManagedTunnelCoordinator(identities, backend, userSessionFactory: new ProductServerConnections(server));
+        credentials = SignIn();
     }
 
     public void Dispose() => server.Dispose();
 
-    (int Status, object Body) Answer(ProductRequest request) => (request.Method, request.Path) switch
+    /// <summary>An account registered and signed in on the stand-in: it has no paid time until a test pays.</summary>
+    UserSessionCredentials SignIn()
     {
-        ("GET", "/user/v1/account") => (200, AccountTests.Account()),
-        ("POST", "/user/v1/access-protection/v1/sessions") => createReply ?? (200, Session(request.Body!.Value)),
-        ("GET", var path) when path == "/user/v1/sessions/" + createdId => (200, Session(null)),
-        _ => (404, new { error = "NOT_FOUND", outcome = "NOT_APPLIED" }),
-    };
-
-    /// <summary>An applied session whose packet budget is already sealed, echoing the create request.</summary>
-    object Session(JsonElement? create)
-    {
-        if (create is { } body)
-            createdId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("account-1\0device-9\0" +
-                body.GetProperty("operation_id").GetString() + "\0" + body.GetProperty("expected_account_version").GetString())))
-                .ToLowerInvariant()[..32];
-        var key = create?.GetProperty("client_public_key").GetString() ?? identities.GetStatus().PublicKey;
-        return new Dictionary<string, object?>
-        {
-            ["contract"] = "current-v3",
-            ["current_session"] = new
-            {
-                ID = createdId, UserID = "account-1", DeviceID = "device-9", State = "ACTIVE", TerminationConfirmed = false, Version = 3,
-                EntitlementEpoch = 1, InitialAdmissionDeadline = deadline, CreatedAt = "2026-01-01T00:00:00Z", ActiveAt = "2026-01-01T00:00:01Z",
-            },
-            ["connection"] = new Dictionary<string, object?>
-            {
-                ["session_id"] = createdId, ["client_public_key"] = key, ["client_ipv4"] = "10.8.0.2", ["route_id"] = "route-1",
-                ["ingress_public_key"] = "ingress-key", ["ingress_endpoint"] = "192.0.2.10:51820",
-            },
-            ["mtu_budget"] = new Dictionary<string, object?>
-            {
-                ["contract"] = "budget-v1", ["session_id"] = createdId, ["budget_id"] = "budget-1", ["status"] = "SEALED",
-                ["uplink_inner_ipv4"] = 1380, ["downlink_inner_ipv4"] = 1380, ["reserved_replication_bytes"] = 0,
-                ["replication_placement"] = "none", ["access_uplink_outer_ipv4"] = 1440, ["access_downlink_outer_ipv4"] = 1440,
-            },
-            ["node_application"] = new Dictionary<string, object?> { ["status"] = "APPLIED", ["session_version"] = 3 },
-            ["access_protection"] = new Dictionary<string, object?> { ["status"] = "NONE", ["admission"] = null },
-            ["traffic_policy"] = new Dictionary<string, object?> { ["status"] = "NONE", ["policy"] = null },
-        };
+        var body = JsonSerializer.SerializeToElement(new { email = Email, password = "correct horse", deviceId = "" });
+        control.Answer(new("POST", "/user/v1/register", null, body));
+        var login = JsonSerializer.SerializeToElement(control.Answer(new("POST", "/user/v1/login/v3", null, body)).Body);
+        var token = login.GetProperty("token").GetString()!;
+        var account = JsonSerializer.SerializeToElement(control.Answer(new("GET", "/user/v1/account", "Bearer " + token, null)).Body);
+        return new(server.Origin.ToString(), account.GetProperty("ID").GetString()!, login.GetProperty("device_id").GetString()!, token);
     }
 
     UserSessionStartRequest StartRequest(string key) => new()
     {
         OperationKey = key,
         LocalIdentityId = identities.GetStatus().LocalIdentityId!,
-        Credentials = new(server.Origin.ToString(), "account-1", "device-9", "token-1"),
+        Credentials = credentials,
         RouteId = "route-1",
         SelectedApplications = ["game.exe"],
         AccessMode = "managed",
@@ -98,16 +67,17 @@ public sealed class UserSessionStartTests : IDisposable
     [Fact]
     public async Task AStartedUserSessionRunsTheTunnelOnTheProductSessionAndItsStopEndsIt()
     {
+        control.Pay(Email, DateTimeOffset.UtcNow.AddDays(1));
         var key = SessionCreateAttempt.GenerateIdempotencyKey();
 
         var accepted = coordinator.StartUserSession(StartRequest(key), process.Caller());
         var active = await WaitForAsync(status => status.RuntimeState == "Active");
 
         Assert.True(accepted.Success);
-        Assert.Equal(("Connected", createdId), (active.UserSession!.Phase, active.UserSession.SessionId));
-        Assert.Equal(("10.8.0.2", "192.0.2.10", 51820), (active.Binding!.ClientIPv4, active.Binding.EndpointIPv4, active.Binding.EndpointPort));
         var context = Assert.Single(backend.Started);
-        Assert.Equal((createdId, 1380), (context.Binding.SessionId, context.Binding.PacketBudget!.UplinkInnerIpv4));
+        Assert.Equal(("Connected", context.Binding.SessionId), (active.UserSession!.Phase, active.UserSession.SessionId));
+        Assert.Equal(("10.66.0.3", "127.0.0.1", 51820), (active.Binding!.ClientIPv4, active.Binding.EndpointIPv4, active.Binding.EndpointPort));
+        Assert.Equal(1440, context.Binding.PacketBudget!.UplinkInnerIpv4);
         var create = server.Requests.Single(request => request.Method == "POST").Body!.Value;
         Assert.Equal((identities.GetStatus().PublicKey, "route-1"),
             (create.GetProperty("client_public_key").GetString(), create.GetProperty("route_id").GetString()));
@@ -124,6 +94,7 @@ public sealed class UserSessionStartTests : IDisposable
     [Fact]
     public async Task AStartRequestWhileTheSessionRunsIsNotHandledAsAStop()
     {
+        control.Pay(Email, DateTimeOffset.UtcNow.AddDays(1));
         var handler = new ServiceRequestHandler(new BoundedDiagnosticBuffer(), false, tunnelCoordinator: coordinator);
         var key = SessionCreateAttempt.GenerateIdempotencyKey();
         var start = new LocalIpcRequest
@@ -145,8 +116,7 @@ public sealed class UserSessionStartTests : IDisposable
     [Fact]
     public async Task ARefusedProductSessionFailsTheStartAndLeavesTheTunnelIdle()
     {
-        createReply = (403, new { error = "FORBIDDEN", outcome = "NOT_APPLIED" });
-
+        // The account has no paid time, so the control server refuses the session.
         Assert.True(coordinator.StartUserSession(StartRequest(SessionCreateAttempt.GenerateIdempotencyKey()), process.Caller()).Success);
         var failed = await WaitForAsync(status => status.RuntimeState == "Idle" && status.UserSession?.Phase == "Failed");
 
@@ -159,6 +129,7 @@ public sealed class UserSessionStartTests : IDisposable
     [Fact]
     public async Task OnlyTheStartingClientOwnsTheSessionAndItsExitEndsIt()
     {
+        control.Pay(Email, DateTimeOffset.UtcNow.AddDays(1));
         var handler = new ServiceRequestHandler(new BoundedDiagnosticBuffer(), false, tunnelCoordinator: coordinator);
         var start = new LocalIpcRequest
         {
