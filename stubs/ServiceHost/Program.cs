@@ -5,9 +5,12 @@
 // stand-in in this folder. What Main keeps in ProgramData, the diagnostics log and the rule store, it keeps
 // in the user's own data folder (~/.local/share/DorroTia).
 using DorroTia.Client.Contracts;
+using DorroTia.Client.Product.Recognition;
 using DorroTia.Client.Service;
 using DorroTia.Client.Service.GameMonitoring;
+using DorroTia.Client.Service.GameRecognition;
 using DorroTia.Client.Service.ProcessTree;
+using DorroTia.Client.Service.Rules;
 using DorroTia.Client.Service.Runtime;
 using DorroTia.Client.Service.Traffic;
 using DorroTia.Rules.Core;
@@ -26,8 +29,34 @@ static class ServiceHostProgram
     }
 
     /// <summary>Registered after ConfigureServices, so each replaces the Windows part registered there.</summary>
-    static void StandIns(IServiceCollection services, DriverlessWinDivert divert)
+    internal static void StandIns(IServiceCollection services, DriverlessWinDivert divert)
     {
+        services.AddSingleton<IProcessIdentityResolver, ProcIdentityResolver>();
+        services.AddSingleton<IProcessRundownProvider, ProcRundown>();
+        services.AddSingleton<IEtwEventSource, ProcEventSource>();
+        var verifier = new ProcObservationVerifier(new ProcIdentityResolver());
+        services.AddSingleton(services => new GameSessionStore(
+            services.GetRequiredService<ProcessTreeManager>(),
+            services.GetRequiredService<IndependentRecognitionCatalogResult>(),
+            verifier,
+            observationDemand: services.GetRequiredService<ProcessTreeHostedService>().SetRecognitionDemand,
+            historyDirectory: Path.Combine(DorroTiaProductPaths.DataRoot, "GameSessionHistory")));
+        services.AddSingleton(services => new ServiceFullCatalogRecognition(
+            services.GetRequiredService<IndependentRecognitionCatalogResult>(),
+            new DriveZFileSystem(),
+            loadCurrentRule: id => services.GetRequiredService<ProcessGameCatalog>().LoadCachedRecognition(id)));
+        services.AddSingleton(services => new ProcessGameCatalog(
+            services.GetRequiredService<ManagedTunnelCoordinator>(),
+            services.GetRequiredService<GameRuleStore>(),
+            ProcessGameConfiguration.OpenUpdates(null),
+            verifier,
+            processSnapshot: () =>
+            {
+                services.GetRequiredService<ProcessTreeHostedService>().RequestObservation();
+                return services.GetRequiredService<ProcessTreeManager>().CurrentSnapshot;
+            },
+            catalogChanged: next => services.GetRequiredService<ServiceFullCatalogRecognition>()
+                .UpdateSource(next, services.GetRequiredService<GameSessionStore>())));
         services.AddSingleton<IPipeCallerIdentityProvider, PeerCredentialCallerIdentity>();
         services.AddSingleton<IWireGuardKeyPairGenerator, X25519KeyPairs>();
         services.AddSingleton<IGameMonitoringFactory, ProcHardwareMonitoring>();

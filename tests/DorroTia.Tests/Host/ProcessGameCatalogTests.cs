@@ -63,7 +63,7 @@ public sealed class ProcessGameCatalogTests : IDisposable
         Assert.True(bound.Success, bound.Message);
         Assert.Equal("SignedProcess", coordinator.GetStatus().SelectionMode);
         var instance = Assert.Single(instances.ProcessGameInstances!);
-        Assert.Equal((4242u, "game.exe", ProcessCandidateBasis.LegacyRule), (instance.Instance.ProcessId, instance.ExecutableName, instance.Basis));
+        Assert.Equal((4242u, "game.exe", ProcessCandidateBasis.LegacyRule | ProcessCandidateBasis.IndependentRule), (instance.Instance.ProcessId, instance.ExecutableName, instance.Basis));
         await synchronization.StopAsync(CancellationToken.None);
     }
 }

@@ -52,7 +52,7 @@ public class GameRuleClientTests
         {"kind":"game_rule","schema_version":1,"game_id":"ignored","display_name":"Game One",
          "supports_network_acceleration":true,"rules_updated_at":"2026-01-02T03:04:05.500Z",
          "image":{"asset_id":"cover-1","updated_at":"2026-01-01T00:00:00Z","kind":"cover"},
-         "recognition":{"processes":[{"relative_path":"bin/game.exe","role":"GAME","path_match":"SUFFIX"}]},
+         "recognition":{"processes":[{"relative_path":"bin/game.exe","role":"Gameplay","path_match":"ExactRelativePath"}]},
          "scopes":[{"scope_id":"g1-global","variant_id":"global","variant_name":"Global","scope_name":"All",
            "state":"ACTIVE","process_updated_at":"2026-01-02T03:04:05Z","route_updated_at":"2026-01-02T03:04:05Z",
            "process":{"terms":[{"all":{"executable_name":"game.exe","image_path_suffix":"bin/game.exe"},"ancestors":[]}],
