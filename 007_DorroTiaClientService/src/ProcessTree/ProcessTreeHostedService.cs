@@ -442,12 +442,9 @@ public sealed class ProcessTreeHostedService : BackgroundService
     {
         try
         {
-            // A false result is treated as cancellation and goes through the cancellation path
-            // below.
-            if (!await _pipeline.WaitForItemsAsync(stoppingToken).ConfigureAwait(false))
-            {
-                throw new OperationCanceledException(stoppingToken);
-            }
+            // The rebuild takes its own rundown, so it waits for no further item; a stopping host
+            // goes through the cancellation path below.
+            stoppingToken.ThrowIfCancellationRequested();
             var evidence = _pipeline.RecoverSource(
                 _consumer.EventSource.Initialization,
                 stoppingToken);
@@ -498,13 +495,6 @@ public sealed class ProcessTreeHostedService : BackgroundService
                 : new InvalidOperationException(
                     "Process recovery did not complete; observation stopped.", ex);
             request.Completion.TrySetException(exception);
-        }
-        finally
-        {
-            // WHY: Rebuild is an in-process transition. Restart the consumer's
-            // normal 30 second evidence window from the successful replacement,
-            // whether that replacement occurred now or during process startup.
-            _pipeline.Manager.MarkDegraded();
         }
     }
 

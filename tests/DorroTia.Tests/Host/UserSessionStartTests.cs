@@ -2,8 +2,10 @@ using System.Text.Json;
 using DorroTia.Client.Contracts;
 using DorroTia.Client.Product.Services;
 using DorroTia.Client.Service;
+using DorroTia.Client.Service.ProcessTree;
 using DorroTia.Tests.Product;
 using DorroTia.Stubs.ServiceHost;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DorroTia.Tests.Host;
 
@@ -53,15 +55,16 @@ public sealed class UserSessionStartTests : IDisposable
         AccessProtectionVersion = 4,
     };
 
-    async Task<ManagedTunnelStatus> WaitForAsync(Func<ManagedTunnelStatus, bool> reached)
+    async Task<ManagedTunnelStatus> WaitForAsync(Func<ManagedTunnelStatus, bool> reached, ManagedTunnelCoordinator? on = null)
     {
+        on ??= coordinator;
         for (var waited = 0; waited < 100; waited++)
         {
-            var status = coordinator.GetStatus();
+            var status = on.GetStatus();
             if (reached(status)) return status;
             await Task.Delay(100);
         }
-        return coordinator.GetStatus();
+        return on.GetStatus();
     }
 
     [Fact]
@@ -89,6 +92,32 @@ public sealed class UserSessionStartTests : IDisposable
         var idle = coordinator.GetStatus();
         Assert.Equal(("Idle", "Idle"), (idle.RuntimeState, idle.UserSession!.Phase));
         Assert.False(identities.GetStatus().HasPreparedIdentity);
+    }
+
+    [Fact]
+    public async Task AStartAfterAnEarlierSessionRecoversTheProcessObserverBeforeTheTunnelStarts()
+    {
+        control.Pay(Email, DateTimeOffset.UtcNow.AddDays(1));
+        // The process observer as the service start (stubs/ServiceHost) registers it, over this machine's processes.
+        var services = new ServiceCollection();
+        DorroTia.Client.Service.Program.ConfigureServices(services);
+        ServiceHostProgram.StandIns(services, new DriverlessWinDivert());
+        await using var provider = services.BuildServiceProvider();
+        var observer = provider.GetRequiredService<ProcessTreeHostedService>();
+        await observer.StartAsync(CancellationToken.None);
+        var observed = new ManagedTunnelCoordinator(identities, backend, userSessionFactory: new ProductServerConnections(server),
+            processObserver: observer);
+        var first = SessionCreateAttempt.GenerateIdempotencyKey();
+        Assert.True(observed.StartUserSession(StartRequest(first), process.Caller()).Success);
+        Assert.True((await WaitForAsync(status => status.RuntimeState == "Active" && status.ProcessObserverAvailable, observed)).ProcessObserverAvailable);
+        Assert.True((await observed.StopUserSessionAsync(first, identities.GetStatus().LocalIdentityId!)).Success);
+
+        // The stop released the observer, so this start takes the recovery path.
+        Assert.True(observed.StartUserSession(StartRequest(SessionCreateAttempt.GenerateIdempotencyKey()), process.Caller()).Success);
+        var again = await WaitForAsync(status => status.RuntimeState == "Active", observed);
+
+        Assert.Equal(("Active", true, 2), (again.RuntimeState, again.ProcessObserverAvailable, backend.Started.Count));
+        await observer.StopAsync(CancellationToken.None);
     }
 
     [Fact]
