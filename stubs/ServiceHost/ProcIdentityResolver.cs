@@ -22,9 +22,9 @@ sealed class ProcIdentityResolver : IProcessIdentityResolver
 
 /// <summary>
 /// A process as /proc shows it; ImagePath is null where its executable cannot be read (a kernel thread, another
-/// user's process), and ImageName is then the name of /proc/&lt;pid&gt;/stat.
+/// user's process), and ImageName is then the name of /proc/&lt;pid&gt;/stat. Session is its Linux session id.
 /// </summary>
-sealed record LinuxProcess(uint Id, uint ParentId, DateTime Born, string ImageName, string? ImagePath)
+sealed record LinuxProcess(uint Id, uint ParentId, DateTime Born, string ImageName, string? ImagePath, uint Session)
 {
     const long TicksPerClockTick = TimeSpan.TicksPerSecond / 100; // USER_HZ, 100 on Linux
     static readonly long BootTicks = DateTime.UnixEpoch.AddSeconds(
@@ -59,7 +59,7 @@ sealed record LinuxProcess(uint Id, uint ParentId, DateTime Born, string ImageNa
         if (fields[0] is "Z" or "X") return null;
         return new(pid, uint.Parse(fields[1]),
             new DateTime(BootTicks + long.Parse(fields[19]) * TicksPerClockTick, DateTimeKind.Utc),
-            line[(line.IndexOf('(') + 1)..line.LastIndexOf(')')], null);
+            line[(line.IndexOf('(') + 1)..line.LastIndexOf(')')], null, uint.Parse(fields[3]));
     }
 
     internal static string WindowsPath(string path) => @"Z:" + path.Replace('/', '\\');

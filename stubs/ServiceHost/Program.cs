@@ -8,6 +8,7 @@ using DorroTia.Client.Contracts;
 using DorroTia.Client.Product.Recognition;
 using DorroTia.Client.Service;
 using DorroTia.Client.Service.GameMonitoring;
+using DorroTia.Client.Service.GameOptimization;
 using DorroTia.Client.Service.GameRecognition;
 using DorroTia.Client.Service.ProcessTree;
 using DorroTia.Client.Service.Rules;
@@ -60,6 +61,7 @@ static class ServiceHostProgram
         services.AddSingleton<IPipeCallerIdentityProvider, PeerCredentialCallerIdentity>();
         services.AddSingleton<IWireGuardKeyPairGenerator, X25519KeyPairs>();
         services.AddSingleton<IGameMonitoringFactory, ProcHardwareMonitoring>();
+        services.AddSingleton<IWindowsResourceApi, NiceResourceApi>();
         services.AddSingleton(_ => new GameRuleStore(Path.Combine(DorroTiaProductPaths.UserRoot, "ProcessRules", "current")));
         services.AddSingleton(services => new OwnedProcessAuthorityRouter(
             services.GetRequiredService<ProcessTreeManager>(),
