@@ -30,7 +30,7 @@ sealed class NiceResourceApi : IWindowsResourceApi
             if (LinuxProcess.Read(pid) is not { } process || process.Born != born || Uid() is not { } uid)
                 return new(ResourceLifetime.Exited, 0, null, null);
             return new(ResourceLifetime.Alive, process.Born.Ticks, process.ImagePath,
-                new OptimizationOwner("S-1-22-1-" + uid, (int)process.Session));
+                new OptimizationOwner(PeerCredentialCallerIdentity.Sid(uid), (int)process.Session));
         }
 
         /// <summary>The class whose nice value the process's nice value reaches, counting away from Normal's 0.</summary>

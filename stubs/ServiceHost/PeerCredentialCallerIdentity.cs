@@ -44,7 +44,7 @@ sealed class PeerCredentialCallerIdentity : IPipeCallerIdentityProvider, IPipePr
         }
     }
 
-    static string Sid(uint uid) => "S-1-22-1-" + uid;
+    internal static string Sid(uint uid) => "S-1-22-1-" + uid;
 
     static PeerCredentials Peer(NamedPipeServerStream pipe)
     {
