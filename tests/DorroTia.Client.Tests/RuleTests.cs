@@ -132,6 +132,17 @@ public class RouteScoringTests
             reading.MinimumLatencyMs, reading.MaximumLatencyMs));
         Assert.Equal((true, DateTimeOffset.UnixEpoch.AddSeconds(1)), (reading.LastAttemptAnswered, reading.LatestAnsweredAt));
     }
+
+    [Fact]
+    public async Task AFailingLinkLookupLeavesTheLinkUnknownAndProbingGoesOn()
+    {
+        var observer = new ProbingNetworkObserver((_, _) => Task.FromResult<double?>(5),
+            _ => throw new System.Net.Sockets.SocketException(101), TimeSpan.FromMilliseconds(10));
+        observer.Watch("127.0.0.1", "r1");
+        for (var i = 0; i < 100 && observer.Read().Entry.LatencyMs is null; i++) await Task.Delay(20);
+        Assert.Equal((5d, LocalLinkKind.Unknown), (observer.Read().Entry.LatencyMs, observer.Read().LocalLink));
+        await observer.DisposeAsync();
+    }
 }
 
 public class LocalStoreTests : IDisposable

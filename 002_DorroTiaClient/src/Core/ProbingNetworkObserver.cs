@@ -76,7 +76,8 @@ public sealed class ProbingNetworkObserver : INetworkObserver, IDisposable, IAsy
         {
             // The timestamp is taken before the probe, so ObservedAt marks when the attempt
             // started.
-            var at = clock(); localLink = link(address);
+            var at = clock();
+            try { localLink = link(address); } catch (Exception) { localLink = LocalLinkKind.Unknown; }
             // Lock the window instance itself, not the gate. Read and MeasuredRouteCandidate take
             // the same lock, and the loop never holds the gate.
             try { var latency = await probe(address, stop).ConfigureAwait(false); var window = results; lock (window) window.Add(latency, at); }
