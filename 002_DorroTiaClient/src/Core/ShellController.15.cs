@@ -88,10 +88,9 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 .. directoryReportsForProduct.Where(m => m is { Partial: false, Canceled: false })
                     .SelectMany(m => m.Suggestions).Select(s => s.Installation.Root),
                 .. catalogDirectories[product]];
-            // After an incomplete scan, earlier roots survive only where the fresh query also
-            // lists them.
+            // After an incomplete scan, earlier roots are kept alongside the fresh ones.
             if (directoryReportsForProduct.Any(m => m.Partial || m.Canceled) && before is not null)
-                roots = [.. roots, .. before.InstallationRoots.Intersect(query.InstallationRoots, StringComparer.OrdinalIgnoreCase)];
+                roots = [.. roots, .. before.InstallationRoots];
             // Deduplicated and sorted case-insensitively so the change comparison ignores order
             // and letter case.
             string[] currentRoots = [.. roots.Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase)];
