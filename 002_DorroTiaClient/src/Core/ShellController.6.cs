@@ -194,7 +194,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         if (!SaveRecords(records with { OptimizationSelections = savedSelections })) { optimizationMessage = "选择没有保存。"; RaiseChanged(); return; }
         // Published only after SaveRecords succeeded, matching the rule above.
         optimizationRemovalRevisions = removalRevisions;
-        optimizationDisableRevision += savedRevision - accelerationRevision;
+        optimizationDisableRevision++;
         accelerationOptimizationScope = null;
         accelerationOptimizationRequest = null;
         accelerationOptimization = null;
