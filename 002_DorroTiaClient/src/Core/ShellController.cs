@@ -519,11 +519,12 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         {
             if (selectedGame is not null)
             {
-                string resolved = Path.GetFullPath(selectedGame.ExecutablePath ?? "");
-                // An explicit game is accepted only when its path resolves to the remembered
-                // last-game record under the client root, compared case-insensitively.
-                string expected = Path.GetFullPath(Path.Combine(
-                    records.ClientRoot, ".dorrotia", "state", "last-game.json"));
+                string resolved = string.IsNullOrWhiteSpace(selectedGame.ExecutablePath)
+                    ? ""
+                    : Path.GetFullPath(selectedGame.ExecutablePath);
+                // An explicit game is accepted only when its path resolves to the current game
+                // path of the session, compared case-insensitively.
+                string expected = snapshot.CurrentGamePath;
                 SessionSnapshot wireSnapshot = snapshot with { Operational = snapshot.Phase == SessionPhase.Active };
                 if (string.IsNullOrWhiteSpace(resolved) ||
                     !string.Equals(resolved, expected, StringComparison.OrdinalIgnoreCase))
