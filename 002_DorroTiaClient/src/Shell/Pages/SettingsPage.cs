@@ -239,12 +239,12 @@ public sealed class SettingsPage : ShellPage
         foreach (DorroTia.Client.Contracts.DiagnosticEvent evidence in diagnostics)
         {
             var row = new Grid { Margin = new Thickness(0, 0, 0, 8) };
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(72) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.ColumnDefinitions.Add(new ColumnDefinition());
             // The invariant culture keeps the digits and separators fixed whatever the user's
             // locale. The offset is that of the local zone.
             row.Children.Add(Ui.Text(evidence.AtUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss zzz",
-                System.Globalization.CultureInfo.InvariantCulture), "T.Mono", Palette.InkFaint, 11));
+                System.Globalization.CultureInfo.InvariantCulture), "T.Mono", Palette.InkFaint, 11, new Thickness(0, 0, 12, 0)));
             string sentence = evidence.Message;
             row.Children.Add(Ui.Text(sentence, "T.Mono", Palette.InkSoft, 11.5, wrap: true).In(1, 0, 1, 1));
             records.Children.Add(row);
