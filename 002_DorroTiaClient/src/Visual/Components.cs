@@ -100,7 +100,7 @@ public sealed class ApplicationIcon : CatalogImage
         }
         else
         {
-            var apparatus = new Rect(6, 8, this.ActualWidth - 12, this.ActualHeight - 16);
+            var apparatus = new Rect(6, 8, Math.Max(0, this.ActualWidth - 12), Math.Max(0, this.ActualHeight - 16));
             var stroke = new Pen(Palette.InkSoft, 1.5);
 
             context.DrawRectangle(null, stroke, apparatus);
