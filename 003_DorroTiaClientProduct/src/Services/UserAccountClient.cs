@@ -130,13 +130,18 @@ public sealed partial class UserAccountClient : IDisposable
         request.Content.Headers.ContentType = new MediaTypeHeaderValue(
             "application/json");
         LocalDiagnostics.Info("report.upload", "Sending game exit report");
+        using var limit = timeout is { } value
+            ? new CancellationTokenSource(value, responseClock)
+            : new CancellationTokenSource();
+        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(token, limit.Token);
+
         try
         {
             // Only the status is read; the response body is never consumed.
             using var response = await this.http.SendAsync(
                     request,
                     HttpCompletionOption.ResponseHeadersRead,
-                    token)
+                    timeoutSource.Token)
                 .ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
@@ -201,10 +206,15 @@ public sealed partial class UserAccountClient : IDisposable
         using var request = new HttpRequestMessage(
             HttpMethod.Get,
             new Uri(this.origin, "user/v1/client-version?platform=windows&version=" + Uri.EscapeDataString(version)));
-        using var response = await this.http.SendAsync(request, token).ConfigureAwait(false);
+        using var limit = timeout is { } value
+            ? new CancellationTokenSource(value, responseClock)
+            : new CancellationTokenSource();
+        using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(token, limit.Token);
+
+        using var response = await this.http.SendAsync(request, timeoutSource.Token).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         return await response.Content
-                .ReadFromJsonAsync<ClientVersionSnapshot>(token)
+                .ReadFromJsonAsync<ClientVersionSnapshot>(timeoutSource.Token)
                 .ConfigureAwait(false)
             ?? throw new JsonException("Missing client version response.");
     }
