@@ -1103,6 +1103,8 @@ public sealed class UserSessionService : IRouteCatalog
                 AccessProtectionVersion == other.AccessProtectionVersion &&
                 ReplicationProfile == other.ReplicationProfile &&
                 ExpectedAccountVersion == other.ExpectedAccountVersion &&
+                (SelectedScopeId ?? "") == (other.SelectedScopeId ?? "") &&
+                SelectedGameMode == other.SelectedGameMode &&
                 ExpectedPathId == other.ExpectedPathId &&
                 ExpectedPathVersion == other.ExpectedPathVersion;
         }

@@ -83,5 +83,8 @@ public class SessionTests
 
         Assert.Equal(("UNAVAILABLE", "UNKNOWN", true), (failure.Error!.Code, failure.Error.Outcome, failure.Error.Retryable));
         Assert.True(attempt.OutcomeMayBeApplied);
+        var moved = new SessionCreateAttempt(Key, attempt.IdempotencyKey, "route-1") { ExpectedAccountVersion = attempt.ExpectedAccountVersion, SelectedScopeId = "scope-2" };
+        Assert.Equal("IDEMPOTENCY_CONFLICT", (await Assert.ThrowsAsync<UserApiException>(() => sessions.CreateSessionAsync(moved, CancellationToken.None))).Error!.Code);
+        Assert.Single(server.Requests);
     }
 }
