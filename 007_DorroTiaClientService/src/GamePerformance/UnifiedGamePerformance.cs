@@ -60,7 +60,8 @@ internal sealed class UnifiedGamePerformance : IDisposable
         {
             foreach (var unobserved in TakeCompletedReads())
                 using (unobserved.Read)
-                    AcceptCompleted(unobserved.Read.Build());
+                    try { AcceptCompleted(unobserved.Read.Build()); }
+                    catch (Exception e) when (StorageFailure(e)) { RejectCompleted(unobserved.RecordingId); }
             lock (gate) return completed.ToArray();
         }
     }
