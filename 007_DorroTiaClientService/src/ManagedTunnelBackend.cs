@@ -226,13 +226,28 @@ namespace DorroTia.Client.Service
                     });
                 }
 
-                var generationId = await StartGenerationTransactionAsync(context, false, cancellationToken)
-                    .ConfigureAwait(false);
-                await native.WaitForEntryConfirmationAsync(() =>
+                long generationId;
+                try
                 {
-                    var generation = Volatile.Read(ref _dataPlaneGeneration);
-                    return generation?.DataPlaneGeneration == generationId && generation.EntryConnectionConfirmed;
-                }).ConfigureAwait(false);
+                    generationId = await StartGenerationTransactionAsync(context, false, cancellationToken)
+                        .ConfigureAwait(false);
+                    await native.WaitForEntryConfirmationAsync(() =>
+                    {
+                        var generation = Volatile.Read(ref _dataPlaneGeneration);
+                        return generation?.DataPlaneGeneration == generationId && generation.EntryConnectionConfirmed;
+                    }).ConfigureAwait(false);
+                }
+                catch
+                {
+                    try { await RollbackAsync().ConfigureAwait(false); }
+                    catch (Exception rollbackFailure)
+                    {
+                        ServiceRuntimeLog.Error(
+                            $"TUNNEL_START_ROLLBACK_FAILED error={rollbackFailure.GetType().Name} message={rollbackFailure.Message}",
+                            operation: nameof(StartAsync));
+                    }
+                    throw;
+                }
 
                 bool canCommit;
                 // _isStarting is cleared in the same lock that reads the latch. A power event
