@@ -388,9 +388,12 @@ public sealed class WindowsKernelProcessEventSource : IEtwEventSource
                 worker = _workerThread;
             }
             sessionCts?.Cancel();
-            worker?.Join();
-            // Disposed only after Join, once the worker no longer uses its token.
-            sessionCts?.Dispose();
+            // A Stop called from the worker itself cannot join its own thread.
+            bool onWorker = worker == Thread.CurrentThread;
+            if (!onWorker) worker?.Join();
+            // Disposed only after Join, once the worker no longer uses its token; a Stop from
+            // the worker leaves the source undisposed since its token is still in use.
+            if (!onWorker) sessionCts?.Dispose();
             lock (_lock) { _cts = null; _workerThread = null; }
         }
     }
