@@ -114,7 +114,7 @@ public sealed class ProcessTreeIngestionPipeline
                 lifetime,
                 token,
                 evidence => result = evidence);
-            return result!;
+            return result ?? throw new InvalidOperationException("The process source recovery did not complete.");
         }
         finally
         {

@@ -163,5 +163,9 @@ public class ProcessTreeTests
         Assert.False(rebuilt.IsDegraded);
         Assert.True(rebuilt.TryGetLiveInstance(100, out _));
         Assert.False(rebuilt.TryGetLiveInstance(200, out _));
+
+        // A recovery whose source has stopped cannot complete, and says so instead of handing back no evidence.
+        source.Stop();
+        Assert.Throws<InvalidOperationException>(() => pipeline.RecoverSource(Task.FromResult(true), CancellationToken.None));
     }
 }
