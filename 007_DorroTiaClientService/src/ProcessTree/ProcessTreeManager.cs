@@ -651,7 +651,8 @@ public sealed class ProcessTreeManager
     {
         lock (_lock)
         {
-            // Tree, orphan indexes and flags are cleared. Lifetime watches, fault counters and the
+            // Tree, orphan indexes and flags are cleared, except that a still unavailable source
+            // keeps the tree degraded. Lifetime watches, fault counters and the
             // fault site are kept.
             if (nextGeneration <= _generation)
                 throw new ArgumentException("Next generation must be strictly monotonic.", nameof(nextGeneration));
@@ -662,9 +663,9 @@ public sealed class ProcessTreeManager
             _orphansByParentKey.Clear();
             _orphansByParentPidHint.Clear();
 
-            _isDegraded = false;
-            _rebuildRequired = false;
-            _snapshotDirty = false;
+            _isDegraded = _isContinuousSourceUnavailable;
+            _rebuildRequired = _isDegraded;
+            _snapshotDirty = _isDegraded;
             _currentSnapshot = ProcessTreeSnapshot.Empty(_generation);
         }
     }
@@ -1043,7 +1044,7 @@ public sealed class ProcessTreeManager
             var observedSubject = _tree.FindLiveByPid(processId);
             if (observedSubject is not null &&
                 observedSubject.Key != subjectIdentity.Key!.Value &&
-                !TryReconcileWithRecognitionLocked(
+                !_tree.CanReconcile(
                     subjectIdentity.Key!.Value,
                     subjectIdentity.CreationTimeUtc,
                     out _))
@@ -1057,12 +1058,34 @@ public sealed class ProcessTreeManager
                 var observedLive = _tree.FindLiveByPid(observedKey.ProcessId);
                 if (observedLive is not null &&
                     observedLive.Key != observedKey &&
-                    !TryReconcileWithRecognitionLocked(
+                    !_tree.CanReconcile(
                         observedKey,
                         observation.CreationTimeUtc,
                         out _))
                 {
                     return null;
+                }
+            }
+
+            foreach (var observation in chain)
+            {
+                var observedKey = observation.Key!.Value;
+                var observedLive = _tree.FindLiveByPid(observedKey.ProcessId);
+                if (observedLive is not null && observedLive.Key != observedKey)
+                {
+                    var previousKey = _tree.IdentityCandidate(observedKey, observation.CreationTimeUtc)?.Key;
+                    if (!TryReconcileWithRecognitionLocked(
+                            observedKey,
+                            observation.CreationTimeUtc,
+                            out var reconciledNode))
+                    {
+                        return null;
+                    }
+                    if (previousKey is { } oldKey && reconciledNode is not null && oldKey != reconciledNode.Key)
+                    {
+                        MigrateOrphanKey(oldKey, reconciledNode.Key);
+                        MarkDirtyLocked();
+                    }
                 }
             }
 

@@ -55,6 +55,8 @@ internal sealed class TreeImageVerifier(string? reportedName = null) : IProcessO
 internal sealed class FakeHost : IProcessIdentityResolver, IProcessRundownProvider
 {
     private readonly Dictionary<uint, ProcessIdentityEvidence> live = [];
+    /// <summary>Runs before each resolve, as a kernel event landing while the resolver reads.</summary>
+    internal Action? Resolving;
 
     public ProcessInstanceKey Run(uint pid, ulong psn, DateTime born, string image, uint? parentPid = null)
     {
@@ -65,8 +67,11 @@ internal sealed class FakeHost : IProcessIdentityResolver, IProcessRundownProvid
 
     public void Exit(uint pid) => live.Remove(pid);
 
-    public ProcessIdentityEvidence ResolveProcessIdentity(uint processId) =>
-        live.GetValueOrDefault(processId) ?? new(ProcessIdentityResolutionOutcome.ExitedOrRaced);
+    public ProcessIdentityEvidence ResolveProcessIdentity(uint processId)
+    {
+        Resolving?.Invoke();
+        return live.GetValueOrDefault(processId) ?? new(ProcessIdentityResolutionOutcome.ExitedOrRaced);
+    }
 
     public IEnumerable<ProcessObservation> EnumerateRunningProcesses(uint targetGeneration) =>
         live.Values.Select(e => ProcessObservation.CreateStart(targetGeneration, e.Key!.Value, null, e.ParentPidHint,

@@ -92,6 +92,24 @@ public class ProcessTreeTests
         Assert.Equal(ProcessLifetimeState.Alive, watch.Read().State);
         Assert.True(manager.HandleStopEvidence(1, 500, 50, null));
         Assert.Equal(ProcessLifetimeState.Exited, watch.Read().State);
+
+        // A fallback start landing while the same process is resolved on demand takes the qualified
+        // key, in the published snapshot and with the parent it waits for.
+        var host = new FakeHost();
+        var game = host.Run(510, 51, Born, "game.exe");
+        var launcher = ProcessInstanceKey.FromPsn(509, 49, Born.AddSeconds(-1));
+        host.Resolving = () =>
+        {
+            host.Resolving = null;
+            manager.HandleStart(1, ProcessInstanceKey.FromCreationTime(510, Born), launcher, 509, "game.exe", createTimeUtc: Born);
+            _ = manager.CurrentSnapshot;
+        };
+        Assert.Equal(game, manager.ResolveProcessNow(510, host)!.Key);
+        Assert.True(manager.CurrentSnapshot.TryGetLiveInstance(510, out var resolved));
+        Assert.Equal(game, resolved!.Key);
+        Assert.True(manager.HandleStart(1, launcher, null, null, "launcher.exe", createTimeUtc: Born.AddSeconds(-1)));
+        Assert.True(manager.CurrentSnapshot.TryGetInstance(game, out var linked));
+        Assert.Equal(launcher, linked!.ParentKey);
     }
 
     [Fact]
