@@ -593,8 +593,8 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
                     ? AttributionDecision.NotMatched(decision.TargetKey, decision.PolicyVersion)
                     : AttributionDecision.NotMatchedPid(decision.ProcessId, decision.PolicyVersion);
             // When a snapshot row for this tuple is still pending, the native observation is
-            // completed against a fresh read of the host TCP table. An exception from that read
-            // leaves the method, and the classification is still finished in the finally.
+            // completed against a fresh read of the host TCP table. A failed read is passed on as
+            // null owners, and the classification is still finished in the finally.
             if (tuple.Protocol == TransportProtocol.Tcp && table?.TryGetPendingTcpSnapshot(
                     tuple, out var pending) == true)
             {
@@ -602,7 +602,9 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
                     tuple, address.Flow_EndpointId, address.Flow_ProcessId,
                     decision, pending, true, classification);
                 if (pendingObservation is null) return;
-                var pendingOwners = ReadTcpOwners();
+                IReadOnlyList<WindowsTcpConnectionSnapshot.Owner>? pendingOwners;
+                try { pendingOwners = ReadTcpOwners(); }
+                catch { pendingOwners = null; }
                 table.CompletePendingNativeObservation(
                     tuple, address.Flow_EndpointId, pendingObservation, decision, pendingOwners, null,
                     null, classification);
@@ -616,7 +618,7 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
                 if (observation is not null)
                 {
                     IReadOnlyList<WindowsTcpConnectionSnapshot.Owner>? owners;
-                    // Here a failed read is passed on as null owners instead.
+                    // Here too a failed read is passed on as null owners.
                     try { owners = ReadTcpOwners(); }
                     catch { owners = null; }
                     table.CompletePendingNativeObservation(
