@@ -125,14 +125,15 @@ internal sealed class ServiceFullCatalogRecognition
                     .Where(i => roots.Contains(i.Root, StringComparer.OrdinalIgnoreCase)).ToArray();
                 // Work on a copy so that a failed resolution or a cancellation leaves the
                 // associations and sourceChanged untouched, and the next read retries the rebuild.
-                var next = new Dictionary<(string Owner, string Recognition), Association>(associations)
+                var next = new Dictionary<(string Owner, string Recognition), Association>(associations);
+                if (refreshAssociation || !next.ContainsKey((owner, query.RecognitionId)))
                 {
-                    [(owner, query.RecognitionId)] = new(
+                    next[(owner, query.RecognitionId)] = new(
                         roots,
                         evidence,
                         query.ExplicitInstallationAssociation,
-                        query.AssociationComplete),
-                };
+                        query.AssociationComplete);
+                }
 
                 // Hints merge the evidence of every owner, so one rebuild covers all clients'
                 // associations, not just the caller's.

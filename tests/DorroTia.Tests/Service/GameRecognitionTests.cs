@@ -1,8 +1,11 @@
 using DorroTia.Client.Contracts;
+using DorroTia.Client.Service;
 using DorroTia.Client.Product.Recognition;
 using DorroTia.Client.Service.GameRecognition;
 using DorroTia.Client.Service.ProcessTree;
 using DorroTia.Client.Service.Rules;
+using DorroTia.Rules.Core;
+using DorroTia.Tests.Product;
 
 namespace DorroTia.Tests.Service;
 
@@ -99,6 +102,28 @@ public sealed class GameRecognitionTests : IDisposable
         Assert.Empty(snapshot.Sessions);
         Assert.Contains("CANDIDATE_IMAGE_UNAVAILABLE", snapshot.Diagnostics);
         Assert.False(snapshot.ObservationComplete);
+    }
+
+    [Fact]
+    public void CatalogChangeKeepsTheInstallationTheOwnerAssociated()
+    {
+        const string Two = @"F:\GOG\Two";
+        var files = new MemoryFiles().Add(Two + @"\bin\two.exe").Add(Two + @"\goggame-1207.info", """
+            {"gameId":"1207","rootGameId":"1207","version":1,"playTasks":[{"category":"game","isPrimary":true,"type":"FileTask","path":"bin\\two.exe"}]}
+            """);
+        var rule = new GameRuleDocument { GameId = "g2", DisplayName = "g2", RulesUpdatedAt = "2026-01-02T03:04:05Z",
+            Recognition = new() { Stores = [new("GOG", "1207")] } };
+        var catalog = GameRuleCatalog.From(new GameRuleIndex { Games = [rule.ToIndex()] }, [rule]);
+        using var store = new GameSessionStore(tree, catalog, new TreeImageVerifier(), null, () => Born.AddSeconds(20), history);
+        var recognition = new ServiceFullCatalogRecognition(catalog, files);
+        Assert.True(tree.HandleStart(tree.Generation, ProcessInstanceKey.FromPsn(840, 8400, Born), null, null, "two.exe",
+            Two + @"\bin\two.exe", null, Born, parentQuerySucceeded: true));
+        var query = new GameSessionQuery("g2", [Two]) { CatalogInstallations = [new(Two, "GOG", "1207")] };
+        Assert.Equal("Running", Assert.Single(recognition.Read(store, Owner, query, default).Sessions).State);
+
+        // After a catalog change, a read naming only the root reuses the stored association and its evidence.
+        recognition.UpdateSource(catalog, store);
+        Assert.Equal("Running", Assert.Single(recognition.Read(store, Owner, new GameSessionQuery("g2", [Two]), default).Sessions).State);
     }
 
     [Fact]
