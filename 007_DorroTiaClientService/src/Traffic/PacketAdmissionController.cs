@@ -384,6 +384,13 @@ public sealed class PacketAdmissionController
                         WorkOwner.Queue(pendingWork);
                         requeued = true;
                     }
+                    else if (resolved is { IsPending: false, Work: { } detachedWork })
+                    {
+                        if (resolved.IsDirectFinal)
+                            WorkOwner.Queue(detachedWork);
+                        else
+                            WorkOwner.Release(detachedWork);
+                    }
                 }
                 if (!requeued)
                     return AdmissionResult.DropDuplicate(

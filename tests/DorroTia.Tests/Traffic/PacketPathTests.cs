@@ -19,7 +19,7 @@ public sealed class PacketPathTests
     private static readonly string PeerKey = Convert.ToBase64String(new byte[32]);
 
     /// <summary>The selected game's flow, classified by the router's own attribution.</summary>
-    private static FlowAuthorityTable SelectedFlow(OriginalPacketTuple tuple)
+    private static FlowAuthorityTable SelectedFlow(OriginalPacketTuple tuple, FlowAuthorityTable? flows = null)
     {
         var tree = new ProcessTreeManager();
         var game = ProcessInstanceKey.FromPsn(4242, 42420, Born);
@@ -27,7 +27,7 @@ public sealed class PacketPathTests
             parentQuerySucceeded: true));
         var router = new OwnedProcessAuthorityRouter(tree);
         Assert.True(router.ReplaceSelectedApplications(["game.exe"]));
-        var flows = new FlowAuthorityTable(Generation);
+        flows ??= new FlowAuthorityTable(Generation);
         Assert.Equal(FlowLookupOutcome.TunnelCandidate, flows.RecordEstablished(tuple, 77, router.ResolveC02Attribution(4242)));
         return flows;
     }
@@ -91,6 +91,24 @@ public sealed class PacketPathTests
         // Re-injected inbound, on the interface it was captured on.
         Assert.Equal((0UL, 5u), (address.LayerEventFlags & WinDivertAddress.OutboundFlag, address.IfIdx));
         Assert.True(rig.Generation.ProcessPacketCommitted);
+    }
+
+    [Fact]
+    public void DatagramHeldForClassificationIsGivenBackWhenAdmissionClosesAfterItsFlowIsSelected()
+    {
+        var tuple = new OriginalPacketTuple(TransportProtocol.Udp, Local, 50002, Remote, 27015);
+        var flows = new FlowAuthorityTable(Generation);
+        Assert.NotNull(flows.BeginClassification(tuple, 76, 4242));
+        var admission = new PacketAdmissionController(flows);
+        var packet = Packets.Udp(Local, 50002, Remote, 27015, "ping"u8.ToArray());
+        Assert.True(admission.AdmitPacket(packet, true).IsPending);
+
+        SelectedFlow(tuple, flows);
+        admission.CloseAdmission();
+        Assert.True(admission.AdmitPacket(packet, true).IsDropDuplicate);
+        admission.CloseOwnedWork();
+        // The held datagram is released, not left charged to the budget with no owner.
+        Assert.Equal(0, admission.WorkOwner.Count);
     }
 
     [Fact]
