@@ -49,7 +49,7 @@ publish() {
     -o "$(native "$2")" "${@:3}"
 }
 publish 002_DorroTiaClient "$out/payload/client"
-publish 005_part "$out/payload/client"
+publish 005_DorroTiaDisplayPreview "$out/payload/client"
 publish 007_DorroTiaClientService "$out/payload/service"
 if [ -n "$rules" ]; then
   mkdir -p "$out/rules"
