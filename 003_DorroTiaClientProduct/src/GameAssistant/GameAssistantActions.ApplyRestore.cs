@@ -162,10 +162,10 @@ public sealed class GameAssistantActions
                 // With several displays, finding ids carry the device name. The dismissal key uses
                 // the monitor identity first, so a dismissal follows the monitor rather than the
                 // output name.
-                var id2 = machine.Displays.Count > 1 ? "display:" + display.DeviceName : "display";
+                var findingId = machine.Displays.Count > 1 ? "display:" + display.DeviceName : "display";
                 var dismissalId = "display-monitor:" + (display.Identity ?? display.DeviceName ?? "unknown");
-                dismissalIds[id2] = dismissalId;
-                findings.Add(Finding(id2, "显示器刷新率", detail, status, displayActions, journal, dismissalId));
+                dismissalIds[findingId] = dismissalId;
+                findings.Add(Finding(findingId, "显示器刷新率", detail, status, displayActions, journal, dismissalId));
             }
             var gpuEvidence = gpu?.Evidence ?? GameGpuEvidence.Unknown("还没有这款游戏的 GPU 数据。");
             var gpuStatus = gpuEvidence.Status switch

@@ -138,8 +138,8 @@ public sealed partial class NvidiaReplayInspector : IReplayInspector, IReplaySet
                 var listed = await client.RequestAsync("tools/list", cursor is null ? new { } : (object)new { cursor }, token).ConfigureAwait(false);
                 if (!listed.TryGetProperty("tools", out var toolList) || toolList.ValueKind != JsonValueKind.Array) throw ReplayMcpClient.ProtocolFailure();
                 foreach (var tool in toolList.EnumerateArray()) tools.Add(tool.GetProperty("name").GetString()!);
-                if (listed.TryGetProperty("nextCursor", out var next) && next.ValueKind == JsonValueKind.String && next.GetString() is { Length: > 0 } token2)
-                { cursor = token2; if (!seenCursors.Add(cursor)) throw new ReplayReadException(ReplayReadStatus.Unavailable, "NVIDIA MCP 工具分页重复；接口列表未能确认。"); }
+                if (listed.TryGetProperty("nextCursor", out var next) && next.ValueKind == JsonValueKind.String && next.GetString() is { Length: > 0 } nextCursor)
+                { cursor = nextCursor; if (!seenCursors.Add(cursor)) throw new ReplayReadException(ReplayReadStatus.Unavailable, "NVIDIA MCP 工具分页重复；接口列表未能确认。"); }
                 else cursor = null;
             } while (cursor != null);
             // Reading needs only the status tool. The capture tool only decides whether setting is

@@ -87,10 +87,10 @@ internal sealed class OemPowerModes(Func<IOemWmi> open) : IAssistantOemPower
             var gameShift = !wmi.HasMethod(Dell, "GameShiftStatus") || wmi.Call(Dell, "GameShiftStatus", "argr", "arg2", 2) == 0;
             // Ready requires a complete list from one code family only (below 160, or 160 and up),
             // Game Shift off and the current mode listed.
-            var complationReady = complete && !(supported.Any(x => x < 160) && supported.Any(x => x >= 160)) && gameShift && supported.Contains(current);
+            var ready = complete && !(supported.Any(x => x < 160) && supported.Any(x => x >= 160)) && gameShift && supported.Contains(current);
             // Prefers 164 over 153; -1 leaves Performance null.
             var performance = supported.Contains(164) ? 164 : supported.Contains(153) ? 153 : -1;
-            return new Probe(new AssistantOemPowerState("Dell", target, DellModes.ContainsKey(current) ? Value(current, DellModes) : null, complationReady && performance >= 0 ? Value(performance, DellModes) : null, complationReady, null, complationReady ? "厂商模式：" + DellModes[current] : "档位、Game Shift 或可恢复状态未确认。"), Dell, get, set, true, supported);
+            return new Probe(new AssistantOemPowerState("Dell", target, DellModes.ContainsKey(current) ? Value(current, DellModes) : null, ready && performance >= 0 ? Value(performance, DellModes) : null, ready, null, ready ? "厂商模式：" + DellModes[current] : "档位、Game Shift 或可恢复状态未确认。"), Dell, get, set, true, supported);
         }
         return Unavailable("Unknown", "", "此厂商尚无已支持的模式适配器。");
     }

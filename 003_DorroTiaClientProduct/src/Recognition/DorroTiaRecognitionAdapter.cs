@@ -465,15 +465,15 @@ public sealed class DorroTiaRecognitionAdapter
     }
     internal FullRecognitionProduct? ProductMetadata(string id)
     {
-        var catalog = this.catalog.FullCatalog;
-        if (catalog is null)
+        var fullCatalog = this.catalog.FullCatalog;
+        if (fullCatalog is null)
         {
             return null;
         }
         var snapshot = this.catalog.CurrentRules;
         if (snapshot is null)
         {
-            return catalog.Products.FirstOrDefault(p => p.ProductId == id);
+            return fullCatalog.Products.FirstOrDefault(p => p.ProductId == id);
         }
         // A product missing from ProductOrder returns null even if it appears in the catalog list.
         if (!snapshot.ProductOrder.TryGetValue(id, out var order))
@@ -481,11 +481,11 @@ public sealed class DorroTiaRecognitionAdapter
             return null;
         }
         // Lower bound: first product whose catalog position matches or exceeds order.
-        int lo = 0, hi = catalog.Products.Count;
+        int lo = 0, hi = fullCatalog.Products.Count;
         while (lo < hi)
         {
             var mid = lo + ((hi - lo) >> 1);
-            if (snapshot.ProductOrder[catalog.Products[mid].ProductId] < order)
+            if (snapshot.ProductOrder[fullCatalog.Products[mid].ProductId] < order)
             {
                 lo = mid + 1;
             }
@@ -495,11 +495,11 @@ public sealed class DorroTiaRecognitionAdapter
             }
         }
         // Lower bound only finds a position, so an exact id check is still needed.
-        if (lo >= catalog.Products.Count || catalog.Products[lo].ProductId != id)
+        if (lo >= fullCatalog.Products.Count || fullCatalog.Products[lo].ProductId != id)
         {
             return null;
         }
-        return catalog.Products[lo];
+        return fullCatalog.Products[lo];
     }
 
     public GameplayFileReport FindGameplayFiles(string legacyId, string root, IDiscoveryFileSystem files, CancellationToken token)
@@ -568,20 +568,20 @@ public sealed class DorroTiaRecognitionAdapter
                 Check(DiscoveryPath.Child(root, rule.RelativePath));
             }
 
-            var shallow = selectedDefinitions.SelectMany(d => d.Executables).Where(r =>
+            var descendantNames = selectedDefinitions.SelectMany(d => d.Executables).Where(r =>
                 Playable(r) && r.PathMatch == GameExecutablePathMatch.InstallationDescendantName
             ).Select(r => r.RelativePath).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
             var pending = new Queue<string>();
             // The breadth-first walk runs only when some rule matches by name anywhere under the
             // root; exact-path rules were checked above.
-            if (shallow.Length != 0)
+            if (descendantNames.Length != 0)
             {
                 pending.Enqueue(root);
             }
             while (pending.TryDequeue(out var directory))
             {
                 budget.Check();
-                foreach (var name in shallow)
+                foreach (var name in descendantNames)
                 {
                     Check(DiscoveryPath.Child(directory, name));
                 }

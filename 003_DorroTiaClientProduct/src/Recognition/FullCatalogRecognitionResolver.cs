@@ -591,7 +591,7 @@ public static class FullCatalogRecognitionResolver
                     var inventory = Inventory(association.Root);
                     // The shipping leaf is searched for in the whole root inventory. A root-level
                     // bootstrap can never match, because IsUnreal needs a Binaries/Win segment.
-                    var selectedWrappers = inventory.Files.Where(p =>
+                    var shippingLeaves = inventory.Files.Where(p =>
                         EffectiveRoleOf(p) == GameProcessRole.Gameplay && IsUnreal(p, inventory))
                         .ToArray();
                     // Each wrapper leaves the selected rules and becomes a launcher, whether or
@@ -604,8 +604,8 @@ public static class FullCatalogRecognitionResolver
                     }
                     // An incomplete inventory never selects a leaf, even when exactly one was
                     // seen.
-                    if (inventory.Complete && selectedWrappers.Length == 1)
-                        SetGameplay(selectedWrappers[0],
+                    if (inventory.Complete && shippingLeaves.Length == 1)
+                        SetGameplay(shippingLeaves[0],
                             "DECLARED_BOOTSTRAP_AND_UNREAL_SHIPPING_LAYOUT");
                     else missing.Add(inventory.Complete
                         ? "MULTIPLE_OR_MISSING_UNREAL_GAMEPLAY_LEAVES"

@@ -56,9 +56,9 @@ public sealed class GameInstallationIndex
             var executables = definition.Executables.ToArray();
             var installations = definition.ResolvedInstallations?.Select(i =>
             {
-                var app = DiscoveryPath.Normalize(i.Root, definition.IdentityKind == GameIdentityKind.UserSpecifiedApplication);
+                var root = DiscoveryPath.Normalize(i.Root, definition.IdentityKind == GameIdentityKind.UserSpecifiedApplication);
                 var roleRules = i.Executables.ToArray();
-                return new GameResolvedInstallation(app, Array.AsReadOnly(i.Associations.ToArray()), Array.AsReadOnly(roleRules));
+                return new GameResolvedInstallation(root, Array.AsReadOnly(i.Associations.ToArray()), Array.AsReadOnly(roleRules));
             }).ToArray();
             var normalized = definition with { Stores = Array.AsReadOnly(definition.Stores.ToArray()), Executables = Array.AsReadOnly(executables), ResolvedInstallations = installations is null ? null : Array.AsReadOnly(installations) };
             // A later definition with the same GameId replaces the earlier one here. The store and

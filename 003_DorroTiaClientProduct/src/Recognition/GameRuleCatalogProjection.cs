@@ -294,28 +294,28 @@ public sealed class GameRuleCatalogProjection
     private bool ApplyProduct(string id, Body previous, Body next)
     {
         // This is true whenever the error appears, clears or changes text.
-        var unavailable = preparationErrors.GetValueOrDefault(id) != next?.Error;
+        var errorChanged = preparationErrors.GetValueOrDefault(id) != next?.Error;
         // Errors are recorded even for ids with no product slot, so they still reach
         // CatalogDiagnostics.
         preparationErrors = next?.Error is { } error ? preparationErrors.SetItem(id, error) : preparationErrors.Remove(id);
         // Only indexed products have slots. For any other id, only the change in error state is
         // reported.
-        if (!entries.TryGetValue(id, out var entry)) return unavailable;
+        if (!entries.TryGetValue(id, out var entry)) return errorChanged;
         // Prepare preserves references for unchanged parts, so reference checks are enough to
         // detect "nothing changed". Families are compared as array references as well.
-        if (!unavailable && ReferenceEquals(previous?.Definition, next?.Definition) && ReferenceEquals(previous?.Full, next?.Full)
+        if (!errorChanged && ReferenceEquals(previous?.Definition, next?.Definition) && ReferenceEquals(previous?.Full, next?.Full)
             && ReferenceEquals(previous?.Description, next?.Description) && previous?.Families == next?.Families) return false;
-        if (previous?.Full is null && next?.Full is null && !unavailable) return false;
+        if (previous?.Full is null && next?.Full is null && !errorChanged) return false;
         // A failed body falls back to the index placeholder with the error as its ReviewNote. A
         // successful body keeps its own description, but the display name always comes from the
         // index.
         var description = next?.Error is null ? next?.Description : null;
-        var description1 = next?.Error is null
+        var productDescription = next?.Error is null
             ? description is null ? entry.Description : description with { DisplayName = entry.Value.DisplayName }
             : entry.Description with { ReviewNote = next.Error };
-        products = products.SetItem(entry.Order, description1);
+        products = products.SetItem(entry.Order, productDescription);
         // Only products that are not matchable stay in pending.
-        pending = ReplaceOrdered(pending, productOrder, id, description1.Matchable ? null : new PendingRecognitionProduct(id, entry.Value.DisplayName, description1.ReviewNote), p => p.GameId);
+        pending = ReplaceOrdered(pending, productOrder, id, productDescription.Matchable ? null : new PendingRecognitionProduct(id, entry.Value.DisplayName, productDescription.ReviewNote), p => p.GameId);
         definitions = ReplaceOrdered(definitions, productOrder, id, next?.Definition, p => p.GameId);
         foreach (var store in previous?.Definition?.Stores ?? []) ChangeStoreOwner(store, id, false);
         foreach (var store in next?.Definition?.Stores ?? []) ChangeStoreOwner(store, id, true);

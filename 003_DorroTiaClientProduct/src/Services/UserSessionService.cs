@@ -721,20 +721,20 @@ public sealed class UserSessionService : IRouteCatalog
         if (admission is not null)
         {
             UserWire.Check(admission.SessionId == sessionId);
-            var attemptGrant = admission.Grant;
-            if (attemptGrant is not null)
+            var grant = admission.Grant;
+            if (grant is not null)
             {
                 // During create no cache entry exists yet, so the frozen attempt and the reply's
                 // own connection stand in. The grant must echo the client public key sent and the
                 // client IPv4 assigned.
-                var creationGrant = cached?.Attempt ?? attempt;
+                var creationAttempt = cached?.Attempt ?? attempt;
                 var connection = cached?.Connection ?? value.Connection;
                 UserWire.Check(
-                    attemptGrant.SessionId == sessionId &&
-                    creationGrant is not null &&
+                    grant.SessionId == sessionId &&
+                    creationAttempt is not null &&
                     connection is not null &&
-                    attemptGrant.PeerPublicKey == creationGrant.PublicKey &&
-                    attemptGrant.ClientIPv4 == connection.ClientIPv4);
+                    grant.PeerPublicKey == creationAttempt.PublicKey &&
+                    grant.ClientIPv4 == connection.ClientIPv4);
             }
         }
         var trafficPolicy = value.TrafficPolicy.Policy;
