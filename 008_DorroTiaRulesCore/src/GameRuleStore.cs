@@ -457,16 +457,16 @@ public sealed class GameRuleStore : IGameRuleStore, IDisposable
     public static void Write(string path, byte[] bytes)
     {
         var temporary = path + ".tmp";
-        var committed = false;
+        var ownsTemporary = false;
         File.Delete(temporary);
         try
         {
             // CreateNew fails if another writer recreated the temporary after the delete above.
-            // Committed is set only once this call owns the file, so the cleanup below never
+            // ownsTemporary is set only once this call owns the file, so the cleanup below never
             // deletes a temporary it did not create.
             using (FileStream file = new(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                committed = true;
+                ownsTemporary = true;
                 file.Write(bytes);
                 // Flushing through to disk before the move keeps a crash from leaving a replaced
                 // file with partial content.
@@ -478,7 +478,7 @@ public sealed class GameRuleStore : IGameRuleStore, IDisposable
         }
         finally
         {
-            if (committed && File.Exists(temporary))
+            if (ownsTemporary && File.Exists(temporary))
                 // Remove only the claimed temporary on both success and failure.
                 File.Delete(temporary);
         }

@@ -90,12 +90,12 @@ public sealed class CompiledProcessPolicy
         var sharedRoots = Array.AsReadOnly(roots);
         // Ancestor conditions equal by record value to a term without ancestors also accept
         // processes under any root. Record equality compares InstallationRoots by reference.
-        var originalRoots = Terms.Where(t => t.Ancestors.Count == 0).Select(t => t.All).ToHashSet();
+        var ancestorFreeConditions = Terms.Where(t => t.Ancestors.Count == 0).Select(t => t.All).ToHashSet();
         var terms = Terms
             .Select(t => t with
             {
                 Ancestors = Array.AsReadOnly(t.Ancestors
-                    .Select(a => originalRoots.Contains(a) ? a with { InstallationRoots = sharedRoots } : a)
+                    .Select(a => ancestorFreeConditions.Contains(a) ? a with { InstallationRoots = sharedRoots } : a)
                     .ToArray())
             })
             .ToList();
