@@ -16,7 +16,7 @@ public sealed record ProcessGameInstancesPage(IReadOnlyList<ProcessGameInstance>
 {
     public LocalIpcResponse ToResponse() => new()
     {
-        ProtocolVersion = 16,
+        ProtocolVersion = LocalIpcProtocol.ProtocolVersion,
         Operation = LocalIpcOperation.GetProcessGameInstances,
         Success = true,
         ErrorCode = LocalIpcErrorCode.None,
