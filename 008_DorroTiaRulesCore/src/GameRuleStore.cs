@@ -73,8 +73,7 @@ public sealed class GameRuleStore : IGameRuleStore, IDisposable
 
     private void PublishIndex(GameRuleIndex value)
     {
-        var published = new CatalogSnapshot(value);
-        snapshot = published;
+        snapshot = new CatalogSnapshot(value);
         indexError = null;
     }
     public IReadOnlyList<ProcessGameInfo> PageAfter(string? after, int count)
@@ -305,8 +304,7 @@ public sealed class GameRuleStore : IGameRuleStore, IDisposable
 
     public JsonElement? Read(string scopeId)
     {
-        var scope = ReadScope(scopeId);
-        return scope?.Process;
+        return ReadScope(scopeId)?.Process;
     }
 
     public bool Contains(string gameId) => ReadDocument(gameId) != null;
