@@ -115,8 +115,7 @@ public sealed class InstalledGameDiscovery
             {
                 // The product id labels a failure only when it is all ASCII digits, as with Steam
                 // app ids.
-                Action read = () => Register(InstallManifestReader.GogGame(entry), "GOG_RECORD_UNREADABLE");
-                Add(read, "GOG_RECORD_UNREADABLE", "GOG",
+                Add(() => Register(InstallManifestReader.GogGame(entry), "GOG_RECORD_UNREADABLE"), "GOG_RECORD_UNREADABLE", "GOG",
                     !string.IsNullOrEmpty(entry.ProductId) && entry.ProductId.All(char.IsAsciiDigit) ? entry.ProductId : null);
             }
         }

@@ -190,10 +190,10 @@ public sealed class UserAccountWorkflow(
         }
         // A remembered device must come back with the same identity.
         if (saved.DeviceId != null && saved.DeviceId != next.DeviceId) throw new InvalidDataException("DEVICE_IDENTITY_CHANGED");
-        var ns = saved with { DeviceId = next.DeviceId, FirstLoginPending = false, FirstLoginOperationId = null, LogoutOperationId = null, LogoutRevocationConfirmed = false };
+        saved = saved with { DeviceId = next.DeviceId, FirstLoginPending = false, FirstLoginOperationId = null, LogoutOperationId = null, LogoutRevocationConfirmed = false };
         // Confirmed redemptions are dropped; an unconfirmed one survives sign-in so it can be
         // re-entered.
-        saved = ns with { Redemption = saved.Redemption is { Confirmed: true } ? null : saved.Redemption };
+        saved = saved with { Redemption = saved.Redemption is { Confirmed: true } ? null : saved.Redemption };
         // Persisted before the generation check because the server has already issued the session.
         store.Save(saved);
         EnsureCurrent(version, token);
