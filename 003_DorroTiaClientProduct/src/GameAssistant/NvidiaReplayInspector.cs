@@ -135,7 +135,7 @@ public sealed partial class NvidiaReplayInspector : IReplayInspector, IReplaySet
             var seenCursors = new HashSet<string>(StringComparer.Ordinal);
             do
             {
-                var listed = await client.RequestAsync("tools/list", cursor is null ? new { } : (object)new { cursor }, token).ConfigureAwait(false);
+                var listed = await client.RequestAsync("tools/list", cursor is null ? new { } : new { cursor }, token).ConfigureAwait(false);
                 if (!listed.TryGetProperty("tools", out var toolList) || toolList.ValueKind != JsonValueKind.Array) throw ReplayMcpClient.ProtocolFailure();
                 foreach (var tool in toolList.EnumerateArray()) tools.Add(tool.GetProperty("name").GetString()!);
                 if (listed.TryGetProperty("nextCursor", out var next) && next.ValueKind == JsonValueKind.String && next.GetString() is { Length: > 0 } nextCursor)

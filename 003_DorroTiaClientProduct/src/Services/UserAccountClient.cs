@@ -620,7 +620,7 @@ public sealed partial class UserAccountClient : IDisposable
         // The HTTP status is exposed only for redeem failures; every other path gets null.
         return new UserApiException(code, outcomeUncertain, retryable, readErrors)
         {
-            ResponseStatus = path == "redeem" ? (HttpStatusCode?)status : null,
+            ResponseStatus = path == "redeem" ? status : null,
         };
     }
 
