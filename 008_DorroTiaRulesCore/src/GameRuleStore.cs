@@ -73,8 +73,7 @@ public sealed class GameRuleStore : IGameRuleStore, IDisposable
 
     private void PublishIndex(GameRuleIndex value)
     {
-        var published = new CatalogSnapshot(value);
-        snapshot = published;
+        snapshot = new CatalogSnapshot(value);
         indexError = null;
     }
     public IReadOnlyList<ProcessGameInfo> PageAfter(string? after, int count)
@@ -305,8 +304,7 @@ public sealed class GameRuleStore : IGameRuleStore, IDisposable
 
     public JsonElement? Read(string scopeId)
     {
-        var scope = ReadScope(scopeId);
-        return scope?.Process;
+        return ReadScope(scopeId)?.Process;
     }
 
     public bool Contains(string gameId) => ReadDocument(gameId) != null;
@@ -457,16 +455,16 @@ public sealed class GameRuleStore : IGameRuleStore, IDisposable
     public static void Write(string path, byte[] bytes)
     {
         var temporary = path + ".tmp";
-        var committed = false;
+        var ownsTemporary = false;
         File.Delete(temporary);
         try
         {
             // CreateNew fails if another writer recreated the temporary after the delete above.
-            // Committed is set only once this call owns the file, so the cleanup below never
+            // ownsTemporary is set only once this call owns the file, so the cleanup below never
             // deletes a temporary it did not create.
             using (FileStream file = new(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                committed = true;
+                ownsTemporary = true;
                 file.Write(bytes);
                 // Flushing through to disk before the move keeps a crash from leaving a replaced
                 // file with partial content.
@@ -478,7 +476,7 @@ public sealed class GameRuleStore : IGameRuleStore, IDisposable
         }
         finally
         {
-            if (committed && File.Exists(temporary))
+            if (ownsTemporary && File.Exists(temporary))
                 // Remove only the claimed temporary on both success and failure.
                 File.Delete(temporary);
         }
