@@ -154,13 +154,13 @@ internal sealed class ServiceFullCatalogRecognition
                 // published to callers.  A second inspection could switch between
                 // 32/64-bit evidence and make a valid release disagree with the
                 // observation, then fail without changing catalog or operating state.
-                var evidence2 = RecognitionCatalogPipeline.ResolveInstallations(
+                var resolution = RecognitionCatalogPipeline.ResolveInstallations(
                     source, discoveryReport, files, manual, executableInspector: inspector, windowsBitness: windowsBitness, cancellationToken: token);
                 // Last caller cancellation has won before this point. Once the
                 // catalog store is committed, the rest of this synchronous block
                 // must publish every generation-derived cache coherently.
                 token.ThrowIfCancellationRequested();
-                store.UpdateCatalog(evidence2.Catalog, token);
+                store.UpdateCatalog(resolution.Catalog, token);
                 sourceChanged = false;
                 // Associations are replaced only after the store has accepted the new catalog.
                 associations.Clear();
@@ -168,7 +168,7 @@ internal sealed class ServiceFullCatalogRecognition
                 // Each recognition id gets its own missing signals plus the shared resolution
                 // diagnostics, with duplicates removed.
                 diagnostics.Clear();
-                var fullResolution = evidence2.FullResolution;
+                var fullResolution = resolution.FullResolution;
                 if (fullResolution is not null)
                     foreach (var group in fullResolution.Capabilities.GroupBy(c => c.RecognitionId, StringComparer.Ordinal))
                         diagnostics[group.Key] = group.SelectMany(c => c.MissingSignals).Concat(fullResolution.Diagnostics)

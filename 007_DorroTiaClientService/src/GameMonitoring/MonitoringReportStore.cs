@@ -67,8 +67,8 @@ internal sealed class MonitoringReportStore : IMonitoringReportStore
                 using var owner = new FileStream(FileFor(recording, ".recording.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 using var stream = File.OpenRead(checkpoint);
                 var value = JsonSerializer.Deserialize<Checkpoint>(stream) ?? throw new InvalidDataException("CHECKPOINT_UNREADABLE");
-                var base_ = value.Report;
-                if (base_.Performance.RecordingId != recording) throw new InvalidDataException("CHECKPOINT_RECORDING_MISMATCH");
+                var checkpointed = value.Report;
+                if (checkpointed.Performance.RecordingId != recording) throw new InvalidDataException("CHECKPOINT_RECORDING_MISMATCH");
                 var timelinePath = FileFor(recording, ".timeline.jsonl");
                 using var timeline = File.Exists(timelinePath)
                     ? JsonlReadPrefix<PerformanceTimelinePoint>.OpenFile(timelinePath, value.TimelineBytes)
@@ -76,18 +76,18 @@ internal sealed class MonitoringReportStore : IMonitoringReportStore
                 var summary = MonitoringTimeline.Summarize(timeline);
                 // Only the segment bytes counted at checkpoint time are read, so a half-written
                 // tail after the crash is ignored.
-                using var frames = JsonlReadPrefix<PerformanceSegmentReport>.OpenFile(FileFor(recording, ".segments.jsonl"), base_.Performance.SegmentArchiveBytes);
-                var complete_ = PerformanceReportBuilder.IncludeSegments(base_.Performance, frames.Records);
+                using var frames = JsonlReadPrefix<PerformanceSegmentReport>.OpenFile(FileFor(recording, ".segments.jsonl"), checkpointed.Performance.SegmentArchiveBytes);
+                var withSegments = PerformanceReportBuilder.IncludeSegments(checkpointed.Performance, frames.Records);
                 // Distinct keeps the diagnostic from appearing twice in the rebuilt report.
-                var interrupted = complete_ with { EndReason = "Interrupted", Finalized = false, Diagnostics = base_.Performance.Diagnostics.Append("HOST_INTERRUPTED_AT_LAST_CHECKPOINT").Distinct().ToArray() };
+                var interrupted = withSegments with { EndReason = "Interrupted", Finalized = false, Diagnostics = checkpointed.Performance.Diagnostics.Append("HOST_INTERRUPTED_AT_LAST_CHECKPOINT").Distinct().ToArray() };
                 var performance = interrupted with
                 {
-                    RecordedSelection = complete_.RecordedSelection is null ? null : complete_.RecordedSelection with { Segments = complete_.RecordedSelection.Segments.Select(segment => segment.EndReason == "Recording" ? segment with { EndReason = "Interrupted" } : segment).ToArray() },
-                    Streams = complete_.Streams.Select(s => s with { Segments = s.Segments.Select(segment => segment.EndReason == "Recording" ? segment with { EndReason = "Interrupted" } : segment).ToArray() }).ToArray(),
+                    RecordedSelection = withSegments.RecordedSelection is null ? null : withSegments.RecordedSelection with { Segments = withSegments.RecordedSelection.Segments.Select(segment => segment.EndReason == "Recording" ? segment with { EndReason = "Interrupted" } : segment).ToArray() },
+                    Streams = withSegments.Streams.Select(s => s with { Segments = s.Segments.Select(segment => segment.EndReason == "Recording" ? segment with { EndReason = "Interrupted" } : segment).ToArray() }).ToArray(),
                 };
                 // Save takes _historyGate again while Recover already holds it. Monitor locks are
                 // reentrant.
-                Save(base_ with { Performance = performance, Timeline = summary.Display, HardwareStatistics = summary.Statistics, TimelineBytes = value.TimelineBytes });
+                Save(checkpointed with { Performance = performance, Timeline = summary.Display, HardwareStatistics = summary.Statistics, TimelineBytes = value.TimelineBytes });
             }
             catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException) { complete = false; }
         }

@@ -23,23 +23,23 @@ internal sealed class Win32ResourceApi : IWindowsResourceApi {
     }
 
     private sealed class Process : INativeResourceProcess {
-        private SafeProcessHandle dah;
+        private SafeProcessHandle handle;
 
         public Process(SafeProcessHandle handle) {
-            this.dah = handle;
+            this.handle = handle;
         }
 
         public NativeResourceIdentity Identity() {
             // A zero timeout only polls. 0 (WAIT_OBJECT_0) means the process handle is signaled,
             // so the process has exited.
-            var wait = WaitForSingleObject(dah, 0);
+            var wait = WaitForSingleObject(handle, 0);
             if (wait == 0) {
                 return new NativeResourceIdentity(ResourceLifetime.Exited, 0, null, null);
             }
             // Anything but 258 (WAIT_TIMEOUT, still running), WAIT_FAILED included, leaves the
             // state Unknown.
             if (wait != 258) return new NativeResourceIdentity(ResourceLifetime.Unknown, 0, null, null);
-            if (!GetProcessTimes(dah, out var created, out _, out _, out _)) {
+            if (!GetProcessTimes(handle, out var created, out _, out _, out _)) {
                 return IdentityReadFailure(Marshal.GetLastWin32Error());
             }
             // 32768 chars covers the longest extended-length path. Length goes in as the capacity
@@ -48,8 +48,8 @@ internal sealed class Win32ResourceApi : IWindowsResourceApi {
             var length = (uint)path.Capacity;
             // The short-circuit keeps the last error from whichever call failed. 0x0008 is
             // TOKEN_QUERY.
-            if (!QueryFullProcessImageName(dah, 0, path, ref length) ||
-                !OpenProcessToken(dah, 0x0008, out var token)) {
+            if (!QueryFullProcessImageName(handle, 0, path, ref length) ||
+                !OpenProcessToken(handle, 0x0008, out var token)) {
                 return IdentityReadFailure(Marshal.GetLastWin32Error());
             }
             using (token) {
@@ -77,7 +77,7 @@ internal sealed class Win32ResourceApi : IWindowsResourceApi {
         }
 
         public ResourcePriority? Priority() {
-            var value = GetPriorityClass(dah);
+            var value = GetPriorityClass(handle);
             // 0 means the call failed. Values outside ResourcePriority are reported as null rather
             // than cast.
             if (value == 0 || !Enum.IsDefined((ResourcePriority)value)) return null;
@@ -88,12 +88,12 @@ internal sealed class Win32ResourceApi : IWindowsResourceApi {
             // Class 4 is ProcessPowerThrottling. The 12 bytes are the three uints, and Version
             // must be set on input.
             var state = new PowerThrottling { Version = 1 };
-            return GetProcessInformation(dah, 4, ref state, 12)
+            return GetProcessInformation(handle, 4, ref state, 12)
                 ? new ExecutionQos(state.Version, state.ControlMask, state.StateMask)
                 : null;
         }
 
-        public bool SetPriority(ResourcePriority value) => SetPriorityClass(dah, (uint)value);
+        public bool SetPriority(ResourcePriority value) => SetPriorityClass(handle, (uint)value);
 
         public bool SetQos(ExecutionQos value) {
             var state = new PowerThrottling {
@@ -101,23 +101,23 @@ internal sealed class Win32ResourceApi : IWindowsResourceApi {
                 ControlMask = value.ControlMask,
                 StateMask = value.StateMask
             };
-            return SetProcessInformation(dah, 4, ref state, 12);
+            return SetProcessInformation(handle, 4, ref state, 12);
         }
 
         public uint[] CpuSets() {
-            return WindowsCpuSets.Read(dah);
+            return WindowsCpuSets.Read(handle);
         }
 
         public CpuSetPreference PerformanceCpuSets() {
-            return WindowsCpuSets.PerformancePreference(dah);
+            return WindowsCpuSets.PerformancePreference(handle);
         }
 
         public bool SetCpuSets(uint[] ids) {
-            return WindowsCpuSets.Write(dah, ids);
+            return WindowsCpuSets.Write(handle, ids);
         }
 
         public void Dispose() {
-            dah.Dispose();
+            handle.Dispose();
         }
     }
 

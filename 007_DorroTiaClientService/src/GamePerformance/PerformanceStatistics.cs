@@ -25,10 +25,10 @@ internal static class FrameStatisticsCalculator
     internal static FrameStatistics CalculateSorted(IReadOnlyList<double> sorted, int dropped, bool unknownDrops)
     {
         double duration = sorted.Sum();
-        double? median = sorted.Count < 100 ? null : Quantile(sorted, .99);
-        double? slow = sorted.Count < 1000 ? null : Quantile(sorted, .999);
-        return new((long)sorted.Count, duration, sorted.Count == 0 ? null : 1000D * sorted.Count / duration, sorted.Count == 0 ? null : duration / sorted.Count, median, slow,
-            Reciprocal(median), Reciprocal(slow), sorted.Count < 100 ? null : SlowTail(sorted, .01), sorted.Count < 1000 ? null : SlowTail(sorted, .001),
+        double? p99 = sorted.Count < 100 ? null : Quantile(sorted, .99);
+        double? p999 = sorted.Count < 1000 ? null : Quantile(sorted, .999);
+        return new((long)sorted.Count, duration, sorted.Count == 0 ? null : 1000D * sorted.Count / duration, sorted.Count == 0 ? null : duration / sorted.Count, p99, p999,
+            Reciprocal(p99), Reciprocal(p999), sorted.Count < 100 ? null : SlowTail(sorted, .01), sorted.Count < 1000 ? null : SlowTail(sorted, .001),
             sorted.Count == 0 || unknownDrops ? null : dropped)
         { MinimumFps = sorted.Count == 0 ? null : 1000D / sorted[^1], MaximumFps = sorted.Count == 0 ? null : 1000D / sorted[0] };
     }

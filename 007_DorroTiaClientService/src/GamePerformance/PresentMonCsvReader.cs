@@ -105,13 +105,13 @@ internal static class PresentMonCsvReader
     /// </summary>
     private static string[]? Fields(string text)
     {
-        List<string> result = []; var text_=new System.Text.StringBuilder();bool quoted=false;bool closed=false;
+        List<string> result = []; var field=new System.Text.StringBuilder();bool quoted=false;bool closed=false;
         for(int i=0;i<text.Length;i++){ char c=text[i];
-            if(quoted){ if(c!='"')text_.Append(c); else if(i+1<text.Length&&text[i+1]=='"'){text_.Append('"');i++;} else {quoted=false;closed=true;} continue; }
-            if(c==','){result.Add(text_.ToString());text_.Clear();closed=false;continue;}
-            if(c=='"'&&text_.Length==0&&closed==false){quoted=true;continue;}
-            if(closed||c=='"')return null; text_.Append(c);
+            if(quoted){ if(c!='"')field.Append(c); else if(i+1<text.Length&&text[i+1]=='"'){field.Append('"');i++;} else {quoted=false;closed=true;} continue; }
+            if(c==','){result.Add(field.ToString());field.Clear();closed=false;continue;}
+            if(c=='"'&&field.Length==0&&closed==false){quoted=true;continue;}
+            if(closed||c=='"')return null; field.Append(c);
         }
-        if(quoted)return null; result.Add(text_.ToString());return [.. result];
+        if(quoted)return null; result.Add(field.ToString());return [.. result];
     }
 }

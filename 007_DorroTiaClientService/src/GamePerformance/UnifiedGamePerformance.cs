@@ -140,7 +140,7 @@ internal sealed class UnifiedGamePerformance : IDisposable
                     continue;
                 // Recordings are finished before the query is released and removed, so their
                 // reports come from sessions that are still tracked.
-                foreach (var key2 in recordings.Keys.Where(k => k.ProductId == previous.RecognitionId).ToArray()) Finish(key2, "SelectionChanged");
+                foreach (var recordingKey in recordings.Keys.Where(k => k.ProductId == previous.RecognitionId).ToArray()) Finish(recordingKey, "SelectionChanged");
                 var release = previous with { Release = true, InstallationRoots = [], CatalogInstallations = null, Launch = null, RefreshCatalogInstallations = false, SeenRevision = 0, ObservationId = Guid.Empty };
                 if (fullCatalog == null) sessions.Read(owner, release); else fullCatalog.Read(sessions, owner, release, CancellationToken.None);
                 queries.Remove(previous.RecognitionId);

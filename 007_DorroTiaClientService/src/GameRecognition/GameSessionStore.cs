@@ -80,13 +80,13 @@ internal sealed class GameSessionStore : IDisposable
             foreach (var (id, c) in contexts)
             {
                 if (c.SpecifiedApplication is not null) continue;
-                var nx = next.GetValueOrDefault(id);
+                var definition = next.GetValueOrDefault(id);
                 // ReferenceEquals means any new definition instance triggers a rebuild. Contexts
                 // marked unavailable are also rebuilt, so they can recover once their id returns.
-                if (!ReferenceEquals(nx, c.Definition) || unavailableDefinitions.Contains(id))
-                    p.Add((c, nx ?? c.Definition, nx is null
+                if (!ReferenceEquals(definition, c.Definition) || unavailableDefinitions.Contains(id))
+                    p.Add((c, definition ?? c.Definition, definition is null
                         ? UnavailableBuild()
-                        : BuildIndex(nx, c.Roots.Values.SelectMany(r => r))));
+                        : BuildIndex(definition, c.Roots.Values.SelectMany(r => r))));
             }
             token.ThrowIfCancellationRequested();
             // Rebuild the unavailable set from scratch. It holds the catalog-backed contexts whose

@@ -302,7 +302,7 @@ public sealed class ProcessTreeManager
 
             // Reconciliation alone changes the published tree even when AddOrUpdate reports no
             // metadata change.
-            var didSomething = didReconcile;
+            var treeChanged = didReconcile;
 
             if (didReconcile)
             {
@@ -322,7 +322,7 @@ public sealed class ProcessTreeManager
                     key, parentKey, parentPidHint, imageName, imagePath,
                     commandLine, createTimeUtc, out metadataChanged,
                     hasResolverMetadata);
-                if (metadataChanged) didSomething = true;
+                if (metadataChanged) treeChanged = true;
                 // Root status is set only when the parent query succeeded and no parent key or
                 // hint exists from either the event or the node.
                 if (parentQuerySucceeded && parentKey is null && parentPidHint is null &&
@@ -333,7 +333,7 @@ public sealed class ProcessTreeManager
                     // topology authority; it does not create instance
                     // identity.
                     node.HasKnownNoParent = true;
-                    didSomething = true;
+                    treeChanged = true;
                 }
             }
             catch (Exception)
@@ -348,7 +348,7 @@ public sealed class ProcessTreeManager
             {
                 if (_tree.FindByKey(parentKey.Value) != null)
                 {
-                    if (_tree.AttachChild(parentKey.Value, key)) didSomething = true;
+                    if (_tree.AttachChild(parentKey.Value, key)) treeChanged = true;
                     RemoveOrphanRecord(key);
                 }
                 else
@@ -374,11 +374,11 @@ public sealed class ProcessTreeManager
             }
 
             // Children that arrived before this process are attached now.
-            if (DrainOrphansFor(key) > 0) didSomething = true;
+            if (DrainOrphansFor(key) > 0) treeChanged = true;
 
             // The version moves only on a real change, so repeated identical starts leave the
             // snapshot untouched.
-            if (didSomething) MarkDirtyLocked();
+            if (treeChanged) MarkDirtyLocked();
 
             return true;
         }

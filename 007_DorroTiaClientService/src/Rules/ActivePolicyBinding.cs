@@ -168,7 +168,7 @@ internal sealed class ActivePolicyBinding
         bool complete, long version, RuntimeProcessImage? observedImage)
     {
         var key = target.Key;var observations = new Dictionary<ProcessInstanceKey, RuntimeProcessImage?>();
-        bool excludedComplete = false;
+        bool exclusionUndecided = false;
         // Exclusions run first: any confirmed exclusion wins at once, even over a term that would
         // match.
         foreach (var exclusion in policy.Exclusions)
@@ -179,16 +179,16 @@ internal sealed class ActivePolicyBinding
             {
                 var local = MatchesImage(exclusion.All, entry);
                 if (local == true) return AttributionDecision.Excluded(exclusion.SelectorId, key, version);
-                excludedComplete |= local is null;
+                exclusionUndecided |= local is null;
             }
             // A subtree exclusion cannot be ruled out while the ancestor chain is incomplete.
-            if (exclusion.Scope == "SUBTREE" && !complete) excludedComplete = true;
+            if (exclusion.Scope == "SUBTREE" && !complete) exclusionUndecided = true;
         }
 
         var evidenceComplete = true;var excluded = false;var termIndex=0;
         foreach (var term in policy.Terms)
     {
-        var role = ++termIndex;
+        var termNumber = ++termIndex;
         var local = MatchesImage(term.All, target);
         if (local == false) continue;
         var termComplete = local is not null;var termExcluded = false;
@@ -197,23 +197,23 @@ internal sealed class ActivePolicyBinding
         { 
             // With an incomplete chain, a missing ancestor is not proof of absence, so the term
             // stays undecided instead of excluded.
-            var matchedAncestor = false;var ancestorComplete = !complete;
+            var matchedAncestor = false;var ancestorUndecided = !complete;
             foreach (var entry in ancestors)
             {
-                var semantic = MatchesImage(condition, entry);
-                if (semantic == true) { matchedAncestor = true; currentAncestor = entry; break; }
-                ancestorComplete |= semantic is null;
+                var ancestorMatch = MatchesImage(condition, entry);
+                if (ancestorMatch == true) { matchedAncestor = true; currentAncestor = entry; break; }
+                ancestorUndecided |= ancestorMatch is null;
             }
             // Each ancestor condition scans the full ancestor list, not only the entries past the
             // previous match.
-            if (!matchedAncestor && !ancestorComplete) { termExcluded = true; break; }
+            if (!matchedAncestor && !ancestorUndecided) { termExcluded = true; break; }
             termComplete &= matchedAncestor;
         }
         if (termExcluded) continue;
         if (!termComplete) { evidenceComplete = false; continue; }
         // An exclusion that could not be ruled out turns a match into unavailable. Terms are
         // numbered from 1, so the second term reports "term-2".
-        return excludedComplete ? Unavailable() : Match(term.All.ExecutableName.Length == 0 ? "installation" : "term-" + role, currentAncestor);
+        return exclusionUndecided ? Unavailable() : Match(term.All.ExecutableName.Length == 0 ? "installation" : "term-" + termNumber, currentAncestor);
         }
 
         if (!evidenceComplete) return Unavailable();

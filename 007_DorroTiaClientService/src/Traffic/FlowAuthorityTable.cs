@@ -697,8 +697,8 @@ public sealed class FlowAuthorityTable : IDisposable
             {
                 if (record.Tuple.Protocol == TransportProtocol.Tcp &&
                   !record.IsDestination && !record.TcpStartCaptured &&
-                  record.Identity is { } tuned)
-                { PreserveUnstartedTcpDirect(tuned); }
+                  record.Identity is { } identity)
+                { PreserveUnstartedTcpDirect(identity); }
             }
             // TCP tuples that are still only pending are committed direct.
             foreach (var tuple in _classificationRetry.Keys.Select(key => key.Item1)
@@ -1495,7 +1495,7 @@ public sealed class FlowAuthorityTable : IDisposable
       CapturedTcpSnapshotMember? expectedMember = null)
     {
         var retired = default(ConnectionIdentity?);
-        var now = default(ConnectionIdentity?);
+        var recordRetired = default(ConnectionIdentity?);
         var removed = false;
         ClassificationWork? retiredWork = null;
         lock (_gate)
@@ -1553,7 +1553,7 @@ public sealed class FlowAuthorityTable : IDisposable
                         {
                             record.CurrentEndpoint = null;
                             record.CurrentTcpSnapshotMember = null;
-                            now = record.Identity;
+                            recordRetired = record.Identity;
                         }
                         if (record.ConflictingDecisions.Count == 0)
                         {
@@ -1570,14 +1570,14 @@ public sealed class FlowAuthorityTable : IDisposable
                     // A non-ambiguous record is removed only for its own endpoint. Any other epoch
                     // leaves it untouched.
                     RemoveRecordLocked(tuple);
-                    now = record.Identity;
+                    recordRetired = record.Identity;
                     removed = true;
                 }
             }
             retired = RetireSharedUdpLocked(tuple);
             // An identity that still backs the shared UDP composite is not reported as retired.
-            if (now != null && _sharedUdp.GetValueOrDefault(tuple) == now.Value)
-            { now = null; }
+            if (recordRetired != null && _sharedUdp.GetValueOrDefault(tuple) == recordRetired.Value)
+            { recordRetired = null; }
             // A deletion can only lower the flag, so it is recomputed only when it is currently
             // set.
             if (removed && HasSelectedPathUnavailable)
@@ -1587,9 +1587,9 @@ public sealed class FlowAuthorityTable : IDisposable
         // it differs from the record identity.
         if (retiredWork != null)
         { ClassificationCompleted?.Invoke(retiredWork); }
-        if (now is { } stillRetired)
+        if (recordRetired is { } stillRetired)
         { FlowRetired?.Invoke(stillRetired); }
-        if (retired is { } extra && retired != now)
+        if (retired is { } extra && retired != recordRetired)
         { FlowRetired?.Invoke(extra); }
         return removed;
     }

@@ -1647,14 +1647,14 @@ internal sealed class OuterUdpActor : IAsyncDisposable, IMtuProbeChannel
             var now = _plainProbeNowUs();
             if (datagram.SourceAddressNbo != _host.ExitAddressNbo ||
                 datagram.SourcePort != _host.ExitPort ||
-                !PlainUdpProbeCodec.TryDecode(packet, out var kind, out var id,
-                    out var idr) || kind != 2) return;
+                !PlainUdpProbeCodec.TryDecode(packet, out var kind, out var nonce,
+                    out var sequence) || kind != 2) return;
             lock (_stopGate)
             {
                 if (!IsStopped && _replication?.HasCurrentAuthority == true)
                 {
                     var replyNow = _plainProbeNowUs();
-                    _plainProbe.Receive(id, idr, now, replyNow);
+                    _plainProbe.Receive(nonce, sequence, now, replyNow);
                     PublishProbeDecision(replyNow);
                 }
             }

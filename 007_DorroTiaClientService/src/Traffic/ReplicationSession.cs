@@ -170,7 +170,7 @@ internal sealed class ReplicationSession
             // stored at offset 8 must equal the evidence counter.
             if (_closed || _groups is null || !_native.TryGetCommittedPacketIdentity(result, out var evidenceIdentity) || !_native.IsLiveKey(Scope, evidenceIdentity)
                 || evidenceIdentity.KeyTag is not { Length: 64 } tag
-                || !results64Equal(result.NetworkDatagram, 8, evidenceIdentity.Counter)) return false;
+                || !UInt64Equals(result.NetworkDatagram, 8, evidenceIdentity.Counter)) return false;
             try
             {
                 var labelled = result.NetworkDatagram;
@@ -187,7 +187,7 @@ internal sealed class ReplicationSession
             }
             catch (OutOfMemoryException) { return false; }
         }
-        static bool results64Equal(byte[] packet, int offset, ulong value)
+        static bool UInt64Equals(byte[] packet, int offset, ulong value)
             => System.Buffers.Binary.BinaryPrimitives.ReadUInt64LittleEndian(packet.AsSpan(offset)) == value;
     }
     /// <summary>

@@ -125,14 +125,14 @@ internal sealed class WinDivertNetworkAdapter
             while(true)
             {
                 var dueIn=TimeSpan.MaxValue;
-                var work=_workOwner.Take(direct,out var zDue);
+                var work=_workOwner.Take(direct,out var due);
                 if(work is null)
                 {
                     if(_pumpsClosing)return;
-                    if(!zDue.HasValue)break;
+                    if(!due.HasValue)break;
                     // Rounds up to whole milliseconds so the pump never wakes before the work is
                     // due: 1.2 ms waits 2 ms. A signal ends the wait early, then Take is retried.
-                    dueIn=zDue.GetValueOrDefault(); await ready.WaitAsync(TimeSpan.FromMilliseconds(Math.Ceiling(dueIn.TotalMilliseconds))).ConfigureAwait(false);continue;
+                    dueIn=due.GetValueOrDefault(); await ready.WaitAsync(TimeSpan.FromMilliseconds(Math.Ceiling(dueIn.TotalMilliseconds))).ConfigureAwait(false);continue;
                 }
                 var transferred=false;
                 // Cancellation is swallowed when the actor has stopped or the work's own token
