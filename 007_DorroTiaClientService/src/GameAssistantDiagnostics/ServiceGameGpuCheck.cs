@@ -1,8 +1,7 @@
-extern alias ProductLib;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using ProductLib.DorroTia.Client.Contracts;
-using ProductLib.DorroTia.Client.Product.Discovery;
+using DorroTia.Client.Contracts;
+using DorroTia.Client.Product.Discovery;
 using DorroTia.Client.Service.GameRecognition;
 
 namespace DorroTia.Client.Service.GameAssistantDiagnostics;

@@ -1,8 +1,7 @@
-extern alias ProductLib;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Threading;
-using ProductLib.DorroTia.Client.Contracts;
+using DorroTia.Client.Contracts;
 
 namespace DorroTia.Client.Service.GameAssistantDiagnostics;
 
