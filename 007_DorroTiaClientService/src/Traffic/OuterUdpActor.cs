@@ -1648,7 +1648,7 @@ internal sealed class OuterUdpActor : IAsyncDisposable, IMtuProbeChannel
             if (datagram.SourceAddressNbo != _host.ExitAddressNbo ||
                 datagram.SourcePort != _host.ExitPort ||
                 !PlainUdpProbeCodec.TryDecode(packet, out var kind, out var nonce,
-                    out var sequence) || kind != 2) return;
+                    out var sequence) || kind != PlainUdpProbeCodec.Reply) return;
             lock (_stopGate)
             {
                 if (!IsStopped && _replication?.HasCurrentAuthority == true)

@@ -172,7 +172,7 @@ internal sealed class PlainUdpProbe
             State = State.Pending,
             Primary = primary
         };
-        return PlainUdpProbeCodec.Encode(1, _nonce, sequence);
+        return PlainUdpProbeCodec.Encode(PlainUdpProbeCodec.Request, _nonce, sequence);
     }
 
     /// <summary>
