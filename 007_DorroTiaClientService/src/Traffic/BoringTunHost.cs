@@ -228,7 +228,7 @@ internal sealed class BoringTunHost
         // Path MTU enforcement. Read under _gate; never block while held.
         var mtu = PathMtu?.Snapshot;
         // Without a path MTU controller, 1440 is the inner MTU.
-        int innerMtu = mtu?.InnerMtu ?? 1440;
+        int innerMtu = mtu?.InnerMtu ?? PathMtuController.FrozenInnerMtu;
         // The DF bit (0x4000) is read from the packet the application sent, not the rewritten one.
         // If the rewritten packet exceeds the inner MTU and DF is set, a local
         // fragmentation-needed message quoting the original packet is returned from the exit
@@ -520,10 +520,10 @@ internal sealed class BoringTunHost
         // rejected rather than trimmed.
         if(totalLength<ihl||totalLength!=length)
             return InboundResult.Drop(InboundDisposition.DropInvalidInnerPacket, "TotalLengthMismatch");
-        int returnLimit=_preparer.PathMtu?.Snapshot.DownlinkInnerMtu??1440;
+        int returnLimit=_preparer.PathMtu?.Snapshot.DownlinkInnerMtu??PathMtuController.FrozenInnerMtu;
         if(totalLength>returnLimit)
             return InboundResult.Drop(InboundDisposition.DropInvalidInnerPacket,
-                $"InnerIpv4ExceedsMtu: {totalLength} > {_preparer.PathMtu?.Snapshot.DownlinkInnerMtu??1440}");
+                $"InnerIpv4ExceedsMtu: {totalLength} > {_preparer.PathMtu?.Snapshot.DownlinkInnerMtu??PathMtuController.FrozenInnerMtu}");
 
         // 0x3FFF covers MF plus the fragment offset, so any fragment lands here. Only UDP
         // fragments are reassembled, and an incomplete set produces no output yet.
@@ -970,7 +970,7 @@ internal sealed class BoringTunHost
             // 28 is a 20-byte IPv4 header plus an 8-byte UDP header. The packet must fit the inner
             // MTU, because it bypasses the fragmentation path.
             var packet=new byte[28+exchange.Query.Length];
-            if(packet.Length>(_preparer.PathMtu?.Snapshot.InnerMtu??1440))
+            if(packet.Length>(_preparer.PathMtu?.Snapshot.InnerMtu??PathMtuController.FrozenInnerMtu))
                 throw new IOException("DNS query exceeds MTU");
             // 0x45 is version 4 with a 5-word header, TTL 64, protocol 17. Identification and
             // flags stay zero, and the UDP checksum stays zero, which IPv4 permits.

@@ -19,7 +19,7 @@ internal sealed record FrozenPacketBudget(
     internal static int BoringTunOuterBytes(
         int inner,
         int replicationBytes = ReservedReplicationBytes) =>
-        checked(inner + 60 + replicationBytes);
+        checked(inner + PathMtuController.OuterFixedOverhead + replicationBytes);
     /// <summary>
     /// Inner is padded up to a multiple of 16 and capped at carrier, e.g. 1401 pads to 1408 for
     /// 1468 outer.
@@ -28,25 +28,25 @@ internal sealed record FrozenPacketBudget(
         int inner,
         int carrier,
         int replicationBytes = ReservedReplicationBytes) =>
-        checked(60 + replicationBytes + Math.Min((inner + 15) / 16 * 16, carrier));
+        checked(PathMtuController.OuterFixedOverhead + replicationBytes + Math.Min((inner + 15) / PathMtuController.WireGuardPaddingAlignment * PathMtuController.WireGuardPaddingAlignment, carrier));
     internal static int BoringTunInnerLimit(
         int outer,
-        int carrier = 1440,
+        int carrier = PathMtuController.FrozenInnerMtu,
         int replicationBytes = ReservedReplicationBytes) =>
         Math.Max(0, Math.Min(
             carrier,
-            outer - 60 - replicationBytes));
+            outer - PathMtuController.OuterFixedOverhead - replicationBytes));
     /// <summary>
     /// Rounds down to a multiple of 16 unless the carrier fits. Outer 1500 leaves 1440 and gives
     /// 1440; outer 1470 leaves 1410 and gives 1408. Negative room gives 0.
     /// </summary>
     internal static int GoInnerLimit(
         int outer,
-        int carrier = 1440,
+        int carrier = PathMtuController.FrozenInnerMtu,
         int replicationBytes = ReservedReplicationBytes)
     {
-        var remaining = outer - 60 - replicationBytes;
-        return remaining >= carrier ? carrier : Math.Max(0, remaining / 16 * 16);
+        var remaining = outer - PathMtuController.OuterFixedOverhead - replicationBytes;
+        return remaining >= carrier ? carrier : Math.Max(0, remaining / PathMtuController.WireGuardPaddingAlignment * PathMtuController.WireGuardPaddingAlignment);
     }
     internal static FrozenPacketBudget FromSealed(
         SessionPacketBudget budget,
