@@ -27,7 +27,7 @@ internal static class FrameStatisticsCalculator
         double duration = sorted.Sum();
         double? p99 = sorted.Count < 100 ? null : Quantile(sorted, .99);
         double? p999 = sorted.Count < 1000 ? null : Quantile(sorted, .999);
-        return new((long)sorted.Count, duration, sorted.Count == 0 ? null : 1000D * sorted.Count / duration, sorted.Count == 0 ? null : duration / sorted.Count, p99, p999,
+        return new(sorted.Count, duration, sorted.Count == 0 ? null : 1000D * sorted.Count / duration, sorted.Count == 0 ? null : duration / sorted.Count, p99, p999,
             Reciprocal(p99), Reciprocal(p999), sorted.Count < 100 ? null : SlowTail(sorted, .01), sorted.Count < 1000 ? null : SlowTail(sorted, .001),
             sorted.Count == 0 || unknownDrops ? null : dropped)
         { MinimumFps = sorted.Count == 0 ? null : 1000D / sorted[^1], MaximumFps = sorted.Count == 0 ? null : 1000D / sorted[0] };

@@ -185,7 +185,7 @@ internal sealed class ActivePolicyBinding
             if (exclusion.Scope == "SUBTREE" && !complete) exclusionUndecided = true;
         }
 
-        var evidenceComplete = true;var excluded = false;var termIndex=0;
+        var evidenceComplete = true;var termIndex=0;
         foreach (var term in policy.Terms)
     {
         var termNumber = ++termIndex;

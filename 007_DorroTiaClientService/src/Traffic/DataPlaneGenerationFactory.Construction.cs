@@ -266,7 +266,7 @@ internal sealed class DataPlaneGenerationFactory : IDataPlaneGenerationFactory
             // The holder receives only what is still non-null: resources whose disposal threw,
             // plus the transport and scheduler when the actor's disposal failed.
             var holder = new PartialConstructionCleanupHolder(actor, transport, scheduler, networkHost, tunnel, table, contextTable);
-            var finalEx = new DataPlaneConstructionException(
+            throw new DataPlaneConstructionException(
                 "data plane data-plane construction failed and partial resource cleanup was incomplete.",
                 ex,
                 cleanupSafe: false,
@@ -276,7 +276,6 @@ internal sealed class DataPlaneGenerationFactory : IDataPlaneGenerationFactory
                 failureCode: ex is OuterUdpTransportConfigurationException
                     ? "UDP_CONNRESET_CONFIG_FAILED"
                     : null);
-            throw finalEx;
         }
     }
 }

@@ -624,12 +624,11 @@ internal sealed class OuterUdpActor : IAsyncDisposable, IMtuProbeChannel
         }
         if (!inspected)
         {
-            var ordinary = await SendDatagramWithinPathMtuAsync(
+            return await SendDatagramWithinPathMtuAsync(
                 result.NetworkDatagram,
                 _host.ExitAddressNbo,
                 _host.ExitPort,
                 ct).ConfigureAwait(false);
-            return ordinary;
         }
         // Once prepared, every exit calls CompleteOriginal exactly once. Budget refusal and
         // MessageSize report KnownNotSubmitted. WouldBlock and NoBufferSpaceAvailable report
