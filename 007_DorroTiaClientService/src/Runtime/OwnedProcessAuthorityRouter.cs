@@ -156,7 +156,7 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
             return policy;
         }
     }
-    internal AttributionDecision ResolveC02Attribution(int pid)
+    internal AttributionDecision ResolvePidAttribution(int pid)
     {
         var target = (uint)Math.Max(pid, 0);
         // The reported target clamps negative PIDs to 0. PID 0 or below, or a missing tree, gives
@@ -215,7 +215,7 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
         // Generation 0 is accepted only while no session exists. A stale or stopping generation
         // yields null.
         lock (gate) if (session is not null ? session.Stopping || session.Id != generation : generation != 0) return null;
-        var decision = ResolveC02Attribution((int)pid);
+        var decision = ResolvePidAttribution((int)pid);
         lock (gate) return session is not null ? session.Stopping || session.Id != generation ? null : decision : generation == 0 ? decision : null;
     }
 
@@ -714,7 +714,7 @@ internal sealed class OwnedProcessAuthorityRouter : IManagedTrafficRouter
                 lock (gate)
                 {
                     if (!ReferenceEquals(session, current) || current.Stopping) return null;
-                    var result = ResolveC02Attribution((int)pid);
+                    var result = ResolvePidAttribution((int)pid);
                     var snapshot = tree.CurrentSnapshot;
                     // Attribution is accepted only when the key is valid, equals the expected key
                     // when one is given, belongs to the live instance, and that instance was

@@ -28,7 +28,7 @@ public sealed class PacketPathTests
         var router = new OwnedProcessAuthorityRouter(tree);
         Assert.True(router.ReplaceSelectedApplications(["game.exe"]));
         flows ??= new FlowAuthorityTable(Generation);
-        Assert.Equal(FlowLookupOutcome.TunnelCandidate, flows.RecordEstablished(tuple, 77, router.ResolveC02Attribution(4242)));
+        Assert.Equal(FlowLookupOutcome.TunnelCandidate, flows.RecordEstablished(tuple, 77, router.ResolvePidAttribution(4242)));
         return flows;
     }
 
