@@ -512,7 +512,7 @@ public sealed class ProcessTreeManager
     }
 
     /// <summary>
-    /// Starts a generation-scoped observation pass. Existing Phase 1 tombstones
+    /// Starts a generation-scoped observation pass. Existing tombstones
     /// are retained but cleared of current/facts/index participation so any
     /// survivor discovered by the native enumeration becomes current again.
     /// </summary>
