@@ -624,12 +624,11 @@ internal sealed class OuterUdpActor : IAsyncDisposable, IMtuProbeChannel
         }
         if (!inspected)
         {
-            var ordinary = await SendDatagramWithinPathMtuAsync(
+            return await SendDatagramWithinPathMtuAsync(
                 result.NetworkDatagram,
                 _host.ExitAddressNbo,
                 _host.ExitPort,
                 ct).ConfigureAwait(false);
-            return ordinary;
         }
         // Once prepared, every exit calls CompleteOriginal exactly once. Budget refusal and
         // MessageSize report KnownNotSubmitted. WouldBlock and NoBufferSpaceAvailable report
@@ -1647,14 +1646,14 @@ internal sealed class OuterUdpActor : IAsyncDisposable, IMtuProbeChannel
             var now = _plainProbeNowUs();
             if (datagram.SourceAddressNbo != _host.ExitAddressNbo ||
                 datagram.SourcePort != _host.ExitPort ||
-                !PlainUdpProbeCodec.TryDecode(packet, out var kind, out var id,
-                    out var idr) || kind != 2) return;
+                !PlainUdpProbeCodec.TryDecode(packet, out var kind, out var nonce,
+                    out var sequence) || kind != PlainUdpProbeCodec.Reply) return;
             lock (_stopGate)
             {
                 if (!IsStopped && _replication?.HasCurrentAuthority == true)
                 {
                     var replyNow = _plainProbeNowUs();
-                    _plainProbe.Receive(id, idr, now, replyNow);
+                    _plainProbe.Receive(nonce, sequence, now, replyNow);
                     PublishProbeDecision(replyNow);
                 }
             }
