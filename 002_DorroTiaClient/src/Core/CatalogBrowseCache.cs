@@ -57,12 +57,12 @@ public sealed class CatalogBrowseCache
                 && !merged.Aliases.Any(alias => alias.Contains(query, StringComparison.OrdinalIgnoreCase))
                 && !merged.GameId.Contains(query, StringComparison.OrdinalIgnoreCase)
                 && merged.Subtitle?.Contains(query, StringComparison.OrdinalIgnoreCase) != true) continue;
-            localByScope.TryGetValue(merged.CandidateId, out LibraryEntry? local0);
+            localByScope.TryGetValue(merged.CandidateId, out LibraryEntry? libraryEntry);
             bool hasArtwork = merged.HasArtwork;
             // Pinning outranks installation; a supplied installed callback replaces the library's
             // launch-directory check.
-            int lane = local0 is { Pinned: true } ? 0
-                : ((installed is null ? local0?.HasLaunchDirectory == true : installed(merged.CandidateId)) ? 1
+            int lane = libraryEntry is { Pinned: true } ? 0
+                : ((installed is null ? libraryEntry?.HasLaunchDirectory == true : installed(merged.CandidateId)) ? 1
                     : merged.Candidate.SupportsNetworkAcceleration ? (hasArtwork ? 2 : 3) : (hasArtwork ? 4 : 5));
             priority[lane].Add(merged);
         }

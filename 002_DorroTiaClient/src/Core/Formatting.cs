@@ -148,9 +148,9 @@ public sealed class CatalogPresentation
         // Rebuilt from the surviving published entries, so kinds belonging to scopes just removed
         // disappear too.
         publishedKinds.Clear();
-        foreach (var published in published.Values)
+        foreach (var entry in published.Values)
         {
-            publishedKinds[published.GameId] = ParseKind(published.Kind);
+            publishedKinds[entry.GameId] = ParseKind(entry.Kind);
         }
         RefreshArtwork();
     }
@@ -414,7 +414,7 @@ public sealed class GameReportPopupQueue
         var now = DateTimeOffset.UtcNow;
         // The loop is bounded by the starting count, so each id is examined once. Ids still inside
         // their retry window rotate to the back.
-        for (var seen = pending.Count; seen > 0; seen--)
+        for (var remaining = pending.Count; remaining > 0; remaining--)
         {
             var id = pending.Peek();
             if (!retryAfter.TryGetValue(id, out var after) || now >= after)

@@ -13,7 +13,7 @@ public static class NetworkDetails
     public static string Latest(PathReading reading) => Messages.Latency(reading.LatestLatencyMs);
     public static string EntryProbeError(PathReading reading) =>
         reading?.ProbeError is { } error ? $"\n本地入口采样失败：{error}" : "";
-    public static (string Loss, string Jitter) EntryMetrics(PathReading reading) => (Messages.ProbeLoss(reading.LossPercent), "—");
+    public static (string Loss, string OptimizedLoss) EntryMetrics(PathReading reading) => (Messages.ProbeLoss(reading.LossPercent), "—");
     public static string BackboneLatency(NetworkReading reading) => Latest(reading.Backbone);
     public static string Entry(PathReading reading, DateTimeOffset now)
     {

@@ -99,11 +99,11 @@ public sealed class ProbingNetworkObserver : INetworkObserver, IDisposable, IAsy
             // The lock order is the gate, then the window. The probing loop only takes the window
             // lock, so the two cannot deadlock.
             lock (results) path = results.Read();
-            PathReading transition;
-            if (route is not null && line?.Read(route, session) is { } d)
-                transition = new PathReading(d.LatencyMs, d.LossPercent) { ObservedAt = d.ObservedAt };
-            else transition = PathReading.None;
-            return new NetworkReading(path, transition, localLink);
+            PathReading backbone;
+            if (route is not null && line?.Read(route, session) is { } metrics)
+                backbone = new PathReading(metrics.LatencyMs, metrics.LossPercent) { ObservedAt = metrics.ObservedAt };
+            else backbone = PathReading.None;
+            return new NetworkReading(path, backbone, localLink);
         }
     }
 

@@ -124,7 +124,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                     ? "CatalogProduct" : "UserSpecifiedApplication"
             };
             string recognitionId = query.RecognitionId;
-            bool admissionComplete = false;
+            bool observationComplete = false;
             // Ended sessions stay Ended; every other session becomes Unknown, because its state
             // can no longer be confirmed.
             GameSessionStateReport[] sourceReports = (existing?.Sessions
@@ -138,7 +138,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 .ToArray() ?? []);
             GameSessionSnapshot unavailable = new(
                 recognitionId,
-                admissionComplete,
+                observationComplete,
                 sourceReports,
                 existing?.Launches ?? [],
                 ["GAME_SESSION_OBSERVATION_UNAVAILABLE"])

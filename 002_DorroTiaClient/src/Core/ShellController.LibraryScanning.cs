@@ -14,7 +14,7 @@ public sealed partial class ShellController
     {
         var result = new List<string>();
         var complete = true;
-        var required = await RunAsync("library",
+        var outcome = await RunAsync("library",
             async () =>
             {
                 var item = FindLibrary(candidateId);
@@ -76,10 +76,10 @@ public sealed partial class ShellController
                 await Resume;
                 await EnsureCurrentRuleBodiesAsync(candidate.GameId);
                 AcceptInstallationCandidate(candidate);
-                var discovery = await RefreshDiscoveryAsync(
+                var discoveryReport = await RefreshDiscoveryAsync(
                     force: false);
                 await Resume;
-                await RefreshFullRecognitionCatalogAsync(discovery);
+                await RefreshFullRecognitionCatalogAsync(discoveryReport);
                 complete &= installationFactsComplete;
                 foreach (var root in InstallChoices(candidateId))
                 {
@@ -116,6 +116,6 @@ public sealed partial class ShellController
             }, "ReadLaunchChoicesAsync");
         // The list gathered so far is returned even when the operation failed; only the
         // completeness flag reflects the failure.
-        return ((IReadOnlyList<string>)result, complete && required.Succeeded);
+        return ((IReadOnlyList<string>)result, complete && outcome.Succeeded);
     }
 }

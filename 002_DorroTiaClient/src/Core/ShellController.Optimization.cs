@@ -504,8 +504,8 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                     i => i, StringComparer.Ordinal);
                 // One pure derivation feeds all independent UI and strict recognition reads.
                 var views = parsed.ResolveAll(documents);
-                return (entries, byId, new System.Collections.ObjectModel.ReadOnlyCollection<CatalogItem>(items), byScope,
-                    new DorroTia.Client.Product.Recognition.GameRuleCatalogProjection(
+                return (entries, byId, Items: new System.Collections.ObjectModel.ReadOnlyCollection<CatalogItem>(items), byScope,
+                    Projection: new DorroTia.Client.Product.Recognition.GameRuleCatalogProjection(
                         parsed, documents, byId, entries, byScope, views));
 #else
                 var entries = parsed.Games.ToDictionary(e => e.GameId, StringComparer.Ordinal);
@@ -514,8 +514,8 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 var items = byId.Values.Select(p => metadata.Resolve(IndexCandidate(p)))
                     .OrderBy(i => i.CandidateId, StringComparer.Ordinal).ToArray();
                 var byScope = items.ToDictionary(i => i.CandidateId, i => i, StringComparer.Ordinal);
-                return (entries, byId, new System.Collections.ObjectModel.ReadOnlyCollection<CatalogItem>(items), byScope,
-                    new DorroTia.Client.Product.Recognition.GameRuleCatalogProjection(parsed, documents));
+                return (entries, byId, Items: new System.Collections.ObjectModel.ReadOnlyCollection<CatalogItem>(items), byScope,
+                    Projection: new DorroTia.Client.Product.Recognition.GameRuleCatalogProjection(parsed, documents));
 #endif
             }, ruleContentCancellation.Token);
             await Resume;
@@ -528,9 +528,9 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             currentRuleIndex = parsed;
             currentRuleEntries = prepared.entries;
             currentNetworkViews = prepared.byId;
-            currentCatalogItems = prepared.Item3;
+            currentCatalogItems = prepared.Items;
             currentCatalogByScope = prepared.byScope;
-            RecognitionProjection = prepared.Item5;
+            RecognitionProjection = prepared.Projection;
             presentation.AcceptMetadata(metadata);
             currentIndexAvailable = true;
 #if ABSENT_API

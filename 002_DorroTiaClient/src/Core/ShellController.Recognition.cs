@@ -287,7 +287,7 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
         if (closing || closed || request != recognitionCatalogGeneration) return;
         // The id list is materialized before the awaits, because refreshes can change these
         // collections. Each id is paired with its session generation at capture time.
-        foreach (var (observation, generation) in sessionQueries.Values
+        foreach (var (recognitionId, generation) in sessionQueries.Values
                 .Where(q => gameSessions.ContainsKey(q.RecognitionId))
                 .Concat(OptimizationSelections.Select(s => s.Query))
                 .Where(q => q.RecognitionId != observingProduct && q.SpecifiedApplicationPath == null)
@@ -296,11 +296,11 @@ public sealed partial class ShellController : Service.IUserSessionCredentialSour
         {
             // Rechecked before each refresh, since an earlier await may have superseded this
             // request or dropped the query.
-            if (request == recognitionCatalogGeneration && CurrentSessionRequest(observation, generation) &&
-                (sessionQueries.ContainsKey(observation) ||
-                 SelectedCatalogIntents.Any(s => s.Query.RecognitionId == observation)))
+            if (request == recognitionCatalogGeneration && CurrentSessionRequest(recognitionId, generation) &&
+                (sessionQueries.ContainsKey(recognitionId) ||
+                 SelectedCatalogIntents.Any(s => s.Query.RecognitionId == recognitionId)))
             {
-                await ReadGameSessionsAsync(observation, report, generation);
+                await ReadGameSessionsAsync(recognitionId, report, generation);
             }
         }
         if (closing || closed || request != recognitionCatalogGeneration) return;

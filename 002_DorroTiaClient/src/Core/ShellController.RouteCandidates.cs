@@ -504,13 +504,13 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         if (downloadingVisibleRule is { } downloadingRule && !visible.Contains(downloadingRule))
             visibleRulesCancellation?.Cancel();
         // Artwork is kept for visible items plus detected library games.
-        var sessionIds = visible.Concat(records.Library.Where(e => e.Detected).Select(e => e.GameId))
+        var artworkIds = visible.Concat(records.Library.Where(e => e.Detected).Select(e => e.GameId))
             .ToHashSet(StringComparer.Ordinal);
-        if (downloadingImageId is { } imageId && !sessionIds.Contains(imageId)) imageCancellation?.Cancel();
-        requestedImageIds.IntersectWith(sessionIds);
-        searchImageIds.IntersectWith(sessionIds);
-        pendingImageIds.IntersectWith(sessionIds);
-        RequestArtwork(sessionIds, search: false);
+        if (downloadingImageId is { } imageId && !artworkIds.Contains(imageId)) imageCancellation?.Cancel();
+        requestedImageIds.IntersectWith(artworkIds);
+        searchImageIds.IntersectWith(artworkIds);
+        pendingImageIds.IntersectWith(artworkIds);
+        RequestArtwork(artworkIds, search: false);
         // The flag makes a running loop do another pass, so only one loop ever runs.
         visibleRulesPending = true;
         if (visibleRules.IsCompleted) visibleRules = SynchronizeVisibleRulesAsync();

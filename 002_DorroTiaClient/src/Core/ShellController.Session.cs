@@ -97,7 +97,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         // An error code from the user session wins. Otherwise the source of the reason depends on
         // the phase.
         return new SessionSnapshot{Phase=phase,
-            ReasonCode=LineFailureReason(lastTunnelStatus?.UserSession?.ErrorCode)??(phase is SessionPhase.LocalLost?controller?.LastDisconnectReason:phase==SessionPhase.Failed?controller?.LastError??startFailure?.Item3??startFailure?.Reason:phase==SessionPhase.Stopping?lastTunnelStatus?.LastDisconnectReason??controller?.LastError:null),
+            ReasonCode=LineFailureReason(lastTunnelStatus?.UserSession?.ErrorCode)??(phase is SessionPhase.LocalLost?controller?.LastDisconnectReason:phase==SessionPhase.Failed?controller?.LastError??startFailure?.Detail??startFailure?.Reason:phase==SessionPhase.Stopping?lastTunnelStatus?.LastDisconnectReason??controller?.LastError:null),
             FailureStage=phase==SessionPhase.Failed?controller?.FailureStage??startFailure?.Stage:null,
             RouteReadErrors=controller?.ObservedLocalStatus?.UserSession?.RouteReadErrors,
             LocalCleanupFailed=lastTunnelStatus?.UserSession?.FailureStage=="LocalCleanup" || lastTunnelStatus?.LastDisconnectReason=="NetworkCloseUnconfirmed",
@@ -124,11 +124,11 @@ public sealed partial class ShellController : IUserSessionCredentialSource
     {
         // Each entry address keeps one probe window, reused across sessions. An unparsable
         // endpoint gets no window.
-        var fact=controller?.State==LocalConnectionState.Connected?lastTunnelStatus?.Binding:null;CompletedProbeWindow? route=null;
-        if(fact!=null && IPAddress.TryParse(fact.EndpointIPv4,out var entry) && !routeEntryHistory.TryGetValue(entry,out route))
-            routeEntryHistory[entry]=route=new();
+        var fact=controller?.State==LocalConnectionState.Connected?lastTunnelStatus?.Binding:null;CompletedProbeWindow? window=null;
+        if(fact!=null && IPAddress.TryParse(fact.EndpointIPv4,out var entry) && !routeEntryHistory.TryGetValue(entry,out window))
+            routeEntryHistory[entry]=window=new();
         // Without an active binding, Watch is called with nulls.
-        try{env.Network.Watch(fact?.EndpointIPv4,fact==null?null:targetRouteId,fact?.SessionId,route);}
+        try{env.Network.Watch(fact?.EndpointIPv4,fact==null?null:targetRouteId,fact?.SessionId,window);}
         catch(ObjectDisposedException){}
     }
     private void ClearSessionFacts()

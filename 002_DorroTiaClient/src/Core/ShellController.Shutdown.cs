@@ -151,14 +151,14 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         using CancellationTokenSource lifetime = BeginAccountRead();
         try
         {
-            IReadOnlyList<ProductRoute> routes = await issuer.GetRoutesAsync(
+            IReadOnlyList<ProductRoute> read = await issuer.GetRoutesAsync(
                 lifetime.Token);
             await Resume;
             lifetime.Token.ThrowIfCancellationRequested();
             // Routes fetched for an account that has since been replaced are dropped.
             if (!ReferenceEquals(issuer, authority))
                 return OpResult.Ignored;
-            PublishRoutes(routes, true);
+            PublishRoutes(read, true);
             return OpResult.Done;
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
