@@ -322,11 +322,11 @@ public sealed class DialogHost : Grid
                     if (finished || visibleEntriesChanged is null) return;
                     // The first ScrollContentPresenter is the viewport. Without one, for example
                     // before the template is applied, an empty list is reported.
-                    var host = RouteVisualDescendants(list).OfType<ScrollContentPresenter>().FirstOrDefault();
-                    if (host is null) { visibleEntriesChanged([]); return; }
-                    var hostBounds = new Rect(new Point(), host.RenderSize);
+                    var viewport = RouteVisualDescendants(list).OfType<ScrollContentPresenter>().FirstOrDefault();
+                    if (viewport is null) { visibleEntriesChanged([]); return; }
+                    var viewportBounds = new Rect(new Point(), viewport.RenderSize);
                     var entries = new List<(double Top, DorroTia.Client.Product.Services.RouteSelectionCandidate Candidate)>();
-                    foreach (var item in RouteVisualDescendants(host).OfType<ListBoxItem>())
+                    foreach (var item in RouteVisualDescendants(viewport).OfType<ListBoxItem>())
                     {
                         // Recycling virtualization keeps spare containers around; hidden or
                         // unmeasured ones are skipped.
@@ -335,8 +335,8 @@ public sealed class DialogHost : Grid
                         if (item.DataContext is not RoutePickerRow { Choice.Candidate: { } candidate }) continue;
                         // A row counts as visible when any part of it overlaps the viewport, so
                         // partly scrolled rows are included.
-                        var itemBounds = item.TransformToAncestor(host).TransformBounds(new Rect(item.RenderSize));
-                        var visible = Rect.Intersect(hostBounds, itemBounds);
+                        var itemBounds = item.TransformToAncestor(viewport).TransformBounds(new Rect(item.RenderSize));
+                        var visible = Rect.Intersect(viewportBounds, itemBounds);
                         if (!visible.IsEmpty && visible.Width > 0 && visible.Height > 0)
                             entries.Add((itemBounds.Top, candidate));
                     }
@@ -743,14 +743,14 @@ public sealed class DialogHost : Grid
     {
         var result = await Open(title, detail, panel =>
         {
-            var panel2 = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 24, 0, 0) };
+            var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 24, 0, 0) };
             var decline = new Button { Content = cancel, Style = (Style)FindResource("B.Ghost"), MinWidth = 96, Margin = new Thickness(0, 0, 10, 8) };
             var affirm = new Button { Content = confirm, Style = (Style)FindResource(caution ? "B.Accent" : "B.Primary"), MinWidth = 120, Margin = new Thickness(0, 0, 0, 8) };
             decline.Click += (_, _) => Complete(null);
             affirm.Click += (_, _) => Complete("yes");
-            panel2.Children.Add(decline);
-            panel2.Children.Add(affirm);
-            panel.Children.Add(panel2);
+            buttons.Children.Add(decline);
+            buttons.Children.Add(affirm);
+            panel.Children.Add(buttons);
         });
         // Cancel, Esc, the veil and replacement by another dialog all read as false.
         return result == "yes";

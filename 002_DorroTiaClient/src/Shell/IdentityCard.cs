@@ -46,7 +46,7 @@ public sealed class IdentityCard : Border
     /// <summary>
     /// Polls the lock keys twice a second while the card is visible.
     /// </summary>
-    private readonly DispatcherTimer second = new() { Interval = TimeSpan.FromMilliseconds(500) };
+    private readonly DispatcherTimer lockPoll = new() { Interval = TimeSpan.FromMilliseconds(500) };
     private readonly DispatcherTimer keyFlash = new() { Interval = TimeSpan.FromMilliseconds(170) };
     private bool registering, resetting, verifyingEmail, requireTypedPassword;
     /// <summary>
@@ -128,9 +128,9 @@ public sealed class IdentityCard : Border
             BorderThickness = new Thickness(1), ClipToBounds = true, Child = progressBlock =
             new Border { Width = 34, Background = Palette.Ink, HorizontalAlignment = HorizontalAlignment.Left,
                 RenderTransform = new TranslateTransform(-40, 0), Opacity = 0 } }, 128, 2);
-        var duo = new Border { BorderBrush = Palette.InkFaint, BorderThickness = new Thickness(1),
+        var accessTag = new Border { BorderBrush = Palette.InkFaint, BorderThickness = new Thickness(1),
             Padding = new Thickness(7, 2, 7, 2), Child = Ui.Micro("ACCOUNT ACCESS") };
-        PlaceRight(duo, 0, -3);
+        PlaceRight(accessTag, 0, -3);
         var network = new Border { Background = Palette.Plate, Padding = new Thickness(9, 3, 9, 3),
             Child = Ui.Micro("DORROTIA NETWORK", Palette.OnPlate) };
         PlaceRight(network, 0, 18);
@@ -406,7 +406,7 @@ public sealed class IdentityCard : Border
         // it is processed.
         PreviewKeyDown += (_, _) =>
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, ReadLocks);
-        second.Tick += (_, _) => ReadLocks();
+        lockPoll.Tick += (_, _) => ReadLocks();
         keyFlash.Tick += (_, _) => { keyFlash.Stop(); lightKey.Opacity = 0; };
         // On hide, the secrets are dropped and the timers and animations are stopped.
         // progressRunning is reset so the next Refresh restarts the bar if work is still busy.
@@ -414,13 +414,13 @@ public sealed class IdentityCard : Border
         {
             if (IsVisible)
             {
-                second.Start();
+                lockPoll.Start();
             }
             else
             {
                 password.Clear();
                 emailToken.Clear();
-                second.Stop();
+                lockPoll.Stop();
                 keyFlash.Stop();
                 progressRunning = false;
                 progressBlock.Opacity = 0;
@@ -1024,7 +1024,7 @@ public sealed class IdentityCard : Border
         // A blank password counts as a request to use the saved one only on the plain sign-in
         // path, only when no typed login is required, and only when the saved email matches
         // case-insensitively.
-        bool reserved = !registering && !resetting && !requireTypedPassword && typed.Length == 0 &&
+        bool useSavedPassword = !registering && !resetting && !requireTypedPassword && typed.Length == 0 &&
             remembered is not null && remembered.HasPassword &&
             string.Equals(remembered.Email, email, StringComparison.OrdinalIgnoreCase);
         if (email.Length == 0)
@@ -1034,7 +1034,7 @@ public sealed class IdentityCard : Border
             emailBox.Focus();
             return;
         }
-        if (typed.Length == 0 && !reserved)
+        if (typed.Length == 0 && !useSavedPassword)
         {
             localHint = "请输入密码";
             Refresh();
@@ -1075,7 +1075,7 @@ public sealed class IdentityCard : Border
                 : remembered is not null && remembered.HasPassword;
             bool autoLogin = !account.SignedIn ? keep.IsChecked == true
                 : remembered is not null && remembered.AutoLogin;
-            var result = reserved
+            var result = useSavedPassword
                 ? await Controller.LoginRememberedAsync(saveActive, autoLogin)
                 : await Controller.LoginAsync(email, typed, saveActive, autoLogin);
             if (result.Succeeded)

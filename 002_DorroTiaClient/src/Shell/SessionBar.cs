@@ -100,10 +100,10 @@ public sealed class SessionBar : Border
 
         // The edge is added after the grid so it draws on top; its -1 top margin lays it over the
         // 1-pixel top border.
-        var host = new Grid();
-        host.Children.Add(grid);
-        host.Children.Add(edge);
-        Child = host;
+        var layers = new Grid();
+        layers.Children.Add(grid);
+        layers.Children.Add(edge);
+        Child = layers;
     }
 
     public void Attach(IShellHost shell) => host = shell;

@@ -37,24 +37,24 @@ public partial class ShellWindow : Window
 
     async Task ShowStartupVersionAsync()
     {
-        var target = await environment.StartupClientVersion;
-        if (target is null) return;
+        var version = await environment.StartupClientVersion;
+        if (version is null) return;
         // A banner shows only for a read failure, a retired version or a suggested update. An
-        // unconfigured target or any other status shows nothing.
-        if (target.ReadFailed)
+        // unconfigured version or any other status shows nothing.
+        if (version.ReadFailed)
             VersionMessage.Text = "版本状态读取失败";
-        else if (!target.Configured)
+        else if (!version.Configured)
             return;
-        else if (target.IsRetired)
+        else if (version.IsRetired)
             VersionMessage.Text = "当前版本已退役，请前往外部页面更新。不能新建加速，仍可登录、查看和停止已有加速。";
-        else if (target.Status == "SUGGESTED")
+        else if (version.Status == "SUGGESTED")
             VersionMessage.Text = "建议更新客户端，当前版本仍可正常使用。";
         else return;
 
         // Only absolute http or https links are accepted, so shell execution always opens a web
         // page. Anything else falls back to the fixed page.
-        if (target.Configured && target.Status is "SUGGESTED" or "RETIRED")
-            versionUpdateUri = (Uri.TryCreate(target.UpdateUrl, UriKind.Absolute, out var updateUri) &&
+        if (version.Configured && version.Status is "SUGGESTED" or "RETIRED")
+            versionUpdateUri = (Uri.TryCreate(version.UpdateUrl, UriKind.Absolute, out var updateUri) &&
                 updateUri.Scheme is "https" or "http")
                 ? updateUri
                 : new Uri("https://downloads.example/");
@@ -173,9 +173,9 @@ public partial class ShellWindow : Window
     public bool LiveAvailable { get; }
     internal string CurrentPage => current;
 
-    ShellController CreateController(IShellEnvironment target)
+    ShellController CreateController(IShellEnvironment environment)
     {
-        var next = new ShellController(target, ui, App.PresentationOf(target), App.AssistantOf(target));
+        var next = new ShellController(environment, ui, App.PresentationOf(environment), App.AssistantOf(environment));
         CatalogImage.SetPresentation(this, next.Presentation);
         next.Changed += QueueRefresh;
         next.Noticed += OnNotice;

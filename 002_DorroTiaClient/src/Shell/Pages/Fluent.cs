@@ -57,14 +57,14 @@ public sealed class GlassPanel : Border
         BorderThickness = new Thickness(1);
         // Children of a Grid share one cell. The padded content goes in first and the corner
         // strokes draw over it.
-        var workOrigin = new Grid();
-        workOrigin.Children.Add(new Border
+        var layers = new Grid();
+        layers.Children.Add(new Border
         {
             Padding = padding ?? new Thickness(22, 20, 22, 22),
             Child = content,
         });
         // A small L-shaped corner mark in the top right.
-        workOrigin.Children.Add(new Border
+        layers.Children.Add(new Border
         {
             Width = 9,
             Height = 1,
@@ -76,7 +76,7 @@ public sealed class GlassPanel : Border
         });
         // The vertical stroke covers 13–14 px from the right edge and 5–14 px from the top. The
         // horizontal one covers 9–18 px from the right at 9–10 px from the top, so the two cross.
-        workOrigin.Children.Add(new Border
+        layers.Children.Add(new Border
         {
             Width = 1,
             Height = 9,
@@ -86,7 +86,7 @@ public sealed class GlassPanel : Border
             Margin = new Thickness(0, 5, 13, 0),
             IsHitTestVisible = false,
         });
-        Child = workOrigin;
+        Child = layers;
     }
 }
 

@@ -205,11 +205,11 @@ public sealed class GameAssistantPage : ShellPage
                 .Select(x => $"{Controller.AssistantActionTitle(x.ActionId).Replace("（可选）", "")} · {OutcomeStatus(x.Status)}"));
         if (Controller.AssistantResult is { Success: false } && message is not null)
             resultSummary = "部分操作未完成" + (resultSummary.Length > 0 ? "\n" + resultSummary : "");
-        var sections = new[] { message, resultSummary, Controller.OptimizationMessage }
+        var outcomeLines = new[] { message, resultSummary, Controller.OptimizationMessage }
             .Where(x => !string.IsNullOrWhiteSpace(x));
         // Distinct stops the same text appearing twice when the message, summary and optimization
         // message coincide.
-        outcome.Text = string.Join("\n", sections.Distinct());
+        outcome.Text = string.Join("\n", outcomeLines.Distinct());
         outcome.Visibility = string.IsNullOrWhiteSpace(outcome.Text) ? Visibility.Collapsed : Visibility.Visible;
         operationDetails.Children.Clear();
         foreach (var item in changed)
@@ -718,13 +718,13 @@ public sealed class GameAssistantPage : ShellPage
         recordingPanel.Children.Add(draftNotice);
         recordingPanel.Children.Add(configurationNotice);
         UpdateDraftNotice();
-        var score = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
-        score.Children.Add(Ui.Text("应用", "T.Small", wrap: false));
-        score.Children.Add(apps);
-        score.Children.Add(Ui.Text("后台", "T.Small", wrap: false));
-        score.Children.Add(background);
+        var thresholds = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+        thresholds.Children.Add(Ui.Text("应用", "T.Small", wrap: false));
+        thresholds.Children.Add(apps);
+        thresholds.Children.Add(Ui.Text("后台", "T.Small", wrap: false));
+        thresholds.Children.Add(background);
         var ruleControls = new StackPanel();
-        ruleControls.Children.Add(score);
+        ruleControls.Children.Add(thresholds);
         ruleControls.Children.Add(Button("保存提醒设置", SaveRecordingPreferencesAsync, "B.Primary"));
         recordingPanel.Children.Add(new Expander
         {
@@ -1000,12 +1000,12 @@ public sealed class GameAssistantPage : ShellPage
         gamePriority.Children.Add(disable);
         if (optimization.Actions.Count > 0)
         {
-            var actions = new StackPanel();
+            var actionLog = new StackPanel();
             foreach (var item in optimization.Actions.TakeLast(8))
-                actions.Children.Add(Ui.Text(
+                actionLog.Children.Add(Ui.Text(
                     $"{item.ImageName} · {(item.Kind == "CpuPriority" ? "进程优先级" : item.Kind == "CpuAffinity" ? "高性能核心偏好" : "进程节能")}" +
                     $" · {GameAssistantPresentation.OptimizationState(item.State)}", "T.Small", wrap: false));
-            gamePriority.Children.Add(new Expander { Header = "操作详情", Content = actions, Margin = new Thickness(0, 8, 0, 0) });
+            gamePriority.Children.Add(new Expander { Header = "操作详情", Content = actionLog, Margin = new Thickness(0, 8, 0, 0) });
         }
     }
 

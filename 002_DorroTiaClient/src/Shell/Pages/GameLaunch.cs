@@ -49,9 +49,9 @@ public static class GameLaunch
             {
                 // Each label is the last path segment plus the full path, e.g. "C:\G\x.exe" →
                 // "x.exe · C:\G\x.exe".
-                var separators = p.Replace('\\', '/').Split(
+                var segments = p.Replace('\\', '/').Split(
                     '/', StringSplitOptions.None);
-                return (Name: separators.Last() + " · " + p, Path: p);
+                return (Name: segments.Last() + " · " + p, Path: p);
             })
             .ToArray();
         var picked = await host.ChooseAsync("选择《" + displayName + "》的启动入口",

@@ -262,12 +262,12 @@ public sealed class GameMonitoringView : UserControl
             // "Auto" always comes first. Live or last-sampled GPUs carry names, while GPUs known
             // only from report statistics show their id. DistinctBy keeps the first entry per id,
             // so a named entry wins over an id-only one.
-            GpuChoice[] choices2 = [new(null, "自动选择显卡"), .. hardware?.Gpus.Select(x => new GpuChoice(x.Id, x.Name)) ?? []
+            GpuChoice[] gpuChoices = [new(null, "自动选择显卡"), .. hardware?.Gpus.Select(x => new GpuChoice(x.Id, x.Name)) ?? []
                 , .. report?.HardwareStatistics?.Gpus.Select(x => new GpuChoice(x.Id, x.Id)) ?? []];
-            choices2 = choices2.DistinctBy(x => x.Id).ToArray();
+            gpuChoices = gpuChoices.DistinctBy(x => x.Id).ToArray();
             // Length 2 means "auto" plus exactly one GPU, so that GPU is preselected when nothing
             // was chosen.
-            if (gpuId is null && choices2.Length == 2) gpuId = choices2[1].Id;
+            if (gpuId is null && gpuChoices.Length == 2) gpuId = gpuChoices[1].Id;
             // The lazy history reader exists only for reports when TimelineReader is set. Points
             // it loads get the same selection filter as the initial timeline, and a null result
             // passes through as null.
@@ -280,13 +280,13 @@ public sealed class GameMonitoringView : UserControl
             gameDetails.Visibility = statistics is { ValidIntervals: > 0 } ? Visibility.Visible : Visibility.Collapsed;
             // Reassign only when the contents differ, using record equality. After ReleaseData the
             // list is empty, so it is always refilled.
-            if (!gpus.Items.Cast<GpuChoice>().SequenceEqual(choices2)) gpus.ItemsSource = choices2;
+            if (!gpus.Items.Cast<GpuChoice>().SequenceEqual(gpuChoices)) gpus.ItemsSource = gpuChoices;
             // Items[0] is the "auto" entry, used when gpuId matches nothing.
             gpus.SelectedItem = gpus.Items.Cast<GpuChoice>().FirstOrDefault(x => x.Id == gpuId) ?? gpus.Items[0];
             // The box is enabled once any real GPU exists, but shown only when there are two or
             // more.
-            gpus.IsEnabled = choices2.Length > 1;
-            gpus.Visibility = choices2.Length > 2 ? Visibility.Visible : Visibility.Collapsed;
+            gpus.IsEnabled = gpuChoices.Length > 1;
+            gpus.Visibility = gpuChoices.Length > 2 ? Visibility.Visible : Visibility.Collapsed;
             GpuTelemetry? gpu = SelectedGpu(hardware, gpuId, report is not null);
             (DialReading cpuReading, DialReading gpuReading, DialReading ramReading) = ReadingsForGpu(hardware, gpu, report is not null);
             dial.Update(cpuReading, gpuReading, ramReading, report is not null, hardware is not null && status.Error != "HARDWARE_UNAVAILABLE" && (status.Error is not null || string.IsNullOrWhiteSpace(monitoringMessage)));

@@ -330,23 +330,23 @@ public sealed class HomePage : ShellPage
         var account = Controller.GetAccount();
         var now = Controller.Environment.Clock();
         var phase = s.Phase;
-        var applications = Messages.Accelerating(s);
+        var accelerating = Messages.Accelerating(s);
         plateState.Text = Messages.PhaseLabel(s);
         plateState.Visibility = plateDot.Visibility = Visibility.Visible;
         plateCode.Visibility = Visibility.Collapsed;
         plateCode.Label = "SESSION · " + Messages.PhaseCode(s);
-        plateDot.Background = applications ? Palette.Signal : Palette.OnPlateSoft;
+        plateDot.Background = accelerating ? Palette.Signal : Palette.OnPlateSoft;
         plateTarget.Text = Targets.Name(Controller, SessionPhases.HoldsSession(phase) ? s.Target : Targets.Quick(Controller));
         // Hidden when there is no target name.
         plateTarget.Visibility = plateTarget.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-        // The notice appears only when the session is active but applications are not
+        // The notice appears only when the session is active but it is not
         // accelerating.
-        plateNotice.Text = phase == SessionPhase.Active && !applications
+        plateNotice.Text = phase == SessionPhase.Active && !accelerating
             ? Messages.ReturnObservation(s)
             : "";
         plateNotice.Visibility = plateNotice.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-        facts.Visibility = applications ? Visibility.Visible : Visibility.Collapsed;
-        if (applications)
+        facts.Visibility = accelerating ? Visibility.Visible : Visibility.Collapsed;
+        if (accelerating)
         {
             factRoute.Set(s.RouteName ?? s.RouteId);
             // With no start time, null is passed.
@@ -354,12 +354,12 @@ public sealed class HomePage : ShellPage
         }
 
         var activity = Controller.GetGameSession();
-        var activityApplications = Messages.Accelerating(activity);
+        var gameAccelerating = Messages.Accelerating(activity);
         // Exactly one of the two panels shows. RefreshQuick still runs while boost is shown,
         // keeping its key and button state current.
-        quickPanel.Visibility = activityApplications ? Visibility.Collapsed : Visibility.Visible;
-        boost.Visibility = activityApplications ? Visibility.Visible : Visibility.Collapsed;
-        if (activityApplications)
+        quickPanel.Visibility = gameAccelerating ? Visibility.Collapsed : Visibility.Visible;
+        boost.Visibility = gameAccelerating ? Visibility.Visible : Visibility.Collapsed;
+        if (gameAccelerating)
         {
             RefreshBoost(s, now);
         }
@@ -583,14 +583,14 @@ public sealed class HomePage : ShellPage
         // A null reading is replaced with None so the fields below can always be read.
         var reading = Controller.GetNetworkReading() ?? NetworkReading.None;
         var entry = reading.Entry;
-        var (entryLatency, entryLoss) = NetworkDetails.EntryMetrics(entry);
+        var (entryLoss, optimizedLoss) = NetworkDetails.EntryMetrics(entry);
         boostTitle.Text = Targets.Name(Controller, session.Target);
         boostSub.Text = (session.RouteName ?? session.RouteId ?? "")
             + (session.Target?.Mode == TargetMode.Manual ? " · 手工列表"
                 : session.Target?.GameMode == "ROUTE" ? " · 路由模式" : "");
         statTime.Text = session.ActiveSince is { } started ? Ui.Duration(now - started) : "—";
         statDelay.Text = NetworkDetails.Latest(reading.Estimate);
-        statLoss.Text = entryLoss;
+        statLoss.Text = optimizedLoss;
         statLoss.ToolTip = "优化后的业务丢包率；无数据时显示 —。";
         statLink.Text = Messages.LocalLink(reading.LocalLink);
 
@@ -598,8 +598,8 @@ public sealed class HomePage : ShellPage
         hopBackbone.Text = NetworkDetails.BackboneLatency(reading);
         hopEntry.ToolTip = NetworkDetails.Entry(entry, now);
         hopBackbone.ToolTip = statDelay.ToolTip = NetworkDetails.Backbone(reading);
-        entryFacts[0].Text = entryLatency;
-        entryFacts[1].Text = entryLoss;
+        entryFacts[0].Text = entryLoss;
+        entryFacts[1].Text = optimizedLoss;
         // Only an explicit false from the last attempt raises the recent no-answer text. Before
         // the entry is measured, three or more samples count as no answer.
         entryStatus.Text = entry.Measured
@@ -637,10 +637,10 @@ public sealed class HomePage : ShellPage
         var target = SessionPhases.HoldsSession(phase) ? game.Target : Targets.Quick(Controller);
         // Performance-only candidates hide the start button, the route row and the blockers,
         // leaving the performance control.
-        var configuredOnly = target?.Mode == TargetMode.Signed
+        var performanceOnly = target?.Mode == TargetMode.Signed
             && Controller.IsPerformanceOnly(target.CandidateId);
-        performance.Refresh(Host, target?.CandidateId, configuredOnly);
-        start.Visibility = configuredOnly ? Visibility.Collapsed : Visibility.Visible;
+        performance.Refresh(Host, target?.CandidateId, performanceOnly);
+        start.Visibility = performanceOnly ? Visibility.Collapsed : Visibility.Visible;
 
         // The cover and title are rebuilt only when this key changes, so periodic refreshes do not
         // recreate CoverArt. Anything the built content depends on must be in the key. The phase,
@@ -686,7 +686,7 @@ public sealed class HomePage : ShellPage
         }
 
         var notBound = !SessionPhases.HoldsSession(phase);
-        routeRow.Visibility = notBound && !configuredOnly && target is not null
+        routeRow.Visibility = notBound && !performanceOnly && target is not null
             ? Visibility.Visible : Visibility.Collapsed;
         if (routeRow.Visibility == Visibility.Visible)
         {
@@ -722,7 +722,7 @@ public sealed class HomePage : ShellPage
 
         var readiness = Controller.GetReadiness(target);
         blockers.Children.Clear();
-        if (notBound && !configuredOnly)
+        if (notBound && !performanceOnly)
         {
             // Sign-in and busy codes are left out, and the start button covers sign-in itself. At
             // most three blockers are listed.

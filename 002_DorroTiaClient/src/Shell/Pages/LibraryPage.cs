@@ -558,7 +558,7 @@ public sealed class LibraryPage : ShellPage
         var mine = tabMine.IsChecked.GetValueOrDefault();
         var session = Controller.GetSession();
         // Only an active, local, non-group session marks a tile as accelerating.
-        var busy = session is { Phase: SessionPhase.Active, Target: { Mode: TargetMode.Signed, IsApplicationGroup: false } target }
+        var boundCandidateId = session is { Phase: SessionPhase.Active, Target: { Mode: TargetMode.Signed, IsApplicationGroup: false } target }
             ? target.CandidateId
             : null;
         // The lookup is rebuilt only when the library list instance changes. When entries share a
@@ -591,7 +591,7 @@ public sealed class LibraryPage : ShellPage
             && columns == displayedColumns
             && displayedChoicesRevision == Controller.InstallChoicesRevision
             && displayedFocus == Controller.FocusedCandidateId
-            && displayedBound == busy
+            && displayedBound == boundCandidateId
             && displayedAcceleration == acceleration
             && displayedApplications == Controller.ApplicationsAccelerating
                 ? Math.Min(displayedCount, visibleCount) / columns : 0;
@@ -604,7 +604,7 @@ public sealed class LibraryPage : ShellPage
             {
                 var item = all[start + i];
                 var entry = library.GetValueOrDefault(item.CandidateId);
-                var accelerating = item.CandidateId == busy || (kind == CatalogKind.App && Controller.AppIsAccelerating(item.CandidateId));
+                var accelerating = item.CandidateId == boundCandidateId || (kind == CatalogKind.App && Controller.AppIsAccelerating(item.CandidateId));
                 var installs = Controller.InstallChoices(item.CandidateId).Count;
                 // Precedence: accelerating, then installed (marking multiple copies), then added
                 // to the library, then no tag.
@@ -631,7 +631,7 @@ public sealed class LibraryPage : ShellPage
         displayedColumns = columns;
         displayedApplications = Controller.ApplicationsAccelerating;
         displayedFocus = Controller.FocusedCandidateId;
-        displayedBound = busy;
+        displayedBound = boundCandidateId;
         displayedAcceleration = acceleration;
         displayedChoicesRevision = Controller.InstallChoicesRevision;
         // A new presentation revision rebuilds the rows on screen in place.
@@ -670,8 +670,8 @@ public sealed class LibraryPage : ShellPage
         }
         if (!tabMine.IsChecked.GetValueOrDefault() && Controller.CatalogErrorCode != null)
         {
-            var needed = new StackPanel { Orientation = Orientation.Horizontal };
-            needed.Children.Add(Ui.Text(Controller.Catalog.Count == 0
+            var errorRow = new StackPanel { Orientation = Orientation.Horizontal };
+            errorRow.Children.Add(Ui.Text(Controller.Catalog.Count == 0
                     ? "暂时读不到目录。" : "后面的目录暂时读不到。", "T.Body").With(block => block.VerticalAlignment = VerticalAlignment.Center));
             var retry = ShellPage.Action("重试", "B.Ghost", "refresh");
             retry.Margin = new Thickness(12, 0, 0, 0);
@@ -684,8 +684,8 @@ public sealed class LibraryPage : ShellPage
                     await Controller.RefreshCatalogAsync();
                 else await Controller.LoadMoreCatalogAsync();
             };
-            needed.Children.Add(retry);
-            listFooter.Children.Add(needed);
+            errorRow.Children.Add(retry);
+            listFooter.Children.Add(errorRow);
             return;
         }
 
@@ -804,13 +804,13 @@ public sealed class LibraryPage : ShellPage
         var readiness = Controller.GetReadiness(target);
         // Unlike the tiles, which need an active session, this counts any local session phase for
         // this title.
-        var busy = session.Target is { Mode: TargetMode.Signed } st && st.CandidateId == item.CandidateId;
+        var targeted = session.Target is { Mode: TargetMode.Signed } st && st.CandidateId == item.CandidateId;
         var notice = Controller.LastNotice("session");
         var installs = Controller.InstallChoices(item.CandidateId);
         // The panel is rebuilt only when one of these inputs changes. This keeps an open popup or
         // focused control from being torn down by unrelated refreshes.
         var signature = string.Join("#", Controller.Presentation.Revision, item.CandidateId, stage, entry?.Pinned, entry?.LaunchDirectory,
-            session.Phase, busy, Controller.Busy, Controller.StartCancellable, string.Join(",", readiness.Blockers),
+            session.Phase, targeted, Controller.Busy, Controller.StartCancellable, string.Join(",", readiness.Blockers),
             notice?.Id, Controller.Identifying, Controller.InstallChoicesRevision, installs.Count, entry?.Detected, entry?.LaunchExecutablePath,
             session.ProcessObservation, session.SelectedProcessPacketCommitted, session.SelectedProcessReturnObserved,
             session.ProcessObserverAvailable, session.StatusUnconfirmed, session.Interrupted,
@@ -846,7 +846,7 @@ public sealed class LibraryPage : ShellPage
             var artRow = new Grid { Height = 176, Margin = new Thickness(0, 8, 0, 0) };
             artRow.Children.Add(new CoverArt { GameId = item.GameId });
             artRow.Children.Add(new Border { BorderBrush = Palette.Line, BorderThickness = new Thickness(1) });
-            if (busy && Messages.Accelerating(session))
+            if (targeted && Messages.Accelerating(session))
                 artRow.Children.Add(new Border { Height = 3, VerticalAlignment = VerticalAlignment.Top, Background = Palette.Signal });
             detail.Children.Add(artRow);
         }
@@ -929,7 +929,7 @@ public sealed class LibraryPage : ShellPage
 
         var locations = installs;
         var hasLocations = locations.Count > 0;
-        var acceleratingHere = busy && session.Phase == SessionPhase.Active
+        var acceleratingHere = targeted && session.Phase == SessionPhase.Active
             && session.ProcessObservation == "MATCHED_INSTANCE";
 
         var play = ShellPage.Action("启动游戏", "B.Ghost", "play");
@@ -939,7 +939,7 @@ public sealed class LibraryPage : ShellPage
         play.Click += async (_, _) => await LaunchAsync(item);
         detail.Children.Add(play);
 
-        if (busy && session.Phase == SessionPhase.Active)
+        if (targeted && session.Phase == SessionPhase.Active)
         {
             detail.Children.Add(Ui.Text("共用线路：" + Messages.ReturnObservation(session),
                 "T.Small", Palette.InkSoft, 12, new Thickness(1, 10, 0, 0), wrap: true));
@@ -1023,7 +1023,7 @@ public sealed class LibraryPage : ShellPage
 
         // Another title is accelerating, so the detail ends here with a note instead of listing
         // blockers. An application group session does not block this.
-        if (accelerable && kind != CatalogKind.App && !busy && SessionPhases.HoldsSession(session.Phase))
+        if (accelerable && kind != CatalogKind.App && !targeted && SessionPhases.HoldsSession(session.Phase))
         {
             if (session.Target?.IsApplicationGroup != true)
             {

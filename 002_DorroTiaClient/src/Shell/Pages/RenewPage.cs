@@ -231,8 +231,8 @@ public sealed class RenewPage : ShellPage
         var signedIn = account.SignedIn;
         // True when signed in but authentication is required again. Input is then disabled and the
         // re-login link is offered.
-        var signedOut = signedIn && account.AuthenticationRequired;
-        var session = signedIn && !signedOut && account.EndpointAvailable;
+        var expired = signedIn && account.AuthenticationRequired;
+        var ready = signedIn && !expired && account.EndpointAvailable;
         plateState.Text = signedIn ? account.Membership switch
         {
             MembershipState.Active => "会员有效",
@@ -289,11 +289,11 @@ public sealed class RenewPage : ShellPage
         stubNumber.Foreground = stubUnit.Foreground = signedIn && account.Membership is MembershipState.ExpiringSoon or MembershipState.Grace or MembershipState.Expired ? Palette.Accent : Palette.OnPlate;
 
         // Redemption needs a usable session and no operation in flight.
-        code.IsEnabled = session && !waiting;
-        request.IsEnabled = session && !waiting;
-        code.Tag = !signedIn ? "登录后可以输入 CDK" : signedOut ? "重新登录后可以输入 CDK" : account.PendingRedemption ? "输入与上次相同的 CDK" : "输入 43 位 CDK";
+        code.IsEnabled = ready && !waiting;
+        request.IsEnabled = ready && !waiting;
+        code.Tag = !signedIn ? "登录后可以输入 CDK" : expired ? "重新登录后可以输入 CDK" : account.PendingRedemption ? "输入与上次相同的 CDK" : "输入 43 位 CDK";
         requestText.Text = waiting ? "处理中" : account.PendingRedemption ? "恢复兑换" : "续费";
-        pendingLabel.Label = session && account.PendingRedemption ? "上次兑换待确认" : "";
+        pendingLabel.Label = ready && account.PendingRedemption ? "上次兑换待确认" : "";
 
         var notice = Controller.LastNotice("account");
         var flash = notice is not null && notice.Id != seenNotice ? notice : null;
@@ -302,7 +302,7 @@ public sealed class RenewPage : ShellPage
         // cleared.
         MessageText state = !account.EndpointAvailable ? Messages.Account(account.EndpointUnavailableCode ?? "ENDPOINT_NOT_CONFIGURED", false)
             : !signedIn ? new MessageText(NoticeTone.Info, "请先登录", "", false)
-            : signedOut ? Messages.Account("LOGIN_REVOKED", false)
+            : expired ? Messages.Account("LOGIN_REVOKED", false)
             : localHint.Length > 0 ? new MessageText(NoticeTone.Info, localHint, "", false)
             : flash is { } n ? new MessageText(n.Tone, n.Title, n.Detail, false)
             : account.PendingRedemption ? Messages.Account("REENTER_PENDING_CODE", false, false)
@@ -314,7 +314,7 @@ public sealed class RenewPage : ShellPage
         statusDetail.Text = state.Detail;
         statusDetail.Visibility = state.Detail.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
 
-        BuildLinks(account, waiting, signedIn, signedOut, session);
+        BuildLinks(account, waiting, signedIn, expired, ready);
         BuildNotes(signedIn && account.Membership is MembershipState.ExpiringSoon or MembershipState.Grace or MembershipState.Expired);
     }
 
@@ -328,7 +328,7 @@ public sealed class RenewPage : ShellPage
     }
 
     /// <summary>
-    /// The expired parameter receives signedOut from Refresh, so it marks a sign-in that needs
+    /// The expired parameter receives expired from Refresh, so it marks a sign-in that needs
     /// re-authentication rather than membership expiry.
     /// </summary>
     void BuildLinks(AccountSnapshot account, bool waiting, bool signedIn, bool expired, bool ready)
