@@ -100,12 +100,12 @@ public sealed class ApplicationIcon : CatalogImage
         }
         else
         {
-            var apparatus = new Rect(6, 8, Math.Max(0, this.ActualWidth - 12), Math.Max(0, this.ActualHeight - 16));
+            var glyph = new Rect(6, 8, Math.Max(0, this.ActualWidth - 12), Math.Max(0, this.ActualHeight - 16));
             var stroke = new Pen(Palette.InkSoft, 1.5);
 
-            context.DrawRectangle(null, stroke, apparatus);
-            context.DrawLine(stroke, new Point(apparatus.Left, apparatus.Top + 8), new Point(apparatus.Right, apparatus.Top + 8));
-            context.DrawRectangle(Palette.Accent, null, new Rect(apparatus.Left + 5, apparatus.Top + 3, 3, 3));
+            context.DrawRectangle(null, stroke, glyph);
+            context.DrawLine(stroke, new Point(glyph.Left, glyph.Top + 8), new Point(glyph.Right, glyph.Top + 8));
+            context.DrawRectangle(Palette.Accent, null, new Rect(glyph.Left + 5, glyph.Top + 3, 3, 3));
         }
 
         context.Pop();

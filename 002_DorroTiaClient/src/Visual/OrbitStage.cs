@@ -561,17 +561,17 @@ public sealed class OrbitStage : FrameworkElement
         int segment = 1;
         foreach (var glyph in glyphs)
         {
-            double half = glyph.WidthIncludingTrailingWhitespace;
-            double sample = position + half / 2;
+            double glyphWidth = glyph.WidthIncludingTrailingWhitespace;
+            double sample = position + glyphWidth / 2;
             while (segment < arc.Length - 1 && distances[segment] < sample) segment++;
             var tangent = arc[segment] - arc[segment - 1];
             double fraction = (sample - distances[segment - 1]) / tangent.Length;
             var point = arc[segment - 1] + tangent * fraction;
             context.PushTransform(new TranslateTransform(point.X, point.Y));
             context.PushTransform(new RotateTransform(Math.Atan2(tangent.Y, tangent.X) * 180 / Math.PI));
-            context.DrawText(glyph, new Point(-half / 2, -glyph.Height / 2));
+            context.DrawText(glyph, new Point(-glyphWidth / 2, -glyph.Height / 2));
             context.Pop(); context.Pop();
-            position += half;
+            position += glyphWidth;
         }
     }
 
@@ -659,10 +659,10 @@ public sealed class OrbitStage : FrameworkElement
         {
             starDrawn = true;
             // The star swells briefly with each pulse.
-            double closed = 1 + 0.035 * starBeat;
+            double swell = 1 + 0.035 * starBeat;
             // Star geometry is in units about the origin: scaled by unit, then moved to the
             // centre. A full beat swells it 3.5%.
-            var local = new TransformGroup { Children = { new ScaleTransform(unit * closed, unit * closed), new TranslateTransform(centre.X, centre.Y) } };
+            var local = new TransformGroup { Children = { new ScaleTransform(unit * swell, unit * swell), new TranslateTransform(centre.X, centre.Y) } };
             context.PushTransform(local);
             context.DrawGeometry(Brush(Palette.Star), null, starBody);
             context.DrawGeometry(Brush(Palette.StarShade), null, starShade);
@@ -695,10 +695,10 @@ public sealed class OrbitStage : FrameworkElement
             }
 
             Point P(Point p) => new(centre.X + p.X * unit, centre.Y + p.Y * unit);
-            var fromSource = P(face.A);
-            var clip = P(face.B);
-            var toSource = P(face.C);
-            var toViewer = P(face.D);
+            var cornerA = P(face.A);
+            var cornerB = P(face.B);
+            var cornerC = P(face.C);
+            var cornerD = P(face.D);
 
             // Side faces fill their four corners. Other faces are one stroke joining the midpoints
             // of A–B and D–C, as wide as A–B but never under 0.9 DIP, so a thin face stays
@@ -708,16 +708,16 @@ public sealed class OrbitStage : FrameworkElement
                 var leaf = new StreamGeometry();
                 using (var geo = leaf.Open())
                 {
-                    geo.BeginFigure(fromSource, isFilled: true, isClosed: true);
-                    geo.PolyLineTo([clip, toSource, toViewer], false, false);
+                    geo.BeginFigure(cornerA, isFilled: true, isClosed: true);
+                    geo.PolyLineTo([cornerB, cornerC, cornerD], false, false);
                 }
                 context.DrawGeometry(Brush(fill), null, leaf);
             }
             else
             {
-                context.DrawLine(Pen(fill, Math.Max(0.9, (clip - fromSource).Length)),
-                    new Point((fromSource.X + clip.X) / 2, (fromSource.Y + clip.Y) / 2),
-                    new Point((toViewer.X + toSource.X) / 2, (toViewer.Y + toSource.Y) / 2));
+                context.DrawLine(Pen(fill, Math.Max(0.9, (cornerB - cornerA).Length)),
+                    new Point((cornerA.X + cornerB.X) / 2, (cornerA.Y + cornerB.Y) / 2),
+                    new Point((cornerD.X + cornerC.X) / 2, (cornerD.Y + cornerC.Y) / 2));
             }
         }
         if (!starDrawn) drawStar();

@@ -67,9 +67,9 @@ public static class BrandGeometry
             // Phase is in slat steps. With 12 slats, Phase 0.5 puts every slat half a step, 15°,
             // along.
             double baseAngle = 2.0 * Math.PI * (i + spec.Phase) / n;
-            SlatPose pose_ = pose?.Invoke(i, baseAngle) ?? SlatPose.Rest;
+            SlatPose slatPose = pose?.Invoke(i, baseAngle) ?? SlatPose.Rest;
             // Yaw and spin turn only the sheet's frame. Its position below still uses baseAngle.
-            double angle = baseAngle + spec.SlatYawDegrees * Math.PI / 180.0 + pose_.Spin;
+            double angle = baseAngle + spec.SlatYawDegrees * Math.PI / 180.0 + slatPose.Spin;
 
             // Across: along the circle. Radial: out from the centre. The twist turns the radial and the vertical
             // about the across direction; the lean then tilts the sheet about its width.
@@ -86,14 +86,14 @@ public static class BrandGeometry
             Vector3D up = across * sinLean + plane * cosLean;
             Vector3D normal = across * cosLean - plane * sinLean;
 
-            (double X, double Up, double Z) placed = OrbitPoint(spec, baseAngle, spec.Radius + pose_.RadiusOffset);
+            (double X, double Up, double Z) placed = OrbitPoint(spec, baseAngle, spec.Radius + slatPose.RadiusOffset);
             double cx = placed.X, upOfCenter = placed.Up, cz = placed.Z;
             double halfHeight = spec.SlatHeight / 2.0, low = -halfHeight;
             // Extent along N is half of the slat's filled share of the chord. Extent along R is
             // half of SlatDepth. HeightScale moves only the top, so a shrinking slat keeps its
             // bottom fixed.
-            sheets[i] = new Sheet(i, baseAngle, new Vector3D(cx, upOfCenter + pose_.Lift, cz), normal, width, up, chord * spec.SlatFill / 2.0,
-                                  spec.SlatDepth / 2.0, low, low + spec.SlatHeight * pose_.HeightScale, pose_.HeightScale <= 0.001);
+            sheets[i] = new Sheet(i, baseAngle, new Vector3D(cx, upOfCenter + slatPose.Lift, cz), normal, width, up, chord * spec.SlatFill / 2.0,
+                                  spec.SlatDepth / 2.0, low, low + spec.SlatHeight * slatPose.HeightScale, slatPose.HeightScale <= 0.001);
         }
         return sheets;
     }
@@ -146,7 +146,7 @@ public static class BrandGeometry
 
             // Of each pair of opposite faces, only the one turned toward the viewer is kept.
             double side = facing[i] >= 0 ? 1 : -1;
-            double across2 = Vector3D.DotProduct(sheet.R, track) >= 0 ? 1 : -1;
+            double acrossSide = Vector3D.DotProduct(sheet.R, track) >= 0 ? 1 : -1;
             bool horizontalUp = Vector3D.DotProduct(sheet.U, track) >= 0;
             double top = horizontalUp ? sheet.High : sheet.Low;
             // Near means the centre lies in front of the plane through the ring's centre. Build
@@ -157,8 +157,8 @@ public static class BrandGeometry
             corners[i] =
             [
                 // FACE: the side along R that faces the viewer.
-                new(i, SlatTone.Face, Corner(-halfThick, across2 * halfWidth, sheet.Low), Corner(halfThick, across2 * halfWidth, sheet.Low),
-                     Corner(halfThick, across2 * halfWidth, sheet.High), Corner(-halfThick, across2 * halfWidth, sheet.High), near, sheet.Angle, Lit(sheet.R * across2)),
+                new(i, SlatTone.Face, Corner(-halfThick, acrossSide * halfWidth, sheet.Low), Corner(halfThick, acrossSide * halfWidth, sheet.Low),
+                     Corner(halfThick, acrossSide * halfWidth, sheet.High), Corner(-halfThick, acrossSide * halfWidth, sheet.High), near, sheet.Angle, Lit(sheet.R * acrossSide)),
                 // SIDE: the side along N that faces the viewer.
                 new(i, SlatTone.Side, Corner(side * halfThick, -halfWidth, sheet.Low), Corner(side * halfThick, halfWidth, sheet.Low),
                      Corner(side * halfThick, halfWidth, sheet.High), Corner(side * halfThick, -halfWidth, sheet.High), near, sheet.Angle, Lit(sheet.N * side)),
@@ -191,7 +191,7 @@ public static class BrandGeometry
         List<SlatFace> order = new(n * 3);
 
         // Ready sheets keyed by depth, then by index.
-        SortedSet<(double Depth, int Slat)> unready = new();
+        SortedSet<(double Depth, int Slat)> ready = new();
 
         // The index in the key stops sheets at equal depth from being dropped as duplicates. Min
         // is the smallest depth, which is the farthest sheet.
@@ -199,7 +199,7 @@ public static class BrandGeometry
         {
             if (incoming[i] == 0)
             {
-                unready.Add((depth[i], i));
+                ready.Add((depth[i], i));
             }
         }
 
@@ -207,10 +207,10 @@ public static class BrandGeometry
         for (int produced = 0; produced < n; produced++)
         {
             int pick;
-            if (unready.Count > 0)
+            if (ready.Count > 0)
             {
-                pick = unready.Min.Slat;
-                unready.Remove(unready.Min);
+                pick = ready.Min.Slat;
+                ready.Remove(ready.Min);
             }
             else
             {
@@ -235,11 +235,11 @@ public static class BrandGeometry
             // drawn through a cycle break is never queued again.
             if (facing[pick] > 0 && !done[next] && --incoming[next] == 0)
             {
-                unready.Add((depth[next], next));
+                ready.Add((depth[next], next));
             }
             if (facing[previous] <= 0 && !done[previous] && --incoming[previous] == 0)
             {
-                unready.Add((depth[previous], previous));
+                ready.Add((depth[previous], previous));
             }
         }
         return order;
