@@ -123,7 +123,6 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 IdentityKind = query.SpecifiedApplicationPath is null
                     ? "CatalogProduct" : "UserSpecifiedApplication"
             };
-            string recognitionId = query.RecognitionId;
             bool observationComplete = false;
             // Ended sessions stay Ended; every other session becomes Unknown, because its state
             // can no longer be confirmed.
@@ -137,7 +136,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                     })
                 .ToArray() ?? []);
             GameSessionSnapshot unavailable = new(
-                recognitionId,
+                query.RecognitionId,
                 observationComplete,
                 sourceReports,
                 existing?.Launches ?? [],

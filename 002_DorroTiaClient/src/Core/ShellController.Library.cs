@@ -171,7 +171,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         manualApplications=entries;RaiseChanged();return true;}catch(Exception ex)when(IsLocalStoreFailure(ex)){Publish("library",
         "MANUAL_LIST_NOT_SAVED",new(NoticeTone.Attention,"手工列表没有保存","请检查用户目录的权限后重试。",false));return false;}}
     public Task<IReadOnlyList<DiagnosticEvent>?> ReadDiagnosticsAsync()=>Enter<IReadOnlyList<DiagnosticEvent>?>(async()=>
-    {try{var response=await ((IClientService)env.Local).GetDiagnosticsAsync(default);await Resume;service=service with{Checked=true,Reachable=true};
+    {try{var response=await env.Local.GetDiagnosticsAsync(default);await Resume;service=service with{Checked=true,Reachable=true};
         // The first 128 events in service order are taken, then sorted newest sequence first.
         return (response.Diagnostics?.Events ?? Array.Empty<DiagnosticEvent>())
             .Take(128).OrderByDescending(item=>item.Sequence).ToArray();}

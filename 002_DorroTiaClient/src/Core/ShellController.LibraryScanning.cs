@@ -116,6 +116,6 @@ public sealed partial class ShellController
             }, "ReadLaunchChoicesAsync");
         // The list gathered so far is returned even when the operation failed; only the
         // completeness flag reflects the failure.
-        return ((IReadOnlyList<string>)result, complete && outcome.Succeeded);
+        return (result, complete && outcome.Succeeded);
     }
 }

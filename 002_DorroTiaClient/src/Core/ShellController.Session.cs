@@ -12,7 +12,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         routes=next;
         routeAccessDenied=false;
         var available=next.Where(static route=>route.Availability=="AVAILABLE").ToArray();
-        var preferred=records.Preferences.RoutePreference=="last-used"?records.Preferences.LastRouteId:null;
+        var preferred=records.Preferences.RoutePreference==RoutePreferences.LastUsed?records.Preferences.LastRouteId:null;
         // The remembered route is used only under the "last-used" preference. Otherwise the first
         // available route is used, and the selection is null when nothing is available.
         selectedRouteId=(available.FirstOrDefault(route=>route.RouteId==preferred)??available.FirstOrDefault())?.RouteId;

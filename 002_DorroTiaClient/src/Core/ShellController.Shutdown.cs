@@ -25,7 +25,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
 
     private RouteChoice Choice(MeasuredRouteCandidate item)
     {
-        RouteChoice result = new(new ProductRoute
+        return new RouteChoice(new ProductRoute
         {
             RouteId = item.Candidate.RouteId,
             DisplayName = item.Candidate.Name,
@@ -34,7 +34,6 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         {
             Candidate = item.Candidate, Measurement = item
         };
-        return result;
     }
 
     private bool SelectionStillCurrent(long selection, IAccountAuthority issuer,

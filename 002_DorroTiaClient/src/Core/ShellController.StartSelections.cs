@@ -138,7 +138,6 @@ namespace DorroTia.Client.Core
                 string mode = startTarget.GameMode ??
                               GetGameMode(startTarget.CandidateId) ??
                               start.Modes.First();
-                List<ProcessGameSelection> selections = result;
                 ProcessGameSelection active = new(start.ScopeId)
                 {
                     Mode = mode,
@@ -148,7 +147,7 @@ namespace DorroTia.Client.Core
                             FindLibrary(start.ScopeId, start.GameId), token)
                         : null
                 };
-                selections.Add(active);
+                result.Add(active);
                 await Resume;
             }
             // Kept selections are added only for scopes the rebuilt list does not already cover.
