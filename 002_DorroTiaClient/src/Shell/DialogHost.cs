@@ -127,14 +127,13 @@ public sealed class DialogHost : Grid
                 Button? automatic = null;
                 if (allowAutomatic)
                 {
-                    var smartButton = new Button
+                    automatic = new Button
                     {
                         Content = "智能匹配",
                         Style = (Style)FindResource(automaticSelected ? "B.Primary" : "B.Ghost"),
                         MinHeight = 38,
                         Margin = new Thickness(0, 0, 0, 10),
                     };
-                    automatic = smartButton;
                     DockPanel.SetDock(automatic, Dock.Top);
                     regionPane.Children.Add(automatic);
                 }
@@ -299,11 +298,11 @@ public sealed class DialogHost : Grid
                 }
                 list.MouseDoubleClick += (_, e) =>
                 {
-                    if (e.OriginalSource is DependencyObject source && ItemsControl.ContainerFromElement(list, source) is ListBoxItem)
+                    if (e.OriginalSource is DependencyObject source && ItemsControl.ContainerFromElement(list, source) is ListBoxItem container)
                     {
                         // The row under the pointer is selected explicitly, so the commit uses it
                         // rather than whatever selection the first click left.
-                        list.SelectedItem = ((ListBoxItem)ItemsControl.ContainerFromElement(list, source)).DataContext;
+                        list.SelectedItem = container.DataContext;
                         Engage();
                         Commit(true);
                         e.Handled = true;
@@ -832,8 +831,7 @@ public sealed class DialogHost : Grid
                 // Disabled tiles still show their tooltip.
                 ToolTipService.SetShowOnDisabled(button, true);
                 AutomationProperties.SetName(button, detail.Length > 0 ? heading + "（" + detail + "）" : heading);
-                var captured = key;
-                button.Click += (_, _) => Complete(captured);
+                button.Click += (_, _) => Complete(key);
                 cards.Children.Add(button);
             }
             panel.Children.Add(cards);

@@ -155,8 +155,7 @@ public sealed class SessionBar : Border
             .Select(Messages.Blocker).ToArray();
         var note = performanceOnly || readiness.CanStart || blockers.Length == 0 ? ""
             : "还不能开始：" + string.Join("；", blockers);
-        var target = SessionPhases.HoldsSession(phase) ? session.Target : next;
-        detail.Text = Targets.Name(controller, target);
+        detail.Text = Targets.Name(controller, displayed);
         // Active shows the return observation, other held phases show nothing, and only a bar with
         // no session shows the blocker note.
         var body = phase == SessionPhase.Active ? Messages.ReturnObservation(session)

@@ -289,9 +289,7 @@ public sealed class GameAssistantPage : ShellPage
             ("configuration", "设置"), ("history", "历史报告")
         })
         {
-            var captured = key;
-            // The key is copied into a local so each button opens its own section.
-            var button = Button(label, () => { ShowSection(captured); return Task.CompletedTask; }, "B.Quiet");
+            var button = Button(label, () => { ShowSection(key); return Task.CompletedTask; }, "B.Quiet");
             button.Margin = new Thickness(0, 0, 6, 6);
             button.MinHeight = 38;
             sectionButtons.Add(key, button);

@@ -70,10 +70,10 @@ public sealed class GameMonitoringView : UserControl
         StackPanel metrics = new();
         DockPanel selectedMetricHeader = new();
         WrapPanel metricToggles = new() { HorizontalAlignment = HorizontalAlignment.Right };
-        foreach (MonitoringMetric selectedMetric in new[] { MonitoringMetric.Cpu, MonitoringMetric.Gpu, MonitoringMetric.Ram, MonitoringMetric.Fps })
+        foreach (MonitoringMetric metric in new[] { MonitoringMetric.Cpu, MonitoringMetric.Gpu, MonitoringMetric.Ram, MonitoringMetric.Fps })
         {
             // `shown` is per button, so each toggle keeps its own curve state.
-            MonitoringMetric metric = selectedMetric; bool shown = true;
+            bool shown = true;
             Button toggle = new() { Content = MetricLabel(metric), Style = (Style)Application.Current.FindResource("B.Primary"), MinHeight = 28, Padding = new(10, 3, 10, 3), Margin = new(4, 0, 0, 0) };
             void ApplyToggle() => AutomationProperties.SetHelpText(toggle, shown ? "曲线已显示；按下隐藏" : "曲线已隐藏；按下显示");
             ApplyToggle();

@@ -375,7 +375,7 @@ public sealed class HomePage : ShellPage
         var state = new StackPanel { Orientation = Orientation.Horizontal }.Docked(Dock.Left);
         compensationText = new TextBlock
         {
-            Text = "星渡智能丢包补偿已启用",
+            Text = Messages.AccessCompensation,
             FontFamily = Type.Text,
             FontSize = 11.5,
             FontWeight = FontWeights.SemiBold,

@@ -927,8 +927,7 @@ public sealed class LibraryPage : ShellPage
             "T.Small", Palette.InkSoft, 12, new Thickness(1, 10, 0, 0)));
         }
 
-        var locations = installs;
-        var hasLocations = locations.Count > 0;
+        var hasLocations = installs.Count > 0;
         var acceleratingHere = targeted && session.Phase == SessionPhase.Active
             && session.ProcessObservation == "MATCHED_INSTANCE";
 

@@ -49,8 +49,8 @@ public sealed class SettingsPage : ShellPage
         Controller.ReadClientStartup();
         // After attaching, the route preference is always "last-used". The update is written only
         // when it differs, so attaching again does not rewrite preferences.
-        if (Controller.Preferences.RoutePreference != "last-used")
-            Controller.UpdatePreferences(current => current with { RoutePreference = "last-used" });
+        if (Controller.Preferences.RoutePreference != RoutePreferences.LastUsed)
+            Controller.UpdatePreferences(current => current with { RoutePreference = RoutePreferences.LastUsed });
         // Diagnostics read through a previous controller are discarded, so the section starts
         // again at the unread state.
         diagnostics = null;
@@ -245,8 +245,7 @@ public sealed class SettingsPage : ShellPage
             // locale. The offset is that of the local zone.
             row.Children.Add(Ui.Text(evidence.AtUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss zzz",
                 System.Globalization.CultureInfo.InvariantCulture), "T.Mono", Palette.InkFaint, 11, new Thickness(0, 0, 12, 0)));
-            string sentence = evidence.Message;
-            row.Children.Add(Ui.Text(sentence, "T.Mono", Palette.InkSoft, 11.5, wrap: true).In(1, 0, 1, 1));
+            row.Children.Add(Ui.Text(evidence.Message, "T.Mono", Palette.InkSoft, 11.5, wrap: true).In(1, 0, 1, 1));
             records.Children.Add(row);
         }
         body.Children.Add(records);
