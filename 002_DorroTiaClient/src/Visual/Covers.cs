@@ -37,11 +37,11 @@ public static class Covers
             // enlarged. 1920×1080 decodes to 640×360, while 300×500 stays 300×500.
             if (width >= height)
             {
-                decoded.DecodePixelWidth = System.Math.Min(width, 640);
+                decoded.DecodePixelWidth = System.Math.Min(width, CatalogArtworkFile.MaxDecodedWidth);
             }
             else
             {
-                decoded.DecodePixelHeight = System.Math.Min(height, 640);
+                decoded.DecodePixelHeight = System.Math.Min(height, CatalogArtworkFile.MaxDecodedHeight);
             }
 
             decoded.StreamSource = stream;

@@ -265,7 +265,7 @@ public sealed class OrbitStage : FrameworkElement
 
         // Phase counts in slat spacings: idle speed 0.012 moves 0.012 × 190 ≈ 2.3 slats a second.
         phase += speed * seconds * spec.Slats;
-        entered = Math.Min(1, entered + seconds / (ReduceMotion ? 0.001 : 1.7));
+        entered = Math.Min(1, entered + seconds / (ReduceMotion ? 0.001 : EntranceSeconds));
         // While starting, Progress 0 to 1 lays 0.12 to 0.94 of the ring; Progress 0.5 gives 0.53.
         // Otherwise the whole ring is laid.
         double laying = Starting ? 0.12 + 0.82 * Math.Clamp(Progress, 0, 1) : 1;

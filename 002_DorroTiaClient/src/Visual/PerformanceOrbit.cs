@@ -32,7 +32,7 @@ internal sealed class PerformanceOrbit : Grid
 		Unloaded += OnUnloaded;
 		IsVisibleChanged += (_, _) => UpdateClock();
 		SizeChanged += (_, _) => ArrangeMark();
-		mark.Step(1.7);
+		mark.Step(OrbitStage.EntranceSeconds);
 	}
 
 	public bool Compact { get => compact; set { compact = value; ArrangeMark(); } }
