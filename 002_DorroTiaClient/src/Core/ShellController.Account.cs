@@ -11,10 +11,10 @@ using DorroTia.Client.Product.Services;
 
 namespace DorroTia.Client.Core
 {
-    // The product's single controller (plan §2.1/§7.1). Owns the local connection workflow, the
+    // The product's single controller. Owns the local connection workflow, the
     // current product's catalog, and the small local product files. Every operation runs behind the
     // single Business Operation gate (RunAsync): exactly one blocking gate operation at a time, a
-    // failed step keeps the gate until its compensation has run (plan §5.4), account/session
+    // failed step keeps the gate until its compensation has run, account/session
     // operations that could overwrite each other wait behind one account/session gate, and
     // exclusive controls bind to the exact object. Methods return a Task; completion callbacks
     // execute on the owner so a shell only has to marshal repaint.
@@ -136,7 +136,7 @@ namespace DorroTia.Client.Core
                 EmailVerified = view?.EmailVerified == true,
                 Status = view?.Status,
                 // Effective group: the long-window balance covering now, else the base group
-                // (plan §3.7) — an expired paid group must not keep displaying as current.
+                // — an expired paid group must not keep displaying as current.
                 Group = group?.Group ?? view?.BaseGroup,
                 PaidUntil = view?.PaidUntil ?? default,
                 Balances = view?.Balances ?? Array.Empty<UserGroupBalance>(),
@@ -171,8 +171,8 @@ namespace DorroTia.Client.Core
                 InvalidateSameAccountSelections);
         }
 
-        // Stops acceleration and local session facts before the workflow unbinds authority (plan
-        // §9.2/§9.3). A failed local stop is published; it never proves the local half is closed.
+        // Stops acceleration and local session facts before the workflow unbinds authority.
+        // A failed local stop is published; it never proves the local half is closed.
         private async Task<bool> CleanupAuthorityAsync(CancellationToken cancellation)
         {
             // The optimization gate is torn down before the authority: a running client cannot be

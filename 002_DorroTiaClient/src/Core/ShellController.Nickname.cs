@@ -242,8 +242,8 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             finally
             {
                 // Every call that is still current schedules a fresh read here, whether it saved,
-                // was refused or threw. A call that reset state at 183 no longer matches
-                // nicknameLogin, so it skips this and does not start a second read.
+                // was refused or threw. A call that reset state through ResetNickname no longer
+                // matches nicknameLogin, so it skips this and does not start a second read.
                 if (IsCurrentNickname(login, generation)
                     && !string.Equals(NicknameStatus, "NICKNAME_SAVED", StringComparison.Ordinal))
                 {

@@ -235,7 +235,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
             accelerationOptimization = null;
         }
         optimizationSyncPending = true;
-        // REQ-11.1c1: configure/disable returns only after the service has gated scheduling or
+        // configure/disable returns only after the service has gated scheduling or
         // rolled every unowned prior state back; UI copy follows that answer, not the send call.
         var accepted = await SendOptimizationAsync();
         RaiseChanged();
