@@ -220,7 +220,7 @@ public static class RouteCandidateSelection
             }
             if (!udp)
             {
-                var latency = await ClientMvpSession.MeasureUdpAsync(
+                var latency = await EntryUdpProbe.MeasureUdpAsync(
                     address,
                     ClientEntryMeasurementStream.TransportKind.Udp,
                     settings: new UdpMeasurementSettings(RouteSelectionMeasurement.MeasureAttemptTimeout),
