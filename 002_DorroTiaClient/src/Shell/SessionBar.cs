@@ -100,10 +100,10 @@ public sealed class SessionBar : Border
 
         // The edge is added after the grid so it draws on top; its -1 top margin lays it over the
         // 1-pixel top border.
-        var host = new Grid();
-        host.Children.Add(grid);
-        host.Children.Add(edge);
-        Child = host;
+        var layers = new Grid();
+        layers.Children.Add(grid);
+        layers.Children.Add(edge);
+        Child = layers;
     }
 
     public void Attach(IShellHost shell) => host = shell;
@@ -155,8 +155,7 @@ public sealed class SessionBar : Border
             .Select(Messages.Blocker).ToArray();
         var note = performanceOnly || readiness.CanStart || blockers.Length == 0 ? ""
             : "还不能开始：" + string.Join("；", blockers);
-        var target = SessionPhases.HoldsSession(phase) ? session.Target : next;
-        detail.Text = Targets.Name(controller, target);
+        detail.Text = Targets.Name(controller, displayed);
         // Active shows the return observation, other held phases show nothing, and only a bar with
         // no session shows the blocker note.
         var body = phase == SessionPhase.Active ? Messages.ReturnObservation(session)

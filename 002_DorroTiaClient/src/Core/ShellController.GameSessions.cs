@@ -123,8 +123,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 IdentityKind = query.SpecifiedApplicationPath is null
                     ? "CatalogProduct" : "UserSpecifiedApplication"
             };
-            string recognitionId = query.RecognitionId;
-            bool admissionComplete = false;
+            bool observationComplete = false;
             // Ended sessions stay Ended; every other session becomes Unknown, because its state
             // can no longer be confirmed.
             GameSessionStateReport[] sourceReports = (existing?.Sessions
@@ -137,8 +136,8 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                     })
                 .ToArray() ?? []);
             GameSessionSnapshot unavailable = new(
-                recognitionId,
-                admissionComplete,
+                query.RecognitionId,
+                observationComplete,
                 sourceReports,
                 existing?.Launches ?? [],
                 ["GAME_SESSION_OBSERVATION_UNAVAILABLE"])

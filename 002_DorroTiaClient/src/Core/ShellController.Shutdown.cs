@@ -25,7 +25,7 @@ public sealed partial class ShellController : IUserSessionCredentialSource
 
     private RouteChoice Choice(MeasuredRouteCandidate item)
     {
-        RouteChoice result = new(new ProductRoute
+        return new RouteChoice(new ProductRoute
         {
             RouteId = item.Candidate.RouteId,
             DisplayName = item.Candidate.Name,
@@ -34,7 +34,6 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         {
             Candidate = item.Candidate, Measurement = item
         };
-        return result;
     }
 
     private bool SelectionStillCurrent(long selection, IAccountAuthority issuer,
@@ -151,14 +150,14 @@ public sealed partial class ShellController : IUserSessionCredentialSource
         using CancellationTokenSource lifetime = BeginAccountRead();
         try
         {
-            IReadOnlyList<ProductRoute> routes = await issuer.GetRoutesAsync(
+            IReadOnlyList<ProductRoute> read = await issuer.GetRoutesAsync(
                 lifetime.Token);
             await Resume;
             lifetime.Token.ThrowIfCancellationRequested();
             // Routes fetched for an account that has since been replaced are dropped.
             if (!ReferenceEquals(issuer, authority))
                 return OpResult.Ignored;
-            PublishRoutes(routes, true);
+            PublishRoutes(read, true);
             return OpResult.Done;
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
