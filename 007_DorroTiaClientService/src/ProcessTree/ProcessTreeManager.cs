@@ -1071,21 +1071,14 @@ public sealed class ProcessTreeManager
             {
                 var observedKey = observation.Key!.Value;
                 var observedLive = _tree.FindLiveByPid(observedKey.ProcessId);
-                if (observedLive is not null && observedLive.Key != observedKey)
+                if (observedLive is not null &&
+                    observedLive.Key != observedKey &&
+                    !TryReconcileWithRecognitionLocked(
+                        observedKey,
+                        observation.CreationTimeUtc,
+                        out _))
                 {
-                    var previousKey = _tree.IdentityCandidate(observedKey, observation.CreationTimeUtc)?.Key;
-                    if (!TryReconcileWithRecognitionLocked(
-                            observedKey,
-                            observation.CreationTimeUtc,
-                            out var reconciledNode))
-                    {
-                        return null;
-                    }
-                    if (previousKey is { } oldKey && reconciledNode is not null && oldKey != reconciledNode.Key)
-                    {
-                        MigrateOrphanKey(oldKey, reconciledNode.Key);
-                        MarkDirtyLocked();
-                    }
+                    return null;
                 }
             }
 
@@ -1394,7 +1387,8 @@ public sealed class ProcessTreeManager
 
     /// <summary>
     /// Reconciles the tree's candidate identity with the incoming key and, on
-    /// success, retargets every open lifetime watch that followed the old identity.
+    /// success, retargets every open lifetime watch that followed the old identity; a node
+    /// that moved to a new key takes its orphan records with it and marks the snapshot dirty.
     /// </summary>
     private bool TryReconcileWithRecognitionLocked(
         ProcessInstanceKey key, DateTime? born, out ProcessNode? node)
@@ -1408,6 +1402,11 @@ public sealed class ProcessTreeManager
         {
             ReconcileRecognitionWatchesLocked(
                 fallbackKey, node.Key, node.CreateTimeUtc);
+            if (fallbackKey != node.Key)
+            {
+                MigrateOrphanKey(fallbackKey, node.Key);
+                MarkDirtyLocked();
+            }
         }
         return reconciled;
     }
