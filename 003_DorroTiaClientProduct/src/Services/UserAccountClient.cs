@@ -130,9 +130,7 @@ public sealed partial class UserAccountClient : IDisposable
         request.Content.Headers.ContentType = new MediaTypeHeaderValue(
             "application/json");
         LocalDiagnostics.Info("report.upload", "Sending game exit report");
-        using var limit = timeout is { } value
-            ? new CancellationTokenSource(value, responseClock)
-            : new CancellationTokenSource();
+        using var limit = RequestLimit();
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(token, limit.Token);
 
         try
@@ -206,9 +204,7 @@ public sealed partial class UserAccountClient : IDisposable
         using var request = new HttpRequestMessage(
             HttpMethod.Get,
             new Uri(this.origin, "user/v1/client-version?platform=windows&version=" + Uri.EscapeDataString(version)));
-        using var limit = timeout is { } value
-            ? new CancellationTokenSource(value, responseClock)
-            : new CancellationTokenSource();
+        using var limit = RequestLimit();
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(token, limit.Token);
 
         using var response = await this.http.SendAsync(request, timeoutSource.Token).ConfigureAwait(false);
@@ -536,9 +532,7 @@ public sealed partial class UserAccountClient : IDisposable
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", login.Token);
         }
 
-        using var limit = timeout is { } value
-            ? new CancellationTokenSource(value, responseClock)
-            : new CancellationTokenSource();
+        using var limit = RequestLimit();
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, limit.Token);
         HttpStatusCode status;
         byte[] bytes;
@@ -586,6 +580,11 @@ public sealed partial class UserAccountClient : IDisposable
 
         throw MapError(status, error, path);
     }
+
+    /// <summary>Cancels once the request timeout has passed on the response clock; never without one.</summary>
+    private CancellationTokenSource RequestLimit() => timeout is { } value
+        ? new CancellationTokenSource(value, responseClock)
+        : new CancellationTokenSource();
 
     private static UserApiException MapError(
         HttpStatusCode status,
