@@ -36,13 +36,18 @@ mkdir -p "$deployment" "$out/payload/service/tools/presentmon"
 for part in WinDivert.dll WinDivert64.sys boringtun.dll tools/presentmon/PresentMon.exe; do
   cp "$natives/$part" "$out/payload/service/$part"
 done
-files='"server.json"' certificate_json=""
+certificate_json=""
 if [ -n "$certificate" ]; then
   cp "$certificate" "$deployment/ca.pem"
-  files='"server.json","ca.pem"' certificate_json=',"CertificateFile":"ca.pem"'
+  certificate_json=',"CertificateFile":"ca.pem"'
 fi
 printf '{"Origin":"%s"%s}' "$origin" "$certificate_json" > "$deployment/server.json"
-printf '{"origin":"%s","version":"%s","files":[%s]}' "$origin" "$version" "$files" > "$deployment/deployment.json"
+# The manifest lists each account file with its SHA-256, which setup checks.
+files="" separator=""
+for name in server.json ${certificate:+ca.pem}; do
+  files+="$separator\"$name\":\"$(sha256sum "$deployment/$name" | cut -d' ' -f1)\"" separator=","
+done
+printf '{"origin":"%s","version":"%s","files":{%s}}' "$origin" "$version" "$files" > "$deployment/deployment.json"
 
 publish() {
   dotnet publish "$(native "$repo/$1")" -c Release -r win-x64 --self-contained true -p:DebugType=none \

@@ -50,11 +50,20 @@ try {
     if ($DeploymentSha256 -and $actual -ne $DeploymentSha256.Trim()) {
         throw 'The public deployment manifest does not match the expected SHA-256.'
     }
-    $null = ConvertFrom-Json ([IO.File]::ReadAllText($manifestPath))
+    # The manifest lists each account file with its SHA-256 (Get-FileHash and -ne ignore case).
+    $listed = (ConvertFrom-Json ([IO.File]::ReadAllText($manifestPath))).PSObject.Properties['files']
+    function Assert-Listed([string]$Name) {
+        $sha256 = if ($listed -and $listed.Value) { $listed.Value.PSObject.Properties[$Name] } else { $null }
+        if (-not $sha256 -or $sha256.Value -ne (Get-FileHash -Algorithm SHA256 -LiteralPath (Join-Path $deployment $Name)).Hash) {
+            throw "The public deployment file $Name does not match its manifest."
+        }
+    }
+    Assert-Listed 'server.json'
     $server = ConvertFrom-Json ([IO.File]::ReadAllText((Join-Path $deployment 'server.json')))
     $accountFiles = @('server.json')
     $certificate = $server.PSObject.Properties['CertificateFile']
     if ($certificate -and $certificate.Value) {
+        Assert-Listed $certificate.Value
         $pem = [IO.File]::ReadAllText((Join-Path $deployment $certificate.Value))
         $base64 = [regex]::Match($pem, '-----BEGIN CERTIFICATE-----([A-Za-z0-9+/=\s]+)-----END CERTIFICATE-----').Groups[1].Value
         $null = New-Object System.Security.Cryptography.X509Certificates.X509Certificate2 (, [Convert]::FromBase64String(($base64 -replace '\s', '')))

@@ -69,12 +69,24 @@ public static class PublicDeployment
     {
         var manifest = readFile("deployment.json");
         using var manifestDocument = JsonDocument.Parse(manifest);
-        var server = PublicServerConfiguration.Parse(readFile("server.json"));
+        // The manifest lists each account file with its SHA-256, so the manifest's own hash
+        // binds the server configuration and the certificate too.
+        manifestDocument.RootElement.TryGetProperty("files", out var listed);
+        byte[] ReadListed(string name)
+        {
+            var bytes = readFile(name);
+            var expected = listed.ValueKind == JsonValueKind.Object && listed.TryGetProperty(name, out var sha256)
+                && sha256.ValueKind == JsonValueKind.String ? sha256.GetString() : null;
+            if (!string.Equals(expected, Convert.ToHexString(SHA256.HashData(bytes)), StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException($"The public deployment file {name} does not match its manifest.");
+            return bytes;
+        }
+        var server = PublicServerConfiguration.Parse(ReadListed("server.json"));
         var files = new List<string> { "server.json" };
         if (server.CertificateFile is { } certificateFile)
         {
             // The certificate is parsed only to reject a malformed file, then disposed.
-            using var _ = PublicServerConfiguration.ParsePublicCa(readFile(certificateFile));
+            using var _ = PublicServerConfiguration.ParsePublicCa(ReadListed(certificateFile));
             files.Add(certificateFile);
         }
 

@@ -34,7 +34,9 @@ public sealed class SetupCoreTests : IDisposable
         File.WriteAllText(Path.GetFullPath(Path.Combine(source, certificateFile)), ca.ExportCertificatePem());
         File.WriteAllText(Path.Combine(source, "server.json"),
             $$"""{"Origin":"https://control.test/","CertificateFile":"{{certificateFile}}"}""");
-        File.WriteAllText(Path.Combine(source, "deployment.json"), "{}");
+        string Sha256(string file) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(source, file))));
+        File.WriteAllText(Path.Combine(source, "deployment.json"),
+            $$$"""{"files":{"server.json":"{{{Sha256("server.json")}}}","{{{certificateFile}}}":"{{{Sha256(certificateFile)}}}"}}""");
         return Path.Combine(source, "deployment.json");
     }
 
@@ -50,6 +52,8 @@ public sealed class SetupCoreTests : IDisposable
         Assert.Equal(["ca.pem", "deployment.json", "server.json"], Directory.GetFiles(target).Select(Path.GetFileName).Order());
         Assert.Throws<IOException>(() => PublicDeployment.Stage(manifest, sha256, target));
         Assert.Throws<InvalidDataException>(() => PublicDeployment.Verify(manifest, new string('a', 64)));
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(manifest)!, "server.json"), """{"Origin":"https://elsewhere.test/"}""");
+        Assert.Throws<InvalidDataException>(() => PublicDeployment.Verify(manifest, sha256));
 
         var escaping = Deployment("escaping", "../ca.pem");
         Assert.Throws<IOException>(() => PublicDeployment.Stage(escaping, "", Path.Combine(folder, "escaped")));

@@ -8,7 +8,9 @@ namespace DorroTia.Tests.Setup;
 public sealed class SetupPackageTests : IDisposable
 {
     readonly string folder = Directory.CreateTempSubdirectory("dorrotia-setup-").FullName;
-    static readonly byte[] Deployment = """{"origin":"https://control.test/"}"""u8.ToArray();
+    const string Server = """{"Origin":"https://control.test/"}""";
+    static readonly byte[] Deployment = Encoding.UTF8.GetBytes(
+        $$$"""{"origin":"https://control.test/","files":{"server.json":"{{{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Server)))}}}"}}""");
     static readonly string DeploymentSha256 = Convert.ToHexString(SHA256.HashData(Deployment)).ToLowerInvariant();
 
     static MemoryStream Zip(params (string Name, string Text)[] entries)
@@ -28,7 +30,7 @@ public sealed class SetupPackageTests : IDisposable
     static MemoryStream Package(params (string, string)[] extra) => Zip([
         ("manifest.json", """{"version":"1.2.3","source":"abc123","serverConfigured":true}"""),
         ("setup/deployment/deployment.json", Encoding.UTF8.GetString(Deployment)),
-        ("setup/deployment/server.json", """{"Origin":"https://control.test/"}"""),
+        ("setup/deployment/server.json", Server),
         ("client/DorroTia.exe", "exe"),
         ("ThirdParty/licence.txt", "text"),
         .. extra]);
