@@ -1,3 +1,4 @@
+using DorroTia.Client.Contracts;
 using DorroTia.Client.Core;
 using DorroTia.Client.Product.Services;
 
@@ -28,6 +29,14 @@ public class ReadinessTests
         Assert.Equal(["ACCOUNT_STATUS"], (await shell.Read(c => c.GetReadiness(Game))).Blockers);
         Assert.Equal("ACCOUNT_STATUS", (await shell.Run(c => c.StartAsync(Game))).Code);
         Assert.Null(shell.Env.Service.Started);
+    }
+
+    [Fact]
+    public async Task AServiceUnreachableAtStartupIsNotSynchronized()
+    {
+        await using var shell = await Shell.StartAsync(env => env.Service.Reachable = false);
+        Assert.False((await shell.Read(c => c.Service)).Reachable);
+        Assert.DoesNotContain(LocalIpcOperation.SynchronizeProcessGames, shell.Env.Service.Calls);
     }
 
     [Fact]

@@ -87,8 +87,9 @@ namespace DorroTia.Client.Core
                 or LocalIpcProtocolException or LocalIpcRequestFailedException)
             {
                 await Resume;
+                // Only an unavailable service is unreachable; the others answered the pipe.
                 service = new ServiceSnapshot(
-                    Reachable: true, Checked: false, Version: null,
+                    Reachable: ex is not ClientServiceUnavailableException, Checked: false, Version: null,
                     ManagedNetworkingSupported: false,
                     State: ex is LocalIpcRequestFailedException { Message: "SERVICE_STOPPING" } ? "SERVICE_STOPPING" : null);
             }
