@@ -78,6 +78,18 @@ public class AccountTests
     }
 
     [Fact]
+    public async Task ASignInWhoseLocalStopFailsIsNotActivated()
+    {
+        await using var shell = await Shell.StartAsync();
+        await shell.SignInAsync();
+        await shell.Run(c => c.StartAsync(new SessionTarget(TargetMode.Signed, TestData.Scope, "game-a", [])));
+        Assert.Equal(OpStatus.Done, (await shell.Run(c => c.LogoutAsync())).Status);
+        shell.Env.Service.Reachable = false;
+        Assert.Equal("CLEANUP_REQUIRED", (await shell.Run(c => c.LoginAsync(TestAccountApi.Email, TestAccountApi.Password))).Code);
+        Assert.False((await shell.Read(c => c.GetAccount())).SignedIn);
+    }
+
+    [Fact]
     public async Task RememberedSignInRunsAtStartupOnce()
     {
         var saved = new MemorySignInStore(new SavedSignIn(TestAccountApi.Email, TestAccountApi.Password, AutoLogin: true));

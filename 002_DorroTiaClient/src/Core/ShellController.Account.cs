@@ -185,7 +185,7 @@ namespace DorroTia.Client.Core
             statusUnconfirmed = controller.LocalStatusUnconfirmed;
             if (result.Outcome != LocalConnectionOperationOutcome.Succeeded)
                 Publish("session", "STOP_FAILED", Messages.Session("STOP_FAILED", result.FailureStage, result.ErrorCode));
-            return true;
+            return result.Outcome == LocalConnectionOperationOutcome.Succeeded;
         }
 
         private void ActivateAccount(UserLoginSession login, UserAccountView account, bool sameAuthority)
