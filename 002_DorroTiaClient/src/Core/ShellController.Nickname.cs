@@ -662,16 +662,17 @@ public sealed partial class ShellController : IUserSessionCredentialSource
                 LocalDiagnostics.Info(change + ".ignored", $"game={id}; request={request}; reason=superseded");
                 return false;
             }
-            // Only non-null statuses are examined. For an enable, the leading "enabled ||" means
-            // no status is rejected at this step. For a disable, each status must return as many
-            // selections as were sent, all disabled and native. Each selection's product must also
-            // lie within a current installation root or equal the stored baseline product.
-            if (normalized.FirstOrDefault(status => status is not null && !(enabled || status.Selections.Count == versions.Count && versions.All(v => !v.Enabled) && status.Selections.All(selection => selection.Query.Platform == NativeQuery(id).Platform && selection.Query.Architecture == NativeQuery(id).Architecture && !selection.Enabled && (ResolveInstallationRoot(selection.Query.ResolutionProduct, game.InstallationRoots) is not null || queryBaselines.TryGetValue(optimizationPreparationKey(id), out var selected) && selection.Query.ResolutionProduct == selected.Product)))) is { } status)
+            // A failed call (null) is never acknowledged. For an enable, the leading "enabled ||"
+            // means no returned status is rejected at this step. For a disable, each status must
+            // return as many selections as were sent, all disabled and native. Each selection's
+            // product must also lie within a current installation root or equal the stored
+            // baseline product.
+            if (normalized.Any(status => status is null || !(enabled || status.Selections.Count == versions.Count && versions.All(v => !v.Enabled) && status.Selections.All(selection => selection.Query.Platform == NativeQuery(id).Platform && selection.Query.Architecture == NativeQuery(id).Architecture && !selection.Enabled && (ResolveInstallationRoot(selection.Query.ResolutionProduct, game.InstallationRoots) is not null || queryBaselines.TryGetValue(optimizationPreparationKey(id), out var selected) && selection.Query.ResolutionProduct == selected.Product)))))
             {
                     optimizationAppliedRevision = 0;
                     hasOptimizationServerAppliedRevision = false;
                     optimizationStatus = records.Preferences.GameOptimizationEnabled ? optimizationStatus : null;
-                optimizationMessage = enabled ? "" : "性能优化没有确认关闭，请稍后重试。";
+                optimizationMessage = enabled ? "性能优化没有确认，请稍后重试。" : "性能优化没有确认关闭，请稍后重试。";
                 LocalDiagnostics.Info(change + ".reverted", $"game={id}; request={request}; appliedRevision={optimizationAppliedRevision}");
                 RaiseChanged();
                 return false;
