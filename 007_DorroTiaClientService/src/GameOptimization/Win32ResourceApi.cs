@@ -65,7 +65,7 @@ internal sealed class Win32ResourceApi : IWindowsResourceApi {
                 // token.
                 using var identity = new WindowsIdentity(token.DangerousGetHandle());
                 string sid = identity.User?.Value;
-                // A missing user SID still reports Live, just without an owner.
+                // A missing user SID still reports Alive, just without an owner.
                 return new NativeResourceIdentity(
                     ResourceLifetime.Alive,
                     DateTime.FromFileTimeUtc(created).Ticks,
